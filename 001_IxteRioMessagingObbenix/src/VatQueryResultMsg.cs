@@ -1,0 +1,20 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel;
+
+namespace IxteRio.Messaging.Obbenix
+{
+    [Description("A query result message containing an array of resulting VatMsgDto objects matching the sent query criteria.")]
+    public class VatQueryResultMsg : IxteRioMessageBase
+    {
+        /// <summary>
+        /// Links this result to the query that caused it, so the caller can match the reply to its
+        /// request.
+        /// </summary>
+        [Required]
+        [Description("The ID of the original message which is a 'stringified GUID.")]
+        public string OriginalMessageId { get; set; }
+
+        [Required]
+        public VatMsgDto[] VatResults { get; set; }
+    }
+}

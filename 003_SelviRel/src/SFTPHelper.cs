@@ -1,0 +1,114 @@
+using Renci.SshNet;
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
+using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
+using Obbenix.Core.Bcl.EBICS.Keys;
+using ObbenixBCL.EBICS.Keys;
+using Renci.SshNet.Common;
+using System.IO;
+
+namespace SelviRel
+{
+    /// <summary>
+    /// RSA key handling for SFTP; builds SSH.NET key files through reflection.
+    /// </summary>
+    public static class SFTPHelper
+    {
+        #region Constructors
+        private static readonly FieldInfo _keyPI;
+        private static readonly PropertyInfo _hostKeyPI;
+        static SFTPHelper()
+        {
+            // Looked up by name; a renamed member in SSH.NET gives null and a later call fails.
+            _keyPI = typeof(PrivateKeyFile).GetField("_key");
+            _hostKeyPI = typeof(PrivateKeyFile).GetProperty("HostKey");
+        }
+        #endregion
+        #region Static methods
+        public static PrivateKeyFile CreatePrivateKeyFile(byte[] bytes, string pass)
+        {
+            // Created without running a constructor, so only the host key set below is filled in.
+            PrivateKeyFile result = FormatterServices.GetUninitializedObject(typeof(PrivateKeyFile)) as PrivateKeyFile;
+            var k = KeyProvider.GetKeyFromBytes(bytes, pass);
+            RSAParameters parameters = k.PrivateKey.ExportParameters(true);
+            var sk = new Renci.SshNet.Security.RsaKey(GetBigInteger(parameters.Modulus), GetBigInteger(parameters.Exponent),
+                GetBigInteger(parameters.D), GetBigInteger(parameters.P), GetBigInteger(parameters.Q), GetBigInteger(parameters.InverseQ));
+            Renci.SshNet.Security.KeyHostAlgorithm _host = new Renci.SshNet.Security.KeyHostAlgorithm("ssh-rsa", sk);
+            _hostKeyPI.SetValue(result, _host);
+            return result;
+        }
+        /// <summary>
+        /// RSAParameters are big-endian and unsigned, and BigInteger wants little-endian; the
+        /// reverse plus a trailing zero keeps the value positive, e.g. {0x80} becomes {0x80,0x00},
+        /// which is 128, not -128.
+        /// </summary>
+        private static BigInteger GetBigInteger(byte[] bytes)
+        {
+            return new BigInteger(bytes.Reverse().Concat(new byte[] { 0 }).ToArray().ToArray());
+        }
+        public static async Task GenerateKeyAsync(this SFTPServerSettings settings, int keySize)
+        {
+            // A random GUID serves as the password protecting the stored key.
+            string password = Guid.NewGuid().ToString();
+            var bytes = await Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    RSACryptoServiceProvider csp = new RSACryptoServiceProvider(keySize);
+                    csp.PersistKeyInCsp = false;
+                    KeyWriter keyWriter = new KeyWriter();
+                    string result = keyWriter.ExportPrivateKey(csp, password, null);
+                    return Encoding.UTF8.GetBytes(result);
+                }
+                catch
+                {
+                    // Any failure leaves the settings unchanged and is not reported.
+                    return null;
+                }
+            });
+            if (bytes == null)
+                return;
+            settings.KeyContent = Convert.ToBase64String(bytes);
+            settings.KeyPassword = password;
+        }
+        /// <summary>
+        /// Re-exports the stored key under the caller's password.
+        /// </summary>
+        public static string GenerateKeyFile(this SFTPServerSettings settings, string password)
+        {
+            var k = KeyProvider.GetKeyFromBytes(Convert.FromBase64String(settings.KeyContent), settings.KeyPassword);
+            KeyWriter keyWriter = new KeyWriter();
+            string content = keyWriter.ExportPrivateKey(k, password, null);
+            return content;
+        }
+        public static string GeneratePublicKeyFile(this SFTPServerSettings settings)
+        {
+            var k = KeyProvider.GetKeyFromBytes(Convert.FromBase64String(settings.KeyContent), settings.KeyPassword);
+            KeyWriter keyWriter = new KeyWriter();
+            var publickKey = keyWriter.ExportPublicKey(k);
+            return publickKey;
+        }
+        public static void SaveKeyFile(this SFTPServerSettings settings,string path, string password)
+        {
+            // Key text is written as ASCII.
+            File.WriteAllText(path, GenerateKeyFile(settings, password), Encoding.ASCII);
+        }
+        public static void SavePubKeyFile(this SFTPServerSettings settings, string path)
+        {
+            File.WriteAllText(path, GeneratePublicKeyFile(settings), Encoding.ASCII);
+        }
+        public static void LoadKeyFile(this SFTPServerSettings settings, string path, string password)
+        {
+            var bytes = File.ReadAllBytes(path);
+            // Builds the key only to confirm the file and password load; the result is discarded.
+            PrivateKeyFile key = CreatePrivateKeyFile(bytes, password);
+            settings.KeyContent = Convert.ToBase64String(bytes);
+            settings.KeyPassword = password;
+        }
+        #endregion
+    }
+}

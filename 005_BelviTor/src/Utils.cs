@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace BelviTor
+{
+    public static class Utils
+    {
+        /// <summary>
+        /// Counts live ScanService instances; accessed through Interlocked.
+        /// </summary>
+        static int _counter = 0;
+
+        static int Counter
+        {
+            get => Interlocked.CompareExchange(ref _counter, 0, 0);
+            set => Interlocked.Exchange(ref _counter, value);
+        }
+
+        [DllImport("kernel32")]
+        public static extern int SetProcessWorkingSetSize(System.IntPtr process,
+           int minimumWorkingSetSize, int maximumWorkingSetSize);
+
+        public static bool AutoExit { get; set; } = true;
+
+        public static void ClearMemory()
+        {
+            System.GC.Collect();
+            System.GC.WaitForPendingFinalizers();
+            System.GC.Collect();
+            // Passing -1 for both sizes asks Windows to trim the process working set after the
+            // collections.
+            SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
+        }
+
+        public static void Begin()
+        {
+            Counter++;
+        }
+        public static void End()
+        {
+            Counter--;
+            // Counter is reread after the decrement, so two instances ending together may both see
+            // zero or neither.
+            if (Counter == 0)
+            {
+                if (AutoExit)
+                {
+                    // Per-client hosts exit when their last session closes; the service and
+                    // interactive host only trim memory.
+                    System.Environment.Exit(0);
+                }
+                else
+                {
+                    ClearMemory();
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,193 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Media;
+using ZENRETIX.Conciliator.UtilityLayer;
+
+namespace ZENRETIX.Conciliator.Configurator
+{
+    ///
+    /// <summary xml:space="preserve">AddNewClient</summary>
+    ///
+    [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
+    public class AddNewClient : Window, IComponentConnector
+    {
+        private UILogic mUILogic;
+
+        internal Grid grid1;
+        internal Button btnApply;
+        internal Label lblClientID;
+        internal TextBox txtClientID;
+        internal Label label1;
+        internal Label lblCertificate;
+        internal TextBox txtCertificate;
+        internal Label label3;
+        internal Label lblAddDMZ;
+        internal CheckBox chkAddDMZ;
+        private bool _contentLoaded;
+
+        public UILogic UILogic
+        {
+            get { return mUILogic; }
+            set { mUILogic = value; }
+        }
+
+        public AddNewClient(UILogic uiLogic, bool hasDMZRights)
+        {
+            try
+            {
+                InitializeComponent();
+                grid1.Background = SharedConfigInfos.ClientBrush;
+                FiledsVisibility(hasDMZRights);
+                mUILogic = uiLogic;
+            }
+            catch (Exception err)
+            {
+                string errortext = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
+                    Assembly.GetExecutingAssembly().ManifestModule.Name,
+                    MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, err.Message);
+                throw new Exception(errortext, err);
+            }
+        }
+
+        private void FiledsVisibility(bool visible)
+        {
+            try
+            {
+                if (visible)
+                {
+                    lblAddDMZ.Visibility = Visibility.Visible;
+                    chkAddDMZ.Visibility = Visibility.Visible;
+                    chkAddDMZ.IsChecked = visible;
+                }
+                else
+                {
+                    lblAddDMZ.Visibility = Visibility.Hidden;
+                    chkAddDMZ.Visibility = Visibility.Hidden;
+                    chkAddDMZ.IsChecked = visible;
+                }
+            }
+            catch (Exception err)
+            {
+                string errortext = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
+                    Assembly.GetExecutingAssembly().ManifestModule.Name,
+                    MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, err.Message);
+                throw new Exception(errortext, err);
+            }
+        }
+
+        private void btnApply_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var error = false;
+                var guid = new Guid();
+                var cert = "";
+
+                try
+                {
+                    guid = new Guid(txtClientID.Text);
+                }
+                catch
+                {
+                    txtClientID.Foreground = Brushes.Red;
+                    error = true;
+                }
+
+                if (txtCertificate.Text.Length == 40)
+                {
+                    cert = txtCertificate.Text;
+                }
+                else
+                {
+                    lblCertificate.Foreground = Brushes.Red;
+                    error = true;
+                }
+
+                if (!error)
+                {
+                    UILogic.AddDMZ = Boolean.Parse(chkAddDMZ.IsChecked.ToString());
+                    UILogic.NewClient = guid;
+                    UILogic.NewCertificate = cert;
+                    Close();
+                }
+                else
+                    MessageBox.Show("Client Informations are wrong, please correct it!");
+            }
+            catch (Exception err)
+            {
+                string errortext = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
+                    Assembly.GetExecutingAssembly().ManifestModule.Name,
+                    MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, err.Message);
+                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, errortext);
+            }
+        }
+
+        ///
+        /// <summary>
+        /// InitializeComponent
+        /// </summary>
+        [DebuggerNonUserCode]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+            _contentLoaded = true;
+            var resourceLocater = new Uri("/ZENRETIX.Conciliator.Configurator;component/addnewclient.xaml", UriKind.Relative);
+            Application.LoadComponent(this, resourceLocater);
+        }
+
+        ///
+        /// <summary>
+        /// Connect
+        /// </summary>
+        [EditorBrowsable(EditorBrowsableState.Never)]
+        [DebuggerNonUserCode]
+        void IComponentConnector.Connect(int connectionId, Object target)
+        {
+            switch (connectionId)
+            {
+                case 1:
+                    grid1 = ((Grid) (target));
+                    return;
+                case 2:
+                    btnApply = ((Button) (target));
+                    btnApply.Click += btnApply_Click;
+                    return;
+                case 3:
+                    lblClientID = ((Label) (target));
+                    return;
+                case 4:
+                    txtClientID = ((TextBox) (target));
+                    return;
+                case 5:
+                    label1 = ((Label) (target));
+                    return;
+                case 6:
+                    lblCertificate = ((Label) (target));
+                    return;
+                case 7:
+                    txtCertificate = ((TextBox) (target));
+                    return;
+                case 8:
+                    label3 = ((Label) (target));
+                    return;
+                case 9:
+                    lblAddDMZ = ((Label) (target));
+                    return;
+                case 10:
+                    chkAddDMZ = ((CheckBox) (target));
+                    return;
+            }
+            _contentLoaded = true;
+        }
+    }
+}

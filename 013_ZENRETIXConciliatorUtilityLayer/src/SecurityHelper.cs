@@ -1,0 +1,166 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Xml;
+
+namespace ZENRETIX.Conciliator.UtilityLayer
+{
+    public static class SecurityHelper
+    {
+        public static string DesEncrypt(string input, string key)
+        {
+            try
+            {
+                byte[] bytes = Encoding.ASCII.GetBytes(input);
+                byte[] rgbKey = Encoding.ASCII.GetBytes(key);
+                byte[] rgbIV = Encoding.ASCII.GetBytes(key);
+                var mStream = new MemoryStream(4096);
+                var desObj = new DESCryptoServiceProvider();
+                ICryptoTransform desEncrypt = desObj.CreateEncryptor(rgbKey, rgbIV);
+                var cStream = new CryptoStream(mStream, desEncrypt, CryptoStreamMode.Write);
+                cStream.Write(bytes, 0, bytes.Length);
+                cStream.FlushFinalBlock();
+                byte[] results = new byte[mStream.Position];
+                mStream.Position = 0;
+                mStream.Read(results, 0, results.Length);
+                cStream.Close();
+                string entregable = Convert.ToBase64String(results);
+                return entregable;
+            }
+            catch (Exception ex)
+            {
+                string errorMsg = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(errorMsg, ex);
+            }
+        }
+
+        public static string DesDecrypt(string input, string key)
+        {
+            try
+            {
+                byte[] bytes = Convert.FromBase64String(input);
+                byte[] rgbKey = Encoding.ASCII.GetBytes(key);
+                byte[] rgbIV = Encoding.ASCII.GetBytes(key);
+                var mStream = new MemoryStream(bytes.Length);
+                var desObj = new DESCryptoServiceProvider();
+                ICryptoTransform desEncrypt = desObj.CreateDecryptor(rgbKey, rgbIV);
+                var cStream = new CryptoStream(mStream, desEncrypt, CryptoStreamMode.Read);
+                mStream.Write(bytes, 0, bytes.Length);
+                mStream.Position = 0;
+
+                var sReader = new StreamReader(cStream);
+                string entregable = sReader.ReadToEnd();
+                return entregable;
+            }
+            catch (Exception ex)
+            {
+                string errorMsg = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(errorMsg, ex);
+            }
+        }
+
+        public static X509Certificate2 GetCert(string thumbrint)
+        {
+            X509Certificate2 cert = null;
+
+            try
+            {
+                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.MaxAllowed);
+                X509Certificate2Collection certs = store.Certificates;
+                
+                X509Certificate2Collection selectCollection = certs.Find(X509FindType.FindByThumbprint, thumbrint, true);
+
+                foreach (X509Certificate2 cert1 in selectCollection)
+                {
+                    byte[] rawdata = cert1.RawData;
+                    cert = cert1;
+                }
+
+                store.Close();
+            }
+            catch (Exception ex)
+            {
+                string errorMsg = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(errorMsg, ex);
+            }
+
+            return cert;
+        }
+
+        public static X509Certificate2 GetCertFile(string certificateFile,string certificatePassword)
+        {
+            X509Certificate2 cert = null;
+
+            try
+            {
+                cert = new X509Certificate2(certificateFile, certificatePassword, X509KeyStorageFlags.MachineKeySet | X509KeyStorageFlags.PersistKeySet);
+            }
+            catch (Exception ex)
+            {
+                string errorMsg = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(errorMsg, ex);
+            }
+
+            return cert;
+        }
+
+        public static X509Certificate2 GetCertFile(string certificateFile)
+        {
+            X509Certificate2 cert = null;
+
+            try
+            {
+                cert = new X509Certificate2(certificateFile);
+            }
+            catch (Exception ex)
+            {
+                string errorMsg = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(errorMsg, ex);
+            }
+
+            return cert;
+        }
+
+        public static void CertDecryptXML(XmlDocument xmlDoc)
+        {
+            try
+            {
+                // Create an EncryptedXml object.
+                var xmlEncrypt = new EncryptedXml(xmlDoc);
+
+                // Decrypt the XmlDocument.
+                xmlEncrypt.DecryptDocument();
+            }
+            catch (Exception ex)
+            {
+                string errorMsg = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(errorMsg, ex);
+            }
+        }
+
+
+        public static void CertEncryptXML(XmlDocument xmlDoc, string thumb)
+        {
+            try
+            {
+                X509Certificate2 cer = GetCert(thumb);
+
+                var xmlEncrypt = new EncryptedXml();
+                XmlElement bank = xmlDoc.DocumentElement;
+
+                EncryptedData ed = xmlEncrypt.Encrypt(bank, cer);
+                EncryptedXml.ReplaceElement(bank, ed, false);
+            }
+            catch (Exception ex)
+            {
+                string errorMsg = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(errorMsg, ex);
+            }
+        }
+    }
+}

@@ -1,0 +1,100 @@
+using System;
+using System.Linq;
+using System.Net;
+
+namespace RenvaVex
+{
+    /// <summary>
+    /// Process-wide caches of DocuWare cookies and connections, keyed by server URL and login. URL
+    /// and user are lower-cased before every store and lookup, so differently cased spellings share
+    /// one entry; the password stays case-sensitive.
+    /// </summary>
+    internal static class DWConnectionCash
+    {
+        #region Private Fields
+
+        private static CashDictionary<CookieCollection> _cookiesCash = new CashDictionary<CookieCollection>();
+        private static CashDictionary<DocuWare.Platform.ServerClient.ServiceConnection> _connectionCash = new CashDictionary<DocuWare.Platform.ServerClient.ServiceConnection>();
+        #endregion
+        #region Public Methods
+
+        public static void CashCookies(string url, string user, string password, CookieCollection cookies)
+        {
+            url = url.ToLower();
+            user = user.ToLower();
+            _cookiesCash.CashValue(cookies, url, user, password);
+        }
+
+        /// <summary>
+        /// Returns null when nothing is cached or when any cached cookie has expired, so callers
+        /// treat a partly stale set as a miss and log in again.
+        /// </summary>
+        public static CookieCollection GetCookies(string url, string user, string password)
+        {
+            url = url.ToLower();
+            user = user.ToLower();
+            var result = _cookiesCash.GetValue(url, user, password);
+            if (result != null)
+            {
+                foreach (Cookie c in result)
+                {
+                    if (c.Expired)
+                        return null;
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// The Windows-authentication flag is a fourth key level, so the same credentials cached
+        /// with and without it are separate entries.
+        /// </summary>
+        public static void CashConnection(string url, string user, string password, bool withWindowsAuthentication, DocuWare.Platform.ServerClient.ServiceConnection connection)
+        {
+            url = url.ToLower();
+            user = user.ToLower();
+            _connectionCash.CashValue(connection, url, user, password, withWindowsAuthentication);
+        }
+
+        public static DocuWare.Platform.ServerClient.ServiceConnection GetConnection(string url, string user, string password, bool withWindowsAuthentication)
+        {
+            url = url.ToLower();
+            user = user.ToLower();
+            var connection = _connectionCash.GetValue(url, user, password, withWindowsAuthentication);
+            return CheckConnection(connection);
+        }
+        #endregion
+        #region Private Methods
+
+        /// <summary>
+        /// Probes the cached connection by reading its organizations; any failure counts as a dead
+        /// session. The connection is then disconnected and null is returned, forcing a fresh
+        /// login.
+        /// </summary>
+        private static DocuWare.Platform.ServerClient.ServiceConnection CheckConnection(DocuWare.Platform.ServerClient.ServiceConnection connection)
+        {
+            if (connection != null)
+            {
+                try
+                {
+                    var org = (connection.Organizations).First();
+                }
+                catch
+                {
+                    try
+                    {
+                        connection?.Disconnect();
+                    }
+                    finally
+                    {
+                        // Set in finally so a throwing Disconnect still yields null instead of the
+                        // broken connection.
+                        connection = null;
+                    }
+                }
+            }
+            return connection;
+        }
+        #endregion
+    }
+}
