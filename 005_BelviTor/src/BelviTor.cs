@@ -66,13 +66,8 @@ namespace BelviTor
                     _eventHandle = new EventWaitHandle(false, EventResetMode.ManualReset, ScanServiceHelper.GetTordaVoMutex(id));
                     using (var host = new ServiceHost(typeof(ScanService)))
                     {
-                        var baseAddress = "net.pipe://localhost/BelviTor" + (string.IsNullOrEmpty(id) ? "" : "/" + id);
-
-                        var binding = new NetNamedPipeBinding(NetNamedPipeSecurityMode.Transport)
-                        {
-                            ReceiveTimeout = TimeSpan.MaxValue,
-                            MaxReceivedMessageSize = int.MaxValue
-                        };
+                        var baseAddress = ScanServiceHelper.GetAddress(id);
+                        var binding = ScanServiceHelper.CreateBinding();
                         host.AddServiceEndpoint(typeof(IScanServiceContract), binding, baseAddress);
                         host.Faulted += host_Faulted;
                         host.Open(TimeSpan.FromSeconds(60));

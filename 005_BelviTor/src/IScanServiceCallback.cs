@@ -7,7 +7,7 @@ namespace BelviTor
         /// <summary>
         /// Sent once per scanned file; data and type are null when nothing was recognized.
         /// </summary>
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void OnScan(string filePath, string invoiceData, string invoiceType, string logMessage);
 
         /// <summary>
@@ -16,7 +16,14 @@ namespace BelviTor
         [OperationContract]
         bool OnFileCopyRequest(string filePath, string copyPath);
 
-        [OperationContract]
+        /// <summary>
+        /// Off Windows in place of OnFileCopyRequest, whose reply Mono's duplex NetTcp cannot
+        /// carry: the client answers with IScanServiceContract.FileCopied(copyPath, copied).
+        /// </summary>
+        [OperationContract(IsOneWay = true)]
+        void OnFileCopyRequestOneWay(string filePath, string copyPath);
+
+        [OperationContract(IsOneWay = true)]
         void OnScanFiles();
     }
 }

@@ -17,5 +17,11 @@ namespace BelviTor
         /// </summary>
         [OperationContract]
         void Cancel(string fileName);
+
+        /// <summary>
+        /// The client's answer to OnFileCopyRequestOneWay.
+        /// </summary>
+        [OperationContract(IsOneWay = true)]
+        void FileCopied(string copyPath, bool copied);
     }
 }

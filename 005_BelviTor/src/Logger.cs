@@ -18,7 +18,7 @@ namespace BelviTor
             // Interactive runs log under the user's roaming folder; the service account writes to
             // the machine-wide folder instead.
             var appDataFolder = Environment.UserInteractive ? Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            GlobalDiagnosticsContext.Set("logDir", Path.Combine(appDataFolder, @"Obbenix Solutions AG\OBBENIX\Log"));
+            GlobalDiagnosticsContext.Set("logDir", Path.Combine(appDataFolder, "Obbenix Solutions AG", "OBBENIX", "Log"));
 
             // Renderers must be registered before the XML config is loaded, or "${tab}" and
             // "${pid}" in layouts would not resolve.

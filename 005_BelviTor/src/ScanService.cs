@@ -227,7 +227,10 @@ namespace BelviTor
                     Logger.LogInfo("Copy '" + filePath + "' to '" + tempFilePath + "'");
                     // Asks the client, which can reach the file, to copy it to a temp path; a
                     // false reply rethrows the open failure.
-                    if (!_callback.OnFileCopyRequest(filePath, tempFilePath))
+                    var copied = ScanServiceHelper.IsWindows
+                        ? _callback.OnFileCopyRequest(filePath, tempFilePath)
+                        : await RequestFileCopy(filePath, tempFilePath, cancellationToken);
+                    if (!copied)
                     {
                         throw ex;
                     }
@@ -255,6 +258,33 @@ namespace BelviTor
                         HandleException(ex);
                     }
                 }
+            }
+        }
+
+        ConcurrentDictionary<string, TaskCompletionSource<bool>> _copyRequests = new ConcurrentDictionary<string, TaskCompletionSource<bool>>();
+
+        // The one-way form of OnFileCopyRequest: waits for FileCopied, a minute at most, as long
+        // as a two-way callback would.
+        private async Task<bool> RequestFileCopy(string filePath, string copyPath, CancellationToken cancellationToken)
+        {
+            var tcs = new TaskCompletionSource<bool>();
+            _copyRequests[copyPath] = tcs;
+            try
+            {
+                _callback.OnFileCopyRequestOneWay(filePath, copyPath);
+                return await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromMinutes(1), cancellationToken)) == tcs.Task && tcs.Task.Result;
+            }
+            finally
+            {
+                _copyRequests.TryRemove(copyPath, out tcs);
+            }
+        }
+
+        public void FileCopied(string copyPath, bool copied)
+        {
+            if (_copyRequests.TryGetValue(copyPath ?? string.Empty, out var tcs))
+            {
+                tcs.TrySetResult(copied);
             }
         }
 

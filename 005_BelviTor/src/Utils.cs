@@ -30,7 +30,10 @@ namespace BelviTor
             System.GC.Collect();
             // Passing -1 for both sizes asks Windows to trim the process working set after the
             // collections.
-            SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
+            if (ScanServiceHelper.IsWindows)
+            {
+                SetProcessWorkingSetSize(Process.GetCurrentProcess().Handle, -1, -1);
+            }
         }
 
         public static void Begin()

@@ -8,7 +8,7 @@ using System.Xml;
 using System.Reflection;
 using System.Collections;
 using System.Configuration;
-using ZENRETIX.Conciliator.CoreLibrary;
+using ZENRETIX.Conciliator.CoreLib;
 
 namespace ZENRETIX.Conciliator.ClientService
 {

@@ -15,22 +15,10 @@ namespace ZENRETIX.Conciliator.Configurator
     ///
     /// <summary xml:space="preserve">AddNewClient</summary>
     ///
-    [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-    public class AddNewClient : Window, IComponentConnector
+    public partial class AddNewClient : Window
     {
         private UILogic mUILogic;
 
-        internal Grid grid1;
-        internal Button btnApply;
-        internal Label lblClientID;
-        internal TextBox txtClientID;
-        internal Label label1;
-        internal Label lblCertificate;
-        internal TextBox txtCertificate;
-        internal Label label3;
-        internal Label lblAddDMZ;
-        internal CheckBox chkAddDMZ;
-        private bool _contentLoaded;
 
         public UILogic UILogic
         {
@@ -127,67 +115,6 @@ namespace ZENRETIX.Conciliator.Configurator
                     MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, err.Message);
                 Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, errortext);
             }
-        }
-
-        ///
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [DebuggerNonUserCode]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            var resourceLocater = new Uri("/ZENRETIX.Conciliator.Configurator;component/addnewclient.xaml", UriKind.Relative);
-            Application.LoadComponent(this, resourceLocater);
-        }
-
-        ///
-        /// <summary>
-        /// Connect
-        /// </summary>
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        [DebuggerNonUserCode]
-        void IComponentConnector.Connect(int connectionId, Object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    grid1 = ((Grid) (target));
-                    return;
-                case 2:
-                    btnApply = ((Button) (target));
-                    btnApply.Click += btnApply_Click;
-                    return;
-                case 3:
-                    lblClientID = ((Label) (target));
-                    return;
-                case 4:
-                    txtClientID = ((TextBox) (target));
-                    return;
-                case 5:
-                    label1 = ((Label) (target));
-                    return;
-                case 6:
-                    lblCertificate = ((Label) (target));
-                    return;
-                case 7:
-                    txtCertificate = ((TextBox) (target));
-                    return;
-                case 8:
-                    label3 = ((Label) (target));
-                    return;
-                case 9:
-                    lblAddDMZ = ((Label) (target));
-                    return;
-                case 10:
-                    chkAddDMZ = ((CheckBox) (target));
-                    return;
-            }
-            _contentLoaded = true;
         }
     }
 }

@@ -16,8 +16,7 @@ namespace ZENRETIX.Conciliator.Configurator
     ///
     /// <summary xml:space="preserve">DMZAuthTargetItem</summary>
     ///
-    [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-    public class DMZAuthTargetItem : UserControl, IComponentConnector
+    public partial class DMZAuthTargetItem : UserControl
     {
         private UIDMZLogic mUIDMZLogic;
         private TreeViewWithIcons mSelectedItem = null;
@@ -30,12 +29,6 @@ namespace ZENRETIX.Conciliator.Configurator
 
         private PropertiesHolder mPropertiesHolder;
 
-        internal Grid grid1;
-        internal DockPanel dockPanel1;
-        internal Grid gridProperties;
-        internal PropertyGrid pgrProperties;
-        internal Button btnApply;
-        private bool _contentLoaded;
 
         public TreeViewWithIcons SelectedItem
         {
@@ -157,63 +150,6 @@ namespace ZENRETIX.Conciliator.Configurator
                     MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, err.Message);
                 Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, errortext);
             }
-        }
-
-        ///
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [DebuggerNonUserCode]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            var resourceLocater = new Uri("/ZENRETIX.Conciliator.Configurator;component/dmzauthtargetitem.xaml",
-                                          UriKind.Relative);
-            Application.LoadComponent(this, resourceLocater);
-        }
-
-        ///
-        /// <summary>
-        /// _CreateDelegate
-        /// </summary>
-        [DebuggerNonUserCode]
-        internal Delegate _CreateDelegate(Type delegateType, string handler)
-        {
-            return Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        ///
-        /// <summary>
-        /// Connect
-        /// </summary>
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        [DebuggerNonUserCode]
-        void IComponentConnector.Connect(int connectionId, Object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    grid1 = ((Grid) (target));
-                    return;
-                case 2:
-                    dockPanel1 = ((DockPanel) (target));
-                    return;
-                case 3:
-                    gridProperties = ((Grid) (target));
-                    return;
-                case 4:
-                    pgrProperties = ((PropertyGrid) (target));
-                    return;
-                case 5:
-                    btnApply = ((Button) (target));
-                    btnApply.Click += btnApply_Click;
-                    return;
-            }
-            _contentLoaded = true;
         }
 
         public class PropertiesHolder

@@ -413,7 +413,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 if (loginOk)
                 {
-                    string xmlconfig = wcfClient.WCFForwarder.GetClientConfig(ConfigType.Application, targetClientID);
+                    string xmlconfig = wcfClient.WCFForwarder.GetClientConfig(ConfigType.Client, targetClientID);
 
                     // An empty string from the service is treated as "client not reachable" and
                     // raised as an error. The item is then left unchanged.
@@ -1596,7 +1596,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     // for further editing and display.
                     XmlDocument xmlDoc = (XmlDocument)xmlAppDoc.Clone();
                     SecurityHelper.CertEncryptXML(xmlDoc, certThumb);
-                    wcfClient.WCFForwarder.SaveClientConfig(xmlDoc.OuterXml, ConfigType.Application, clientID);
+                    wcfClient.WCFForwarder.SaveClientConfig(xmlDoc.OuterXml, ConfigType.Client, clientID);
 
                     message = "New xml configuration was saved";
                     message = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, message);

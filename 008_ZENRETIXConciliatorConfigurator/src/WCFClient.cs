@@ -198,8 +198,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 // Only the fact that the call succeeds matters; the returned value is not used.
                 bool res = mProxy.IsAlive;
-                //Infinit timeout
-                ((System.ServiceModel.IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.MaxValue;
+                // A day, in place of no limit: under Mono a duplex call after TimeSpan.MaxValue fails
+                ((System.ServiceModel.IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromDays(1);
                 //init session
                 mPublicIP = mProxy.GetPublicIP();
 
@@ -325,7 +325,7 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             finally
             {
-                ((System.ServiceModel.IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.MaxValue;
+                ((System.ServiceModel.IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromDays(1);
                 mTimer.Start();
             }
 
@@ -554,6 +554,23 @@ namespace ZENRETIX.Conciliator.Configurator
 
         public void RestartClient(string client)
         {
+        }
+
+        /// <summary>
+        /// Callback: the relay asks for a config document; the answer goes back as a call of its
+        /// own, ReturnClientConfig, with GetClientConfig's result.
+        /// </summary>
+        public void RequestClientConfig(Guid requestID, ZENRETIX.Conciliator.Shared.ConfigType configType, string client)
+        {
+            try
+            {
+                mProxy.ReturnClientConfig(requestID, GetClientConfig(configType, client));
+            }
+            catch (Exception ex)
+            {
+                string theException = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
+                Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, theException);
+            }
         }
 
         #endregion

@@ -6,6 +6,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.ServiceProcess;
 using System.Threading;
 using System.Diagnostics;
+using System.Configuration;
 using ZENRETIX.Conciliator.UtilityLayer;
 
 
@@ -23,7 +24,7 @@ namespace ZENRETIX.Conciliator.Importer
 
 		private string mImportFile;
 		private string mExtension;
-		private Step3 mStep3;
+		private IImportStep mStep3;
 
 		#endregion
 
@@ -53,7 +54,7 @@ namespace ZENRETIX.Conciliator.Importer
 			set{mExtension = value;}
 		}
 
-		public Step3 Step3
+		public IImportStep Step3
 		{
 			get{return mStep3;}
 			set{mStep3 = value;}
@@ -148,7 +149,7 @@ namespace ZENRETIX.Conciliator.Importer
 				if(node != null)
 				{ 	
 					var localXML = new XmlDocument();
-					var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+					var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
 					var relpath = @"\ZENRETIX Software\Conciliator\Conciliator.HostService\";
 					var abspath = pf + relpath + @"ZENRETIX.Conciliator.HostService.exe.config";
 					localXML.Load(abspath);
@@ -241,7 +242,7 @@ namespace ZENRETIX.Conciliator.Importer
 				if(node != null)
 				{ 	
 					var localXML = new XmlDocument();
-					var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+					var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
 					var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.ClientService\";
 					var absPath = pf + relPath + @"ZENRETIX.Conciliator.ClientService.exe.config";
 					localXML.Load(absPath);
@@ -353,7 +354,7 @@ namespace ZENRETIX.Conciliator.Importer
 				if(node != null)
 				{ 	
 					var localXML = new XmlDocument();
-					var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+					var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
 					var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.Configurator\";
 					var absPath = pf + relPath + @"ZENRETIX.Conciliator.Configurator.exe.config";
 					localXML.Load(absPath);
@@ -446,7 +447,7 @@ namespace ZENRETIX.Conciliator.Importer
                 if (node != null)
                 {
                     var localXML = new XmlDocument();
-                    var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+                    var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
                     var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.DMZBrokerService\";
                     var absPath = pf + relPath + @"ZENRETIX.Conciliator.DMZBrokerService.exe.config";
                     localXML.Load(absPath);
@@ -556,7 +557,7 @@ namespace ZENRETIX.Conciliator.Importer
                     password = certnode.Attributes.GetNamedItem("pw").Value;
 
                     // decrypt password
-                    password = SecurityHelper.DesDecrypt(password, "DES_KEY_PLACEHOLDER");
+                    password = SecurityHelper.DesDecrypt(password, GetSetting("CertPasswordKey", "DES_KEY_PLACEHOLDER"));
                     certFile = GetPackageFilePath(tempPath, name);
                     if (password != "")
                         InstallCertificate(certFile, password, StoreName.Root, StoreLocation.LocalMachine);
@@ -584,7 +585,7 @@ namespace ZENRETIX.Conciliator.Importer
                     password = certnode.Attributes.GetNamedItem("pw").Value;
 
                     // decrypt password
-                    password = SecurityHelper.DesDecrypt(password, "DES_KEY_PLACEHOLDER");
+                    password = SecurityHelper.DesDecrypt(password, GetSetting("CertPasswordKey", "DES_KEY_PLACEHOLDER"));
                     certFile = GetPackageFilePath(tempPath, name);
                     if (password != "")
                         InstallCertificate(certFile, password, StoreName.My, StoreLocation.LocalMachine);
@@ -613,7 +614,7 @@ namespace ZENRETIX.Conciliator.Importer
                     password = certnode.Attributes.GetNamedItem("pw").Value;
 
                     // decrypt password
-                    password = SecurityHelper.DesDecrypt(password, "DES_KEY_PLACEHOLDER");
+                    password = SecurityHelper.DesDecrypt(password, GetSetting("CertPasswordKey", "DES_KEY_PLACEHOLDER"));
                     certFile = GetPackageFilePath(tempPath, name);
                     if (password != "")
                         InstallCertificate(certFile, password, StoreName.TrustedPeople, StoreLocation.LocalMachine);
@@ -629,6 +630,17 @@ namespace ZENRETIX.Conciliator.Importer
 				throw new Exception(errorMessage, ex);
 			}
 		}			
+
+        /// <summary>
+        /// A key of the importer's appSettings: CertPasswordKey is the DES key of the certificate
+        /// passwords, InstallRoot the folder that holds "ZENRETIX Software". Unset or empty, the
+        /// fallback stands.
+        /// </summary>
+        private static string GetSetting(string key, string fallback)
+        {
+            string value = ConfigurationManager.AppSettings[key];
+            return string.IsNullOrEmpty(value) ? fallback : value;
+        }
 
         private static string GetPackageFilePath(string basePath, string fileName)
         {

@@ -15,7 +15,7 @@ namespace ZENRETIX.Conciliator.Importer
     /// <summary>
     /// Interaction logic for Step3.xaml
     /// </summary>
-    public partial class Step3 : Window
+    public partial class Step3 : Window, IImportStep
     {
         private Step2 mStep2;
         private LoadingCircle mCircle;

@@ -13,8 +13,7 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
     ///
     /// <summary xml:space="preserve">PropertyGrid</summary>
     ///
-    [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-    public class PropertyGrid : HeaderedContentControl, IComponentConnector
+    public partial class PropertyGrid : HeaderedContentControl
     {
         private bool mIsSearchVisible = true;
         private object selectedObject = null;
@@ -23,12 +22,6 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
         private bool mSearchContent = false;
         private bool mIsEditable = true;
 
-        internal TextBlock lblsearchTextBox;
-        internal TextBox searchTextBox;
-        internal Grid grid1;
-        internal ScrollViewer propertyGridScrollBar;
-        internal StackPanel categoryPanel;
-        private bool _contentLoaded;
 
         public EventHandler<InputErrorEventArgs> InputErrorEventHandler;
         private EventHandler<InputErrorEventArgs> mInputErrorHandlers;
@@ -300,52 +293,6 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
                 }
                 cat.expander1.IsExpanded = atLeastOneVisible;
             }
-        }
-
-        ///
-        /// <summary>
-        /// InitializeComponent
-        /// </summary>
-        [DebuggerNonUserCode]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            var resourceLocater = new Uri("/ZENRETIX.Conciliator.Configurator;component/propertycontrol/propertygrid.xaml",
-                                          UriKind.Relative);
-            Application.LoadComponent(this, resourceLocater);
-        }
-
-        ///
-        /// <summary>
-        /// Connect
-        /// </summary>
-        [DebuggerNonUserCode]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        void IComponentConnector.Connect(int connectionId, Object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    lblsearchTextBox = ((TextBlock) (target));
-                    return;
-                case 2:
-                    searchTextBox = ((TextBox) (target));
-                    return;
-                case 3:
-                    grid1 = ((Grid) (target));
-                    return;
-                case 4:
-                    propertyGridScrollBar = ((ScrollViewer) (target));
-                    return;
-                case 5:
-                    categoryPanel = ((StackPanel) (target));
-                    return;
-            }
-            _contentLoaded = true;
         }
     }
 }

@@ -44,7 +44,7 @@ namespace Obbenix.Core.Application.Services.CamtReports.Reports
                     throw new Exception("Manager is null");
                 }
 
-                if (!bc.Connect(setting).CommandOK)
+                if (!bc.Connect(setting, new PublicSettings()).CommandOK)
                 {
                     throw new Exception("Connect failed");
                 }
@@ -82,7 +82,7 @@ namespace Obbenix.Core.Application.Services.CamtReports.Reports
             }
             catch (Exception ex)
             {
-                _logger.LogInformation("ReportRetreiver.GetReports", ex);
+                _logger.LogInformation(ex, "ReportRetreiver.GetReports");
             }
             finally
             {

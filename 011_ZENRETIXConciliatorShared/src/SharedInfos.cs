@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Runtime.Serialization;
+using System.ServiceModel;
+using System.ServiceModel.Channels;
+using System.Xml;
+
+namespace ZENRETIX.Conciliator.Shared
+{
+    /// <summary>The bindings every party of the relay uses, and the wire form of a session item.</summary>
+    public static class SharedInfos
+    {
+        /// <summary>
+        /// net.tcp without transport security (the only mode Mono runs). Messages carry relay buffers of up to
+        /// bufferSize (2,048,000) and whole update files, so sizes and quotas are at their maximum. Timeouts
+        /// are finite (Mono fails on TimeSpan.MaxValue); a session lives a day without a call, closing waits 5 s.
+        /// </summary>
+        public static Binding CreateBiding()
+        {
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.MaxBufferSize = int.MaxValue;
+            binding.MaxBufferPoolSize = int.MaxValue;
+            SetQuotas(binding.ReaderQuotas);
+            SetTimeouts(binding);
+            return binding;
+        }
+
+        /// <summary>
+        /// The HTTP form for networks that pass only a proxy: duplex over two HTTP connections, no
+        /// message security. Mono does not implement this binding; it serves Windows only.
+        /// </summary>
+        public static Binding CreateWSBiding()
+        {
+            WSDualHttpBinding binding = new WSDualHttpBinding(WSDualHttpSecurityMode.None);
+            binding.MaxReceivedMessageSize = int.MaxValue;
+            binding.MaxBufferPoolSize = int.MaxValue;
+            binding.UseDefaultWebProxy = true;
+            SetQuotas(binding.ReaderQuotas);
+            SetTimeouts(binding);
+            return binding;
+        }
+
+        private static void SetQuotas(XmlDictionaryReaderQuotas quotas)
+        {
+            quotas.MaxArrayLength = int.MaxValue;
+            quotas.MaxBytesPerRead = int.MaxValue;
+            quotas.MaxStringContentLength = int.MaxValue;
+            quotas.MaxDepth = 64;
+            quotas.MaxNameTableCharCount = int.MaxValue;
+        }
+
+        private static void SetTimeouts(Binding binding)
+        {
+            binding.OpenTimeout = TimeSpan.FromMinutes(1);
+            binding.SendTimeout = TimeSpan.FromMinutes(10);
+            binding.ReceiveTimeout = TimeSpan.FromDays(1);
+            binding.CloseTimeout = TimeSpan.FromSeconds(5);
+        }
+
+        /// <summary>The bytes that the GetSessionItemFor... operations return, from a session item.</summary>
+        public static byte[] Serialize(ISessionItem sessionItem)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                new DataContractSerializer(typeof(SessionItem)).WriteObject(stream, sessionItem);
+                return stream.ToArray();
+            }
+        }
+
+        /// <summary>The session item back from the bytes of Serialize; null for no bytes.</summary>
+        public static ISessionItem Deserialize(byte[] serialized)
+        {
+            if (serialized == null || serialized.Length == 0)
+                return null;
+            using (MemoryStream stream = new MemoryStream(serialized))
+            {
+                return (ISessionItem)new DataContractSerializer(typeof(SessionItem)).ReadObject(stream);
+            }
+        }
+    }
+}

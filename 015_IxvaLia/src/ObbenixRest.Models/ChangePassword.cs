@@ -1,0 +1,8 @@
+namespace ObbenixRest.Models
+{
+    public class ChangePassword
+    {
+        public string currentPassword { get; set; }
+        public string newPassword { get; set; }
+    }
+}
