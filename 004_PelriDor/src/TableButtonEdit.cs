@@ -1,4 +1,9 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Data;
+using System.Linq;
 using System.Text;
 using IxtaVik;
 using System.Windows.Forms;
@@ -158,6 +163,8 @@ namespace PelriDor
     protected override void OnDrawItem(DrawItemEventArgs e)
     {
       base.OnDrawItem(e);
+      if (e.Index < 0)
+        return;
       // Disabled entries get a plain window background and no selection highlight or focus
       // rectangle, so they never look selected.
       if (m_parent.IsItemDisabled(e.Index))
@@ -406,6 +413,326 @@ namespace PelriDor
     public override string ToString()
     {
       return "<" + TzLocalization.Localize("ID_SELECT_ONLY_ONE_PARTY") + ">";
+    }
+  }
+
+  /// <summary>
+  /// Picks a row of a DataTable: a combo box with one entry per row (disabled rows greyed and
+  /// skipped), an up-down to step through them, and a button that opens TableButtonEditForm;
+  /// the button's drop-down menu holds the actions that the dialog also shows on its toolbar.
+  /// Columns lists the table columns the dialog shows; the first one is the combo's text.
+  /// </summary>
+  public class TableButtonEdit : UserControl
+  {
+    public class Column
+    {
+      public string Name { get; internal set; }
+      public int Index { get; internal set; }
+      public string Caption { get; set; }
+      public int Width { get; set; }
+      public bool IsSearchColumn { get; set; }
+    }
+
+    public class ColumnCollection : IEnumerable<Column>
+    {
+      private readonly List<Column> list = new List<Column>();
+
+      /// <summary>Null when there is no column of that name.</summary>
+      public Column this[string name]
+      {
+        get { return list.Find(c => c.Name == name); }
+      }
+
+      public int Count
+      {
+        get { return list.Count; }
+      }
+
+      public Column Add(string name, string caption, int width = 0, bool isSearchColumn = true)
+      {
+        Column column = new Column { Name = name, Caption = caption, Width = width, IsSearchColumn = isSearchColumn, Index = list.Count };
+        list.Add(column);
+        return column;
+      }
+
+      public IEnumerator<Column> GetEnumerator()
+      {
+        return list.GetEnumerator();
+      }
+
+      IEnumerator IEnumerable.GetEnumerator()
+      {
+        return list.GetEnumerator();
+      }
+    }
+
+    private class Item
+    {
+      public DataRow Row;
+      public string Text;
+
+      public override string ToString()
+      {
+        return Text;
+      }
+    }
+
+    private readonly TableButtonEditTextBox combo;
+    private readonly TableButtonEditUpDown upDown;
+    private readonly TableButtonEditButton button;
+    private readonly TzEventLocker lockSelection = new TzEventLocker(true);
+    private DataTable dataTable;
+    private string sortedColumn;
+    private int selectedIndex = -1;
+    internal DataRow previousSelectedRow;
+
+    public event EventHandler SelectedItemChanged;
+    /// <summary>New record asked for; the argument is true when it came from the dialog.</summary>
+    public event Action<bool> NewDataRequested;
+    /// <summary>The properties of the record with this ID asked for; true when from the dialog.</summary>
+    public event Action<int, bool> PropertiesRequested;
+    /// <summary>F5 in the dialog: the handler loads the table again and sets DataTable.</summary>
+    public event EventHandler DataRefreshing;
+    public event Action<DataGridViewColumn> GridColumnProcessing;
+    public event Action<DataGridView> GridRefreshed;
+    public event CancelEventHandler EditFormClosing;
+
+    public ColumnCollection Columns { get; private set; }
+    public string IDColumnDef { get; set; }
+    /// <summary>A bool column; rows where it is true are shown greyed and cannot be chosen.</summary>
+    public string DisabledColumn { get; set; }
+    /// <summary>Run after the dialog closed with Retry (New, Properties).</summary>
+    public Action RetryAction { get; set; }
+    /// <summary>The open dialog, or null.</summary>
+    public TableButtonEditForm EditForm { get; private set; }
+
+    public TableButtonEdit()
+    {
+      Columns = new ColumnCollection();
+      IDColumnDef = "ID";
+
+      combo = new TableButtonEditTextBox(this);
+      combo.DropDownStyle = ComboBoxStyle.DropDownList;
+      combo.Dock = DockStyle.Fill;
+      combo.SelectedIndexChanged += combo_SelectedIndexChanged;
+
+      upDown = new TableButtonEditUpDown(this);
+      upDown.Dock = DockStyle.Right;
+      upDown.UpPressed += (s, e) => SelectPrevItem();
+      upDown.DownPressed += (s, e) => SelectNextItem();
+
+      button = new TableButtonEditButton();
+      button.Text = "...";
+      button.TextAlign = ContentAlignment.MiddleLeft;
+      button.Dock = DockStyle.Right;
+      button.Width = 36;
+      button.Click += (s, e) => ShowEditForm(null);
+
+      Controls.Add(combo);
+      Controls.Add(upDown);
+      Controls.Add(button);
+      Size = new Size(200, combo.PreferredHeight);
+    }
+
+    public string IDColumn
+    {
+      get { return IDColumnDef; }
+    }
+
+    /// <summary>The column the dialog sorts by and types into; the first column by default.</summary>
+    public string SortedColumn
+    {
+      get { return sortedColumn ?? Columns.Select(c => c.Name).FirstOrDefault(); }
+      set { sortedColumn = value; }
+    }
+
+    public ToolStripItemCollection DropDownItems
+    {
+      get { return button.Items; }
+    }
+
+    public DataTable DataTable
+    {
+      get { return dataTable; }
+      set
+      {
+        string id = SelectedRow == null ? null : SelectedRow[IDColumnDef].ToString();
+        dataTable = value;
+        string textColumn = Columns.Select(c => c.Name).FirstOrDefault() ?? IDColumnDef;
+        lockSelection.Lock();
+        combo.BeginUpdate();
+        combo.Items.Clear();
+        if (value != null)
+          foreach (DataRow row in value.Rows)
+            combo.Items.Add(new Item { Row = row, Text = row[textColumn].ToString() });
+        combo.EndUpdate();
+        lockSelection.Unlock();
+        SelectedIndex = id == null ? -1 : FindIndexById(id);
+        previousSelectedRow = SelectedRow;
+      }
+    }
+
+    public int SelectedIndex
+    {
+      get { return selectedIndex; }
+      set
+      {
+        selectedIndex = value >= 0 && value < combo.Items.Count ? value : -1;
+        lockSelection.Lock();
+        combo.SelectedIndex = selectedIndex;
+        lockSelection.Unlock();
+      }
+    }
+
+    public DataRow SelectedRow
+    {
+      get { return selectedIndex < 0 ? null : ((Item)combo.Items[selectedIndex]).Row; }
+      set
+      {
+        int index = -1;
+        for (int i = 0; i < combo.Items.Count && value != null; i++)
+          if (((Item)combo.Items[i]).Row == value)
+            index = i;
+        SelectedIndex = index;
+      }
+    }
+
+    public DataRow SelectedItem
+    {
+      get { return SelectedRow; }
+    }
+
+    /// <summary>The selected row's ID, or -1.</summary>
+    public int SelectedDataID
+    {
+      get { return SelectedRow == null ? -1 : Convert.ToInt32(SelectedRow[IDColumnDef]); }
+    }
+
+    public bool IsItemDisabled(int index)
+    {
+      return index >= 0 && index < combo.Items.Count && DisabledColumn != null
+        && true.Equals(((Item)combo.Items[index]).Row[DisabledColumn]);
+    }
+
+    public int FindIndexById(string id)
+    {
+      for (int i = 0; i < combo.Items.Count; i++)
+        if (((Item)combo.Items[i]).Row[IDColumnDef].ToString() == id)
+          return i;
+      return -1;
+    }
+
+    /// <summary>The rows whose value in the column starts with the text (ignoring case), in that column's order.</summary>
+    public DataRow[] FindRows(string columnName, string text)
+    {
+      return dataTable.Rows.Cast<DataRow>()
+        .Where(r => r[columnName].ToString().StartsWith(text, StringComparison.CurrentCultureIgnoreCase))
+        .OrderBy(r => r[columnName].ToString(), StringComparer.CurrentCultureIgnoreCase)
+        .ToArray();
+    }
+
+    public object GetID(DataRow row)
+    {
+      return row[IDColumn];
+    }
+
+    public bool SelectPrevItem()
+    {
+      return Step(-1);
+    }
+
+    public bool SelectNextItem()
+    {
+      return Step(1);
+    }
+
+    /// <summary>Moves to the nearest enabled entry in that direction; false when there is none.</summary>
+    private bool Step(int delta)
+    {
+      int index = selectedIndex + delta;
+      while (index >= 0 && index < combo.Items.Count && IsItemDisabled(index))
+        index += delta;
+      if (index < 0 || index >= combo.Items.Count)
+        return false;
+      SelectedIndex = index;
+      OnSelectedItem();
+      return true;
+    }
+
+    /// <summary>Opens the dialog; info, when given, is shown above the list.</summary>
+    public void ShowEditForm(string info)
+    {
+      RetryAction = null;
+      DialogResult result;
+      using (TableButtonEditForm form = new TableButtonEditForm(this))
+      {
+        EditForm = form;
+        form.Info = info;
+        result = form.ShowDialog(FindForm());
+        EditForm = null;
+      }
+      if (result == DialogResult.Retry && RetryAction != null)
+        RetryAction();
+    }
+
+    public void NewData(bool fromEditForm)
+    {
+      if (NewDataRequested != null)
+        NewDataRequested(fromEditForm);
+    }
+
+    public void GetProperties(int id, bool fromEditForm)
+    {
+      if (PropertiesRequested != null)
+        PropertiesRequested(id, fromEditForm);
+    }
+
+    /// <summary>True when a DataRefreshing handler has loaded the table again.</summary>
+    public bool RefreshDataTable()
+    {
+      if (DataRefreshing == null)
+        return false;
+      DataRefreshing(this, EventArgs.Empty);
+      return true;
+    }
+
+    protected internal virtual void OnGridColumnProcessing(DataGridViewColumn column)
+    {
+      if (GridColumnProcessing != null)
+        GridColumnProcessing(column);
+    }
+
+    protected internal virtual void OnRefreshGrid(DataGridView grid)
+    {
+      if (GridRefreshed != null)
+        GridRefreshed(grid);
+    }
+
+    protected internal virtual void OnSelectedItem()
+    {
+      previousSelectedRow = SelectedRow;
+      if (SelectedItemChanged != null)
+        SelectedItemChanged(this, EventArgs.Empty);
+    }
+
+    protected internal virtual void OnFormClosing(TableButtonEditForm form, CancelEventArgs e)
+    {
+      if (EditFormClosing != null)
+        EditFormClosing(form, e);
+    }
+
+    private void combo_SelectedIndexChanged(object sender, EventArgs e)
+    {
+      if (lockSelection.Locked || combo.SelectedIndex == selectedIndex)
+        return;
+      // A disabled entry cannot be chosen: the combo goes back to the selected one.
+      if (IsItemDisabled(combo.SelectedIndex))
+      {
+        SelectedIndex = selectedIndex;
+        return;
+      }
+      SelectedIndex = combo.SelectedIndex;
+      OnSelectedItem();
     }
   }
 }

@@ -27,7 +27,7 @@ namespace PelriDor
             {
                 // The right padding reserves room for the arrow only when the menu holds more than
                 // one item.
-                if (Items.Count > 1)
+                if (ContextMenuStrip != null && Items.Count > 1)
                     padding.Right = 5;
                 else
                     padding.Right = 0;

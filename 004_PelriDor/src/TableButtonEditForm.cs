@@ -449,7 +449,7 @@ namespace PelriDor
             {
                 int rowIndex = FindRowIndex(id, m_parent.IDColumnDef);
                 if (rowIndex != -1)
-                    grid.Rows[rowIndex].Cells[m_parent.SortedColumn].Selected = true;
+                    grid.CurrentCell = grid.Rows[rowIndex].Cells[m_parent.SortedColumn];
             }
         }
 
@@ -598,8 +598,8 @@ namespace PelriDor
             if (_cancelToken.IsCancellationRequested
                 || searchData.index == -1)
                 return;
-            grid.Rows[searchData.index].Cells[m_parent.SortedColumn].Selected = true;
-            string foundedText = grid.SelectedRows[0].Cells[searchData.columnName].Value.ToString();
+            grid.CurrentCell = grid.Rows[searchData.index].Cells[m_parent.SortedColumn];
+            string foundedText = grid.Rows[searchData.index].Cells[searchData.columnName].Value.ToString();
             // Runs on the UI scheduler captured at the start. Only the autocompleted tail is
             // selected: typing "ab" that finds "abcde" selects from 2 for 3 characters, so the
             // next key replaces it.

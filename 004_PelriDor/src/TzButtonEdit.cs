@@ -867,7 +867,10 @@ namespace PelriDor
             // The indexes are refreshed every time focus enters the control, so type-ahead sees
             // the current rows.
             CreateSearchIndexes();
-            m_Edit.Select();
+            // Mono raises Enter again while the edit is being selected; selecting only when
+            // the edit is not active yet ends that recursion.
+            if (ActiveControl != m_Edit)
+                m_Edit.Select();
         }
 
         protected override void OnMouseEnter(EventArgs e)

@@ -118,7 +118,7 @@ namespace PelriDor
             this.Controls.Add(this.dtp_DateTo);
             this.Controls.Add(this.lbl_DateTo);
             this.Name = "TzDatesFromTo";
-            this.Size = new System.Drawing.Size(456, 64);
+            this.Size = new System.Drawing.Size(472, 64);
             this.ResumeLayout(false);
 
         }

@@ -272,7 +272,9 @@ namespace BelviTor
             try
             {
                 _callback.OnFileCopyRequestOneWay(filePath, copyPath);
-                return await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromMinutes(1), cancellationToken)) == tcs.Task && tcs.Task.Result;
+                var answered = await Task.WhenAny(tcs.Task, Task.Delay(TimeSpan.FromMinutes(1), cancellationToken)) == tcs.Task;
+                cancellationToken.ThrowIfCancellationRequested();
+                return answered && tcs.Task.Result;
             }
             finally
             {

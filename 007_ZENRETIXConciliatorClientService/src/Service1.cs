@@ -380,7 +380,7 @@ namespace ZENRETIX.Conciliator.ClientService
                                     sCommand = sCommand + target.TargetIP + " ";
                                     sCommand = sCommand + target.TargetPort.ToString() + " ";
                                     sCommand = sCommand + target.TargetSSL.ToString() + " ";
-                                    sCommand = sCommand + target.HostID;
+                                    sCommand = sCommand + target.HostID + " ";
                                     sCommand = sCommand + target.SourceSSLPort;
                                     //Run the Conciliator
                                     clientTCP.StartInfo.Arguments = sCommand;

@@ -81,7 +81,7 @@ namespace ZENRETIX.Conciliator.ClientService
 
                 // Autorisation can be realized here
                 var authorized = mWCFClient.WCFForwarder.LogonDMZClient(clientId.ToLower(), ipLocalHost, hostName, windowsUser,
-                                                                        mTargetEntry.HostID, mTargetEntry.TargetIP, mTargetEntry.ToString());
+                                                                        mTargetEntry.HostID, mTargetEntry.TargetIP, mTargetEntry.TargetPort.ToString());
                 // When LogonDMZClient refuses, no forwarder socket is started and the local
                 // connection is closed at once.
                 if (authorized)

@@ -260,10 +260,7 @@ namespace ZENRETIX.Conciliator.ClientService
 					}
 					else
 					{
-						Step2 step2 = new Step2();
-						step2.Password = "";
-						step2.ShowDialog();
-						string strPassword = step2.Password;
+						string strPassword = AskCertPassword();
 
 						if (strPassword != "")
 						{
@@ -295,7 +292,7 @@ namespace ZENRETIX.Conciliator.ClientService
 				((IDuplexContextChannel)mProxy).Faulted += new EventHandler(ChannelFaulted);
 				((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromSeconds(30);
 				bool isAlive = mProxy.IsAlive;
-				((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.MaxValue;
+				((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
 				mPublicIP = mProxy.GetPublicIP();
 
 				StartSession(Client);
@@ -338,10 +335,22 @@ namespace ZENRETIX.Conciliator.ClientService
 				}
 
 			}
-			catch
+			catch (Exception ex)
 			{
-				InitProxy();
+				// the keep-alive timer tries again
+				string m = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, ex.Message);
+				Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, m);
 			}
+		}
+
+		// The WPF dialog in a method of its own, so InitProxy compiles where WPF is missing (Mono).
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static string AskCertPassword()
+		{
+			Step2 step2 = new Step2();
+			step2.Password = "";
+			step2.ShowDialog();
+			return step2.Password;
 		}
 
 		public bool IsAuth(TargetEntry targetEntry)
@@ -513,7 +522,7 @@ namespace ZENRETIX.Conciliator.ClientService
 			}
 			finally
 			{
-				((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.MaxValue;
+				if (mProxy != null) ((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
 				mTimer.Start();
 			}
 		}
@@ -839,6 +848,19 @@ namespace ZENRETIX.Conciliator.ClientService
 			}
 		}
 
+
+		public void RequestClientConfig(Guid requestID, ConfigType configType, string client)
+		{
+			try
+			{
+				mProxy.ReturnClientConfig(requestID, GetClientConfig(configType, client));
+			}
+			catch (Exception ex)
+			{
+				string m = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, ex.Message);
+				Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, m);
+			}
+		}
 
 		public void RestartClient(string client)
 		{

@@ -199,13 +199,19 @@ namespace ZENRETIX.Conciliator.HostService
             {
                 Console.WriteLine("Socket cbRecvT, Connection BeginSend");
 
-                // A failed EndReceive leaves read at 0, so an empty array is forwarded and the
-                // receive is posted again.
                 try
                 {
                     read = mSto.EndReceive(ar);
                 }
                 catch { }
+
+                // A closed target (or a failed EndReceive) ends the SSL connection.
+                if (read == 0)
+                {
+                    mConnection.Close();
+                    Close();
+                    return;
+                }
 
                 // Copies only the bytes received, e.g. 300 of a 4096 byte buffer, so the next
                 // receive can reuse mBout.
@@ -214,8 +220,7 @@ namespace ZENRETIX.Conciliator.HostService
                 mConnection.BeginSend(tosend);
 
                 byte[] bout = new byte[mTargetEntry.bufferSize];
-                // Re-arms the receive after forwarding; a zero-byte read from a closed peer also
-                // re-arms it.
+                // Re-arms the receive after forwarding.
                 BeginReceive(bout, mTargetEntry.bufferSize);
             }
             catch (Exception ex)

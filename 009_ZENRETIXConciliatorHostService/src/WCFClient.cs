@@ -179,8 +179,8 @@ namespace ZENRETIX.Conciliator.HostService
         //handshake, DMZHost call IsAlive to check whether conection still available
         lIsAlive = mProxy.IsAlive;
 			
-        //reset Operation timespan for proxy to max
-        ((IContextChannel)mProxy).OperationTimeout = TimeSpan.MaxValue;
+        //reset Operation timespan for proxy to max (a finite one: Mono fails the next duplex call on MaxValue)
+        ((IContextChannel)mProxy).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
 
         // Starts the broadcast session on its own thread before logging on.
         StartSession(Client);
@@ -408,8 +408,8 @@ namespace ZENRETIX.Conciliator.HostService
       }//catch
       finally
       {
-        // Restores the unlimited timeout that InitProxy leaves on a working channel.
-        if (mProxy != null) ((IContextChannel)mProxy).OperationTimeout = TimeSpan.MaxValue;        
+        // Restores the long timeout that InitProxy leaves on a working channel.
+        if (mProxy != null) ((IContextChannel)mProxy).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);        
         mTimer.Start();//restart timer
       }
     }//KeepAliveCheck   

@@ -83,9 +83,8 @@ namespace ZENRETIX.Conciliator.UpdaterService
                 if (WindowsIdentity.GetCurrent() != null)
                     identity = WindowsIdentity.GetCurrent().Name.ToString();
                 
-                // Client goes out as "place;id", e.g. ClientPlace "North" and ClientID "7" give
-                // "North;7".
-                WCFUpdater.LogonDMZUpdater(Client, ipAddress, hostname, identity);
+                // Logs on with the bare ClientID, as UpdateLogic does; Client ("place;id") names the session.
+                WCFUpdater.LogonDMZUpdater(ConfigurationManager.AppSettings["ClientID"].ToString(), ipAddress, hostname, identity);
             }
             catch (Exception ex)
             {
@@ -397,15 +396,14 @@ namespace ZENRETIX.Conciliator.UpdaterService
         }
 
         /// <summary>
-        /// Casts the proxy to IDuplexContextChannel; if it is not one, the cast exception is logged
-        /// and the channel stays open. The timer is not stopped here.
+        /// Closes the channel of the proxy. The timer is not stopped here.
         /// </summary>
         public void StopHost()
         {
             try
             {
                 if (mProxy != null)
-                    ((IDuplexContextChannel)mProxy).Close();
+                    ((ICommunicationObject)mProxy).Close();
             }
             catch (Exception ex)
             {

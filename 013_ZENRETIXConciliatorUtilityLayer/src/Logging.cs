@@ -9,6 +9,9 @@ namespace ZENRETIX.Conciliator.UtilityLayer
         public static void WriteError(string source, string message)
         {
             EventLog evento;
+            // The message goes to the console before the event log is tried, so a platform
+            // without an event log (Mono) still gets it.
+            Console.WriteLine(message);
             try
             {
                 string logName = "ZENRETIX.Conciliator";
@@ -21,8 +24,6 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                         log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
                     }
                 }
-
-                Console.WriteLine(message);
 
                 evento = new EventLog("ZENRETIX.Conciliator", ".", source);
                 evento.WriteEntry(message, EventLogEntryType.Error);
@@ -37,6 +38,9 @@ namespace ZENRETIX.Conciliator.UtilityLayer
         public static void WriteInfo(string source, string message)
         {
             EventLog evento;
+            // The message goes to the console before the event log is tried, so a platform
+            // without an event log (Mono) still gets it.
+            Console.WriteLine(message);
             try
             {
                 string logName = "ZENRETIX.Conciliator";
@@ -49,8 +53,6 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                         log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
                     }
                 }
-
-                Console.WriteLine(message);
 
                 evento = new EventLog("ZENRETIX.Conciliator", ".", source);
                 evento.WriteEntry(message, EventLogEntryType.Information);

@@ -73,7 +73,10 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 store.Open(OpenFlags.MaxAllowed);
                 X509Certificate2Collection certs = store.Certificates;
                 
-                X509Certificate2Collection selectCollection = certs.Find(X509FindType.FindByThumbprint, thumbrint, true);
+                // Mono's chain check fails for the certificates its stores hold (self-signed:
+                // untrusted; CA-signed: revocation unknown), so there every match is taken.
+                bool validOnly = Type.GetType("Mono.Runtime") == null;
+                X509Certificate2Collection selectCollection = certs.Find(X509FindType.FindByThumbprint, thumbrint, validOnly);
 
                 foreach (X509Certificate2 cert1 in selectCollection)
                 {
@@ -131,7 +134,7 @@ namespace ZENRETIX.Conciliator.UtilityLayer
             try
             {
                 // Create an EncryptedXml object.
-                var xmlEncrypt = new EncryptedXml(xmlDoc);
+                var xmlEncrypt = new StoreKeyEncryptedXml(xmlDoc);
 
                 // Decrypt the XmlDocument.
                 xmlEncrypt.DecryptDocument();
@@ -143,6 +146,43 @@ namespace ZENRETIX.Conciliator.UtilityLayer
             }
         }
 
+
+        /// <summary>
+        /// Mono's EncryptedXml neither looks up the certificate that an EncryptedKey names by its
+        /// X509Data nor knows the xmlenc AES names. This takes the certificate's private key from
+        /// where CertEncryptXML took the certificate (GetCert) and gives the AES key that
+        /// EncryptedXml.Encrypt(element, certificate) made; anything else goes to EncryptedXml.
+        /// </summary>
+        private class StoreKeyEncryptedXml : EncryptedXml
+        {
+            public StoreKeyEncryptedXml(XmlDocument document) : base(document) { }
+
+            public override SymmetricAlgorithm GetDecryptionKey(EncryptedData encryptedData, string symmetricAlgorithmUri)
+            {
+                foreach (KeyInfoClause clause in encryptedData.KeyInfo)
+                {
+                    if (!(clause is KeyInfoEncryptedKey))
+                        continue;
+                    EncryptedKey encryptedKey = ((KeyInfoEncryptedKey)clause).EncryptedKey;
+                    foreach (KeyInfoClause keyClause in encryptedKey.KeyInfo)
+                    {
+                        if (!(keyClause is KeyInfoX509Data))
+                            continue;
+                        foreach (X509Certificate2 named in ((KeyInfoX509Data)keyClause).Certificates)
+                        {
+                            X509Certificate2 cert = GetCert(named.Thumbprint);
+                            if (cert != null && cert.HasPrivateKey)
+                            {
+                                var aes = new RijndaelManaged();
+                                aes.Key = DecryptKey(encryptedKey.CipherData.CipherValue, (RSA)cert.PrivateKey, encryptedKey.EncryptionMethod.KeyAlgorithm == XmlEncRSAOAEPUrl);
+                                return aes;
+                            }
+                        }
+                    }
+                }
+                return base.GetDecryptionKey(encryptedData, symmetricAlgorithmUri);
+            }
+        }
 
         public static void CertEncryptXML(XmlDocument xmlDoc, string thumb)
         {

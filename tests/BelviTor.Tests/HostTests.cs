@@ -99,13 +99,14 @@ namespace BelviTor.Tests
             var png = QrBills.WritePng(Path.Combine(_dir, "bill.png"));
             var pdf = QrBills.WritePdf(Path.Combine(_dir, "bill.pdf"));
             var blank = QrBills.WriteBlankPng(Path.Combine(_dir, "blank.png"));
+            var slip = QrBills.WriteSlipPng(Path.Combine(_dir, "slip.png"));
             var elsewhere = Path.Combine(_dir, "missing", "bill.png");
             var callback = new Callback { CopyFrom = png };
             var service = Connect(45091, callback);
 
-            service.ScanFiles(new[] { png, pdf, blank, elsewhere }, new ScanOptions[0]);
+            service.ScanFiles(new[] { png, pdf, blank, slip, elsewhere }, new ScanOptions[0]);
 
-            var scans = Enumerable.Range(0, 4).Select(_ => NextScan(callback)).ToDictionary(s => s[0]);
+            var scans = Enumerable.Range(0, 5).Select(_ => NextScan(callback)).ToDictionary(s => s[0]);
             foreach (var file in new[] { png, pdf, elsewhere })
             {
                 Assert.Equal("QrBill", scans[file][2]);
@@ -115,6 +116,10 @@ namespace BelviTor.Tests
                 Assert.Equal("CHF", invoice.Currency);
                 Assert.Equal(QrBills.Reference, invoice.Reference);
             }
+            Assert.Equal("Payslip", scans[slip][2]);
+            var payslip = new ObbenixObjectSerializer().Deserialize<Invoice>(scans[slip][1]);
+            Assert.Equal("01-162-8", payslip.Account);
+            Assert.Equal(3949.75m, payslip.Amount);
             Assert.Null(scans[blank][1]);
             Assert.Null(scans[blank][2]);
             Assert.Contains("No QR code found", scans[blank][3]);

@@ -43,6 +43,22 @@ namespace BelviTor.Tests
             return path;
         }
 
+        public const string CodingLine = "0100003949753>210000000003139471430009017+ 010001628>";
+
+        /// <summary>A payment slip's coding line, for the OCR.</summary>
+        public static string WriteSlipPng(string path)
+        {
+            using (var bitmap = new Bitmap(1400, 120))
+            using (var graphics = Graphics.FromImage(bitmap))
+            using (var font = new Font("DejaVu Sans Mono", 20))
+            {
+                graphics.Clear(Color.White);
+                graphics.DrawString(CodingLine, font, Brushes.Black, 40, 40);
+                bitmap.Save(path, ImageFormat.Png);
+            }
+            return path;
+        }
+
         /// <summary>An A4 page with the QR code at its lower left, as on a payment part.</summary>
         public static string WritePdf(string path)
         {

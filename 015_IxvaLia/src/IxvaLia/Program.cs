@@ -8,7 +8,8 @@ using TelbeNix;
 namespace IxvaLia
 {
     /// <summary>
-    /// Serves the API at the address given as first argument, else at appSetting BaseAddress; Ctrl+C stops it.
+    /// Serves the API at the address given as first argument, else at appSetting BaseAddress, until
+    /// the process is stopped.
     /// </summary>
     public static class Program
     {
@@ -46,14 +47,10 @@ namespace IxvaLia
         {
             var logger = new NLogger("IxvaLia");
             var address = args.Length > 0 ? args[0] : ConfigurationManager.AppSettings["BaseAddress"];
-            using (var server = Open(address))
+            using (Open(address))
             {
                 logger.LogInfo("IxvaLia listening on {0}", address);
-                var stop = new ManualResetEvent(false);
-                Console.CancelKeyPress += (sender, e) => { e.Cancel = true; stop.Set(); };
-                stop.WaitOne();
-                server.CloseAsync().Wait();
-                logger.LogInfo("IxvaLia stopped");
+                Thread.Sleep(Timeout.Infinite);
             }
         }
     }
