@@ -57,7 +57,7 @@ namespace ZENRETIX.Conciliator.ClientService
 				mAccessibilityXML	=	new XmlDocument();
 				
 				string	path		=	Thread.GetDomain().BaseDirectory;
-				path += "ClientAcc.xml";
+				path = System.IO.Path.Combine(path, "ClientAcc.xml"); // BaseDirectory has no closing / under mono-service
 				mAccessibilityXML.Load(path);
 
 				mIPList		=	new IPList();

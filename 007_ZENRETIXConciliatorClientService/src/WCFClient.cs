@@ -723,33 +723,43 @@ namespace ZENRETIX.Conciliator.ClientService
 
 		public void EndConnect(Guid socketGuid)
 		{
-			try
+			// Mono runs callbacks on the channel's receive loop; the host call that follows here would wait there
+			// for a reply that the loop can't read, so the work goes to the thread pool.
+			ThreadPool.QueueUserWorkItem(delegate
 			{
-				TwoSockets tSocket = (TwoSockets)mSocketList[socketGuid];
-				tSocket.cbConnect(socketGuid);
-			}
-			catch (Exception ex)
-			{
-				string m = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, ex.Message);
-				Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, m);
+				try
+				{
+					TwoSockets tSocket = (TwoSockets)mSocketList[socketGuid];
+					tSocket.cbConnect(socketGuid);
+				}
+				catch (Exception ex)
+				{
+					string m = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, ex.Message);
+					Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, m);
 
-			}
+				}
+			});
 		}
 
 		public void EndReceive(Guid socketGuid, Int32 read, byte[] bout)
 		{
 
-			try
+			// Mono runs callbacks on the channel's receive loop; the host call that follows here would wait there
+			// for a reply that the loop can't read, so the work goes to the thread pool.
+			ThreadPool.QueueUserWorkItem(delegate
 			{
-				TwoSockets tSocket = (TwoSockets)mSocketList[socketGuid];
-				tSocket.cbRecvT(socketGuid, read, bout);
-			}
-			catch (Exception ex)
-			{
-				string m = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, ex.Message);
-				Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, m);
+				try
+				{
+					TwoSockets tSocket = (TwoSockets)mSocketList[socketGuid];
+					tSocket.cbRecvT(socketGuid, read, bout);
+				}
+				catch (Exception ex)
+				{
+					string m = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, ex.Message);
+					Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, m);
 
-			}
+				}
+			});
 		}
 
 		public void EndSend(Guid socketGuid, Int32 send)

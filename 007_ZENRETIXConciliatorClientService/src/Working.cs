@@ -85,7 +85,7 @@ namespace ZENRETIX.Conciliator.ClientService
                 // A null resolver stops the document from fetching external DTDs or entities.
                 mAccessibilityXML.XmlResolver = null;
                 string path = System.Threading.Thread.GetDomain().BaseDirectory;
-                path += "ClientAcc.xml";
+                path = System.IO.Path.Combine(path, "ClientAcc.xml"); // BaseDirectory has no closing / under mono-service
                 mAccessibilityXML.Load(path);
 
                 mIPList = new IPList();

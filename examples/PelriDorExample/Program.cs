@@ -44,11 +44,10 @@ namespace PelriDorExample
             copy.ButtonWidth = 30;
             Controls.Add(copy);
 
-            // Record mode: the dialog returns a TzDataRow; the value is its ID.
+            // Record mode: the dialog returns a TzDataRow, which is also the value.
             TzButtonEdit record = NewCityEdit(new TzButtonEdit { IsUsualForm = false });
-            record.IsBindingGrid = true;
             record.UpdateDataHandler = () => Log("Record: UpdateDataHandler");
-            record.SelectedItemChanged += (s, e) => Log("Record: ID " + record.Value + " " + record.EditText);
+            record.SelectedItemChanged += (s, e) => Log("Record: " + (record.Value == null ? "(none)" : "ID " + ((TzDataRow)record.Value).ID + " " + record.EditText));
             Add("Record (ID value)", record);
 
             // A TzButtonEdit as the filter of a grid column.

@@ -283,16 +283,20 @@ namespace ZENRETIX.Conciliator.DMZBroker
             return CallerIP();
         }
 
+        /// <summary>Asked of the host named, when it is logged on.</summary>
         public bool CheckAuthDMZClientForHost(string clientID, string clientIP, string clientMachine, string clientUser, string hostID)
         {
-            return LoggedOnHost(hostID) != null;
+            Party host = LoggedOnHost(hostID);
+            return host != null && bool.Parse(CallHost(host, "CheckAuthDMZClientForHost", h => h.CheckAuthDMZClientForHost(clientID, clientIP, clientMachine, clientUser, hostID)));
         }
 
+        /// <summary>Notes the client's session and host; the host named decides, when it is logged on.</summary>
         public bool LogonDMZClient(string clientID, string clientIP, string clientMachine, string clientUser, string hostID, string targetIP, string targetPort)
         {
             Party party = Logon("Client", clientID, clientIP, clientMachine, clientUser, hostID, targetIP, targetPort);
             party.Client = OperationContext.Current.GetCallbackChannel<IWCFForwarderCallback>();
-            return LoggedOnHost(hostID) != null;
+            Party host = LoggedOnHost(hostID);
+            return host != null && bool.Parse(CallHost(host, "LogonDMZClient", h => h.LogonDMZClient(clientID, clientIP, clientMachine, clientUser, hostID, targetIP, targetPort)));
         }
 
         /// <summary>The host named at logon opens the socket; its Guid names the relay on all three sides.</summary>
@@ -301,6 +305,8 @@ namespace ZENRETIX.Conciliator.DMZBroker
             Party client = Current();
             Party host = LoggedOnHost(client.HostID);
             Guid socketGuid = new Guid(CallHost(host, "StartSocket", h => h.StartSocket(ip, port)));
+            if (socketGuid == Guid.Empty)
+                return socketGuid;
             SessionItem c = client.Item;
             SessionItem item = new SessionItem(socketGuid, c.SessionID, c.ClientIP, c.ClientUser, c.ClientMachine, c.ClientID, c.ClientName, c.ClientThumb, c.RoleName, c.TargetID, c.TargetName, ip, port.ToString());
             lock (mRelays)

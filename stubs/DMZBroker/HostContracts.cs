@@ -39,6 +39,12 @@ namespace ZENRETIX.Conciliator.DMZBroker
     public interface IHostCallback
     {
         [OperationContract(IsOneWay = true)]
+        void CheckAuthDMZClientForHost(string clientID, string clientIP, string clientMachine, string clientUser, string hostID);
+
+        [OperationContract(IsOneWay = true)]
+        void LogonDMZClient(string clientID, string clientIP, string clientMachine, string clientUser, string hostID, string targetIP, string targetPort);
+
+        [OperationContract(IsOneWay = true)]
         void StartSocket(string ip, int port);
 
         [OperationContract(IsOneWay = true)]

@@ -1,0 +1,36 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+
+namespace ZENRETIX.Conciliator.Shared.Tests
+{
+    /// <summary>A self-signed certificate with key, made by openssl in a folder of its own (PFX in the form Mono reads).</summary>
+    public sealed class TestCertificate
+    {
+        public TestCertificate(string name)
+        {
+            Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 2 -subj /CN=" + name + " -keyout k.pem -out c.pem");
+            Run("openssl", "x509 -in c.pem -outform DER -out c.cer");
+            Run("openssl", "pkcs12 -export -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1 -passout pass:pw -inkey k.pem -in c.pem -out c.pfx");
+            Certificate = new X509Certificate2(Path.Combine(Folder, "c.pfx"), "pw");
+        }
+
+        public string Folder { get; private set; }
+        public X509Certificate2 Certificate { get; private set; }
+
+        public void Run(string file, string arguments)
+        {
+            var start = new ProcessStartInfo(file, arguments) { WorkingDirectory = Folder, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                if (process.ExitCode != 0)
+                    throw new InvalidOperationException(file + " " + arguments + ": " + output);
+            }
+        }
+    }
+}
