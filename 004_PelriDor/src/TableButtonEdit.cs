@@ -523,10 +523,10 @@ namespace PelriDor
 
       button = new TableButtonEditButton();
       button.Text = "...";
-      button.TextAlign = ContentAlignment.MiddleLeft;
       button.Dock = DockStyle.Right;
       button.Width = 36;
-      button.Click += (s, e) => ShowEditForm(null);
+      // Mono also clicks the button when the press opened its menu; only a plain click opens the dialog.
+      button.Click += (s, e) => { if (!button.ContextMenuStrip.Visible) ShowEditForm(null); };
 
       Controls.Add(combo);
       Controls.Add(upDown);

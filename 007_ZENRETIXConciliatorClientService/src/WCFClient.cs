@@ -672,7 +672,7 @@ namespace ZENRETIX.Conciliator.ClientService
 			{
 				mTimer.Stop();
 				if(mProxy != null)
-					((IDuplexContextChannel)mProxy).Close();
+					((IDuplexContextChannel)mProxy).Abort(); // Close waits a minute for the duplex session under Mono
 			}
 			catch (Exception ex)
 			{

@@ -62,7 +62,8 @@ namespace PelriDorExample
                 row["Population"].Value = c[2];
                 grid.Rows.Add(row);
             }
-            TzButtonEdit filter = new TzButtonEdit { ButtonText = "" };
+            // With AutoComplete off the filter text stays when the edit loses focus.
+            TzButtonEdit filter = new TzButtonEdit { ButtonText = "", AutoComplete = false };
             filter.EditTextChanged += (s, e) => grid.Filter(name, filter.FilterControl);
             Add("Filter City (!x =x >x <x a-b)", filter);
             grid.Location = new Point(160, top);

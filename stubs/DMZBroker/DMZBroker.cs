@@ -73,6 +73,7 @@ namespace ZENRETIX.Conciliator.DMZBroker
             throttling.MaxConcurrentCalls = 1000;
             throttling.MaxConcurrentSessions = 1000;
             mServiceHost.Description.Behaviors.Add(throttling);
+            mServiceHost.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
             mServiceHost.AddServiceEndpoint(typeof(IWCFForwarder), SharedInfos.CreateBiding(), "net.tcp://" + forwarderHost + "/WCFForwarder");
             mServiceHost.AddServiceEndpoint(typeof(IHostBroker), SharedInfos.CreateBiding(), "net.tcp://" + brokerHost + "/WCFForwarderBroker");
             mServiceHost.AddServiceEndpoint(typeof(IWCFUpdater), SharedInfos.CreateBiding(), "net.tcp://" + updaterHost + "/WCFHostUpdater");

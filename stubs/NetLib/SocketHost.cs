@@ -49,7 +49,10 @@ namespace ZENRETIX.Conciliator.NetLib.Sockets
                 try
                 {
                     socket.EndConnect(ar);
-                    new SocketConnection(this, socket, true).Open();
+                    if (Host.Stopped)
+                        socket.Close();
+                    else
+                        new SocketConnection(this, socket, true).Open();
                 }
                 catch (Exception ex)
                 {

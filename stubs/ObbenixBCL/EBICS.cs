@@ -20,8 +20,7 @@ namespace ObbenixBCL.EBICS
     public enum EBICSVersions
     {
         Version_24 = 24,
-        Version_25 = 25,
-        Version_30 = 30
+        Version_25 = 25
     }
 
     /// <summary>
@@ -322,7 +321,7 @@ namespace ObbenixBCL.EBICS
         {
             var settings = ServerSettings;
             var request = new XElement("ebicsRequest",
-                new XAttribute("Version", settings.Version == EBICSVersions.Version_24 ? "H003" : settings.Version == EBICSVersions.Version_25 ? "H004" : "H005"),
+                new XAttribute("Version", settings.Version < EBICSVersions.Version_25 ? "H003" : "H004"),
                 new XAttribute("HostID", settings.HostID ?? ""),
                 new XAttribute("PartnerID", settings.PartnerID ?? ""),
                 new XAttribute("UserID", settings.UserID ?? ""),
@@ -389,16 +388,8 @@ namespace ObbenixBCL.EBICS.Messages
     {
         public const string Namespace = "http://www.ebics.org/H000";
 
-        public SystemReturnCodeType SystemReturnCode { get; set; }
-
         [XmlElement("VersionNumber")]
         public VersionNumberType[] VersionNumber { get; set; }
-
-        public class SystemReturnCodeType
-        {
-            public string ReturnCode { get; set; }
-            public string ReportText { get; set; }
-        }
 
         public class VersionNumberType
         {

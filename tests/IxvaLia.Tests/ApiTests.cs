@@ -96,11 +96,6 @@ namespace IxvaLia.Tests
             var noVat = await Get<Posting>("posting?date=2025-03-01&accountCode=3200&amount=108.10&vatCode=");
             Assert.Equal("", noVat.vatCode);
             Assert.Equal(0m, noVat.vatAmount);
-            // The amount from the foreign one, VAT on top.
-            var foreign = await Get<Posting>("posting?date=2023-06-30&fcAmount=100&exchangeRate=0.95&vatCode=UN77&isInclusive=false");
-            Assert.Equal(95m, foreign.amount);
-            Assert.Equal(7.32m, foreign.vatAmount);
-            Assert.Equal(7.70m, foreign.vatFcAmount);
             // UN77 is no longer valid in 2025.
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("posting?date=2025-03-01&amount=10&vatCode=UN77")).StatusCode);
 

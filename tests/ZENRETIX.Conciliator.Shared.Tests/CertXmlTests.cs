@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using Xunit;
 using ZENRETIX.Conciliator.UtilityLayer;
@@ -35,7 +36,10 @@ namespace ZENRETIX.Conciliator.Shared.Tests
             }
             finally
             {
-                made.Run("certmgr", "-del -c -m My " + thumb);
+                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(made.Certificate);
+                store.Close();
                 // the key that certmgr stored for this certificate (Mono keeps machine keys as files holding the modulus)
                 string modulus = System.Convert.ToBase64String(((RSA)made.Certificate.PublicKey.Key).ExportParameters(false).Modulus);
                 foreach (string key in Directory.GetFiles("/usr/share/.mono/keypairs").Where(f => File.ReadAllText(f).Contains(modulus)))

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
@@ -44,7 +43,9 @@ namespace ZENRETIX.Conciliator.Shared.Tests
         {
             using (var pair = new Pair(41321, EncryptType.None, CompressionType.Compress, null, null))
             {
-                byte[] large = Enumerable.Range(0, 300000).Select(i => (byte)(i % 7)).ToArray();
+                // random bytes hardly compress, so this message spans many reads of 4096 bytes
+                byte[] large = new byte[200000];
+                new Random(7).NextBytes(large);
                 pair.Client.Connection.BeginSend(Encoding.ASCII.GetBytes("one"));
                 pair.Client.Connection.BeginSend(large);
                 pair.Client.Connection.BeginSend(Encoding.ASCII.GetBytes("three"));
