@@ -18,7 +18,7 @@ namespace BelviTor
         /// <summary>
         /// The NetTcp port used off Windows: BELVITOR_PORT, else 8731.
         /// </summary>
-        public static int Port { get; set; } = int.TryParse(Environment.GetEnvironmentVariable("BELVITOR_PORT"), out var port) ? port : 8731;
+        public static int Port { get; } = int.TryParse(Environment.GetEnvironmentVariable("BELVITOR_PORT"), out var port) ? port : 8731;
 
         // Named pipes do not work under Mono, so off Windows the same service listens on NetTcp
         // without security at localhost.

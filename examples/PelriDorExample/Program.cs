@@ -48,7 +48,7 @@ namespace PelriDorExample
             TzButtonEdit record = NewCityEdit(new TzButtonEdit { IsUsualForm = false });
             record.UpdateDataHandler = () => Log("Record: UpdateDataHandler");
             record.SelectedItemChanged += (s, e) => Log("Record: " + (record.Value == null ? "(none)" : "ID " + ((TzDataRow)record.Value).ID + " " + record.EditText));
-            Add("Record (ID value)", record);
+            Add("Record mode", record);
 
             // A TzButtonEdit as the filter of a grid column.
             TzGrid grid = new TzGrid { Size = new Size(300, 110), Name = "FilterGrid" };
@@ -65,7 +65,7 @@ namespace PelriDorExample
             // With AutoComplete off the filter text stays when the edit loses focus.
             TzButtonEdit filter = new TzButtonEdit { ButtonText = "", AutoComplete = false };
             filter.EditTextChanged += (s, e) => grid.Filter(name, filter.FilterControl);
-            Add("Filter City (!x =x >x <x a-b)", filter);
+            Add("Filter (!x =x >x a-b)", filter);
             grid.Location = new Point(160, top);
             Controls.Add(grid);
             top += 120;

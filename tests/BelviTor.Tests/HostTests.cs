@@ -70,8 +70,7 @@ namespace BelviTor.Tests
             start.EnvironmentVariables["BELVITOR_PORT"] = port.ToString();
             _host = Process.Start(start);
 
-            ScanServiceHelper.Port = port;
-            var factory = new DuplexChannelFactory<IScanServiceContract>(new InstanceContext(callback), ScanServiceHelper.CreateBinding(), ScanServiceHelper.GetAddress("test"));
+            var factory = new DuplexChannelFactory<IScanServiceContract>(new InstanceContext(callback), ScanServiceHelper.CreateBinding(), "net.tcp://localhost:" + port + "/BelviTor/test");
             for (int attempt = 0; ; attempt++)
             {
                 try
@@ -115,6 +114,7 @@ namespace BelviTor.Tests
                 Assert.Equal(1949.75m, invoice.Amount);
                 Assert.Equal("CHF", invoice.Currency);
                 Assert.Equal(QrBills.Reference, invoice.Reference);
+                Assert.Equal("Rorschach", invoice.Debtor.Town);
             }
             Assert.Equal("Payslip", scans[slip][2]);
             var payslip = new ObbenixObjectSerializer().Deserialize<Invoice>(scans[slip][1]);
@@ -132,7 +132,8 @@ namespace BelviTor.Tests
         [Fact]
         public void Cancel_EndsTheBatch_AndTheNextBatchRuns()
         {
-            var pdfs = Enumerable.Range(0, 12).Select(i => QrBills.WritePdf(Path.Combine(_dir, i + ".pdf"))).ToArray();
+            // More files than the host runs at once, so some are still waiting when Cancel comes.
+            var pdfs = Enumerable.Range(0, 2 * Environment.ProcessorCount + 8).Select(i => QrBills.WritePdf(Path.Combine(_dir, i + ".pdf"))).ToArray();
             var callback = new Callback();
             var service = Connect(45092, callback);
 

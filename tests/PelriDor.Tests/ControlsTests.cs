@@ -160,19 +160,28 @@ namespace PelriDor.Tests
         }
     }
 
-    /// <summary>Runs an action on the next modal dialog of a type once it is shown.</summary>
+    /// <summary>
+    /// Runs an action on the modal dialog of a type once it is shown; a dialog still open two
+    /// seconds later is closed, so a failing test does not hang.
+    /// </summary>
     internal static class Dialogs
     {
         public static void WhenOpen<T>(Action<T> action, int delay = 300) where T : Form
         {
             Timer timer = new Timer { Interval = delay };
+            int ticks = 0;
             timer.Tick += (s, e) =>
             {
-                T form = Application.OpenForms.OfType<T>().FirstOrDefault();
-                if (form == null || !form.Visible)
+                T form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form == null && ++ticks < 20)
                     return;
                 timer.Dispose();
+                if (form == null)
+                    return;
                 action(form);
+                Timer guard = new Timer { Interval = 2000 };
+                guard.Tick += (s2, e2) => { guard.Dispose(); if (!form.IsDisposed && form.Visible) form.DialogResult = DialogResult.Abort; };
+                guard.Start();
             };
             timer.Start();
         }
@@ -247,11 +256,11 @@ namespace PelriDor.Tests
                 edit.SelectedIndex = 0;
                 Dialogs.WhenOpen<TableButtonEditForm>(form =>
                 {
-                    Dialogs.Find<TzTextBox>(form).Text = "Dub";
+                    Dialogs.Find<TzTextBox>(form).Text = "Duf";
                     Dialogs.WhenOpen<TableButtonEditForm>(f => ((Button)f.AcceptButton).PerformClick(), 700);
                 });
                 edit.ShowEditForm(null);
-                Assert.Equal("Dubois", edit.SelectedRow["Name"]);
+                Assert.Equal("Dufour", edit.SelectedRow["Name"]);
             }
         }
     }

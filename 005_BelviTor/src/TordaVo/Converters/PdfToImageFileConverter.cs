@@ -13,8 +13,6 @@ namespace TordaVo.Converters
     /// </summary>
     public class PdfToImageFileConverter : IConverter
     {
-        public int Dpi { get; set; } = 200;
-
         public IList<string> Convert(string filePath, CancellationToken cancellationToken)
         {
             if (!".pdf".Equals(Path.GetExtension(filePath), StringComparison.OrdinalIgnoreCase))
@@ -32,7 +30,7 @@ namespace TordaVo.Converters
                     cancellationToken.ThrowIfCancellationRequested();
                     var image = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
                     images.Add(image);
-                    Conversion.SavePng(image, pdf, page, null, new RenderOptions(Dpi: Dpi));
+                    Conversion.SavePng(image, pdf, page, null, new RenderOptions(Dpi: 200));
                 }
                 return images;
             }

@@ -3,15 +3,10 @@ using System.Runtime.Serialization;
 namespace TordaVo.Core.DTO
 {
     /// <summary>
-    /// A named option the client may send with ScanFiles.
+    /// An option the client may send with ScanFiles; nothing reads one yet.
     /// </summary>
     [DataContract]
     public class ScanOptions
     {
-        [DataMember]
-        public string Name { get; set; }
-
-        [DataMember]
-        public string Value { get; set; }
     }
 }

@@ -15,7 +15,7 @@ namespace TordaVo.Core.Parsers
         private static readonly int[] CarryTable = { 0, 9, 4, 6, 8, 2, 7, 1, 3, 5 };
         private static readonly Regex CodingLine = new Regex(@"(\d{2})(\d{10})?(\d)>(\d{27}|\d{16})\+(\d{9})>");
 
-        public static int CheckDigit(string digits)
+        private static int CheckDigit(string digits)
         {
             int carry = 0;
             foreach (var c in digits)
