@@ -443,11 +443,6 @@ namespace PelriDor
         get { return list.Find(c => c.Name == name); }
       }
 
-      public int Count
-      {
-        get { return list.Count; }
-      }
-
       public Column Add(string name, string caption, int width = 0, bool isSearchColumn = true)
       {
         Column column = new Column { Name = name, Caption = caption, Width = width, IsSearchColumn = isSearchColumn, Index = list.Count };
@@ -493,9 +488,6 @@ namespace PelriDor
     public event Action<int, bool> PropertiesRequested;
     /// <summary>F5 in the dialog: the handler loads the table again and sets DataTable.</summary>
     public event EventHandler DataRefreshing;
-    public event Action<DataGridViewColumn> GridColumnProcessing;
-    public event Action<DataGridView> GridRefreshed;
-    public event CancelEventHandler EditFormClosing;
 
     public ColumnCollection Columns { get; private set; }
     public string IDColumnDef { get; set; }
@@ -698,14 +690,10 @@ namespace PelriDor
 
     protected internal virtual void OnGridColumnProcessing(DataGridViewColumn column)
     {
-      if (GridColumnProcessing != null)
-        GridColumnProcessing(column);
     }
 
     protected internal virtual void OnRefreshGrid(DataGridView grid)
     {
-      if (GridRefreshed != null)
-        GridRefreshed(grid);
     }
 
     protected internal virtual void OnSelectedItem()
@@ -717,8 +705,6 @@ namespace PelriDor
 
     protected internal virtual void OnFormClosing(TableButtonEditForm form, CancelEventArgs e)
     {
-      if (EditFormClosing != null)
-        EditFormClosing(form, e);
     }
 
     private void combo_SelectedIndexChanged(object sender, EventArgs e)

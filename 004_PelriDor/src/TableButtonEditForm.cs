@@ -79,7 +79,6 @@ namespace PelriDor
         }
 
         private CancellationTokenSource _cts;
-        private CancellationToken _cancelToken;
         private TzEventLocker m_LockEdit = new TzEventLocker(true);
         private bool m_isAutoComplete = true;
 
@@ -554,7 +553,7 @@ namespace PelriDor
                 || !m_isAutoComplete)
                 return;
             _cts = new CancellationTokenSource();
-            _cancelToken = _cts.Token;
+            CancellationToken _cancelToken = _cts.Token;
             SearchData searchData = new SearchData(text);
             TaskScheduler scheduler = TaskScheduler.FromCurrentSynchronizationContext();
             // The lookup runs on a pool thread and reads grid columns and rows from there;

@@ -107,7 +107,6 @@ namespace PelriDor
         public override string Text
         {
             get { return ((TzButtonEdit)Control).EditText; }
-            set { ((TzButtonEdit)Control).EditText = value; }
         }
     }
 

@@ -12,7 +12,7 @@ namespace PelriDor
     /// </summary>
     public class TzDateTimeJockerManager
     {
-        public const string DateFormat = "dd.MM.yyyy";
+        private const string DateFormat = "dd.MM.yyyy";
         private static readonly Regex relative = new Regex(@"^(T|FYB|FYE)(?:([+-]\d+)([DMY]?))?$", RegexOptions.IgnoreCase);
 
         private readonly DateTime fyBegin;

@@ -25,7 +25,7 @@ namespace IxtaVik
     {
         public IControlsInfo Control { get; private set; }
 
-        public virtual string Text { get; set; } = string.Empty;
+        public virtual string Text { get { return string.Empty; } }
 
         public TzFilterControl(IControlsInfo control)
         {

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace IxtaVik
 {
     public delegate void NullEventHandler();
@@ -10,8 +8,8 @@ namespace IxtaVik
         public int ID { get; set; }
     }
 
-    /// <summary>A list of data records.</summary>
-    public class TzDataTable : List<TzDataRow>
+    /// <summary>A table of data records; TzButtonEdit.ImportFromTable takes one.</summary>
+    public class TzDataTable
     {
     }
 }

@@ -15,13 +15,11 @@ namespace IxtaVik
         private static readonly Dictionary<string, Size> savedSizes = new Dictionary<string, Size>();
         private int textID = -1;
 
-        public bool IsMdiChildForm { get; private set; }
-        public bool IsDialog { get; private set; }
+        private readonly bool isDialog;
 
         public TzForm(bool isMdiChild, bool isDialog)
         {
-            IsMdiChildForm = isMdiChild;
-            IsDialog = isDialog;
+            this.isDialog = isDialog;
         }
 
         /// <summary>The text number of the caption; -1 keeps the caption as it is.</summary>
@@ -38,7 +36,7 @@ namespace IxtaVik
 
         protected virtual void InitForm()
         {
-            ShowInTaskbar = !IsDialog;
+            ShowInTaskbar = !isDialog;
         }
 
         protected virtual void DoneForm()
