@@ -20,7 +20,6 @@ namespace ZENRETIX.Conciliator.Shared
             NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
             binding.MaxReceivedMessageSize = int.MaxValue;
             binding.MaxBufferSize = int.MaxValue;
-            binding.MaxBufferPoolSize = int.MaxValue;
             SetQuotas(binding.ReaderQuotas);
             SetTimeouts(binding);
             return binding;
@@ -34,7 +33,6 @@ namespace ZENRETIX.Conciliator.Shared
         {
             WSDualHttpBinding binding = new WSDualHttpBinding(WSDualHttpSecurityMode.None);
             binding.MaxReceivedMessageSize = int.MaxValue;
-            binding.MaxBufferPoolSize = int.MaxValue;
             binding.UseDefaultWebProxy = true;
             SetQuotas(binding.ReaderQuotas);
             SetTimeouts(binding);
@@ -46,7 +44,6 @@ namespace ZENRETIX.Conciliator.Shared
             quotas.MaxArrayLength = int.MaxValue;
             quotas.MaxBytesPerRead = int.MaxValue;
             quotas.MaxStringContentLength = int.MaxValue;
-            quotas.MaxDepth = 64;
             quotas.MaxNameTableCharCount = int.MaxValue;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using ZENRETIX.Conciliator.ClientService;
 
@@ -89,13 +88,10 @@ namespace ZENRETIX.Conciliator.CoreLib
             mLists.Add(added);
         }
 
-        /// <summary>A dotted IPv4 address (also as IPv6-mapped) as a number, most significant byte first.</summary>
+        /// <summary>A dotted IPv4 address as a number, most significant byte first.</summary>
         private static uint ToNumber(string ip)
         {
-            IPAddress address = IPAddress.Parse(ip.Trim());
-            if (address.AddressFamily == AddressFamily.InterNetworkV6 && address.IsIPv4MappedToIPv6)
-                address = address.MapToIPv4();
-            byte[] bytes = address.GetAddressBytes();
+            byte[] bytes = IPAddress.Parse(ip.Trim()).GetAddressBytes();
             if (bytes.Length != 4)
                 throw new FormatException("Not an IPv4 address: " + ip);
             return ((uint)bytes[0] << 24) | ((uint)bytes[1] << 16) | ((uint)bytes[2] << 8) | bytes[3];

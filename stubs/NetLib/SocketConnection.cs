@@ -8,6 +8,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 
 namespace ZENRETIX.Conciliator.NetLib.Sockets
 {
@@ -134,7 +135,9 @@ namespace ZENRETIX.Conciliator.NetLib.Sockets
             {
                 try
                 {
-                    mStream.BeginRead(mReadBuffer, 0, mReadBuffer.Length, Read, null);
+                    // ReadAsync and WriteAsync, not BeginRead and BeginWrite: Mono's SslStream lets a BeginWrite wait
+                    // for a pending BeginRead to end.
+                    mStream.ReadAsync(mReadBuffer, 0, mReadBuffer.Length).ContinueWith(Read);
                 }
                 catch (Exception ex)
                 {
@@ -143,12 +146,12 @@ namespace ZENRETIX.Conciliator.NetLib.Sockets
             }
         }
 
-        private void Read(IAsyncResult ar)
+        private void Read(Task<int> task)
         {
             int read;
             try
             {
-                read = mStream.EndRead(ar);
+                read = task.GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
@@ -264,11 +267,11 @@ namespace ZENRETIX.Conciliator.NetLib.Sockets
             try
             {
                 byte[] packed = Pack(message);
-                mStream.BeginWrite(packed, 0, packed.Length, delegate (IAsyncResult ar)
+                mStream.WriteAsync(packed, 0, packed.Length).ContinueWith(delegate (Task task)
                 {
                     try
                     {
-                        mStream.EndWrite(ar);
+                        task.GetAwaiter().GetResult();
                     }
                     catch (Exception ex)
                     {
@@ -278,7 +281,7 @@ namespace ZENRETIX.Conciliator.NetLib.Sockets
                     lock (mLock) mToSend.Dequeue();
                     mHost.Raise(delegate { mHost.Service.OnSent(new MessageEventArgs(this, message)); });
                     SendNext();
-                }, null);
+                });
             }
             catch (Exception ex)
             {

@@ -2,7 +2,6 @@
 // Conciliator's SSLTwoSockets classes use, written from those callers.
 using System;
 using System.Net.Security;
-using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 namespace ZENRETIX.Conciliator.NetLib.Sockets

@@ -19,10 +19,10 @@ namespace ZENRETIX.Conciliator.Shared.Tests
         {
             var made = new TestCertificate("ConciliatorXmlTest");
             string thumb = made.Certificate.Thumbprint;
-            made.Run("certmgr", "-add -c -m My c.cer");
-            made.Run("certmgr", "-importKey -c -m -p pw My c.pfx");
             try
             {
+                made.Run("certmgr", "-add -c -m My c.cer");
+                made.Run("certmgr", "-importKey -c -m -p pw My c.pfx");
                 var doc = new XmlDocument();
                 doc.LoadXml("<configuration><appSettings><add key=\"WCFForwarderHost\" value=\"127.0.0.1:41330\" /></appSettings></configuration>");
                 string plain = doc.OuterXml;
@@ -44,6 +44,7 @@ namespace ZENRETIX.Conciliator.Shared.Tests
                 string modulus = System.Convert.ToBase64String(((RSA)made.Certificate.PublicKey.Key).ExportParameters(false).Modulus);
                 foreach (string key in Directory.GetFiles("/usr/share/.mono/keypairs").Where(f => File.ReadAllText(f).Contains(modulus)))
                     File.Delete(key);
+                made.Dispose();
             }
         }
     }

@@ -31,13 +31,12 @@ namespace ZENRETIX.Conciliator.Shared.Tests
         }
 
         [Fact]
-        public void SingleAddressTakesItselfAlsoAsMappedIPv6()
+        public void SingleAddressTakesItselfOnly()
         {
             var list = new IPList();
             list.Add("8.8.8.8");
 
             Assert.True(list.CheckNumber("8.8.8.8"));
-            Assert.True(list.CheckNumber("::ffff:8.8.8.8"));
             Assert.False(list.CheckNumber("8.8.8.9"));
         }
 

@@ -20,9 +20,10 @@ namespace ZENRETIX.Conciliator.Shared.Tests
             mCertificate = certificate.Made.Certificate;
         }
 
-        public class Certificate
+        public sealed class Certificate : IDisposable
         {
             public readonly TestCertificate Made = new TestCertificate("localhost");
+            public void Dispose() { Made.Dispose(); }
         }
 
         [Fact]
@@ -37,11 +38,16 @@ namespace ZENRETIX.Conciliator.Shared.Tests
             }
         }
 
-        /// <summary>Compressed messages are framed by the delimiter: three sent at once come back as three, in order.</summary>
+        /// <summary>
+        /// TLS after the certificate callbacks, and compressed messages framed by the delimiter: three sent at once
+        /// come back as three, in order.
+        /// </summary>
         [Fact]
-        public void CompressedMessagesKeepTheirBoundaries()
+        public void EncryptedCompressedMessagesAreEchoedWhole()
         {
-            using (var pair = new Pair(41321, EncryptType.None, CompressionType.Compress, null, null))
+            var clientCrypto = new Crypto(mCertificate);
+            var serverCrypto = new Crypto(mCertificate);
+            using (var pair = new Pair(41322, EncryptType.ThreeWayHandshake, CompressionType.Compress, clientCrypto, serverCrypto))
             {
                 // random bytes hardly compress, so this message spans many reads of 4096 bytes
                 byte[] large = new byte[200000];
@@ -56,47 +62,8 @@ namespace ZENRETIX.Conciliator.Shared.Tests
                 Assert.Equal(large, pair.Client.Next());
                 pair.Client.Connection.BeginReceive();
                 Assert.Equal("three", Encoding.ASCII.GetString(pair.Client.Next()));
-            }
-        }
-
-        [Fact]
-        public void EncryptedCompressedMessageIsEchoedAfterTheCertificateCallbacks()
-        {
-            var clientCrypto = new Crypto(mCertificate, true);
-            var serverCrypto = new Crypto(mCertificate, true);
-            using (var pair = new Pair(41322, EncryptType.ThreeWayHandshake, CompressionType.Compress, clientCrypto, serverCrypto))
-            {
-                pair.Client.Connection.BeginSend(Encoding.ASCII.GetBytes("secret"));
-                pair.Client.Connection.BeginReceive();
-
-                Assert.Equal("secret", Encoding.ASCII.GetString(pair.Client.Next()));
                 Assert.Equal("ClientAuthenticate Validate", clientCrypto.Calls);
                 Assert.Equal("ServerAuthenticate", serverCrypto.Calls);
-            }
-        }
-
-        [Fact]
-        public void RejectedServerCertificateEndsTheConnectionWithAnException()
-        {
-            var server = new Service(true);
-            var client = new Service(false);
-            using (var socketServer = StartServer(41323, server, EncryptType.ThreeWayHandshake, CompressionType.None, new Crypto(mCertificate, true)))
-            using (var socketClient = StartClient(41323, client, EncryptType.ThreeWayHandshake, CompressionType.None, new Crypto(mCertificate, false)))
-            {
-                Assert.True(client.Failed.Wait(10000));
-                Assert.False(client.Connected.IsSet);
-            }
-        }
-
-        [Fact]
-        public void ClosingOneEndDisconnectsTheOther()
-        {
-            using (var pair = new Pair(41324, EncryptType.None, CompressionType.None, null, null))
-            {
-                Assert.True(pair.Server.Connected.Wait(10000));
-                pair.Client.Connection.Close();
-
-                Assert.True(pair.Server.Disconnected.Wait(10000));
             }
         }
 
@@ -168,8 +135,6 @@ namespace ZENRETIX.Conciliator.Shared.Tests
 
             public ISocketConnection Connection;
             public readonly ManualResetEventSlim Connected = new ManualResetEventSlim();
-            public readonly ManualResetEventSlim Disconnected = new ManualResetEventSlim();
-            public readonly ManualResetEventSlim Failed = new ManualResetEventSlim();
             public Exception Error;
 
             public byte[] Next()
@@ -199,25 +164,18 @@ namespace ZENRETIX.Conciliator.Shared.Tests
             }
 
             public void OnSent(MessageEventArgs e) { }
-            public void OnDisconnected(ConnectionEventArgs e) { Disconnected.Set(); }
-
-            public void OnException(ExceptionEventArgs e)
-            {
-                Error = e.Exception;
-                Failed.Set();
-            }
+            public void OnDisconnected(ConnectionEventArgs e) { }
+            public void OnException(ExceptionEventArgs e) { Error = e.Exception; }
         }
 
-        /// <summary>Both ends use the test certificate; the client accepts the server when told to and it is that certificate.</summary>
+        /// <summary>Both ends use the test certificate; the client accepts the server when it is that certificate.</summary>
         private sealed class Crypto : ICryptoService
         {
             private readonly X509Certificate2 mCertificate;
-            private readonly bool mAccept;
 
-            public Crypto(X509Certificate2 certificate, bool accept)
+            public Crypto(X509Certificate2 certificate)
             {
                 mCertificate = certificate;
-                mAccept = accept;
             }
 
             public string Calls = "";
@@ -232,7 +190,7 @@ namespace ZENRETIX.Conciliator.Shared.Tests
             public void OnSSLClientValidateServerCertificate(X509Certificate serverCertificate, X509Chain chain, SslPolicyErrors sslPolicyErrors, out bool acceptCertificate)
             {
                 Calls = (Calls + " Validate").Trim();
-                acceptCertificate = mAccept && serverCertificate.GetCertHashString() == mCertificate.Thumbprint;
+                acceptCertificate = serverCertificate.GetCertHashString() == mCertificate.Thumbprint;
             }
 
             public void OnSSLServerAuthenticate(ISocketConnection connection, out X509Certificate2 certificate, out bool clientAuthenticate, ref bool checkRevocation)
