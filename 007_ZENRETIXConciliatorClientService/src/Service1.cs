@@ -192,6 +192,26 @@ namespace ZENRETIX.Conciliator.ClientService
         }
 
         /// <summary>
+        /// The name of a process; Mono lists a managed program as mono-sgen, its exe name stands in its
+        /// command line (the last .exe there, after mono-service.exe for a service).
+        /// </summary>
+        private static String GetProcessName(Process process)
+        {
+            String name = process.ProcessName;
+            try
+            {
+                if (name.StartsWith("mono"))
+                    foreach (String arg in System.IO.File.ReadAllText("/proc/" + process.Id + "/cmdline").Split('\0'))
+                        if (arg.EndsWith(".exe"))
+                            name = System.IO.Path.GetFileNameWithoutExtension(arg);
+            }
+            catch
+            {
+            }
+            return name;
+        }
+
+        /// <summary>
         /// Ends every process with this name, case-insensitively; ProcessName has no .exe suffix.
         /// An exception from one Kill ends the loop for the rest.
         /// </summary>
@@ -205,7 +225,7 @@ namespace ZENRETIX.Conciliator.ClientService
 
                 foreach (Process currentProcess in processes)
                 {
-                    if (currentProcess.ProcessName.ToLower() == processName.ToLower())
+                    if (GetProcessName(currentProcess).ToLower() == processName.ToLower())
                     {
                         currentProcess.Kill();
                     }
@@ -384,7 +404,7 @@ namespace ZENRETIX.Conciliator.ClientService
                                     sCommand = sCommand + target.SourceSSLPort;
                                     //Run the Conciliator
                                     clientTCP.StartInfo.Arguments = sCommand;
-                                    clientTCP.StartInfo.FileName = Thread.GetDomain().BaseDirectory + "\\" + "ZENRETIX.Conciliator.ClientProcess.exe";
+                                    clientTCP.StartInfo.FileName = System.IO.Path.Combine(Thread.GetDomain().BaseDirectory, "ZENRETIX.Conciliator.ClientProcess.exe"); // a "\" would move the worker's base folder up under Mono
                                     clientTCP.Start();
                                     // MaxWorkingSet is set one second after start; if the process
                                     // has already exited this throws, the outer catch ends the

@@ -463,12 +463,13 @@ namespace ZENRETIX.Conciliator.ClientService
 				bool isAlive;
 				int i;
 				mTimer.Stop();
-				if(mProxy != null)
+				// also with no proxy (its channel failed to open): the catch below builds it again
 				{
 					try
 					{
 						((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromSeconds(30);
-						if(mIsAuthenticated)
+						// Mono raises no Faulted when the host goes away, so there the check runs every time
+						if(mIsAuthenticated && Type.GetType("Mono.Runtime") == null)
 						{
 							//don't need to check is alive because it is done through the normal traffic
 						}
@@ -522,8 +523,8 @@ namespace ZENRETIX.Conciliator.ClientService
 			}
 			finally
 			{
+				mTimer.Start(); // first: the next line throws on a channel that failed to open
 				if (mProxy != null) ((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
-				mTimer.Start();
 			}
 		}
 

@@ -29,10 +29,12 @@ namespace ZENRETIX.Conciliator.Shared
         [OperationContract(IsOneWay = true)]
         void RequestClientConfig(Guid requestID, ConfigType configType, string client);
 
-        [OperationContract(IsOneWay = true)]
+        // Name: IWCFForwarder has two-way operations of the same names; under Mono the host's callback proxy takes
+        // their description, waits for a reply that never comes and loses the session.
+        [OperationContract(IsOneWay = true, Name = "SaveClientConfigCallback")]
         void SaveClientConfig(string configXML, ConfigType configType, string client);
 
-        [OperationContract(IsOneWay = true)]
+        [OperationContract(IsOneWay = true, Name = "RestartClientCallback")]
         void RestartClient(string client);
     }
 }

@@ -152,13 +152,26 @@ namespace ZENRETIX.Conciliator.DMZBroker
             return "";
         }
 
-        /// <summary>Notes who logged on, in the session item that the DMZ tab lists.</summary>
+        /// <summary>
+        /// Notes who logged on, in the session item that the DMZ tab lists. A party that logs on again from
+        /// a new session (after a reconnect) replaces its old one, whose end Mono does not report.
+        /// </summary>
         private Party Logon(string role, string id, string ip, string machine, string user, string targetID, string targetIP, string targetPort)
         {
             Party party = Current();
             party.Role = role;
             party.ID = (id ?? "").ToLower();
             party.HostID = (targetID ?? "").ToLower();
+            List<Party> replaced;
+            lock (mParties)
+            {
+                replaced = mParties.Values.Where(p => p != party && p.Role == role && p.ID == party.ID && p.HostID == party.HostID).ToList();
+            }
+            foreach (Party old in replaced)
+            {
+                Drop(old);
+                old.Channel.Abort();
+            }
             party.Item = new SessionItem(Guid.Empty, party.SessionID, ip, user, machine, party.ID, party.Name, "", role, targetID ?? "", targetID ?? "", targetIP ?? "", targetPort ?? "");
             return party;
         }
@@ -229,7 +242,7 @@ namespace ZENRETIX.Conciliator.DMZBroker
                 awaited.TrySetException(new FaultException(MessageFault.CreateFault(message, int.MaxValue), message.Headers.Action));
                 return;
             }
-            XElement body = XElement.Load(message.GetReaderAtBodyContents());
+            XElement body = XElement.Parse(message.GetReaderAtBodyContents().ReadOuterXml());
             if (body.Name.LocalName == host.AwaitedReply)
             {
                 XElement result = body.Elements().FirstOrDefault();

@@ -30,6 +30,7 @@ namespace ZENRETIX.Conciliator.NetLib.Sockets
         private bool mReading;
         private bool mSending;
         private bool mClosed;
+        private bool mClosing;
         private long mId;
 
         public SocketConnection(SocketCreator creator, Socket socket, bool isClient)
@@ -260,9 +261,16 @@ namespace ZENRETIX.Conciliator.NetLib.Sockets
                 if (mClosed || mToSend.Count == 0)
                 {
                     mSending = false;
-                    return;
+                    message = null;
                 }
-                message = mToSend.Peek();
+                else
+                    message = mToSend.Peek();
+            }
+            if (message == null)
+            {
+                if (mClosing)
+                    Close();
+                return;
             }
             try
             {
@@ -291,6 +299,13 @@ namespace ZENRETIX.Conciliator.NetLib.Sockets
 
         public void Close()
         {
+            lock (mLock)
+            {
+                // what BeginSend queued goes out first: SendNext closes once the queue is empty
+                mClosing = true;
+                if (mSending)
+                    return;
+            }
             if (Shut())
                 mHost.Raise(delegate { mHost.Service.OnDisconnected(new ConnectionEventArgs(this)); });
         }

@@ -1,8 +1,15 @@
 using System;
+using System.Collections;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
 using Xunit;
-using ZENRETIX.Conciliator.DMZBroker;
+using ZENRETIX.Conciliator.ClientService;
+using ZENRETIX.Conciliator.Shared;
 
 namespace ZENRETIX.Conciliator.Broker.Tests
 {
@@ -14,13 +21,11 @@ namespace ZENRETIX.Conciliator.Broker.Tests
 
         public readonly string Root = Path.GetFullPath("broker-tests");
         public readonly DMZBroker.DMZBroker Broker;
+        private readonly X509Certificate2 mCert = new X509Certificate2(Convert.FromBase64String(cDMZ_CERT));
 
         public BrokerFixture()
         {
-            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadWrite);
-            store.Add(new X509Certificate2(Convert.FromBase64String(cDMZ_CERT)));
-            store.Close();
+            Store(store => store.Add(mCert));
 
             if (Directory.Exists(Root))
                 Directory.Delete(Root, true);
@@ -32,6 +37,24 @@ namespace ZENRETIX.Conciliator.Broker.Tests
         public void Dispose()
         {
             Broker.Stop();
+            Store(store => store.Remove(mCert));
+        }
+
+        private static void Store(Action<X509Store> change)
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            change(store);
+            store.Close();
+        }
+    }
+
+    /// <summary>Starts the host service's WCFHost in the AppDomain of host.config.</summary>
+    public class HostRunner : MarshalByRefObject
+    {
+        public void Start()
+        {
+            new ZENRETIX.Conciliator.HostService.WCFHost().StartHosts();
         }
     }
 
@@ -81,6 +104,67 @@ namespace ZENRETIX.Conciliator.Broker.Tests
             Assert.Equal(auth, configurator.WCFForwarder.GetDMZAuth());
             Assert.Equal(auth, new DMZBroker.DMZBroker(Path.Combine(mFixture.Root, "DMZAuth.xml"), "").GetDMZAuth());
             configurator.StopHost();
+        }
+
+        [Fact]
+        public void HostLogsOnToTheBrokerAndAConnectionIsRelayedThroughClientBrokerAndHost()
+        {
+            TcpListener server = new TcpListener(IPAddress.Loopback, 44513);
+            server.Start();
+            new Thread(() =>
+            {
+                using (TcpClient connection = server.AcceptTcpClient())
+                {
+                    NetworkStream stream = connection.GetStream();
+                    byte[] buffer = new byte[256];
+                    int read;
+                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                        stream.Write(buffer, 0, read);
+                }
+            }) { IsBackground = true }.Start();
+
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            AppDomain hostDomain = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = Path.Combine(bin, "host.config") });
+            ((HostRunner)hostDomain.CreateInstanceAndUnwrap(typeof(HostRunner).Assembly.FullName, typeof(HostRunner).FullName)).Start();
+            for (int wait = 0; wait < 100 && mFixture.Broker.GetConnectedHosts().Count == 0; wait++)
+                Thread.Sleep(200);
+            Assert.Contains(mFixture.Broker.GetConnectedHosts().Keys.Cast<string>(), key => key.StartsWith("host1;"));
+
+            // as the client service starts a target in thread mode
+            TargetEntry target = new TargetEntry { Description = "echo", TargetIP = "127.0.0.1", TargetPort = 44513, SourceIP = "127.0.0.1", SourcePort = 44514, HostID = "host1", bufferSize = 65536, Active = true };
+            WCFClient client = new WCFClient();
+            client.TargetEntry = target;
+            client.StartHost();
+            Assert.True(client.IsAuth(target));
+            Forward forward = new Forward(target, new Hashtable(), client);
+            forward.Start();
+
+            byte[] ping = Encoding.ASCII.GetBytes("ping through the DMZ");
+            using (TcpClient local = new TcpClient("127.0.0.1", 44514))
+            {
+                local.ReceiveTimeout = 20000;
+                NetworkStream stream = local.GetStream();
+                stream.Write(ping, 0, ping.Length);
+                byte[] back = new byte[ping.Length];
+                int read = 0, n;
+                while (read < back.Length && (n = stream.Read(back, read, back.Length - read)) > 0)
+                    read += n;
+                Assert.Equal("ping through the DMZ", Encoding.ASCII.GetString(back, 0, read));
+
+                // the DMZ tab's lists show the client's session and its open socket with the bytes relayed
+                ZENRETIX.Conciliator.Configurator.WCFClient dmz = new ZENRETIX.Conciliator.Configurator.WCFClient();
+                dmz.StartHost();
+                ArrayList sessions = dmz.WCFForwarder.GetConnectedLoggedOnClients("tester");
+                Assert.Single(sessions);
+                ArrayList sockets = dmz.WCFForwarder.GetOpenSocketList((string)sessions[0]);
+                Assert.Single(sockets);
+                ISessionItem item = SharedInfos.Deserialize(dmz.WCFForwarder.GetSessionItemForGuid((Guid)sockets[0]));
+                Assert.Equal("44513", item.TargetPort);
+                Assert.Equal(ping.Length, item.SendBytes);
+                Assert.Equal(ping.Length, item.ReceiveBytes);
+            }
+            forward.Stop();
+            server.Stop();
         }
     }
 }
