@@ -16,6 +16,7 @@ using System.Reflection;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using ZENRETIX.Conciliator.Shared;
@@ -68,6 +69,11 @@ namespace ZENRETIX.Conciliator.DMZBroker
         /// <summary>Opens the three endpoints, each on its own host:port (Mono listens once on a port).</summary>
         public void Start(string forwarderHost, string brokerHost, string updaterHost)
         {
+            // Mono's net.tcp keeps a pool thread waiting on each open session and each listener; with the pool's
+            // few threads the next connection's handshake was seen to wait forever.
+            int workers, ports;
+            ThreadPool.GetMinThreads(out workers, out ports);
+            ThreadPool.SetMinThreads(Math.Max(workers, 100), Math.Max(ports, 100));
             mServiceHost = new ServiceHost(this);
             ServiceThrottlingBehavior throttling = new ServiceThrottlingBehavior();
             throttling.MaxConcurrentCalls = 1000;

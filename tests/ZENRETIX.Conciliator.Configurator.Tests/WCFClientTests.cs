@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.Threading;
@@ -111,28 +110,26 @@ namespace ZENRETIX.Conciliator.Configurator.Tests
                 "CertThumb", thumb, "CertDMZThumb", thumb, "SSLCertThumb", thumb, "KeepAliveInterval", "0");
             string client = Install("client", "ZENRETIX.Conciliator.ClientProcess.exe", new[] { "ZENRETIX.Conciliator.ClientService.exe.config", "ZENRETIX.Conciliator.ClientProcess.exe.config" },
                 "ClientID", ClientID, "ClientPlace", "Client place", "WCFForwarderHost", "127.0.0.1:" + HostPort, "WCFForwarderBrokerModus", "false",
-                "CertThumb", thumb, "CertDMZThumb", thumb, "KeepAliveInterval", "0", "StartMode", "thread");
+                "CertThumb", thumb, "CertDMZThumb", thumb, "KeepAliveInterval", "5", "StartMode", "thread");
             string hostLock = Path.Combine(host, "host.lock");
             Process clientProcess = null;
             WCFClient configurator = null;
             try
             {
                 Process.Start(new ProcessStartInfo("mono-service", "--debug -l:" + hostLock + " -d:" + host + " ZENRETIX.Conciliator.HostService.exe") { WorkingDirectory = host, UseShellExecute = false }).Dispose();
+                // the configurator connects as soon as the host listens (a bare TCP probe would upset Mono's listener)
                 Assert.True(Until(delegate
                 {
-                    try { using (new TcpClient("127.0.0.1", HostPort)) return true; }
-                    catch (SocketException) { return false; }
-                }), "the host service does not listen");
+                    configurator = new WCFClient();
+                    configurator.StartHost();
+                    return configurator.WCFForwarder != null;
+                }), "the host service does not answer");
                 // a copy under another name: a client service stopped in process mode ends every process named
                 // ZENRETIX.Conciliator.ClientProcess on the machine, also in other tests
                 File.Copy(Path.Combine(client, "ZENRETIX.Conciliator.ClientProcess.exe"), Path.Combine(client, "ConfiguratorTestClient.exe"));
                 File.Copy(Path.Combine(client, "ZENRETIX.Conciliator.ClientProcess.exe.config"), Path.Combine(client, "ConfiguratorTestClient.exe.config"));
                 clientProcess = Process.Start(new ProcessStartInfo("mono", "--debug ConfiguratorTestClient.exe echo 127.0.0.1 43211 127.0.0.1 43212 false " + HostID + " 1")
                     { WorkingDirectory = client, UseShellExecute = false });
-
-                configurator = new WCFClient();
-                configurator.StartHost();
-                Assert.NotNull(configurator.WCFForwarder);
 
                 // the host's own config, as ConnectHost and SaveHostConfig exchange it
                 IWCFForwarder relay = configurator.WCFForwarder;
