@@ -14,7 +14,6 @@ namespace ZENRETIX.Conciliator.Configurator
     public partial class SelectConfigurator : Window
     {
         private UILogic mUILogic;
-        private UIDMZLogic mUIDMZLogic;
 
         public SelectConfigurator(UILogic uiLogic, UIDMZLogic uiDMZLogic)
         {
@@ -24,7 +23,6 @@ namespace ZENRETIX.Conciliator.Configurator
                 grid1.Background = SharedConfigInfos.DMZClientBrush;
 
                 mUILogic = uiLogic;
-                mUIDMZLogic = uiDMZLogic;
                 mUILogic.Configurator = null;
             }
             catch (Exception ex)

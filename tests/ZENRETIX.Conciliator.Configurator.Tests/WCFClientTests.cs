@@ -94,7 +94,7 @@ namespace ZENRETIX.Conciliator.Configurator.Tests
         }
 
         [Fact]
-        public void FetchesAndSavesAHostsConfigAndFetchesAClients()
+        public void FetchesAndSavesAHostsAndAClientsConfig()
         {
             string certs = Path.Combine(Path.GetTempPath(), "configurator-tests-cert");
             Directory.CreateDirectory(certs);
@@ -111,12 +111,12 @@ namespace ZENRETIX.Conciliator.Configurator.Tests
             string client = Install("client", "ZENRETIX.Conciliator.ClientProcess.exe", new[] { "ZENRETIX.Conciliator.ClientService.exe.config", "ZENRETIX.Conciliator.ClientProcess.exe.config" },
                 "ClientID", ClientID, "ClientPlace", "Client place", "WCFForwarderHost", "127.0.0.1:" + HostPort, "WCFForwarderBrokerModus", "false",
                 "CertThumb", thumb, "CertDMZThumb", thumb, "KeepAliveInterval", "5", "StartMode", "thread");
-            string hostLock = Path.Combine(host, "host.lock");
-            Process clientProcess = null;
+            Process hostService = null, clientProcess = null;
             WCFClient configurator = null;
             try
             {
-                Process.Start(new ProcessStartInfo("mono-service", "--debug -l:" + hostLock + " -d:" + host + " ZENRETIX.Conciliator.HostService.exe") { WorkingDirectory = host, UseShellExecute = false }).Dispose();
+                // with --debug, mono-service stays in the foreground as this process
+                hostService = Process.Start(new ProcessStartInfo("mono-service", "--debug -l:" + Path.Combine(host, "host.lock") + " -d:" + host + " ZENRETIX.Conciliator.HostService.exe") { WorkingDirectory = host, UseShellExecute = false });
                 // the configurator connects as soon as the host listens (a bare TCP probe would upset Mono's listener)
                 Assert.True(Until(delegate
                 {
@@ -147,6 +147,11 @@ namespace ZENRETIX.Conciliator.Configurator.Tests
                 Assert.True(Until(() => relay.LogonDMZConfiguratorForClient("", "", "", "", ClientID)), "the client has no session at the host");
                 XmlDocument clientConfig = Decrypted(relay.GetClientConfig(ConfigType.Client, ClientID));
                 Assert.Equal(ClientID, Key(clientConfig, "ClientID"));
+                // and saved back, as SaveCurrentClientConfig does; the client writes its exe.config
+                SetKey(clientConfig, "ClientPlace", "Saved by the configurator");
+                SecurityHelper.CertEncryptXML(clientConfig, thumb);
+                relay.SaveClientConfig(clientConfig.OuterXml, ConfigType.Client, ClientID);
+                Assert.True(Until(() => File.ReadAllText(Path.Combine(client, "ZENRETIX.Conciliator.ClientService.exe.config")).Contains("Saved by the configurator")));
             }
             finally
             {
@@ -157,9 +162,24 @@ namespace ZENRETIX.Conciliator.Configurator.Tests
                     clientProcess.Kill();
                     clientProcess.WaitForExit(10000);
                 }
-                if (File.Exists(hostLock))
-                    Run("kill", "-TERM " + File.ReadAllText(hostLock).Trim(), host);
+                if (hostService != null)
+                {
+                    Run("kill", "-TERM " + hostService.Id, host);
+                    if (!hostService.WaitForExit(30000))
+                        hostService.Kill();
+                }
                 Directory.Delete(client, true);
+                Directory.Delete(host, true);
+                Directory.Delete(certs, true);
+                // the certificate and its key leave Mono's machine store again
+                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
+                store.Remove(cert);
+                store.Close();
+                string modulus = Convert.ToBase64String(cert.GetRSAPublicKey().ExportParameters(false).Modulus);
+                foreach (string key in Directory.GetFiles("/usr/share/.mono/keypairs"))
+                    if (File.ReadAllText(key).Contains(modulus))
+                        File.Delete(key);
             }
         }
     }

@@ -93,6 +93,14 @@ namespace ZENRETIX.Conciliator.Importer.Tests
                 "<TargetEntry sourceIP='127.0.0.1' sourcePort='43002' targetIP='10.0.0.6' targetPort='5900' description='vnc' targetSSL='false' sourceSSLPort='0' bufferSize='8192' targetCompress='false' active='true' hostID='" + HostID + "' />" +
                 "</TargetEntries></Client></Configuration></Installation>", "client.cer");
 
+            // the package's certificate is in Mono's machine store; the test takes it out again
+            X509Store store = new X509Store(StoreName.TrustedPeople, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            X509Certificate2Collection installed = store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false);
+            store.RemoveRange(installed);
+            store.Close();
+            Assert.Single(installed);
+
             Assert.False(step.HasError);
             foreach (string exe in new[] { "ZENRETIX.Conciliator.ClientService", "ZENRETIX.Conciliator.ClientProcess" })
             {
@@ -106,11 +114,6 @@ namespace ZENRETIX.Conciliator.Importer.Tests
                 Assert.Equal("5900", entries[1].Attributes["targetPort"].Value);
                 Assert.Equal(HostID, entries[1].Attributes["hostID"].Value);
             }
-
-            X509Store store = new X509Store(StoreName.TrustedPeople, StoreLocation.LocalMachine);
-            store.Open(OpenFlags.ReadOnly);
-            Assert.Single(store.Certificates.Find(X509FindType.FindByThumbprint, cert.Thumbprint, false));
-            store.Close();
         }
 
         [Fact]
