@@ -6,8 +6,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Collections.Generic;
 using System.Threading;
 using Xunit;
+using Xunit.Abstractions;
+using Xunit.Sdk;
 using ZENRETIX.Conciliator.ClientService;
 using ZENRETIX.Conciliator.Shared;
 
@@ -58,6 +61,19 @@ namespace ZENRETIX.Conciliator.Broker.Tests
         }
     }
 
+    /// <summary>
+    /// Runs the tests by name, so the relay runs last: after it, Mono's listener was seen to leave the next new
+    /// connection to /WCFForwarder waiting for its handshake now and then.
+    /// </summary>
+    public class ByNameOrderer : ITestCaseOrderer
+    {
+        public IEnumerable<TTestCase> OrderTestCases<TTestCase>(IEnumerable<TTestCase> testCases) where TTestCase : ITestCase
+        {
+            return testCases.OrderBy(testCase => testCase.TestMethod.Method.Name);
+        }
+    }
+
+    [TestCaseOrderer("ZENRETIX.Conciliator.Broker.Tests.ByNameOrderer", "ZENRETIX.Conciliator.Broker.Tests")]
     public class BrokerTests : IClassFixture<BrokerFixture>
     {
         private readonly BrokerFixture mFixture;
@@ -107,19 +123,25 @@ namespace ZENRETIX.Conciliator.Broker.Tests
         }
 
         [Fact]
-        public void HostLogsOnToTheBrokerAndAConnectionIsRelayedThroughClientBrokerAndHost()
+        public void WithTheHostLoggedOnToTheBrokerAConnectionIsRelayedThroughClientBrokerAndHost()
         {
             TcpListener server = new TcpListener(IPAddress.Loopback, 44513);
             server.Start();
             new Thread(() =>
             {
-                using (TcpClient connection = server.AcceptTcpClient())
+                try
                 {
-                    NetworkStream stream = connection.GetStream();
-                    byte[] buffer = new byte[256];
-                    int read;
-                    while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                        stream.Write(buffer, 0, read);
+                    using (TcpClient connection = server.AcceptTcpClient())
+                    {
+                        NetworkStream stream = connection.GetStream();
+                        byte[] buffer = new byte[256];
+                        int read;
+                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                            stream.Write(buffer, 0, read);
+                    }
+                }
+                catch (Exception)
+                {
                 }
             }) { IsBackground = true }.Start();
 
