@@ -292,7 +292,8 @@ namespace ZENRETIX.Conciliator.ClientService
 				((IDuplexContextChannel)mProxy).Faulted += new EventHandler(ChannelFaulted);
 				((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromSeconds(30);
 				bool isAlive = mProxy.IsAlive;
-				((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
+				// finite: under Mono a call left unanswered (host gone, channel aborted at stop) waits this long
+				((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromMinutes(1);
 				mPublicIP = mProxy.GetPublicIP();
 
 				StartSession(Client);
@@ -524,7 +525,7 @@ namespace ZENRETIX.Conciliator.ClientService
 			finally
 			{
 				mTimer.Start(); // first: the next line throws on a channel that failed to open
-				if (mProxy != null) ((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
+				if (mProxy != null) ((IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromMinutes(1);
 			}
 		}
 

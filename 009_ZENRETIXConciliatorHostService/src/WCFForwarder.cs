@@ -23,7 +23,7 @@ namespace ZENRETIX.Conciliator.HostService
     /// entry's sourceSSLPort; it ends the SSL with the certificate SSLCertThumb and connects to the target
     /// through an SSLTwoSockets. Client configs are asked of the client's session (see IWCFForwarderCallback).
     /// </summary>
-    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple, IncludeExceptionDetailInFaults = true)]
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single, ConcurrencyMode = ConcurrencyMode.Multiple)]
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class WCFForwarder : IWCFForwarder
     {

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -28,12 +29,13 @@ namespace ZENRETIX.Conciliator.Relay.Tests
         public readonly WCFHost Host = new WCFHost();
         public readonly EchoServer Target = new EchoServer(42112);
         public readonly ArrayList Services = new ArrayList();
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "relay-tests-" + Guid.NewGuid().ToString("N"));
+        private string mTrustFile;
 
         public RelayFixture()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "relay-tests");
-            Directory.CreateDirectory(dir);
-            string pfx = Path.Combine(dir, "relay.pfx");
+            Directory.CreateDirectory(Dir);
+            string pfx = Path.Combine(Dir, "relay.pfx");
             File.WriteAllBytes(pfx, Convert.FromBase64String(cPfx));
             Process.Start(new ProcessStartInfo("certmgr", "-add -c -m -p relay My " + pfx) { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit(30000);
 
@@ -52,6 +54,7 @@ namespace ZENRETIX.Conciliator.Relay.Tests
                 if (!File.Exists(file))
                 {
                     File.WriteAllText(file, pem.ToString());
+                    mTrustFile = file;
                     break;
                 }
                 if (File.ReadAllText(file) == pem.ToString())
@@ -72,8 +75,24 @@ namespace ZENRETIX.Conciliator.Relay.Tests
         {
             foreach (Process service in Services)
                 if (!service.HasExited)
+                {
                     service.Kill();
+                    service.WaitForExit(10000);
+                }
             Target.Stop();
+
+            // the certificate, its key and the trusted copy leave Mono's stores; the service copies leave the temp folder
+            X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(cPfx), "relay");
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(cert);
+            store.Close();
+            string modulus = Convert.ToBase64String(((System.Security.Cryptography.RSA)cert.PublicKey.Key).ExportParameters(false).Modulus);
+            foreach (string key in Directory.GetFiles("/usr/share/.mono/keypairs").Where(f => File.ReadAllText(f).Contains(modulus)))
+                File.Delete(key);
+            if (mTrustFile != null)
+                File.Delete(mTrustFile);
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
     }
 
@@ -266,7 +285,7 @@ namespace ZENRETIX.Conciliator.Relay.Tests
         {
             Process service = StartClientService("thread", "<TargetEntry description=\"echossl\" targetIP=\"127.0.0.1\" targetPort=\"42112\" " +
                 "targetSSL=\"true\" targetCompress=\"false\" sourceIP=\"127.0.0.1\" sourcePort=\"42123\" sourceSSLPort=\"42124\" hostID=\"host1\" " +
-                "bufferSize=\"65536\" active=\"true\" />", Path.Combine(Path.GetTempPath(), "relay-tests-" + Guid.NewGuid().ToString("N")));
+                "bufferSize=\"65536\" active=\"true\" />", Path.Combine(mFixture.Dir, "ssl"));
             mFixture.Services.Add(service);
             Assert.Equal("echo:over ssl", AnswerOnceUp(42124, "over ssl"));
         }
@@ -278,7 +297,7 @@ namespace ZENRETIX.Conciliator.Relay.Tests
         [Fact]
         public void ProcessModeWorkerReadsItsCommandLineAndRelays()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "relay-tests-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(mFixture.Dir, "process");
             Process service = StartClientService("process", "<TargetEntry description=\"echo\" targetIP=\"127.0.0.1\" targetPort=\"42112\" " +
                 "targetSSL=\"false\" targetCompress=\"false\" sourceIP=\"127.0.0.1\" sourcePort=\"42121\" sourceSSLPort=\"1\" hostID=\"host1\" " +
                 "bufferSize=\"65536\" active=\"true\" />", dir);
