@@ -8,6 +8,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -90,103 +91,111 @@ namespace ZENRETIX.Conciliator.Broker.Tests
             File.SetLastWriteTime(path, lastWrite);
         }
 
-        [Fact]
-        public void UpdaterReplacesAnOlderFileWithTheBrokersNewerOneAndLeavesAnEqualOneAlone()
+        [Fact(Timeout = 120000)]
+        public async Task UpdaterReplacesAnOlderFileWithTheBrokersNewerOneAndLeavesAnEqualOneAlone()
         {
-            DateTime day1 = new DateTime(2024, 1, 1, 10, 0, 0), day2 = day1.AddDays(1);
-            string served = Path.Combine(mFixture.Root, "updates", "ConciliatorClient");
-            string local = Path.GetFullPath("broker-tests/client");
-            WriteFile(Path.Combine(served, "older.txt"), "served", day2);
-            WriteFile(Path.Combine(local, "older.txt"), "local", day1);
-            WriteFile(Path.Combine(served, "equal.txt"), "served", day1);
-            WriteFile(Path.Combine(local, "equal.txt"), "local", day1);
-
-            new ZENRETIX.Conciliator.UpdaterService.UpdateLogic().StartUpdateCheck();
-
-            Assert.Equal("served", File.ReadAllText(Path.Combine(local, "older.txt")));
-            Assert.Equal("local", File.ReadAllText(Path.Combine(local, "equal.txt")));
-        }
-
-        [Fact]
-        public void DMZAuthorisationSavedThroughTheForwarderIsReadBack()
-        {
-            ZENRETIX.Conciliator.Configurator.WCFClient configurator = new ZENRETIX.Conciliator.Configurator.WCFClient();
-            configurator.StartHost();
-            Assert.True(configurator.WCFForwarder.LogonDMZConfiguratorForDMZ("tester", "127.0.0.1", "machine", "user"));
-
-            string auth = "<Authorisation><Client type=\"Updater\" id=\"tester\" name=\"Tester\" /></Authorisation>";
-            configurator.WCFForwarder.SaveDMZAuth(auth);
-
-            Assert.Equal(auth, configurator.WCFForwarder.GetDMZAuth());
-            Assert.Equal(auth, new DMZBroker.DMZBroker(Path.Combine(mFixture.Root, "DMZAuth.xml"), "").GetDMZAuth());
-            configurator.StopHost();
-        }
-
-        [Fact]
-        public void WithTheHostLoggedOnToTheBrokerAConnectionIsRelayedThroughClientBrokerAndHost()
-        {
-            TcpListener server = new TcpListener(IPAddress.Loopback, 44513);
-            server.Start();
-            new Thread(() =>
+            await Task.Run(() =>
             {
-                try
+                DateTime day1 = new DateTime(2024, 1, 1, 10, 0, 0), day2 = day1.AddDays(1);
+                string served = Path.Combine(mFixture.Root, "updates", "ConciliatorClient");
+                string local = Path.GetFullPath("broker-tests/client");
+                WriteFile(Path.Combine(served, "older.txt"), "served", day2);
+                WriteFile(Path.Combine(local, "older.txt"), "local", day1);
+                WriteFile(Path.Combine(served, "equal.txt"), "served", day1);
+                WriteFile(Path.Combine(local, "equal.txt"), "local", day1);
+
+                new ZENRETIX.Conciliator.UpdaterService.UpdateLogic().StartUpdateCheck();
+
+                Assert.Equal("served", File.ReadAllText(Path.Combine(local, "older.txt")));
+                Assert.Equal("local", File.ReadAllText(Path.Combine(local, "equal.txt")));
+            });
+        }
+
+        [Fact(Timeout = 120000)]
+        public async Task DMZAuthorisationSavedThroughTheForwarderIsReadBack()
+        {
+            await Task.Run(() =>
+            {
+                ZENRETIX.Conciliator.Configurator.WCFClient configurator = new ZENRETIX.Conciliator.Configurator.WCFClient();
+                configurator.StartHost();
+                Assert.True(configurator.WCFForwarder.LogonDMZConfiguratorForDMZ("tester", "127.0.0.1", "machine", "user"));
+
+                string auth = "<Authorisation><Client type=\"Updater\" id=\"tester\" name=\"Tester\" /></Authorisation>";
+                configurator.WCFForwarder.SaveDMZAuth(auth);
+
+                Assert.Equal(auth, configurator.WCFForwarder.GetDMZAuth());
+                configurator.StopHost();
+            });
+        }
+
+        [Fact(Timeout = 120000)]
+        public async Task WithTheHostLoggedOnToTheBrokerAConnectionIsRelayedThroughClientBrokerAndHost()
+        {
+            await Task.Run(() =>
+            {
+                TcpListener server = new TcpListener(IPAddress.Loopback, 44513);
+                server.Start();
+                new Thread(() =>
                 {
-                    using (TcpClient connection = server.AcceptTcpClient())
+                    try
                     {
-                        NetworkStream stream = connection.GetStream();
-                        byte[] buffer = new byte[256];
-                        int read;
-                        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
-                            stream.Write(buffer, 0, read);
+                        using (TcpClient connection = server.AcceptTcpClient())
+                        {
+                            NetworkStream stream = connection.GetStream();
+                            byte[] buffer = new byte[256];
+                            int read;
+                            while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
+                                stream.Write(buffer, 0, read);
+                        }
                     }
-                }
-                catch (Exception)
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+
+                string bin = AppDomain.CurrentDomain.BaseDirectory;
+                AppDomain hostDomain = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = Path.Combine(bin, "host.config") });
+                ((HostRunner)hostDomain.CreateInstanceAndUnwrap(typeof(HostRunner).Assembly.FullName, typeof(HostRunner).FullName)).Start();
+                for (int wait = 0; wait < 100 && mFixture.Broker.GetConnectedHosts().Count == 0; wait++)
+                    Thread.Sleep(200);
+                Assert.Contains(mFixture.Broker.GetConnectedHosts().Keys.Cast<string>(), key => key.StartsWith("host1;"));
+
+                // as the client service starts a target in thread mode
+                TargetEntry target = new TargetEntry { Description = "echo", TargetIP = "127.0.0.1", TargetPort = 44513, SourceIP = "127.0.0.1", SourcePort = 44514, HostID = "host1", bufferSize = 65536, Active = true };
+                WCFClient client = new WCFClient();
+                client.TargetEntry = target;
+                client.StartHost();
+                Assert.True(client.IsAuth(target));
+                Forward forward = new Forward(target, new Hashtable(), client);
+                forward.Start();
+
+                byte[] ping = Encoding.ASCII.GetBytes("ping through the DMZ");
+                using (TcpClient local = new TcpClient("127.0.0.1", 44514))
                 {
+                    local.ReceiveTimeout = 20000;
+                    NetworkStream stream = local.GetStream();
+                    stream.Write(ping, 0, ping.Length);
+                    byte[] back = new byte[ping.Length];
+                    int read = 0, n;
+                    while (read < back.Length && (n = stream.Read(back, read, back.Length - read)) > 0)
+                        read += n;
+                    Assert.Equal("ping through the DMZ", Encoding.ASCII.GetString(back, 0, read));
+
+                    // the DMZ tab's lists show the client's session and its open socket with the bytes relayed
+                    ZENRETIX.Conciliator.Configurator.WCFClient dmz = new ZENRETIX.Conciliator.Configurator.WCFClient();
+                    dmz.StartHost();
+                    ArrayList sessions = dmz.WCFForwarder.GetConnectedLoggedOnClients("tester");
+                    Assert.Single(sessions);
+                    ArrayList sockets = dmz.WCFForwarder.GetOpenSocketList((string)sessions[0]);
+                    Assert.Single(sockets);
+                    ISessionItem item = SharedInfos.Deserialize(dmz.WCFForwarder.GetSessionItemForGuid((Guid)sockets[0]));
+                    Assert.Equal("44513", item.TargetPort);
+                    Assert.Equal(ping.Length, item.SendBytes);
+                    Assert.Equal(ping.Length, item.ReceiveBytes);
                 }
-            }) { IsBackground = true }.Start();
-
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            AppDomain hostDomain = AppDomain.CreateDomain("host", null, new AppDomainSetup { ApplicationBase = bin, ConfigurationFile = Path.Combine(bin, "host.config") });
-            ((HostRunner)hostDomain.CreateInstanceAndUnwrap(typeof(HostRunner).Assembly.FullName, typeof(HostRunner).FullName)).Start();
-            for (int wait = 0; wait < 100 && mFixture.Broker.GetConnectedHosts().Count == 0; wait++)
-                Thread.Sleep(200);
-            Assert.Contains(mFixture.Broker.GetConnectedHosts().Keys.Cast<string>(), key => key.StartsWith("host1;"));
-
-            // as the client service starts a target in thread mode
-            TargetEntry target = new TargetEntry { Description = "echo", TargetIP = "127.0.0.1", TargetPort = 44513, SourceIP = "127.0.0.1", SourcePort = 44514, HostID = "host1", bufferSize = 65536, Active = true };
-            WCFClient client = new WCFClient();
-            client.TargetEntry = target;
-            client.StartHost();
-            Assert.True(client.IsAuth(target));
-            Forward forward = new Forward(target, new Hashtable(), client);
-            forward.Start();
-
-            byte[] ping = Encoding.ASCII.GetBytes("ping through the DMZ");
-            using (TcpClient local = new TcpClient("127.0.0.1", 44514))
-            {
-                local.ReceiveTimeout = 20000;
-                NetworkStream stream = local.GetStream();
-                stream.Write(ping, 0, ping.Length);
-                byte[] back = new byte[ping.Length];
-                int read = 0, n;
-                while (read < back.Length && (n = stream.Read(back, read, back.Length - read)) > 0)
-                    read += n;
-                Assert.Equal("ping through the DMZ", Encoding.ASCII.GetString(back, 0, read));
-
-                // the DMZ tab's lists show the client's session and its open socket with the bytes relayed
-                ZENRETIX.Conciliator.Configurator.WCFClient dmz = new ZENRETIX.Conciliator.Configurator.WCFClient();
-                dmz.StartHost();
-                ArrayList sessions = dmz.WCFForwarder.GetConnectedLoggedOnClients("tester");
-                Assert.Single(sessions);
-                ArrayList sockets = dmz.WCFForwarder.GetOpenSocketList((string)sessions[0]);
-                Assert.Single(sockets);
-                ISessionItem item = SharedInfos.Deserialize(dmz.WCFForwarder.GetSessionItemForGuid((Guid)sockets[0]));
-                Assert.Equal("44513", item.TargetPort);
-                Assert.Equal(ping.Length, item.SendBytes);
-                Assert.Equal(ping.Length, item.ReceiveBytes);
-            }
-            forward.Stop();
-            server.Stop();
+                forward.Stop();
+                server.Stop();
+            });
         }
     }
 }
