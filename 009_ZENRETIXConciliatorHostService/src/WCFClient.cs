@@ -458,7 +458,7 @@ namespace ZENRETIX.Conciliator.HostService
       try
       {
         mTimer.Stop();
-        if (mProxy != null) ((ICommunicationObject)mProxy).Close();
+        if (mProxy != null) ((ICommunicationObject)mProxy).Abort(); // Close waits a minute for the duplex session under Mono
       }
       catch (Exception e)
       {
