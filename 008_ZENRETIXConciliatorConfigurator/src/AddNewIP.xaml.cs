@@ -70,7 +70,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 if (error == false)
                 {
-                    this.Close();
+                    // closes the dialog and tells ShowDialog's caller that the entry was filled in
+                    this.DialogResult = true;
                 }
                 else
                 {

@@ -90,7 +90,7 @@ namespace ZENRETIX.Conciliator.Configurator
         }
 
         /// <summary>
-        /// Asks for the new entry in AddNewIP, which edits the object in place.
+        /// Asks for the new entry in AddNewIP, which edits the object in place; closed without Apply, nothing is added.
         /// </summary>
         private void btnAdd_Click(object sender, RoutedEventArgs e)
         {
@@ -103,8 +103,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 AddNewIP dialog = new AddNewIP(mUILogic, entry);
                 dialog.Owner = this;
-                dialog.ShowDialog();
-                AddEntry(entry);
+                if (dialog.ShowDialog() == true)
+                    AddEntry(entry);
             }
             catch (Exception ex)
             {

@@ -11,13 +11,22 @@ namespace ZENRETIX.Conciliator.Shared
     public static class SharedInfos
     {
         /// <summary>
-        /// net.tcp without transport security (the only mode Mono runs). Messages carry relay buffers of up to
+        /// Mono runs no WCF security, so there the bindings have none; elsewhere they carry message security with
+        /// certificate credentials: the certificates that the hosts and clients set (service and client
+        /// certificate, PeerTrust validation, the DMZ certificate as endpoint identity) then take effect.
+        /// </summary>
+        private static readonly bool IsSecured = Type.GetType("Mono.Runtime") == null;
+
+        /// <summary>
+        /// net.tcp, with message security where the platform runs it. Messages carry relay buffers of up to
         /// bufferSize (2,048,000) and whole update files, so sizes and quotas are at their maximum. Timeouts
         /// are finite (Mono fails on TimeSpan.MaxValue); a session lives a day without a call, closing waits 5 s.
         /// </summary>
         public static Binding CreateBiding()
         {
-            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            NetTcpBinding binding = new NetTcpBinding(IsSecured ? SecurityMode.Message : SecurityMode.None);
+            if (IsSecured)
+                binding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
             binding.MaxReceivedMessageSize = int.MaxValue;
             binding.MaxBufferSize = int.MaxValue;
             SetQuotas(binding.ReaderQuotas);
@@ -26,12 +35,14 @@ namespace ZENRETIX.Conciliator.Shared
         }
 
         /// <summary>
-        /// The HTTP form for networks that pass only a proxy: duplex over two HTTP connections, no
-        /// message security. Mono does not implement this binding; it serves Windows only.
+        /// The HTTP form for networks that pass only a proxy: duplex over two HTTP connections, with message
+        /// security as CreateBiding. Mono does not implement this binding; it serves Windows only.
         /// </summary>
         public static Binding CreateWSBiding()
         {
-            WSDualHttpBinding binding = new WSDualHttpBinding(WSDualHttpSecurityMode.None);
+            WSDualHttpBinding binding = new WSDualHttpBinding(IsSecured ? WSDualHttpSecurityMode.Message : WSDualHttpSecurityMode.None);
+            if (IsSecured)
+                binding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
             binding.MaxReceivedMessageSize = int.MaxValue;
             binding.UseDefaultWebProxy = true;
             SetQuotas(binding.ReaderQuotas);

@@ -74,9 +74,11 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 X509Certificate2Collection certs = store.Certificates;
                 
                 // Mono's chain check fails for the certificates its stores hold (self-signed:
-                // untrusted; CA-signed: revocation unknown), so there every match is taken.
-                bool validOnly = Type.GetType("Mono.Runtime") == null;
-                X509Certificate2Collection selectCollection = certs.Find(X509FindType.FindByThumbprint, thumbrint, validOnly);
+                // untrusted; CA-signed: revocation unknown), so there only the validity period is checked.
+                bool isMono = Type.GetType("Mono.Runtime") != null;
+                X509Certificate2Collection selectCollection = certs.Find(X509FindType.FindByThumbprint, thumbrint, !isMono);
+                if (isMono)
+                    selectCollection = selectCollection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
 
                 foreach (X509Certificate2 cert1 in selectCollection)
                 {

@@ -395,7 +395,8 @@ namespace ZENRETIX.Conciliator.DMZBroker
 
         public bool LogonDMZConfiguratorForClient(string clientID, string clientIP, string clientMachine, string clientUser, string targetClientID)
         {
-            Logon("Configurator", clientID, clientIP, clientMachine, clientUser, "", "", "");
+            // keyed by the client it names, so that it and the configurator's DMZ session do not replace each other
+            Logon("Configurator", clientID, clientIP, clientMachine, clientUser, targetClientID, "", "");
             return LoggedOnClient(targetClientID) != null;
         }
 

@@ -256,7 +256,8 @@ namespace IxvaLia.ObbenixApi
                     return null;
                 content = Server.contents[document.id];
             }
-            var dir = Path.Combine(GetTempDirectory(), document.id.ToString());
+            // A folder per download, so that two downloads of one document do not share a file.
+            var dir = Path.Combine(GetTempDirectory(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, document.fileName);
             File.WriteAllBytes(path, content);

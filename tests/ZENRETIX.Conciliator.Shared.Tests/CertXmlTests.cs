@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -12,13 +13,17 @@ namespace ZENRETIX.Conciliator.Shared.Tests
     {
         /// <summary>
         /// The client config that travels to the configurator: encrypted for the machine certificate
-        /// (LocalMachine\My, found by thumbprint) and decrypted with that certificate's key.
+        /// (LocalMachine\My, found by thumbprint) and decrypted with that certificate's key. An expired
+        /// certificate in the store is not found (Mono's store hands it out like any other).
         /// </summary>
         [Fact]
         public void ConfigEncryptedForTheStoreCertificateDecryptsBack()
         {
             var made = new TestCertificate("ConciliatorXmlTest");
             string thumb = made.Certificate.Thumbprint;
+            RSA expiredKey = RSA.Create();
+            var builder = new Mono.Security.X509.X509CertificateBuilder(3) { SerialNumber = new byte[] { 1 }, IssuerName = "CN=ConciliatorExpiredTest", SubjectName = "CN=ConciliatorExpiredTest", NotBefore = DateTime.Now.AddDays(-10), NotAfter = DateTime.Now.AddDays(-1), SubjectPublicKey = expiredKey };
+            var expired = new X509Certificate2(builder.Sign(expiredKey));
             try
             {
                 made.Run("certmgr", "-add -c -m My c.cer");
@@ -33,12 +38,21 @@ namespace ZENRETIX.Conciliator.Shared.Tests
 
                 SecurityHelper.CertDecryptXML(doc);
                 Assert.Equal(plain, doc.OuterXml);
+
+                using (var store = new X509Store(StoreName.My, StoreLocation.LocalMachine))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(expired);
+                    Assert.NotEmpty(store.Certificates.Find(X509FindType.FindByThumbprint, expired.Thumbprint, false));
+                }
+                Assert.Null(SecurityHelper.GetCert(expired.Thumbprint));
             }
             finally
             {
                 var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.ReadWrite);
                 store.Remove(made.Certificate);
+                store.Remove(expired);
                 store.Close();
                 // the key that certmgr stored for this certificate (Mono keeps machine keys as files holding the modulus)
                 string modulus = System.Convert.ToBase64String(((RSA)made.Certificate.PublicKey.Key).ExportParameters(false).Modulus);

@@ -28,6 +28,8 @@ namespace IxvaLia
             for (var attempt = 1; ; attempt++)
             {
                 var config = new HttpSelfHostConfiguration(address);
+                // Under Mono each pending receive holds a pool thread: the default lets calls and downloads stall.
+                config.MaxConcurrentRequests = 4;
                 Register(config);
                 var server = new HttpSelfHostServer(config);
                 try
