@@ -24,7 +24,7 @@ namespace IxteRio.Messaging.Obbenix
         /// Marked Required yet empty for debtors, so an empty string must pass while null is
         /// rejected.
         /// </summary>
-        [Required]
+        [Required(AllowEmptyStrings = true)]
         [Description("The IBAN of the creditor. (Empty for debtors.)")]
         public string CreditorIban { get; set; }
 
@@ -39,10 +39,9 @@ namespace IxteRio.Messaging.Obbenix
         public ObbenixPaymethodType ObbenixPaymethodType { get; set; }
         
         /// <summary>
-        /// Required forbids null even though the description says null is allowed; send an empty
-        /// string when there is no clearing number.
+        /// Not Required, since the description allows null or an empty string when there is no
+        /// clearing number.
         /// </summary>
-        [Required]
         [Description("A country specific bank identification number, in CH it is the Clearing Number, in Germany BLZ " +
                      "etc. Required for some payment methods in Obbenix (Creditors only). NULL or empty if it is " +
                      "not used.")]

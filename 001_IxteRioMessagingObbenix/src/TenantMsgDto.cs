@@ -16,7 +16,7 @@ namespace IxteRio.Messaging.Obbenix
         /// <summary>
         /// Required forbids null; when IsVatRequired is false, send an empty string.
         /// </summary>
-        [Required]
+        [Required(AllowEmptyStrings = true)]
         [Description("Must contain the VAT number if 'IsTabRequired' is set to true")]
         public string VatNumber { get; set; }
 
