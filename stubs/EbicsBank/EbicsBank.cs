@@ -1,7 +1,8 @@
 // Stand-in for a bank's EBICS server, answering the plain-XML orders of the EBICS client in stubs/ObbenixBCL (no
 // signatures, encryption or segments). Serves for download the files in <folder>/<message>/ (e.g. camt.053) whose
 // last-write date lies in the asked range, keeps uploads there, keeps the subscribers' INI and HIA keys, hands out
-// its own keys (HPB) and refuses what it can't serve with an EBICS return code.
+// its own keys (HPB) and refuses what it can't serve with an EBICS return code, as well as a BTD/BTU order whose
+// service name is not the one of its message.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -25,6 +26,11 @@ namespace EbicsBank
             { "Z53", "camt.053" }, { "Z54", "camt.054" }, { "Z01", "pain.002" }, { "XE2", "pain.001" }, { "XE3", "pain.008" }
         };
         private static readonly string[] Uploads = { "BTU", "FUL", "XE2", "XE3" };
+        // Service names of the BTD/BTU orders (EBICS 2.5 and later), as the Swiss banks use them.
+        private static readonly Dictionary<string, string> Services = new Dictionary<string, string>
+        {
+            { "camt.053", "EOP" }, { "camt.054", "REP" }, { "pain.002", "PSR" }, { "pain.001", "MCT" }, { "pain.008", "MDD" }
+        };
 
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _folder;
@@ -141,6 +147,8 @@ namespace EbicsBank
                     : Refuse("091002", "[EBICS_INVALID_USER_OR_USER_STATE] INI and HIA are missing");
             else if (message == null)
                 answer = Refuse("091005", "[EBICS_INVALID_ORDER_TYPE] Unsupported order type");
+            else if ((string)request.Attribute("ServiceName") is string service && Services.TryGetValue(message, out string expected) && service != expected)
+                answer = Refuse("091112", "[EBICS_INVALID_ORDER_PARAMS] Service " + service + " does not carry " + message);
             else if (Uploads.Contains(orderType))
                 answer = Upload(request, message, orderData);
             else

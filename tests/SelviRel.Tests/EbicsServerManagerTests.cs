@@ -114,6 +114,18 @@ namespace SelviRel.Tests
         }
 
         [Fact]
+        public async Task ADirectDebitIsUploadedWithTheDirectDebitService()
+        {
+            using (var bank = new Bank())
+            {
+                var response = await bank.Connect(bank.Settings()).SendFilesRequestAsync(Upload(Bank.Doc(Pain008, "D1")));
+
+                Assert.True(response.CommandOK);
+                Assert.Contains("D1", File.ReadAllText(Directory.GetFiles(Path.Combine(bank.Folder, "pain.008")).Single()));
+            }
+        }
+
+        [Fact]
         public async Task UploadStopsAtTheFirstFileTheBankRefuses()
         {
             using (var bank = new Bank())
