@@ -48,15 +48,14 @@ namespace SelviRel.Tests
         }
 
         [Fact]
-        public async Task AFailureIsLoggedWithItsExceptionAndGivesNoReports()
+        public async Task AFailureIsLoggedWithItsExceptionAndReachesTheCaller()
         {
             var log = new TestLog();
 
-            var reports = await new ReportRetreiver(log).GetReports(new CustomSerializer().Serialize(new SFTPServerSettings()),
-                new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), CancellationToken.None);
+            var error = await Assert.ThrowsAsync<NullReferenceException>(() => new ReportRetreiver(log).GetReports(new CustomSerializer().Serialize(new SFTPServerSettings()),
+                new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), CancellationToken.None));
 
-            Assert.Empty(reports);
-            Assert.IsType<NullReferenceException>(log.Exceptions.Single());
+            Assert.Same(error, log.Exceptions.Single());
         }
     }
 }

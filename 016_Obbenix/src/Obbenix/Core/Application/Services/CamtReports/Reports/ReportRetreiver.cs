@@ -22,9 +22,9 @@ namespace Obbenix.Core.Application.Services.CamtReports.Reports
         }
         
         /// <summary>
-        /// Errors during connect, download or parsing are logged and swallowed, so the caller gets
-        /// whatever was parsed before the failure, possibly an empty list. A failed disconnect in
-        /// finally still throws.
+        /// Errors during connect, download or parsing are logged and passed on, so the caller never
+        /// takes a failure for a partial or empty list. A failed disconnect in finally still
+        /// throws.
         /// </summary>
         public async System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<OBBENIX_ISO20022.DocumentManager>> GetReports( string settings, DateTime dateFrom, DateTime dateUntil, System.Threading.CancellationToken cancellationToken)
         {
@@ -82,7 +82,8 @@ namespace Obbenix.Core.Application.Services.CamtReports.Reports
             }
             catch (Exception ex)
             {
-                _logger.LogInformation(ex, "ReportRetreiver.GetReports");
+                _logger.LogError(ex, "ReportRetreiver.GetReports");
+                throw;
             }
             finally
             {
