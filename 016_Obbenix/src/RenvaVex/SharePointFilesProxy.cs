@@ -194,14 +194,15 @@ namespace RenvaVex
         /// <summary>
         /// Uploads into the library's root folder. Extra field values are written in a second round
         /// trip after the file exists. The file name is written back to the settings, and the new
-        /// item ID is appended to the field values, so the same settings object can later address
-        /// this item by ID.
+        /// item ID replaces any earlier one in the field values, so the same settings object can
+        /// later address this item by ID.
         /// </summary>
         public override bool UploadFile(string localFilePath, string targetFileName, bool withReplace, ISettings genrealSettings, IFileProxySettings fileProxySettings, INetClient netClient)
         {
             var settings = genrealSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
-            using (ClientContext clientContext = CreateContext(settings))
+            ClientContext clientContext = CreateContext(settings);
+            using (_cacheContext ? null : clientContext)
             {
                 List targetDocumentLibrary = clientContext.Web.Lists.GetByTitle(fileSettings.ListID);
                 FileCreationInformation newFile = new FileCreationInformation();
@@ -214,6 +215,7 @@ namespace RenvaVex
                 newFile.Url = string.Format("{0}/{1}/{2}", settings.Server, fileSettings.ListID, fileName);
                 Microsoft.SharePoint.Client.File uploadFile = targetDocumentLibrary.RootFolder.Files.Add(newFile);
                 clientContext.ExecuteQuery();
+                fileSettings.FieldValues.Remove(fileSettings.FieldValues.SingleOrDefault(f => f.FieldName == "ID"));
                 if (fileSettings.FieldValues.Count > 0)
                 {
                     FillFieldValues(uploadFile, fileSettings, clientContext);
@@ -235,7 +237,8 @@ namespace RenvaVex
         {
             var settings = genrealSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
-            using (ClientContext clientContext = CreateContext(settings))
+            ClientContext clientContext = CreateContext(settings);
+            using (_cacheContext ? null : clientContext)
             {
                 if (string.IsNullOrEmpty(targetFileName))
                 {   // to download all files over settings
@@ -250,6 +253,7 @@ namespace RenvaVex
 
                 // FileLeafRef is the item's file name, so the local copy keeps the library's name
                 // rather than targetFileName.
+                using (fileInformation.Stream)
                 using (var fileStream = System.IO.File.Create(Path.Combine(localFolderPath, item["FileLeafRef"].ToString())))
                 {
                     fileInformation.Stream.CopyTo(fileStream);
@@ -262,7 +266,8 @@ namespace RenvaVex
         {
             var settings = genrealSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
-            using (ClientContext clientContext = CreateContext(settings))
+            ClientContext clientContext = CreateContext(settings);
+            using (_cacheContext ? null : clientContext)
             {
                 List<ListItem> items = FindFile(targetFileName, fileSettings, clientContext);
                 if (items.Count == 0)
@@ -279,20 +284,23 @@ namespace RenvaVex
             var settings = genrealSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
             var newFileSettings = mewFileProxySettings as SharePointFilesProxySettings;
-            using (ClientContext clientContext = CreateContext(settings))
+            ClientContext clientContext = CreateContext(settings);
+            using (_cacheContext ? null : clientContext)
             {
 
                 List<ListItem> items = FindFile(targetFileName, fileSettings, clientContext);
                 if (items.Count == 0)
                     return false;
                 ListItem item = items[0];
-                // The rename is only sent to the server when field values are present, because
-                // ExecuteQuery runs only inside that branch.
+                // The rename is sent to the server on its own, before any field values.
                 if (targetFileName != newFileName)
-                    item["Name"] = newFileName;
-                // The guard checks the old settings' field values, but the values written come
-                // from the new settings.
-                if (fileSettings.FieldValues.Count > 0)
+                {
+                    item["FileLeafRef"] = newFileName;
+                    item.Update();
+                    clientContext.ExecuteQuery();
+                }
+                // The field values written, and the guard, come from the new settings.
+                if (newFileSettings != null && newFileSettings.FieldValues.Count > 0)
                 {
                     FillFieldValues(item.File, newFileSettings, clientContext);
                     item.File.ListItemAllFields.Update();
@@ -312,7 +320,8 @@ namespace RenvaVex
             List<IFileProxySettings> result = new List<IFileProxySettings>();
             var settings = genrealSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
-            using (ClientContext clientContext = CreateContext(settings))
+            ClientContext clientContext = CreateContext(settings);
+            using (_cacheContext ? null : clientContext)
             {
                 if (string.IsNullOrEmpty(targetFileName))
                 {   // to download all files over settings
