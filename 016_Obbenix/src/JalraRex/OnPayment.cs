@@ -501,9 +501,8 @@ namespace JalraRex
 						record.DtOfSgntr = (DateTime)dtPayMethod.Rows[0]["dateOfSigning"];
 
 						string invoiceCurrencyCode = drInvoice["currencyCode"].ToString().Trim().ToUpper();
-						// The value read from the payment order settings column is what
-						// CheckDDPayment receives as the creditor IBAN.
-						string invoiceCreditorIBAN = dtBankAccount.Rows[0][TzBankAccountFrnFilter.paymentOrderSettings].StringTrimValue;
+						// CheckDDPayment receives the bank account's IBAN as the creditor IBAN.
+						string invoiceCreditorIBAN = dtBankAccount.Rows[0][TzBankAccountFilter.IBAN].StringTrimValue;
 						DDPaymentOrderType ddOrderType = paymentType == TzPaymentType.EsrQrInMemory ?
 							DDPaymentOrderType.RFReferenceNumber : (isPF ? DDPaymentOrderType.PostFinance : DDPaymentOrderType.Pain008);
 

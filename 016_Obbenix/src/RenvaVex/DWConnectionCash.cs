@@ -85,9 +85,12 @@ namespace RenvaVex
                     {
                         connection?.Disconnect();
                     }
+                    catch
+                    {
+                    }
                     finally
                     {
-                        // Set in finally so a throwing Disconnect still yields null instead of the
+                        // A throwing Disconnect is ignored and still yields null instead of the
                         // broken connection.
                         connection = null;
                     }
