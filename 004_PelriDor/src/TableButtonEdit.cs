@@ -48,13 +48,14 @@ namespace PelriDor
 
       base.OnColumnHeaderMouseClick(e);
 
-      if (objId != null)
+      // A click that sorted nothing, e.g. on a column that cannot be sorted, leaves no sorted
+      // column and the selection where it was.
+      if (objId != null && SortedColumn != null)
       {
         foreach (DataGridViewRow row in Rows)
         {
-          // Assumes every row has a non-null first cell; a null value here would throw during the
-          // search.
-          if (row.Cells[0].Value.Equals(objId))
+          // Compared from the remembered value, so a row with an empty first cell does not match.
+          if (objId.Equals(row.Cells[0].Value))
           {
             // Selecting a cell in the sorted column moves the full-row selection back to the
             // previously selected entry.
@@ -90,6 +91,7 @@ namespace PelriDor
         // line at y = Top + 16.
         e.Graphics.DrawLine(p, e.CellBounds.Left, e.CellBounds.Bottom - 1, e.CellBounds.Right, e.CellBounds.Bottom - 1);
         e.Graphics.DrawLine(p, e.CellBounds.Right - 1, e.CellBounds.Top, e.CellBounds.Right - 1, e.CellBounds.Bottom);
+        p.Dispose();
 
         // Marks the cell as painted so the default painting does not draw over the dotted lines.
         e.Handled = true;

@@ -25,9 +25,9 @@ namespace PelriDor
         {
             get
             {
-                // The right padding reserves room for the arrow only when the menu holds more than
-                // one item.
-                if (ContextMenuStrip != null && Items.Count > 1)
+                // The right padding reserves room for the arrow whenever the menu holds an item,
+                // as the arrow is drawn then.
+                if (ContextMenuStrip != null && Items.Count > 0)
                     padding.Right = 5;
                 else
                     padding.Right = 0;

@@ -557,7 +557,9 @@ namespace PelriDor
             SearchData searchData = new SearchData(text);
             TaskScheduler scheduler = TaskScheduler.FromCurrentSynchronizationContext();
             // The lookup runs on a pool thread and reads grid columns and rows from there;
-            // cancellation is only polled between columns, not within a row search.
+            // cancellation is only polled between columns, not within a row search. The task
+            // takes no token, so a newer keystroke that cancels it before it starts does not make
+            // the await throw.
             await Task.Factory.StartNew(() => 
             {
                 try
@@ -591,7 +593,7 @@ namespace PelriDor
                 {
                     TzTypesSettings.LogException("TableButtonEditForm", ex);
                 }
-            }, _cancelToken, TaskCreationOptions.None, TaskScheduler.Default);
+            }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
             // A newer keystroke cancels this token, so a stale result is dropped rather than
             // moving the selection.
             if (_cancelToken.IsCancellationRequested
@@ -601,14 +603,17 @@ namespace PelriDor
             string foundedText = grid.Rows[searchData.index].Cells[searchData.columnName].Value.ToString();
             // Runs on the UI scheduler captured at the start. Only the autocompleted tail is
             // selected: typing "ab" that finds "abcde" selects from 2 for 3 characters, so the
-            // next key replaces it.
+            // next key replaces it. A keystroke handled before it runs cancels the token, and the
+            // text is then left as typed.
             await Task.Factory.StartNew(() => 
             {
+                if (_cancelToken.IsCancellationRequested)
+                    return;
                 m_LockEdit.Lock();
                 m_Edit.Text = foundedText;
                 m_Edit.Select(searchData.text.Length, foundedText.Length - searchData.text.Length);
                 m_LockEdit.Unlock();
-            }, _cancelToken, TaskCreationOptions.None, scheduler);
+            }, CancellationToken.None, TaskCreationOptions.None, scheduler);
         }
         #endregion
 

@@ -124,8 +124,8 @@ namespace PelriDor
         {
             get
             {
-                // With no default column set, this returns null, and SetText will then fail on a
-                // selected row because it reads DefaultColumn.Name.
+                // With no default column set, this returns null, and SetText then leaves the text
+                // of a selected row as it is.
                 if (DefaultColumnIndex == -1) return null;
                 int ind = Columns.RealIndex(DefaultColumnIndex);
                 return Columns[ind];
@@ -552,8 +552,9 @@ namespace PelriDor
             InitializeComponent();
 
             // This runs after InitializeComponent has set the size to 150 wide, so the button
-            // starts at half the width, 75.
+            // starts at half the width, 75, and keeps that share when the control is resized.
             this.m_ButtonWidth = this.Width / 2;
+            CalcButtonWidthPercent();
             this.FlatStyle = FlatStyle.System;
 
             this.ResizeControls();
@@ -752,8 +753,9 @@ namespace PelriDor
                 EditText = "";
                 return;
             }
-            // This needs DefaultColumn to be set whenever a row is selected.
-            EditText = SelectedItem[DefaultColumn.Name].StringTrimValue;
+            // With no default column the text stays as typed or completed.
+            if (DefaultColumn != null)
+                EditText = SelectedItem[DefaultColumn.Name].StringTrimValue;
         }
 
         private void ResizeControls()
@@ -970,9 +972,9 @@ namespace PelriDor
         private void m_grid_RowsCountChanged(object sender, EventArgs e)
         {
             if (Columns.Count == 0) return;
-            // This rebuilds only when the first column has already been indexed, as a quick check
+            // This rebuilds only when a search column has already been indexed, as a quick check
             // that indexing has started.
-            if (Columns[0].Tag == null) return;
+            if (!searchNameColumns.Any(name => Columns[name].Tag != null)) return;
             CreateSearchIndexes();
         }
 

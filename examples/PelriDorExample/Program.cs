@@ -148,8 +148,8 @@ namespace PelriDorExample
             if (edit != null)
             {
                 edit.Width = 260;
-                if (edit.ButtonText != "")
-                    edit.ButtonWidth = 30;
+                // An edit with no button text, the filter, shows no button.
+                edit.ButtonWidth = edit.ButtonText != "" ? 30 : 0;
             }
             Controls.Add(control);
             top += 30;

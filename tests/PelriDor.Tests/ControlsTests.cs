@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using IxtaVik;
@@ -153,6 +154,31 @@ namespace PelriDor.Tests
                 Assert.Equal("Zürich", edit.EditText);
             }
         }
+
+        [Fact]
+        public void TheButtonKeepsItsShareOfTheWidth()
+        {
+            using (TzButtonEdit edit = new TzButtonEdit())
+            {
+                Control button = edit.Controls["Button"];
+                Assert.Equal(75, button.Width);
+                edit.Width = 300;
+                Assert.Equal(150, button.Width);
+            }
+        }
+
+        [Fact]
+        public void WithNoDefaultColumnAFoundRowIsSelected()
+        {
+            using (Edit edit = Make(new Edit()))
+            {
+                edit.DefaultColumnIndex = -1;
+                edit.Index();
+                edit.Box.Text = "Lu";
+                Assert.Equal(3, ((TzDataRow)edit.Value).ID);
+                Assert.Equal("Lugano", edit.EditText);
+            }
+        }
     }
 
     /// <summary>
@@ -195,6 +221,38 @@ namespace PelriDor.Tests
 
     public class TableButtonEditTests
     {
+        internal class Combo : TableButtonEditTextBox
+        {
+            public Combo(TableButtonEdit parent) : base(parent)
+            {
+            }
+
+            public void Draw(int index)
+            {
+                using (Bitmap bitmap = new Bitmap(100, 20))
+                using (Graphics g = Graphics.FromImage(bitmap))
+                    OnDrawItem(new DrawItemEventArgs(g, Font, new Rectangle(0, 0, 100, 20), index, DrawItemState.None));
+            }
+        }
+
+        internal class Grid : TableButtonEditGridView
+        {
+            public Grid()
+            {
+                Columns.Add("ID", "ID");
+                Columns.Add("Name", "Name");
+                Rows.Add(null, "Aubert");
+                Rows.Add(2, "Meier");
+                Rows.Add(3, "Dufour");
+                Rows[2].Selected = true;
+            }
+
+            public void ClickHeader(int column)
+            {
+                OnColumnHeaderMouseClick(new DataGridViewCellMouseEventArgs(column, -1, 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)));
+            }
+        }
+
         private static TableButtonEdit Make()
         {
             DataTable table = new DataTable();
@@ -256,6 +314,36 @@ namespace PelriDor.Tests
                 });
                 edit.ShowEditForm(null);
                 Assert.Equal("Dufour", edit.SelectedRow["Name"]);
+            }
+        }
+
+        [Fact]
+        public void TheComboDrawsNoItemWhenNoneIsSelected()
+        {
+            using (TableButtonEdit edit = Make())
+            using (Combo combo = new Combo(edit))
+                combo.Draw(-1);
+        }
+
+        [Fact]
+        public void AHeaderClickKeepsTheSelectedRowPastAnEmptyFirstCell()
+        {
+            using (Grid grid = new Grid())
+            {
+                grid.ClickHeader(1);
+                Assert.Equal(SortOrder.Ascending, grid.SortOrder);
+                Assert.Equal("Dufour", grid.SelectedRows[0].Cells[1].Value);
+            }
+        }
+
+        [Fact]
+        public void AClickOnAHeaderThatDoesNotSortKeepsTheSelection()
+        {
+            using (Grid grid = new Grid())
+            {
+                grid.Columns[0].SortMode = DataGridViewColumnSortMode.NotSortable;
+                grid.ClickHeader(0);
+                Assert.Equal("Dufour", grid.SelectedRows[0].Cells[1].Value);
             }
         }
     }
