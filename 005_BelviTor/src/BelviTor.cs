@@ -86,9 +86,9 @@ namespace BelviTor
                 finally
                 {
                     Utils.ClearMemory();
-                    // Resetting tells clients the endpoint is gone; this throws if the handle was
-                    // never created.
-                    _eventHandle.Reset();
+                    // Resetting tells clients the endpoint is gone; there is nothing to reset if the
+                    // handle was never created.
+                    _eventHandle?.Reset();
                 }
             });
             return tcs.Task;

@@ -89,7 +89,7 @@ namespace BelviTor
                 }
                 catch (Ex ex)
                 {
-                    Console.WriteLine("Stack trace exception", ex.Message);
+                    Console.WriteLine("Stack trace exception: {0}", ex.Message);
                     currentMethodName = "[NULL]";
                 }
 
@@ -105,7 +105,7 @@ namespace BelviTor
             }
             catch (Ex ex)
             {
-                Console.WriteLine("LogException exception", ex.Message);
+                Console.WriteLine("LogException exception: {0}", ex.Message);
             }
         }
 

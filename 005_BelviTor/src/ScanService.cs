@@ -75,17 +75,21 @@ namespace BelviTor
                 }
 
                 // The cancelled source is disposed and, unless disposing, a fresh one replaces it,
-                // so later scans of the same key are not born cancelled.
-                if (_cancellationTokens.TryGetValue(filePath, out var cancellationTokenSource))
+                // so later scans of the same key are not born cancelled. The lock keeps a new batch
+                // from reading the disposed source before its replacement is stored.
+                lock (_cancellationTokens)
                 {
-                    cancellationTokenSource.Cancel();
-                    cancellationTokenSource.Dispose();
-                }
-                if (!_disposing)
-                {
-                    // A non-empty path gets a fresh unlinked source here; ScanFile's TryAdd then
-                    // fails for that path and the scan uses only the batch token.
-                    _cancellationTokens[filePath] = new CancellationTokenSource();
+                    if (_cancellationTokens.TryGetValue(filePath, out var cancellationTokenSource))
+                    {
+                        cancellationTokenSource.Cancel();
+                        cancellationTokenSource.Dispose();
+                    }
+                    if (!_disposing)
+                    {
+                        // A non-empty path gets a fresh unlinked source here; ScanFile's TryAdd then
+                        // fails for that path and the scan uses only the batch token.
+                        _cancellationTokens[filePath] = new CancellationTokenSource();
+                    }
                 }
             }
             catch (Exception ex)
@@ -101,8 +105,17 @@ namespace BelviTor
             ThreadPool.QueueUserWorkItem(_ =>
             {
                 // Read once per batch: a batch started after Cancel() uses the replacement source,
-                // not the cancelled one.
-                var cancellationToken = _cancellationTokens[string.Empty].Token;
+                // not the cancelled one. A batch that starts after the session ended finds the
+                // source disposed and is dropped.
+                CancellationToken cancellationToken;
+                lock (_cancellationTokens)
+                {
+                    if (_disposing)
+                    {
+                        return;
+                    }
+                    cancellationToken = _cancellationTokens[string.Empty].Token;
+                }
                 try
                 {
                     Logger.LogInfo("Scan '{0}' files", filePaths?.Length ?? 0);

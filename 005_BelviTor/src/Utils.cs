@@ -38,14 +38,13 @@ namespace BelviTor
 
         public static void Begin()
         {
-            Counter++;
+            Interlocked.Increment(ref _counter);
         }
         public static void End()
         {
-            Counter--;
-            // Counter is reread after the decrement, so two instances ending together may both see
-            // zero or neither.
-            if (Counter == 0)
+            // The decrement and its result are one atomic step, so of the instances ending together
+            // exactly the last one sees zero.
+            if (Interlocked.Decrement(ref _counter) == 0)
             {
                 if (AutoExit)
                 {

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.ServiceModel;
 using System.Threading;
 using TordaVo.Core.DTO;
@@ -154,6 +155,26 @@ namespace BelviTor.Tests
             Assert.Equal("QrBill", NextScan(callback)[2]);
             Assert.True(callback.Finished.Wait(TimeSpan.FromSeconds(10)), "no OnScanFiles after the next batch");
             ((IClientChannel)service).Abort();
+        }
+
+        [Fact]
+        public void SessionsBeginningAndEndingTogether_AreCountedToZero()
+        {
+            Utils.AutoExit = false;
+            var sessions = Enumerable.Range(0, 4).Select(_ => new Thread(() =>
+            {
+                for (int i = 0; i < 200000; i++)
+                {
+                    Utils.Begin();
+                }
+                for (int i = 0; i < 200000; i++)
+                {
+                    Utils.End();
+                }
+            })).ToArray();
+            Array.ForEach(sessions, t => t.Start());
+            Array.ForEach(sessions, t => t.Join());
+            Assert.Equal(0, typeof(Utils).GetField("_counter", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
         }
     }
 }
