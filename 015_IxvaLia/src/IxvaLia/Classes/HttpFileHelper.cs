@@ -14,8 +14,8 @@ namespace IxvaLia.Classes
     public static class HttpFileHelper
     {
         /// <summary>
-        /// Only the first multipart section is stored and handed to uploadHandler; any further
-        /// sections are ignored.
+        /// Only the first multipart section with a file name is stored and handed to uploadHandler;
+        /// form fields and any further sections are ignored.
         /// </summary>
         public static async Task<Document> UploadFile(this HttpContent httpContent, ObbenixServerManager manager, Func<string, Document> uploadHandler)
         {
@@ -36,6 +36,10 @@ namespace IxvaLia.Classes
 
                 foreach (var file in provider.Contents)
                 {
+                    if (file.Headers.ContentDisposition?.FileName == null)
+                    {
+                        continue;
+                    }
                     // Path.GetFileName keeps only the last path segment of the client's name, so
                     // it cannot point outside dirName; the quotes are stripped first.
                     var filename = Path.GetFileName(file.Headers.ContentDisposition.FileName.Trim(new char[] { '"' }));
