@@ -108,7 +108,7 @@ namespace SelviRel
         /// <summary>
         /// Full set of params to work with banks implemented download order params in IBankOrderType(needs for V25)
         /// </summary>
-        public ServiceParams Pain008ServiceParams { get; set; } = new ServiceParams("MDD", "CH", string.Empty, "pain.008", "02", string.Empty);
+        public ServiceParams Pain008ServiceParams { get; set; } = new ServiceParams("SDD", "CH", string.Empty, "pain.008", "02", string.Empty);
         /// <summary>
         /// When true, the version always becomes "08", whatever is configured.
         /// </summary>

@@ -29,7 +29,7 @@ namespace EbicsBank
         // Service names of the BTD/BTU orders (EBICS 2.5 and later), as the Swiss banks use them.
         private static readonly Dictionary<string, string> Services = new Dictionary<string, string>
         {
-            { "camt.053", "EOP" }, { "camt.054", "REP" }, { "pain.002", "PSR" }, { "pain.001", "MCT" }, { "pain.008", "MDD" }
+            { "camt.053", "EOP" }, { "camt.054", "REP" }, { "pain.002", "PSR" }, { "pain.001", "MCT" }, { "pain.008", "SDD" }
         };
 
         private readonly HttpListener _listener = new HttpListener();
