@@ -40,13 +40,12 @@ namespace ZENRETIX.Conciliator.UpdaterService
             }
             catch (TimeoutException te)
             {
-                // The formatted text is kept in a local and goes nowhere else, so a timeout here
-                // leaves no trace outside this method.
                 string TimeOutm = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
                                                         System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name,
                                                         System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                                                         System.Reflection.MethodBase.GetCurrentMethod().Name,
                                                         te.Message);
+                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, TimeOutm);
             }
             catch (Exception ex)
             {
@@ -55,6 +54,7 @@ namespace ZENRETIX.Conciliator.UpdaterService
                                                         System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                                                         System.Reflection.MethodBase.GetCurrentMethod().Name,
                                                         ex.Message);    
+                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, m);
             }
             
         }

@@ -571,7 +571,7 @@ namespace ZENRETIX.Conciliator.UpdaterService
         private void WriteFile(UpdateType updateType, byte[] oByte, string sAssemblyName)
         {
             BinaryWriter oWriter;
-            Stream oFs;
+            Stream oFs = null;
             try
             {
                 //Get the File Name
@@ -598,6 +598,10 @@ namespace ZENRETIX.Conciliator.UpdaterService
             }
             catch (Exception oEx)
             {
+                //Close the File if it was opened
+                if (oFs != null)
+                    oFs.Close();
+
                 string strMsg = String.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
                                                       Assembly.GetExecutingAssembly().ManifestModule.Name,
                                                       MethodBase.GetCurrentMethod().DeclaringType.Name,

@@ -84,14 +84,16 @@ namespace ZENRETIX.Conciliator.UpdaterService
                 // Stop the timer and start an update check
                 timer.Stop();
                 this.UpdateLogic.StartUpdateCheck();
-
-                // Restart the timer
-                timer.Start();
             }
             catch (Exception ex)
             {
                 string msg = String.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, msg);
+            }
+            finally
+            {
+                // Restart the timer
+                timer.Start();
             }
         }
 

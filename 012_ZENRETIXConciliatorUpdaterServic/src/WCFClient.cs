@@ -140,12 +140,12 @@ namespace ZENRETIX.Conciliator.UpdaterService
         {
             try
             {
-                if (sender is IDuplexContextChannel)
+                if (sender is IContextChannel)
                 {
                     if (mConnected)
                     {
                         // Read before InitProxy replaces mProxy. The value itself is never used.
-                        string sessid = ((IDuplexContextChannel)sender).SessionId;
+                        string sessid = ((IContextChannel)sender).SessionId;
                         InitProxy();
                         string h = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
                                                                     Assembly.GetExecutingAssembly().ManifestModule.Name,
@@ -214,6 +214,7 @@ namespace ZENRETIX.Conciliator.UpdaterService
                 channelFactory.Credentials.ServiceCertificate.Authentication.CertificateValidationMode = X509CertificateValidationMode.PeerTrust;
                 
                 mProxy = channelFactory.CreateChannel();
+                ((IContextChannel)mProxy).Faulted += new EventHandler(ChannelFaulted);
 
                 // The value is discarded. Reading IsAlive forces a first call across the channel,
                 // so a dead endpoint throws here before the session starts.

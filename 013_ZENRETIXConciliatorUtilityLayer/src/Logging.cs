@@ -19,7 +19,7 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 if (EventLog.Exists(logName))
                 {
                     var log = new EventLog(logName);
-                    if (log.OverflowAction != OverflowAction.OverwriteOlder)
+                    if (log.OverflowAction != OverflowAction.OverwriteAsNeeded)
                     {
                         log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
                     }
@@ -48,7 +48,7 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 if (EventLog.Exists(logName))
                 {
                     var log = new EventLog(logName);
-                    if (log.OverflowAction != OverflowAction.OverwriteOlder)
+                    if (log.OverflowAction != OverflowAction.OverwriteAsNeeded)
                     {
                         log.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
                     }

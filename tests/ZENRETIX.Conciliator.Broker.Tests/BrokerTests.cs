@@ -112,6 +112,28 @@ namespace ZENRETIX.Conciliator.Broker.Tests
         }
 
         [Fact(Timeout = 120000)]
+        public async Task UpdaterLogsASessionStartThatFails()
+        {
+            await Task.Run(() =>
+            {
+                IWCFUpdater proxy = new System.ServiceModel.ChannelFactory<IWCFUpdater>(SharedInfos.CreateBiding(), "net.tcp://127.0.0.1:44512/WCFHostUpdater").CreateChannel();
+                ((System.ServiceModel.ICommunicationObject)proxy).Close();
+                StringWriter log = new StringWriter();
+                TextWriter console = Console.Out;
+                Console.SetOut(log);
+                try
+                {
+                    new ZENRETIX.Conciliator.UpdaterService.BroadcastObject(proxy, "lab;tester").StartSession();
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+                Assert.Contains("Method: StartSession", log.ToString());
+            });
+        }
+
+        [Fact(Timeout = 120000)]
         public async Task DMZAuthorisationSavedThroughTheForwarderIsReadBack()
         {
             await Task.Run(() =>
