@@ -170,6 +170,7 @@ namespace ZENRETIX.Conciliator.ClientService
 			return str;
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		private void InitProxy()
 		{
 			try
@@ -425,14 +426,15 @@ namespace ZENRETIX.Conciliator.ClientService
 			return return_string;
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		private void ChannelFaulted(object sender, EventArgs args)
 		{
 			try
 			{
 				if (sender is IDuplexContextChannel)
 				{
-					// only re-connect if last connection is ok
-					if(mLogMode == 2 || mConnected)
+					// only re-connect if last connection is ok and no other thread has renewed it meanwhile
+					if((mLogMode == 2 || mConnected) && (mProxy == null || ((ICommunicationObject)mProxy).State != CommunicationState.Opened))
 					{
 						// Reconnect against Proxy
 						if(mLogMode != 0)
@@ -457,6 +459,7 @@ namespace ZENRETIX.Conciliator.ClientService
 			}
 		}
 
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 		void KeepAliveCheck(object sender, ElapsedEventArgs args)
 		{
 			try

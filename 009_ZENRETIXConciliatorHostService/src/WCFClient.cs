@@ -113,6 +113,7 @@ namespace ZENRETIX.Conciliator.HostService
     /// Load Channel Factory for WCFForwardBroker und try to open channel
     /// </summary>
     /// <exception cref="Exception">Something bad happened</exception>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     private void InitProxy()
     {
       EndpointAddress endpointAddress;
@@ -311,6 +312,7 @@ namespace ZENRETIX.Conciliator.HostService
 
     
 
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     private void ChannelFaulted(object sender, EventArgs args)
     {
       string lSessID;
@@ -319,9 +321,9 @@ namespace ZENRETIX.Conciliator.HostService
       {
         if (sender is IContextChannel)
         {
-          // Reconnects only a session that had logged on; faults during setup or after a refused
-          // logon are ignored here.
-          if (mConnected) 
+          // Reconnects only a session that had logged on and that no other thread has renewed
+          // meanwhile; faults during setup or after a refused logon are ignored here.
+          if (mConnected && ((ICommunicationObject)mProxy).State != CommunicationState.Opened) 
           {
             lSessID = ((IContextChannel)sender).SessionId;
 
@@ -347,6 +349,7 @@ namespace ZENRETIX.Conciliator.HostService
     /// The timer is stopped while the check runs and restarted in finally, so ticks never overlap
     /// even when reconnecting takes longer than the interval.
     /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
     private void KeepAliveCheck(object sender, System.Timers.ElapsedEventArgs args)
     {
       bool lIsAlive;
