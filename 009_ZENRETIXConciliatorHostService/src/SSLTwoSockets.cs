@@ -121,8 +121,8 @@ namespace ZENRETIX.Conciliator.HostService
             try
             {
                 Console.WriteLine("Socket BeginConnect, --");
-                // The connect result is never ended in cbConnect; it only starts the two receive
-                // loops.
+                // cbConnect ends the connect; a target that can't be reached ends the SSL
+                // connection, else the two receive loops start.
                 mSto.BeginConnect(mTarget, new AsyncCallback(cbConnect), this);
             }
             catch (Exception ex)
@@ -138,14 +138,15 @@ namespace ZENRETIX.Conciliator.HostService
         }
 
         /// <summary>
-        /// Connection must be set before connecting completes, or BeginReceive on it throws and is
-        /// only logged.
+        /// Connection must be set before connecting completes, or BeginReceive on it throws; the
+        /// error is logged and the pair closed.
         /// </summary>
         private void cbConnect(IAsyncResult ar)
         {
             try
             {
                 Console.WriteLine("Socket cbConnect, Connection BeginReceive, Socket BeginReceive");
+                mSto.EndConnect(ar);
                 mConnection.BeginReceive();
 
                 // The fresh buffer is copied into mBout in full, so bufferSize must not exceed the
@@ -162,6 +163,9 @@ namespace ZENRETIX.Conciliator.HostService
                     ex.Message);
 
                 Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, message);
+                Close();
+                if (mConnection != null)
+                    mConnection.Close();
             }
         }
 
