@@ -86,7 +86,7 @@ namespace ZENRETIX.Conciliator.ClientService
         /// <summary>
         /// Entry point. Host name, local address and user name are gathered here but not used any
         /// further in this method. Any failure, including in StartSSLCon, is logged and never
-        /// rethrown.
+        /// rethrown; the accepted socket is then closed.
         /// </summary>
         public void Start()
         {
@@ -113,6 +113,7 @@ namespace ZENRETIX.Conciliator.ClientService
                         MethodInfo.GetCurrentMethod().Name, ex.Message);
 
                 Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, errorMessage);
+                this.mSfrom.Close();
             }
         }
 
@@ -470,9 +471,9 @@ namespace ZENRETIX.Conciliator.ClientService
 
             try
             {
-                // Subscribes to the domain-wide unhandled exception event. Each call adds another
-                // handler, so every instance that starts adds one more log line per unhandled
-                // exception.
+                // Subscribes to the domain-wide unhandled exception event. The handler is static and
+                // taken off before it is added, so the domain holds it once and no instance.
+                AppDomain.CurrentDomain.UnhandledException -= new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
                 AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(CurrentDomain_UnhandledException);
                 
                 if (mTargetEntry.TargetSSL)
@@ -528,6 +529,7 @@ namespace ZENRETIX.Conciliator.ClientService
                         MethodInfo.GetCurrentMethod().Name, ex.Message);
 
                 Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, errorMessage);
+                this.mSfrom.Close();
             }
         }
 
@@ -856,7 +858,7 @@ namespace ZENRETIX.Conciliator.ClientService
         /// Logs the message of an unhandled exception from anywhere in the domain. The cast throws
         /// if the thrown object is not an Exception.
         /// </summary>
-        private void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
+        private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             string errorMessage;
 

@@ -190,6 +190,8 @@ namespace ZENRETIX.Conciliator.ClientService
 									SSLTwoSockets sslTwoSockets = new SSLTwoSockets(s, mTargetEntry);
 									sslTwoSockets.Start();
 								}
+								else
+									s.Close();
 								GC.Collect();
 							}
 							catch(ThreadAbortException)

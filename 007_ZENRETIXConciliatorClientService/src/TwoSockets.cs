@@ -75,8 +75,8 @@ namespace ZENRETIX.Conciliator.ClientService
                 {
                     windowsUser = WindowsIdentity.GetCurrent().Name.ToString();
                 }
-                // Throws if ClientID is missing from appSettings; the catch logs it and the local
-                // socket stays open.
+                // Throws if ClientID is missing from appSettings; the catch logs it and closes the
+                // local socket.
                 var clientId = ConfigurationManager.AppSettings["ClientID"].ToString();
 
                 // Autorisation can be realized here
@@ -129,6 +129,7 @@ namespace ZENRETIX.Conciliator.ClientService
             {
                 var message = String.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", (Assembly.GetExecutingAssembly()).ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, ex.Message);
                 ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError((Assembly.GetExecutingAssembly()).ManifestModule.Name, message);
+                CloseBoth(mGuid);
             }
         }
 

@@ -254,7 +254,7 @@ namespace ZENRETIX.Conciliator.ClientService
                                 
                                 // Access is checked before the licence. A rejected address
                                 // therefore never takes up a licence slot. A connection refused by
-                                // either check is never closed in this method.
+                                // either check is closed here.
                                 if (CheckAccessibility(ds))
                                 {
                                     if (CheckLicenceAmount(ds))
@@ -276,7 +276,11 @@ namespace ZENRETIX.Conciliator.ClientService
                                         ts.WCFClient.TwoSockets = ts;
                                         ts.Start();
                                     }
+                                    else
+                                        ds.Close();
                                 }
+                                else
+                                    ds.Close();
                                 // Forces a full collection after every accepted or rejected
                                 // connection.
                                 GC.Collect();
