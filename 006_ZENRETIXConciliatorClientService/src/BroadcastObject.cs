@@ -37,8 +37,8 @@ namespace ZENRETIX.Conciliator.ClientService
 
         #region Functions
         /// <summary>
-        /// A timeout or any other exception from the proxy is caught here and does not reach the
-        /// caller.
+        /// A timeout or any other exception from the proxy is caught and logged here and does not
+        /// reach the caller.
         /// </summary>
         public void StartSession()
         {
@@ -54,6 +54,7 @@ namespace ZENRETIX.Conciliator.ClientService
                     Assembly.GetExecutingAssembly().ManifestModule.Name,
                     MethodBase.GetCurrentMethod().DeclaringType.Name,
                     MethodBase.GetCurrentMethod().Name, err.Message);
+                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, msg);
             }
             catch (Exception ex)
             {
@@ -61,6 +62,7 @@ namespace ZENRETIX.Conciliator.ClientService
                     Assembly.GetExecutingAssembly().ManifestModule.Name,
                     MethodBase.GetCurrentMethod().DeclaringType.Name,
                     MethodBase.GetCurrentMethod().Name, ex.Message);
+                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, msg);
             }
         }
         #endregion

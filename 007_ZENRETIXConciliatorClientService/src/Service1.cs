@@ -456,7 +456,7 @@ namespace ZENRETIX.Conciliator.ClientService
 
     /// <summary>
     /// StartSession has no parameters so it can run as a ThreadStart; it never throws, since every
-    /// exception is caught.
+    /// exception is caught and logged.
     /// </summary>
     public class BroadcastObject
     {
@@ -510,11 +510,13 @@ namespace ZENRETIX.Conciliator.ClientService
             {
                 string sMessage = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 sMessage = String.Format(sMessage, Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, ex.Message);
+                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, sMessage);
             }
             catch (Exception ex)
             {
                 string sMessage = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 sMessage = String.Format(sMessage, Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, ex.Message);
+                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, sMessage);
             }
         }
     }
