@@ -129,6 +129,10 @@ namespace ZENRETIX.Conciliator.HostService
                     MethodBase.GetCurrentMethod().Name,
                     ex.Message);
 
+                // A host that failed to open is aborted, so StopHosts can close it later.
+                if (mTCPHost != null)
+                    mTCPHost.Abort();
+
                 // Rethrown wrapped, so StartHosts logs it and the forwarder thread is never
                 // started.
                 throw new Exception(message, ex);
