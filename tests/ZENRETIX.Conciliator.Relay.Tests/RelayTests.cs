@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.Text;
@@ -219,6 +220,76 @@ namespace ZENRETIX.Conciliator.Relay.Tests
             int connections = mFixture.Target.Connections;
             Assert.Equal("", Exchange(42116, "not listed", "127.0.0.2", 3000));
             Assert.Equal(connections, mFixture.Target.Connections);
+        }
+
+        /// <summary>True when the source port closes a connection from fromIP, unanswered, within ten seconds.</summary>
+        private static bool ClosedAtOnce(int port, string fromIP)
+        {
+            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+            {
+                socket.Bind(new IPEndPoint(IPAddress.Parse(fromIP), 0));
+                socket.Connect(IPAddress.Loopback, port);
+                socket.ReceiveTimeout = 10000;
+                try { return socket.Receive(new byte[16]) == 0; }
+                catch (SocketException ex) { return ex.SocketErrorCode == SocketError.ConnectionReset; }
+            }
+        }
+
+        [Fact]
+        public void ClientAccClosesTheConnectionItRefuses()
+        {
+            StartRelay(Entry(42113, false, 1),
+                "<Accessibility><Activation defaultAllow=\"false\" /><Ranges /><Masks /><SingleIPs><SingleIP ip=\"127.0.0.1\" /></SingleIPs></Accessibility>");
+            Assert.True(ClosedAtOnce(42113, "127.0.0.2"));
+        }
+
+        /// <summary>A client not connected to the host (it is unreachable, or reconnecting) can't start the relay.</summary>
+        [Fact]
+        public void ConnectionIsClosedWhenTheRelayCannotStart()
+        {
+            File.WriteAllText(ClientAccPath, cAllowAll);
+            new Forward(Entry(42114, false, 1), new Hashtable(), new WCFClient()).Start();
+            Assert.True(ClosedAtOnce(42114, "127.0.0.1"));
+        }
+
+        [Fact]
+        public void SSLRelaysAddTheUnhandledExceptionHandlerOnce()
+        {
+            FieldInfo handlers = typeof(AppDomain).GetField("UnhandledException", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<int> count = () => ((Delegate)handlers.GetValue(AppDomain.CurrentDomain) ?? (Action)delegate { }).GetInvocationList().Length;
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int[] counts = new int[2];
+            for (int i = 0; i < 2; i++)
+                using (TcpClient local = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+                {
+                    new ZENRETIX.Conciliator.ClientService.SSLTwoSockets(listener.AcceptSocket(), Entry(42122, true, 1)).Start();
+                    counts[i] = count();
+                }
+            listener.Stop();
+            Assert.Equal(counts[0], counts[1]);
+        }
+
+        /// <summary>The session call on a channel that is gone (aborted, as StopHost leaves it) fails, and that is logged.</summary>
+        [Fact]
+        public void AFailedStartSessionIsLogged()
+        {
+            DuplexChannelFactory<IWCFForwarder> factory = new DuplexChannelFactory<IWCFForwarder>(new InstanceContext(new Configurator()),
+                SharedInfos.CreateBiding(), new EndpointAddress("net.tcp://127.0.0.1:42110/WCFForwarder"));
+            IWCFForwarder proxy = factory.CreateChannel();
+            ((ICommunicationObject)proxy).Abort();
+            StringWriter log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                new BroadcastObject(proxy, "client1").StartSession();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("Class: BroadcastObject --> Method: StartSession", log.ToString());
         }
 
         [Fact]
