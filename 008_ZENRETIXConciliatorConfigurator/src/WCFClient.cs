@@ -128,13 +128,17 @@ namespace ZENRETIX.Conciliator.Configurator
 
         /// <summary>
         /// Every reconnect goes through here and creates a new factory and channel; mConnected
-        /// stays false until the whole sequence succeeds.
+        /// stays false until the whole sequence succeeds. A fault and a keep-alive tick may both
+        /// reconnect: one at a time, and the channel of the earlier connect is given up first.
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         private void InitProxy()
         {
             try
             {
                 mConnected = false;
+                if (mProxy != null)
+                    ((System.ServiceModel.ICommunicationObject)mProxy).Abort();
                 mProxy = null;
 
                 //Normal usage
@@ -281,6 +285,9 @@ namespace ZENRETIX.Conciliator.Configurator
                 mTimer.Stop();
                 if (mProxy != null)
                 {
+                    // The probes get the normal timeout, so a host that no longer answers ends
+                    // them; finally gives the channel its day again.
+                    ((System.ServiceModel.IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromSeconds(30);
                     bool online;
                     try
                     {
@@ -317,6 +324,11 @@ namespace ZENRETIX.Conciliator.Configurator
                     }
 
                 }
+                else
+                {
+                    // no channel since a failed connect: try again
+                    InitProxy();
+                }
             }
             catch (Exception ex)
             {
@@ -325,7 +337,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             finally
             {
-                ((System.ServiceModel.IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromDays(1);
+                if (mProxy != null)
+                    ((System.ServiceModel.IDuplexContextChannel)mProxy).OperationTimeout = TimeSpan.FromDays(1);
                 mTimer.Start();
             }
 

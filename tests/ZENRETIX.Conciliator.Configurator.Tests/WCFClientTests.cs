@@ -11,6 +11,32 @@ using ZENRETIX.Conciliator.UtilityLayer;
 
 namespace ZENRETIX.Conciliator.Configurator.Tests
 {
+    /// <summary>A configurator's WCFClient with keep-alive, in an AppDomain of its own exe.config.</summary>
+    public class KeepAliveRunner : MarshalByRefObject
+    {
+        private WCFClient mClient;
+        private object mFirstProxy;
+
+        public void Start()
+        {
+            mClient = new WCFClient();
+            mClient.StartHost();
+            mFirstProxy = mClient.WCFForwarder;
+        }
+
+        public bool TimerRuns { get { return mClient.KeepAliveTimer.Enabled; } }
+
+        /// <summary>The keep-alive check has left the first channel for a new connect.</summary>
+        public bool Reconnecting { get { return !ReferenceEquals(mClient.WCFForwarder, mFirstProxy); } }
+
+        public void Stop()
+        {
+            mClient.KeepAliveTimer.Enabled = false;
+            if (mClient.WCFForwarder != null)
+                ((ICommunicationObject)mClient.WCFForwarder).Abort();
+        }
+    }
+
     /// <summary>
     /// The configurator's WCFClient, with this test's App.config as its exe.config, against the host
     /// service (009) started under mono-service on 43210 and a client process (006, the client
@@ -93,21 +119,136 @@ namespace ZENRETIX.Conciliator.Configurator.Tests
             doc.SelectSingleNode("//configuration/appSettings/add[@key='" + key + "']").Attributes["value"].Value = value;
         }
 
-        [Fact]
-        public void FetchesAndSavesAHostsAndAClientsConfig()
+        /// <summary>The test certificate, with key, in Mono's machine store (and its files in "certs").</summary>
+        static X509Certificate2 AddCert(string certs)
         {
-            string certs = Path.Combine(Path.GetTempPath(), "configurator-tests-cert");
             Directory.CreateDirectory(certs);
             X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(Pfx), "pw");
             File.WriteAllBytes(Path.Combine(certs, "c.pfx"), Convert.FromBase64String(Pfx));
             File.WriteAllBytes(Path.Combine(certs, "c.cer"), cert.RawData);
             Run("certmgr", "-add -c -m My c.cer", certs);
             Run("certmgr", "-importKey -c -m -p pw My c.pfx", certs);
+            return cert;
+        }
 
-            string thumb = cert.Thumbprint;
-            string host = Install("host", "ZENRETIX.Conciliator.HostService.exe", new[] { "ZENRETIX.Conciliator.HostService.exe.config" },
+        /// <summary>The certificate and its key leave Mono's machine store again.</summary>
+        static void RemoveCert(X509Certificate2 cert)
+        {
+            X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            store.Remove(cert);
+            store.Close();
+            string modulus = Convert.ToBase64String(cert.GetRSAPublicKey().ExportParameters(false).Modulus);
+            foreach (string key in Directory.GetFiles("/usr/share/.mono/keypairs"))
+                if (File.ReadAllText(key).Contains(modulus))
+                    File.Delete(key);
+        }
+
+        static string InstallHost(string thumb)
+        {
+            return Install("host", "ZENRETIX.Conciliator.HostService.exe", new[] { "ZENRETIX.Conciliator.HostService.exe.config" },
                 "HostID", HostID, "HostPlace", "Host place", "WCFForwarderHost", "127.0.0.1:" + HostPort, "WCFForwarderBrokerModus", "false",
                 "CertThumb", thumb, "CertDMZThumb", thumb, "SSLCertThumb", thumb, "KeepAliveInterval", "0");
+        }
+
+        /// <summary>A KeepAliveRunner in an AppDomain whose exe.config is this test's with the given keys.</summary>
+        static KeepAliveRunner StartKeepAlive(out AppDomain domain, params string[] keys)
+        {
+            XmlDocument config = new XmlDocument();
+            config.Load(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile);
+            for (int i = 0; i < keys.Length; i += 2)
+                SetKey(config, keys[i], keys[i + 1]);
+            string file = Path.Combine(Path.GetTempPath(), "configurator-tests-" + Guid.NewGuid().ToString("N") + ".config");
+            config.Save(file);
+            domain = AppDomain.CreateDomain("keepalive", null, new AppDomainSetup { ApplicationBase = Bin, ConfigurationFile = file });
+            KeepAliveRunner runner = (KeepAliveRunner)domain.CreateInstanceAndUnwrap(typeof(KeepAliveRunner).Assembly.FullName, typeof(KeepAliveRunner).FullName);
+            runner.Start();
+            return runner;
+        }
+
+        [Fact]
+        public void KeepAliveGoesOnAfterAConnectThatFailedBeforeAChannel()
+        {
+            // no certificate with this thumb: every connect fails before it has a channel
+            AppDomain domain;
+            KeepAliveRunner runner = StartKeepAlive(out domain, "KeepAliveInterval", "1", "CertDMZThumb", new string('0', 40));
+            try
+            {
+                Thread.Sleep(3000);
+                Assert.True(Until(() => runner.TimerRuns), "the keep-alive timer stopped");
+            }
+            finally
+            {
+                runner.Stop();
+                AppDomain.Unload(domain);
+            }
+        }
+
+        [Fact]
+        public void KeepAliveGivesUpAChannelWhoseHostNoLongerAnswers()
+        {
+            string certs = Path.Combine(Path.GetTempPath(), "configurator-tests-cert");
+            X509Certificate2 cert = AddCert(certs);
+            string host = InstallHost(cert.Thumbprint);
+            Process hostService = null;
+            AppDomain domain = null;
+            KeepAliveRunner runner = null;
+            try
+            {
+                hostService = Process.Start(new ProcessStartInfo("mono-service", "--debug -l:" + Path.Combine(host, "host.lock") + " -d:" + host + " ZENRETIX.Conciliator.HostService.exe") { WorkingDirectory = host, UseShellExecute = false });
+                Assert.True(Until(delegate
+                {
+                    WCFClient configurator = new WCFClient();
+                    configurator.StartHost();
+                    try
+                    {
+                        return configurator.WCFForwarder.IsAlive;
+                    }
+                    catch (Exception)
+                    {
+                        return false;
+                    }
+                }), "the host service does not answer");
+                runner = StartKeepAlive(out domain, "KeepAliveInterval", "2");
+                Thread.Sleep(5000);
+                Assert.False(runner.Reconnecting);
+                // the host stops answering; its connection stays open
+                Run("kill", "-STOP " + hostService.Id, host);
+                bool reconnecting = false;
+                for (int i = 0; i < 120 && !reconnecting; i++)
+                {
+                    Thread.Sleep(500);
+                    reconnecting = runner.Reconnecting;
+                }
+                Assert.True(reconnecting, "the keep-alive check still waits for the host");
+            }
+            finally
+            {
+                if (runner != null)
+                    runner.Stop();
+                if (hostService != null)
+                {
+                    Run("kill", "-CONT " + hostService.Id, host);
+                    Run("kill", "-TERM " + hostService.Id, host);
+                    if (!hostService.WaitForExit(30000))
+                        hostService.Kill();
+                }
+                if (domain != null)
+                    AppDomain.Unload(domain);
+                Directory.Delete(host, true);
+                Directory.Delete(certs, true);
+                RemoveCert(cert);
+            }
+        }
+
+        [Fact]
+        public void FetchesAndSavesAHostsAndAClientsConfig()
+        {
+            string certs = Path.Combine(Path.GetTempPath(), "configurator-tests-cert");
+            X509Certificate2 cert = AddCert(certs);
+
+            string thumb = cert.Thumbprint;
+            string host = InstallHost(thumb);
             string client = Install("client", "ZENRETIX.Conciliator.ClientProcess.exe", new[] { "ZENRETIX.Conciliator.ClientService.exe.config", "ZENRETIX.Conciliator.ClientProcess.exe.config" },
                 "ClientID", ClientID, "ClientPlace", "Client place", "WCFForwarderHost", "127.0.0.1:" + HostPort, "WCFForwarderBrokerModus", "false",
                 "CertThumb", thumb, "CertDMZThumb", thumb, "KeepAliveInterval", "5", "StartMode", "thread");
@@ -171,15 +312,7 @@ namespace ZENRETIX.Conciliator.Configurator.Tests
                 Directory.Delete(client, true);
                 Directory.Delete(host, true);
                 Directory.Delete(certs, true);
-                // the certificate and its key leave Mono's machine store again
-                X509Store store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
-                store.Remove(cert);
-                store.Close();
-                string modulus = Convert.ToBase64String(cert.GetRSAPublicKey().ExportParameters(false).Modulus);
-                foreach (string key in Directory.GetFiles("/usr/share/.mono/keypairs"))
-                    if (File.ReadAllText(key).Contains(modulus))
-                        File.Delete(key);
+                RemoveCert(cert);
             }
         }
     }
