@@ -901,12 +901,14 @@ namespace ZENRETIX.Conciliator.Configurator
             string xmlreceived;
             bool checkOk;
             bool loginOk;
+            bool wasConnected;
 
             try
             {
                 MainGrid.Cursor = Cursors.Wait;
 
                 checkOk = false;
+                wasConnected = hostItem1.IsConnected;
 
                 // A host that is not yet connected gets a new channel and must pass the DMZ
                 // authorisation check first. An already connected host reuses its channel and
@@ -986,9 +988,10 @@ namespace ZENRETIX.Conciliator.Configurator
                         #endregion
 
                         // The status bar holds the count of connected hosts as text. It is
-                        // incremented on every successful connect, including a reload of an
-                        // already connected host.
-                        BarConnectedHost.Content = (Convert.ToInt32(BarConnectedHost.Content) + 1).ToString();
+                        // incremented when a host that was not connected connects; a reload of an
+                        // already connected host leaves it.
+                        if (!wasConnected)
+                            BarConnectedHost.Content = (Convert.ToInt32(BarConnectedHost.Content) + 1).ToString();
 
                         if (hostItem1.HeaderText != hostPlace)
                         {
@@ -1633,6 +1636,8 @@ namespace ZENRETIX.Conciliator.Configurator
             string bufferSize;
             TreeViewWithIcons parentItem;
             WCFClient wcfClient;
+            string hostID;
+            string certThumb;
 
             string xmlDoc;
             string message;
@@ -1662,9 +1667,26 @@ namespace ZENRETIX.Conciliator.Configurator
                     parentItem = (TreeViewWithIcons)selectedItem.Parent;
                     wcfClient = parentItem.WCFClient;
 
-                    // This item save sends the host document as it is, without the DMZ logon or
-                    // encryption step that SaveHostConfig performs.
-                    xmlDoc = xmlAppDoc.OuterXml;
+                    // As in SaveHostConfig: after the DMZ logon, a clone encrypted with the thumb
+                    // of the host's HostEntry is sent.
+                    hostID = GetHostID(xmlAppDoc).ToLower();
+                    if (!LogonDMZForHostAccess(wcfClient, hostID))
+                    {
+                        MessageBox.Show("You don't have de corresponding authorisation!\nPlease contact the DMZ Administrator");
+                        return;
+                    }
+                    ConfigurationManager.RefreshSection("HostSection");
+                    certThumb = "";
+                    foreach (HostEntry hostEntry in ((HostSection)ConfigurationManager.GetSection("HostSection")).HostEntries)
+                    {
+                        if (hostEntry.HostID.ToString() != "12345678-1234-1234-1234-123456789012" && hostEntry.HostID.ToString().ToLower() == hostID)
+                        {
+                            certThumb = hostEntry.CertThumb.ToString();
+                        }
+                    }
+                    XmlDocument xmlDoc2 = (XmlDocument)xmlAppDoc.Clone();
+                    SecurityHelper.CertEncryptXML(xmlDoc2, certThumb);
+                    xmlDoc = xmlDoc2.OuterXml;
                     wcfClient.WCFForwarder.SaveConfig(xmlDoc, ConfigType.Application);
 
 
@@ -2000,9 +2022,9 @@ namespace ZENRETIX.Conciliator.Configurator
                 }
 
 
-                // This waits 3 seconds per item under the second client tree root. Example: 4
+                // This waits 3 seconds per item under the client tree root. Example: 4
                 // items wait 12 seconds.
-                int targetCount = ((TreeViewWithIcons)ClientMainTreeView.Items[1]).Items.Count;
+                int targetCount = ((TreeViewWithIcons)ClientMainTreeView.Items[0]).Items.Count;
                 System.Threading.Thread.Sleep(targetCount * 3 * 1000);
 
                 MainGrid.Cursor = Cursors.Arrow;
@@ -2169,7 +2191,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 // launched.
                 if (!IsClientRunning())
                 {
-                    this.RestartClient();
+                    this.RestartLocalClient();
                 }
 
                 if (this.SelectedConnectionType != ConnectionType.UNKNOWN)
@@ -2203,7 +2225,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 string message = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 message = string.Format(message, Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, e.Message);
-                throw (new Exception(message, e));
+                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, message);
             }
         }
 
@@ -2637,7 +2659,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                             // This assumes either a new item was created or a matching existing
                             // one was found. If neither holds, childItem is null here, and the
-                            // surrounding catch logs the failure without rethrowing.
+                            // surrounding catch logs the failure and tells the user.
                             mClientCurrentItem = (TreeViewWithIcons)childItem.Parent;
                             this.SaveCurrentClientConfig();
                             childItem.Focus();
@@ -2730,6 +2752,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 string message = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 message = string.Format(message, Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, e.Message);
                 Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, message);
+                MessageBox.Show("The targets could not be saved in the client!");
             }
         }
 
@@ -3269,7 +3292,8 @@ namespace ZENRETIX.Conciliator.Configurator
                     }
 
                     // Refresh StatusBar
-                    BarConnectedHost.Content = (Convert.ToInt32(BarConnectedHost.Content) - 1).ToString();
+                    if (mHostCurrentItem.IsConnected)
+                        BarConnectedHost.Content = (Convert.ToInt32(BarConnectedHost.Content) - 1).ToString();
                 }
             }
             catch (Exception e)

@@ -279,7 +279,7 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
                     }
                     else
                     {
-                        if (property.PropertyValue.ToString().ToLower().Contains(searchC) || searchC.Equals(string.Empty))
+                        if (Convert.ToString(property.PropertyValue).ToLower().Contains(searchC) || searchC.Equals(string.Empty))
                         {
                             propVis = Visibility.Visible;
                             atLeastOneVisible = true;
