@@ -43,14 +43,14 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (TimeoutException timeProblem)
             {
-                // The message is built but not logged or thrown, so timeouts and other failures
-                // pass silently.
+                // Timeouts and other failures are logged; nothing leaves this method.
                 string errMsg = string.Format(
                     "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
                     Assembly.GetExecutingAssembly().ManifestModule.Name,
                     System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                     System.Reflection.MethodBase.GetCurrentMethod().Name,
                     timeProblem.Message);
+                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, errMsg);
             }
             catch (Exception timeProblem)
             {
@@ -60,6 +60,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                     System.Reflection.MethodBase.GetCurrentMethod().Name,
                     timeProblem.Message);
+                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, errMsg);
             }
         }
     }

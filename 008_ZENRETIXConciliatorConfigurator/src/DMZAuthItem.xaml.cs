@@ -432,16 +432,15 @@ namespace ZENRETIX.Conciliator.Configurator
 
             public PropertiesHolder()
             {
-                // Starts as "" rather than null, so ToString can call Name.ToString() before a
-                // name is assigned.
+                // Starts as "" rather than null, so ToString shows an empty name before a name
+                // is assigned.
                 this.mName = "";
             }
 
             public override string ToString()
             {
-                // The name serves as a format string with no arguments. Braces in a name would
-                // make string.Format throw.
-                return string.Format(this.Name.ToString(), new object[0]);
+                // The name is the argument, not the format, so braces in a name are shown.
+                return string.Format("{0}", this.Name);
             }
         }
 

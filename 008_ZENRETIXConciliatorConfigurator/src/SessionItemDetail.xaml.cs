@@ -350,7 +350,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
 			public override string ToString()
 			{
-				return string.Format(this.ClientID.ToString());
+				return string.Format("{0}", this.ClientID);
 			}
 
 			#endregion

@@ -788,10 +788,10 @@ namespace ZENRETIX.Conciliator.Configurator
                     this.AuthorisationMainTreeView.Items.Add(parentItem);
                 }
 
-                if (xmlList.Count != 0)
+                if (xmlList.Count != 0 && rootAuthTree == null)
                 {
-                    // The updater list replaces the DMZ entries just added to the same group. When
-                    // both exist, only the updaters remain visible.
+                    // The group is cleared only when the DMZ list above did not fill it; else the
+                    // updaters join the DMZ entries just added.
                     rootAuthTree = this.GetDMZAuthRoot();
                     rootAuthTree.Items.Clear();
                 }
@@ -1397,8 +1397,7 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             // Collects the session tree items under ClientCurrentItem whose TargetID equals the id
             // of the host entry. Returns an empty list when the current item is null or is not a
-            // parent. Every session Tag is cast to SessionItem, so a session loaded without data
-            // (Tag null) throws.
+            // parent. A session loaded without data (Tag null) is not counted.
             ArrayList deadlocks = new ArrayList();
             try
             {
@@ -1413,7 +1412,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         if (treeItem.IsSession == true)
                         {
                             SessionItem sessionItem = (SessionItem)treeItem.Tag;
-                            if (sessionItem.TargetID == authLicense)
+                            if (sessionItem != null && sessionItem.TargetID == authLicense)
                             {
                                 deadlocks.Add(treeItem);
                             }
@@ -1465,7 +1464,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         if (treeItem.IsSession == true)
                         {
                             SessionItem sessionItem = (SessionItem)treeItem.Tag;
-                            if (sessionItem.TargetID == authLicense &&
+                            if (sessionItem != null && sessionItem.TargetID == authLicense &&
                                 sessionItem.TargetIP == authTargetIP &&
                                  sessionItem.TargetPort == authTargetPort)
                             {
