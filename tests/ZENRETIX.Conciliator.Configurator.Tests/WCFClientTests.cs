@@ -214,8 +214,9 @@ namespace ZENRETIX.Conciliator.Configurator.Tests
                 Assert.False(runner.Reconnecting);
                 // the host stops answering; its connection stays open
                 Run("kill", "-STOP " + hostService.Id, host);
+                // up to three probes of 30 s each before the reconnect
                 bool reconnecting = false;
-                for (int i = 0; i < 120 && !reconnecting; i++)
+                for (int i = 0; i < 240 && !reconnecting; i++)
                 {
                     Thread.Sleep(500);
                     reconnecting = runner.Reconnecting;
