@@ -163,6 +163,8 @@ namespace ZENRETIX.Conciliator.Configurator.Tests
             domain = AppDomain.CreateDomain("keepalive", null, new AppDomainSetup { ApplicationBase = Bin, ConfigurationFile = file });
             KeepAliveRunner runner = (KeepAliveRunner)domain.CreateInstanceAndUnwrap(typeof(KeepAliveRunner).Assembly.FullName, typeof(KeepAliveRunner).FullName);
             runner.Start();
+            // read by now: the WCFClient has its settings
+            File.Delete(file);
             return runner;
         }
 
