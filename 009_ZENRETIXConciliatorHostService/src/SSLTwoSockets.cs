@@ -91,8 +91,8 @@ namespace ZENRETIX.Conciliator.HostService
         }
 
         /// <summary>
-        /// Shutdown also nulls mSto, so Close after Shutdown will not close the socket; later calls
-        /// on this pair will fail on a null socket.
+        /// Shutdown also closes and nulls mSto, so Close after Shutdown has nothing left to close;
+        /// later calls on this pair will fail on a null socket.
         /// </summary>
         public void Shutdown()
         {
@@ -101,6 +101,7 @@ namespace ZENRETIX.Conciliator.HostService
                 if (mSto != null)
                 {
                     mSto.Shutdown(SocketShutdown.Both);
+                    mSto.Close();
                     mSto = null;
                 }
             }

@@ -128,6 +128,9 @@ namespace ZENRETIX.Conciliator.HostService
       EndpointIdentity endpointIdentity;
       try
       {
+        // the channel of an earlier connect is given up
+        if (mProxy != null)
+          ((ICommunicationObject)mProxy).Abort();
         mProxy = null;
         mConnected=false;
 
