@@ -11,12 +11,6 @@ namespace BelviTor
         /// </summary>
         static int _counter = 0;
 
-        static int Counter
-        {
-            get => Interlocked.CompareExchange(ref _counter, 0, 0);
-            set => Interlocked.Exchange(ref _counter, value);
-        }
-
         [DllImport("kernel32")]
         public static extern int SetProcessWorkingSetSize(System.IntPtr process,
            int minimumWorkingSetSize, int maximumWorkingSetSize);
