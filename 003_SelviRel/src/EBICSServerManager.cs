@@ -16,8 +16,8 @@ namespace SelviRel
     public class EBICSServerManager : IBCManager
     {
         #region Properties
-        private EBICSClient _ebicClient;
-        private EBICSServerSettings Settings => _ebicClient.ServerSettings as EBICSServerSettings;
+        private EBICSClient _ebicsClient;
+        private EBICSServerSettings Settings => _ebicsClient.ServerSettings as EBICSServerSettings;
         private PublicSettings _publicSettings;
         #endregion
         #region Public properties
@@ -25,14 +25,14 @@ namespace SelviRel
         /// True after Connect even if the bank was never reached, since it only checks that the
         /// client exists.
         /// </summary>
-        public bool IsConnected => _ebicClient != null;
+        public bool IsConnected => _ebicsClient != null;
         #endregion
         #region Public interface
         public IBCResult Connect(IBCServerSettings settings, PublicSettings publicSettings)
         {
             // A settings object of another type becomes null through the "as" cast, and Settings
             // then returns null too.
-            _ebicClient = new EBICSClient(settings as EBICSServerSettings, null);
+            _ebicsClient = new EBICSClient(settings as EBICSServerSettings, null);
             _publicSettings = publicSettings;
             return new BCResult { CommandOK = true };
         }
@@ -52,7 +52,7 @@ namespace SelviRel
         /// </summary>
         public async Task<IBCResponse> GetFilesRequestAsync(IBCRequest request)
         {
-            if (_ebicClient == null)
+            if (_ebicsClient == null)
                 throw new Exception("Not connected");
             BCResponse response = new BCResponse();
             foreach (var m in request.Managers)
@@ -75,7 +75,7 @@ namespace SelviRel
                 EbicsResponse ebicsResponse;
                 try
                 {
-                    ebicsResponse = await _ebicClient.SendOrderAsync(downloadOrder, false);
+                    ebicsResponse = await _ebicsClient.SendOrderAsync(downloadOrder, false);
                     // CommandOK is overwritten on every pass, so after the loop it reflects the
                     // last order that did not throw.
                     response.CommandOK = ebicsResponse.ReturnCode != null && ebicsResponse.ReturnCode.OK;
@@ -240,7 +240,7 @@ namespace SelviRel
         /// </summary>
         public async Task<IBCResponse> SendFilesRequestAsync(IBCRequest request)
         {
-            if (_ebicClient == null)
+            if (_ebicsClient == null)
                 throw new Exception("Not connected");
             BCResponse response = new BCResponse();
             foreach (var file in request.RequestContent)
@@ -252,7 +252,7 @@ namespace SelviRel
                 uploadOrder = GetUploadOrder(GetOrderType(manager),
                     GetFileFormat(manager), GetServiceParams(manager.GetType()), file.Content);
                 // A null return code throws here, unlike the download path, which tests for null.
-                if ((await _ebicClient.SendOrderAsync(uploadOrder, true)).ReturnCode.OK)
+                if ((await _ebicsClient.SendOrderAsync(uploadOrder, true)).ReturnCode.OK)
                     response.CommandOK = true;
                 else
                 {
@@ -267,7 +267,7 @@ namespace SelviRel
         #region HIA INI Methods
         public Task<ebicsHEVResponse> GetHEVAsync()
         {
-            return _ebicClient.SendHEVAsync();
+            return _ebicsClient.SendHEVAsync();
         }
 
         /// <summary>
@@ -275,17 +275,17 @@ namespace SelviRel
         /// </summary>
         public Task<bool> SendHPBAsync()
         {
-            return SendOrderAsync(new EbicsOrderHPB(_ebicClient.ServerSettings));
+            return SendOrderAsync(new EbicsOrderHPB(_ebicsClient.ServerSettings));
         }
 
         public Task<bool> SendHIAAsync()
         {
-            return SendOrderAsync(new EbicsOrderHIA(_ebicClient.ServerSettings));
+            return SendOrderAsync(new EbicsOrderHIA(_ebicsClient.ServerSettings));
         }
 
         public Task<bool> SendINIAsync()
         {
-            return SendOrderAsync(new EbicsOrderINI(_ebicClient.ServerSettings));
+            return SendOrderAsync(new EbicsOrderINI(_ebicsClient.ServerSettings));
         }
         #endregion
         #region Protected members
@@ -349,7 +349,7 @@ namespace SelviRel
 
         public async Task<bool> SendOrderAsync(EbicsOrder order)
         {
-            EbicsResponse response = await _ebicClient.SendOrderAsync(order, true);
+            EbicsResponse response = await _ebicsClient.SendOrderAsync(order, true);
             return CheckResult(response.ReturnCode);
         }
 

@@ -19,13 +19,13 @@ namespace SelviRel
     public static class SFTPHelper
     {
         #region Constructors
-        private static readonly FieldInfo _keyPI;
-        private static readonly PropertyInfo _hostKeyPI;
+        private static readonly FieldInfo _keyField;
+        private static readonly PropertyInfo _hostKeyProperty;
         static SFTPHelper()
         {
             // Looked up by name; a renamed member in SSH.NET gives null and a later call fails.
-            _keyPI = typeof(PrivateKeyFile).GetField("_key");
-            _hostKeyPI = typeof(PrivateKeyFile).GetProperty("HostKey");
+            _keyField = typeof(PrivateKeyFile).GetField("_key");
+            _hostKeyProperty = typeof(PrivateKeyFile).GetProperty("HostKey");
         }
         #endregion
         #region Static methods
@@ -37,8 +37,8 @@ namespace SelviRel
             RSAParameters parameters = k.PrivateKey.ExportParameters(true);
             var sk = new Renci.SshNet.Security.RsaKey(GetBigInteger(parameters.Modulus), GetBigInteger(parameters.Exponent),
                 GetBigInteger(parameters.D), GetBigInteger(parameters.P), GetBigInteger(parameters.Q), GetBigInteger(parameters.InverseQ));
-            Renci.SshNet.Security.KeyHostAlgorithm _host = new Renci.SshNet.Security.KeyHostAlgorithm("ssh-rsa", sk);
-            _hostKeyPI.SetValue(result, _host);
+            Renci.SshNet.Security.KeyHostAlgorithm hostKey = new Renci.SshNet.Security.KeyHostAlgorithm("ssh-rsa", sk);
+            _hostKeyProperty.SetValue(result, hostKey);
             return result;
         }
         /// <summary>
@@ -48,7 +48,7 @@ namespace SelviRel
         /// </summary>
         private static BigInteger GetBigInteger(byte[] bytes)
         {
-            return new BigInteger(bytes.Reverse().Concat(new byte[] { 0 }).ToArray().ToArray());
+            return new BigInteger(bytes.Reverse().Concat(new byte[] { 0 }).ToArray());
         }
         public static async Task GenerateKeyAsync(this SFTPServerSettings settings, int keySize)
         {
@@ -82,15 +82,13 @@ namespace SelviRel
         {
             var k = KeyProvider.GetKeyFromBytes(Convert.FromBase64String(settings.KeyContent), settings.KeyPassword);
             KeyWriter keyWriter = new KeyWriter();
-            string content = keyWriter.ExportPrivateKey(k, password, null);
-            return content;
+            return keyWriter.ExportPrivateKey(k, password, null);
         }
         public static string GeneratePublicKeyFile(this SFTPServerSettings settings)
         {
             var k = KeyProvider.GetKeyFromBytes(Convert.FromBase64String(settings.KeyContent), settings.KeyPassword);
             KeyWriter keyWriter = new KeyWriter();
-            var publickKey = keyWriter.ExportPublicKey(k);
-            return publickKey;
+            return keyWriter.ExportPublicKey(k);
         }
         public static void SaveKeyFile(this SFTPServerSettings settings,string path, string password)
         {
@@ -105,7 +103,7 @@ namespace SelviRel
         {
             var bytes = File.ReadAllBytes(path);
             // Builds the key only to confirm the file and password load; the result is discarded.
-            PrivateKeyFile key = CreatePrivateKeyFile(bytes, password);
+            CreatePrivateKeyFile(bytes, password);
             settings.KeyContent = Convert.ToBase64String(bytes);
             settings.KeyPassword = password;
         }
