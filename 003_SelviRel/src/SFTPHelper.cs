@@ -33,11 +33,11 @@ namespace SelviRel
         {
             // Created without running a constructor, so only the host key set below is filled in.
             PrivateKeyFile result = FormatterServices.GetUninitializedObject(typeof(PrivateKeyFile)) as PrivateKeyFile;
-            var k = KeyProvider.GetKeyFromBytes(bytes, pass);
-            RSAParameters parameters = k.PrivateKey.ExportParameters(true);
-            var sk = new Renci.SshNet.Security.RsaKey(GetBigInteger(parameters.Modulus), GetBigInteger(parameters.Exponent),
+            var key = KeyProvider.GetKeyFromBytes(bytes, pass);
+            RSAParameters parameters = key.PrivateKey.ExportParameters(true);
+            var rsaKey = new Renci.SshNet.Security.RsaKey(GetBigInteger(parameters.Modulus), GetBigInteger(parameters.Exponent),
                 GetBigInteger(parameters.D), GetBigInteger(parameters.P), GetBigInteger(parameters.Q), GetBigInteger(parameters.InverseQ));
-            Renci.SshNet.Security.KeyHostAlgorithm hostKey = new Renci.SshNet.Security.KeyHostAlgorithm("ssh-rsa", sk);
+            Renci.SshNet.Security.KeyHostAlgorithm hostKey = new Renci.SshNet.Security.KeyHostAlgorithm("ssh-rsa", rsaKey);
             _hostKeyProperty.SetValue(result, hostKey);
             return result;
         }
@@ -80,15 +80,15 @@ namespace SelviRel
         /// </summary>
         public static string GenerateKeyFile(this SFTPServerSettings settings, string password)
         {
-            var k = KeyProvider.GetKeyFromBytes(Convert.FromBase64String(settings.KeyContent), settings.KeyPassword);
+            var key = KeyProvider.GetKeyFromBytes(Convert.FromBase64String(settings.KeyContent), settings.KeyPassword);
             KeyWriter keyWriter = new KeyWriter();
-            return keyWriter.ExportPrivateKey(k, password, null);
+            return keyWriter.ExportPrivateKey(key, password, null);
         }
         public static string GeneratePublicKeyFile(this SFTPServerSettings settings)
         {
-            var k = KeyProvider.GetKeyFromBytes(Convert.FromBase64String(settings.KeyContent), settings.KeyPassword);
+            var key = KeyProvider.GetKeyFromBytes(Convert.FromBase64String(settings.KeyContent), settings.KeyPassword);
             KeyWriter keyWriter = new KeyWriter();
-            return keyWriter.ExportPublicKey(k);
+            return keyWriter.ExportPublicKey(key);
         }
         public static void SaveKeyFile(this SFTPServerSettings settings,string path, string password)
         {
