@@ -35,9 +35,9 @@ namespace TelbeNix
             }
         }
 
-        public NLogger(string LogerName)
+        public NLogger(string loggerName)
         {
-            m_logger = LogManager.GetLogger(LogerName);
+            m_logger = LogManager.GetLogger(loggerName);
         }
 
         /// <summary>

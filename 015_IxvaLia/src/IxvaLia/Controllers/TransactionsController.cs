@@ -50,8 +50,7 @@ namespace IxvaLia.Controllers
         [HttpGet]
         public IHttpActionResult Get()
         {
-            var transactions = GetObbenixServerManager().GetTransactions();
-            return Ok(transactions);
+            return Ok(GetObbenixServerManager().GetTransactions());
         }
 
         [Route("posting")]
@@ -77,8 +76,7 @@ namespace IxvaLia.Controllers
         [HttpGet]
         public IHttpActionResult GetVatPosting(string vatCode, decimal grossAmount, decimal grossFcAmount, bool isInclusive = true)
         {
-            var manager = GetObbenixServerManager();
-            return Ok(manager.GetVatPosting(vatCode, grossAmount, grossFcAmount, isInclusive));
+            return Ok(GetObbenixServerManager().GetVatPosting(vatCode, grossAmount, grossFcAmount, isInclusive));
         }
 
         [Route("transactions/new/{transactionType}")]
@@ -108,8 +106,7 @@ namespace IxvaLia.Controllers
         [ResponseType(typeof(Transaction))]
         public IHttpActionResult Post([FromBody]Transaction transaction)
         {
-            var manager = GetObbenixServerManager();
-            return Ok(manager.SaveTransaction(transaction));
+            return Ok(GetObbenixServerManager().SaveTransaction(transaction));
         }
 
         [Route("transactions/{id}")]
@@ -184,8 +181,7 @@ namespace IxvaLia.Controllers
         [ResponseType(typeof(IList<Document>))]
         public IHttpActionResult GetPendingDocuments()
         {
-            var manager = GetObbenixServerManager();
-            return Ok(manager.GetPendingTransactionDocuments());
+            return Ok(GetObbenixServerManager().GetPendingTransactionDocuments());
         }
     }
 }
