@@ -9,7 +9,7 @@ namespace PelriDor
 {
     /// <summary>
     /// A date picker that also holds Joker, a relative date expression resolved by
-    /// TzDateTimeJockerManager. The manager uses the fiscal year dates from TzGridDatePicker. The
+    /// TzDateTimeJokerManager. The manager uses the fiscal year dates from TzGridDatePicker. The
     /// button or F5 opens the joker editor.
     /// </summary>
     public class TzDateTimeJoker : System.Windows.Forms.UserControl
@@ -22,7 +22,7 @@ namespace PelriDor
 
         private TzButton m_Button;
         private TzDateTimePicker m_DateTime;
-        private TzDateTimeJockerManager _jokerManager;
+        private TzDateTimeJokerManager _jokerManager;
         private System.ComponentModel.IContainer components;
 
         public event EventHandler ValueChanged;
@@ -97,7 +97,7 @@ namespace PelriDor
             m_Button.KeyDown += new KeyEventHandler(TzDateTimeJoker_KeyDown);
             m_DateTime.KeyDown += new KeyEventHandler(TzDateTimeJoker_KeyDown);
 
-            _jokerManager = new TzDateTimeJockerManager(TzGridDatePicker.DateFYBegin, TzGridDatePicker.DateFYEnd);
+            _jokerManager = new TzDateTimeJokerManager(TzGridDatePicker.DateFYBegin, TzGridDatePicker.DateFYEnd);
         }
 
         /// <summary>
@@ -108,7 +108,7 @@ namespace PelriDor
         {
             DateTime oldDate = this.Value;
 
-            _jokerManager = new TzDateTimeJockerManager(TzGridDatePicker.DateFYBegin, TzGridDatePicker.DateFYEnd);
+            _jokerManager = new TzDateTimeJokerManager(TzGridDatePicker.DateFYBegin, TzGridDatePicker.DateFYEnd);
 
             MinValue = fyBegin;
             MaxValue = fyEnd;
@@ -167,7 +167,7 @@ namespace PelriDor
         {
             using (TzDateTimeJokerForm form = new TzDateTimeJokerForm(_jokerManager))
             {
-                form._jokerManager = new TzDateTimeJockerManager(TzGridDatePicker.DateFYBegin, TzGridDatePicker.DateFYEnd);
+                form._jokerManager = new TzDateTimeJokerManager(TzGridDatePicker.DateFYBegin, TzGridDatePicker.DateFYEnd);
 
                 form.Joker = this.Joker;
                 if (form.ShowDialog(FindForm()) == DialogResult.OK)

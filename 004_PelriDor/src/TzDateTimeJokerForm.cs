@@ -10,13 +10,13 @@ namespace PelriDor
     /// </summary>
     public class TzDateTimeJokerForm : TzForm
     {
-        public TzDateTimeJockerManager _jokerManager;
+        public TzDateTimeJokerManager _jokerManager;
 
         private TzTextBox tbJoker;
         private TzLabel lblDate;
         private TzButton btnOK;
 
-        public TzDateTimeJokerForm(TzDateTimeJockerManager manager)
+        public TzDateTimeJokerForm(TzDateTimeJokerManager manager)
             : base(false, true)
         {
             _jokerManager = manager;

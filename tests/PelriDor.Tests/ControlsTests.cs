@@ -351,7 +351,7 @@ namespace PelriDor.Tests
     public class JokerTests
     {
         private static readonly DateTime fyBegin = new DateTime(2025, 4, 1), fyEnd = new DateTime(2026, 3, 31);
-        private readonly TzDateTimeJockerManager manager = new TzDateTimeJockerManager(fyBegin, fyEnd);
+        private readonly TzDateTimeJokerManager manager = new TzDateTimeJokerManager(fyBegin, fyEnd);
 
         [Theory]
         [InlineData("FYB", 0, 0)]

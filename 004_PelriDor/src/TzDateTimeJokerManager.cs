@@ -10,7 +10,7 @@ namespace PelriDor
     /// then +n or -n with the unit D (days, the default), M (months) or Y (years); for example
     /// "T", "T-1", "FYB+1M", "FYE-1Y". Letters may be lower case; spaces are ignored.
     /// </summary>
-    public class TzDateTimeJockerManager
+    public class TzDateTimeJokerManager
     {
         private const string DateFormat = "dd.MM.yyyy";
         private static readonly Regex relative = new Regex(@"^(T|FYB|FYE)(?:([+-]\d+)([DMY]?))?$", RegexOptions.IgnoreCase);
@@ -18,7 +18,7 @@ namespace PelriDor
         private readonly DateTime fyBegin;
         private readonly DateTime fyEnd;
 
-        public TzDateTimeJockerManager(DateTime fyBegin, DateTime fyEnd)
+        public TzDateTimeJokerManager(DateTime fyBegin, DateTime fyEnd)
         {
             this.fyBegin = fyBegin.Date;
             this.fyEnd = fyEnd.Date;
