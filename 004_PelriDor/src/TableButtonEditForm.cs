@@ -408,15 +408,15 @@ namespace PelriDor
                 // Display order follows the parent's column list; every parent column must exist
                 // in the table or this indexer returns null.
                 foreach (TableButtonEdit.Column parentCol in m_parent.Columns)
-                    grid.Columns[parentCol.Name].DisplayIndex = parentCol.Index; ;
+                    grid.Columns[parentCol.Name].DisplayIndex = parentCol.Index;
 
                 // The selection is read before sorting, because sorting moves rows and the old
                 // current row would be lost.
                 int oldID = m_parent.SelectedDataID;
-                DataGridViewColumn col1 = grid.Columns[m_parent.SortedColumn];
-                if (col1 != null)
+                DataGridViewColumn sortColumn = grid.Columns[m_parent.SortedColumn];
+                if (sortColumn != null)
                 {
-                    grid.Sort(col1, ListSortDirection.Ascending);
+                    grid.Sort(sortColumn, ListSortDirection.Ascending);
                 }
 
                 SelectRow(oldID);
@@ -541,7 +541,6 @@ namespace PelriDor
                 return;
             // Any earlier search is cancelled before the early returns, so empty text or a Back
             // key also stops a search already running.
-            int count = grid.Rows.Count;
             if (_cts != null)
             {
                 _cts.Cancel();
@@ -553,7 +552,7 @@ namespace PelriDor
                 || !m_isAutoComplete)
                 return;
             _cts = new CancellationTokenSource();
-            CancellationToken _cancelToken = _cts.Token;
+            CancellationToken cancelToken = _cts.Token;
             SearchData searchData = new SearchData(text);
             TaskScheduler scheduler = TaskScheduler.FromCurrentSynchronizationContext();
             // The lookup runs on a pool thread and reads grid columns and rows from there;
@@ -569,7 +568,7 @@ namespace PelriDor
                         if (column.Visible && m_parent.Columns[column.Name].IsSearchColumn)
                         {
                             foundColumns.Add(column);
-                            if (_cancelToken.IsCancellationRequested)
+                            if (cancelToken.IsCancellationRequested)
                                 return;
                         }
                     // Searchable columns are sorted before scanning, and the first column with a
@@ -577,12 +576,12 @@ namespace PelriDor
                     foundColumns.Sort();
                     foreach (DataGridViewColumn column in foundColumns)
                     {
-                        if (_cancelToken.IsCancellationRequested)
+                        if (cancelToken.IsCancellationRequested)
                             return;
-                        DataRow[] founded = m_parent.FindRows(column.Name, searchData.text);
-                        if (founded.Length > 0)
+                        DataRow[] foundRows = m_parent.FindRows(column.Name, searchData.text);
+                        if (foundRows.Length > 0)
                         {
-                            object id = m_parent.GetID(founded[0]);
+                            object id = m_parent.GetID(foundRows[0]);
                             searchData.columnName = column.Name;
                             searchData.index = FindRowIndex(id);
                             break;
@@ -596,22 +595,22 @@ namespace PelriDor
             }, CancellationToken.None, TaskCreationOptions.None, TaskScheduler.Default);
             // A newer keystroke cancels this token, so a stale result is dropped rather than
             // moving the selection.
-            if (_cancelToken.IsCancellationRequested
+            if (cancelToken.IsCancellationRequested
                 || searchData.index == -1)
                 return;
             grid.CurrentCell = grid.Rows[searchData.index].Cells[m_parent.SortedColumn];
-            string foundedText = grid.Rows[searchData.index].Cells[searchData.columnName].Value.ToString();
+            string foundText = grid.Rows[searchData.index].Cells[searchData.columnName].Value.ToString();
             // Runs on the UI scheduler captured at the start. Only the autocompleted tail is
             // selected: typing "ab" that finds "abcde" selects from 2 for 3 characters, so the
             // next key replaces it. A keystroke handled before it runs cancels the token, and the
             // text is then left as typed.
             await Task.Factory.StartNew(() => 
             {
-                if (_cancelToken.IsCancellationRequested)
+                if (cancelToken.IsCancellationRequested)
                     return;
                 m_LockEdit.Lock();
-                m_Edit.Text = foundedText;
-                m_Edit.Select(searchData.text.Length, foundedText.Length - searchData.text.Length);
+                m_Edit.Text = foundText;
+                m_Edit.Select(searchData.text.Length, foundText.Length - searchData.text.Length);
                 m_LockEdit.Unlock();
             }, CancellationToken.None, TaskCreationOptions.None, scheduler);
         }
@@ -649,7 +648,7 @@ namespace PelriDor
             }
             else
                 m_parent.SelectedRow = null;
-            if ((object)m_parent.SelectedItem != (object)m_parent.previousSelectedRow)
+            if (m_parent.SelectedItem != m_parent.previousSelectedRow)
                 m_parent.OnSelectedItem();
             Close();
         }

@@ -425,7 +425,7 @@ namespace PelriDor
         /// This is a linear prefix match that ignores case. The order of searchNameColumns decides
         /// which column wins, and within a column the first row in grid order wins.
         /// </summary>
-        internal bool FindString1(string text, ref TzRow row, ref TzColumn column)
+        internal bool FindString(string text, ref TzRow row, ref TzColumn column)
         {
             string uptext = text.ToUpper();
             foreach (string colName in this.searchNameColumns)
@@ -837,28 +837,28 @@ namespace PelriDor
             // The search narrows to the lowest item whose prefix is not less than the typed text.
             // It then accepts that item only if the prefix is equal, so the first match in sorted
             // order wins.
-            int mediaIndex = (startIndex + stopIndex) / 2;
-            FindItem mediaItem = items[mediaIndex];
+            int middleIndex = (startIndex + stopIndex) / 2;
+            FindItem middleItem = items[middleIndex];
             int textLen = text.Length;
             // Both sides are lowercased so the comparison ignores case, even though the index is
             // sorted in a case-sensitive way. Mixed-case data can therefore make the order
             // inconsistent.
-            string upper = text.ToLower();
-            string mediaupper = mediaItem.text.Substring(0, textLen).ToLower();
-            int res = String.Compare(upper, mediaupper);
+            string lowerText = text.ToLower();
+            string middleLower = middleItem.text.Substring(0, textLen).ToLower();
+            int res = String.Compare(lowerText, middleLower);
             //бинарный поиск
             if (startIndex == stopIndex)
                 if (res == 0)
                 {
-                    item = mediaItem;
+                    item = middleItem;
                     return true;
                 }
                 else
                     return false;
             else
             {
-                if (res <= 0) stopIndex = mediaIndex;
-                if (res > 0) startIndex = mediaIndex + 1;
+                if (res <= 0) stopIndex = middleIndex;
+                if (res > 0) startIndex = middleIndex + 1;
             }
             return FindCore(text, items, startIndex, stopIndex, out item);
         }
@@ -1098,14 +1098,14 @@ namespace PelriDor
                     return true;
                 }
 
-                int n1 = text.IndexOf(TzTypesSettings.SeparatorFilterFromTo);
+                int separatorIndex = text.IndexOf(TzTypesSettings.SeparatorFilterFromTo);
                 int len = text.Length;
                 // The separator has to have text on both sides. One at the first or last position
                 // falls through and returns false.
-                if (n1 > 0 && n1 < len - 1)
+                if (separatorIndex > 0 && separatorIndex < len - 1)
                 {
-                    minValue = text.Substring(0, n1).Trim();
-                    maxValue = text.Substring(n1 + 1).Trim();
+                    minValue = text.Substring(0, separatorIndex).Trim();
+                    maxValue = text.Substring(separatorIndex + 1).Trim();
                     if (minValue != null && maxValue != null)
                     {
                         isEqual = true;

@@ -198,7 +198,7 @@ namespace PelriDor
                 // The box runs from x=70 to 10 px short of OK. For example, with a 464 px panel
                 // the box is 204 wide (70 to 274), and OK starts at 284.
                 this.tbFind.Size = new System.Drawing.Size(panelButtons.Width - 260, 20);
-                this.tbFind.Anchor = ((AnchorStyles)(AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right));
+                this.tbFind.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
                 this.tbFind.TextChanged += new EventHandler(tb_Find_TextChanged);
                 this.tbFind.LostFocus += new EventHandler(tbFind_LostFocus);
                 this.tbFind.MouseWheel += new MouseEventHandler(tbFind_MouseWheel);
