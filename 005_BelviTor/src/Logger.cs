@@ -72,10 +72,10 @@ namespace BelviTor
                 exception = exception.GetBaseException();
                 var log = exception.Message;
                 Console.ForegroundColor = ConsoleColor.Red;
-                var x = new System.Text.StringBuilder(log);
+                var details = new System.Text.StringBuilder(log);
                 if (!string.IsNullOrEmpty(exception.StackTrace))
                 {
-                    x.Append(string.Format("{0}STACKTRACE:{0}{1}", Environment.NewLine, exception.StackTrace));
+                    details.Append(string.Format("{0}STACKTRACE:{0}{1}", Environment.NewLine, exception.StackTrace));
                 }
 
                 var currentMethodName = "[NULL]";
@@ -83,9 +83,9 @@ namespace BelviTor
                 {
                     // Frame 1 is the caller of LogException, so the log line names the method that
                     // caught the exception.
-                    var f = new StackFrame(1, false);
-                    var m = f.GetMethod();
-                    currentMethodName = string.Format("[{0}.{1}]", m.DeclaringType.FullName, m.Name);
+                    var frame = new StackFrame(1, false);
+                    var method = frame.GetMethod();
+                    currentMethodName = string.Format("[{0}.{1}]", method.DeclaringType.FullName, method.Name);
                 }
                 catch (Ex ex)
                 {
@@ -95,7 +95,7 @@ namespace BelviTor
 
                 // Layout: "[Type.Method]<TAB>ExceptionType", newline, "MESSAGE: " with message and
                 // stack trace, newline, then the caller's message.
-                log = string.Format("{0}\t{1}{3}MESSAGE: {2}{3}", currentMethodName, exception.GetType().Name, x, Environment.NewLine);
+                log = string.Format("{0}\t{1}{3}MESSAGE: {2}{3}", currentMethodName, exception.GetType().Name, details, Environment.NewLine);
                 if (!string.IsNullOrEmpty(message))
                 {
                     log += message;

@@ -17,10 +17,10 @@ namespace BelviTor
             try
             {
                 AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-                var a = new List<string>(args);
+                var arguments = new List<string>(args);
 
                 // Runs under the Service Control Manager; returns only after the service stops.
-                if (a.Contains("-service") || a.Contains("-s"))
+                if (arguments.Contains("-service") || arguments.Contains("-s"))
                 {
                     BelviTor.Run();
                     return 1;
@@ -28,7 +28,7 @@ namespace BelviTor
 
                 // Starts or resumes the installed service, relaunching elevated once if that fails
                 // without admin rights.
-                if (a.Contains("-runService"))
+                if (arguments.Contains("-runService"))
                 {
                     string name = "TordaVo";
 
@@ -76,16 +76,16 @@ namespace BelviTor
                 Utils.AutoExit = false;
 
                 string id = null;
-                if (a.Count > 0)
+                if (arguments.Count > 0)
                 {
                     // Launched with arguments: the first names the pipe and event, the optional
                     // second is a parent process id to watch.
                     Utils.AutoExit = true;
-                    id = a[0];
-                    if (a.Count > 1)
+                    id = arguments[0];
+                    if (arguments.Count > 1)
                     {
                         // A non-numeric second argument throws and exits with -1.
-                        pid = int.Parse(a[1]);
+                        pid = int.Parse(arguments[1]);
                     }
                 }
                 using (var service = new BelviTor())

@@ -309,11 +309,11 @@ namespace BelviTor
             {
                 Logger.LogException(ex);
             }
-            catch (Exception ex2)
+            catch (Exception logException)
             {
                 try
                 {
-                    System.IO.File.AppendAllText(@"C:\TordaVo.log", "Exception: " + ex.Message + Environment.NewLine + "Exception2: " + ex2.Message);
+                    System.IO.File.AppendAllText(@"C:\TordaVo.log", "Exception: " + ex.Message + Environment.NewLine + "Exception2: " + logException.Message);
                 }
                 catch
                 {
