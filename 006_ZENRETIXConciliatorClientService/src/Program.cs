@@ -29,38 +29,38 @@ namespace ZENRETIX.Conciliator.ClientService
                     string strSourceSSLPort = args[7];
 
                     // A single table is shared by the plain forwarder and the SSL forwarder.
-                    Hashtable cDATA = new Hashtable();
+                    Hashtable macList = new Hashtable();
 
-                    TargetEntry cNewTget = new TargetEntry();
-                    cNewTget.Description = strDescription;
-                    cNewTget.HostID = strHostID;
-                    cNewTget.SourceIP = strSourceIP;
+                    TargetEntry newTarget = new TargetEntry();
+                    newTarget.Description = strDescription;
+                    newTarget.HostID = strHostID;
+                    newTarget.SourceIP = strSourceIP;
                     // A non-numeric port or an SSL flag other than "true" or "false" throws; the
                     // exception is logged and the program ends.
-                    cNewTget.SourcePort = int.Parse(strSourcePort);
-                    cNewTget.TargetIP = strTargetIP;
-                    cNewTget.TargetPort = int.Parse(strTargetPort);
-                    cNewTget.TargetSSL = bool.Parse(strTargetSsl);
-                    cNewTget.SourceSSLPort = int.Parse(strSourceSSLPort);
+                    newTarget.SourcePort = int.Parse(strSourcePort);
+                    newTarget.TargetIP = strTargetIP;
+                    newTarget.TargetPort = int.Parse(strTargetPort);
+                    newTarget.TargetSSL = bool.Parse(strTargetSsl);
+                    newTarget.SourceSSLPort = int.Parse(strSourceSSLPort);
 
                     WCFClient clientWCF = new WCFClient();
-                    clientWCF.TargetEntry = cNewTget;
+                    clientWCF.TargetEntry = newTarget;
 
                     // The host is started before the rights check, because IsAuth goes through the
                     // same client.
                     clientWCF.StartHost();
 
                     // If the rights check fails, nothing is forwarded and Main returns.
-                    if (clientWCF.IsAuth(cNewTget))
+                    if (clientWCF.IsAuth(newTarget))
                     {
-                        Forward cForward = new Forward(cNewTget, cDATA, clientWCF);
+                        Forward cForward = new Forward(newTarget, macList, clientWCF);
                         cForward.Start();
 
                         SSLForward cSSLForward = null;
 
-                        if (cNewTget.TargetSSL)
+                        if (newTarget.TargetSSL)
                         {
-                            cSSLForward = new SSLForward(cNewTget, cDATA);
+                            cSSLForward = new SSLForward(newTarget, macList);
                             cSSLForward.Start();
                         }
 
