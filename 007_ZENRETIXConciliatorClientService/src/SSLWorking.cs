@@ -47,10 +47,10 @@ namespace ZENRETIX.Conciliator.ClientService
 			mThread		=	null;
 			mTargetEntry = targetEntry;
 
-			this.FillmAccessibility();
+			this.FillAccessibility();
 		}
 
-		private void FillmAccessibility()
+		private void FillAccessibility()
 		{
 			try
 			{
@@ -268,13 +268,11 @@ namespace ZENRETIX.Conciliator.ClientService
 
 			try
 			{
-				bool	allow;
 				IPEndPoint	ep	=	(IPEndPoint)s.RemoteEndPoint;
 				IPAddress	ip	=	ep.Address;				
 				if(mCheckAccessibility)
 				{
-					allow	=	mIPList.CheckNumber(ip.ToString());
-					ok		=	allow;
+					ok		=	mIPList.CheckNumber(ip.ToString());
 				}
 				else
 				{

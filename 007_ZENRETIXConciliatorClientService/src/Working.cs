@@ -68,7 +68,7 @@ namespace ZENRETIX.Conciliator.ClientService
             mMacList = macList;
             mThread = null;
             mTargetEntry = targetEntry;
-            FillmAccessibility();
+            FillAccessibility();
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace ZENRETIX.Conciliator.ClientService
         /// allowed. Ranges, Masks and SingleIPs must all be present in that case, or the null node
         /// throws and the error is logged.
         /// </summary>
-        private void FillmAccessibility()
+        private void FillAccessibility()
         {
             try
             {
@@ -397,8 +397,7 @@ namespace ZENRETIX.Conciliator.ClientService
                 IPAddress ip = ((IPEndPoint)s.RemoteEndPoint).Address;
                 if (this.mCheckAccessibility)
                 {
-                    bool b = this.mIPList.CheckNumber(ip.ToString());
-                    rc = b;
+                    rc = this.mIPList.CheckNumber(ip.ToString());
                 }
                 else
                 {
