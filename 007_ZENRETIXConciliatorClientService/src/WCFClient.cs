@@ -105,23 +105,23 @@ namespace ZENRETIX.Conciliator.ClientService
 
 		public  void StartHost()
 		{
-			int t = 0;
+			int keepAliveInterval = 0;
 
 			try
 			{
 				Client = GetClient();
 
 				mTimer = new Timer();
-				t = GetKeepAliveInterval();
+				keepAliveInterval = GetKeepAliveInterval();
 
 
 				mLogMode = GetLogMode();
 
 				// init keepalive check
-				if (t != 0)
+				if (keepAliveInterval != 0)
 				{
 					mTimer.Elapsed +=new ElapsedEventHandler(KeepAliveCheck);
-					mTimer.Interval = (double)(t * 1000);
+					mTimer.Interval = keepAliveInterval * 1000;
 				}
 				else
 				{
@@ -133,7 +133,7 @@ namespace ZENRETIX.Conciliator.ClientService
 				// Connect to DMZ server
 				InitProxy();
 
-				if (t != 0)
+				if (keepAliveInterval != 0)
 				{
 					mTimer.Start();
 				}
@@ -227,7 +227,7 @@ namespace ZENRETIX.Conciliator.ClientService
 				EndpointIdentity epi = EndpointIdentity.CreateX509CertificateIdentity(dmzcert);
 				bool proxymode = GetProxyMode();
 				System.ServiceModel.Channels.Binding bind = null;
-				int p;
+				int colonIndex;
 
 				if (proxymode == false)
 				{
@@ -236,8 +236,8 @@ namespace ZENRETIX.Conciliator.ClientService
 				}
 				else
 				{
-					p = WCFForwarderHost.IndexOf(":");
-					WCFForwarderHost = WCFForwarderHost.Substring(0, p);
+					colonIndex = WCFForwarderHost.IndexOf(":");
+					WCFForwarderHost = WCFForwarderHost.Substring(0, colonIndex);
 					WCFForwarderHost += ":80";
 					endpointadress = new EndpointAddress(new Uri("http://" + WCFForwarderHost + "/WCFForwarder"), epi);
 					bind = SharedInfos.CreateWSBiding();
@@ -536,8 +536,7 @@ namespace ZENRETIX.Conciliator.ClientService
 		{
 			try
 			{
-				string return_value = ConfigurationManager.AppSettings["WCFForwarderHost"].ToString();
-				return return_value;
+				return ConfigurationManager.AppSettings["WCFForwarderHost"].ToString();
 			}
 			catch(Exception ex)
 			{
@@ -550,8 +549,7 @@ namespace ZENRETIX.Conciliator.ClientService
 		{
 			try
 			{
-				string return_value = ConfigurationManager.AppSettings["WCFForwarderID"].ToString();
-				return return_value;
+				return ConfigurationManager.AppSettings["WCFForwarderID"].ToString();
 			}
 			catch(Exception ex)
 			{
@@ -564,8 +562,7 @@ namespace ZENRETIX.Conciliator.ClientService
 		{
 			try
 			{
-				string return_value = ConfigurationManager.AppSettings["WCFForwarderBrokerHost"].ToString();
-				return return_value;
+				return ConfigurationManager.AppSettings["WCFForwarderBrokerHost"].ToString();
 			}
 			catch(Exception ex)
 			{
@@ -576,11 +573,9 @@ namespace ZENRETIX.Conciliator.ClientService
 
 		private string GetStartMode()
 		{
-			string return_value = "";
 			try
 			{
-				return_value = ConfigurationManager.AppSettings["StartMode"].ToString();
-				return return_value;
+				return ConfigurationManager.AppSettings["StartMode"].ToString();
 			}
 			catch(Exception ex)
 			{
@@ -593,9 +588,7 @@ namespace ZENRETIX.Conciliator.ClientService
 		{
 			try
 			{
-				string return_value = ConfigurationManager.AppSettings["UseHttpforProxy"].ToString();
-				bool b = bool.Parse(return_value);
-				return b;
+				return bool.Parse(ConfigurationManager.AppSettings["UseHttpforProxy"].ToString());
 			}
 			catch(Exception ex)
 			{
@@ -608,9 +601,7 @@ namespace ZENRETIX.Conciliator.ClientService
 		{
 			try
 			{
-				string return_value = ConfigurationManager.AppSettings["WCFForwarderBrokerModus"].ToString();
-				bool b = bool.Parse(return_value);
-				return b;
+				return bool.Parse(ConfigurationManager.AppSettings["WCFForwarderBrokerModus"].ToString());
 			}
 			catch(Exception ex)
 			{
@@ -623,9 +614,7 @@ namespace ZENRETIX.Conciliator.ClientService
 		{
 			try
 			{
-				string return_value = ConfigurationManager.AppSettings["KeepAliveInterval"].ToString();
-				int return_int = Convert.ToInt32(return_value);
-				return return_int;
+				return Convert.ToInt32(ConfigurationManager.AppSettings["KeepAliveInterval"].ToString());
 			}
 			catch(Exception ex)
 			{
@@ -639,9 +628,7 @@ namespace ZENRETIX.Conciliator.ClientService
 		{
 			try
 			{
-				string return_value = ConfigurationManager.AppSettings["LogMode"].ToString();
-				int return_int = Convert.ToInt32(return_value);
-				return return_int;
+				return Convert.ToInt32(ConfigurationManager.AppSettings["LogMode"].ToString());
 			}
 			catch(Exception ex)
 			{
@@ -655,14 +642,12 @@ namespace ZENRETIX.Conciliator.ClientService
 			string id;
 			string clientID;
 			string clientPlace;
-			string clientConcat;
 			try
 			{
 				id = Guid.NewGuid().ToString();
 				clientID = ConfigurationManager.AppSettings["ClientID"].ToString();
 				clientPlace = ConfigurationManager.AppSettings["ClientPlace"].ToString();
-				clientConcat = id + ";" + clientPlace + ";" + clientID;
-				return clientConcat;
+				return id + ";" + clientPlace + ";" + clientID;
 			}
 			catch (Exception ex)
 			{
