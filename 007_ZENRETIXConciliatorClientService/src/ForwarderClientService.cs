@@ -496,15 +496,9 @@ namespace ZENRETIX.Conciliator.ClientService
 
         public void StartSession()
         {
-            IWCFForwarder forwarder;
-            String sClient;
-
             try
             {
-                forwarder = this.Proxy;
-                sClient = this.Client;
-
-                forwarder.StartSession(sClient);
+                this.Proxy.StartSession(this.Client);
             }
             catch (System.TimeoutException ex)
             {

@@ -11,8 +11,7 @@ namespace ZENRETIX.Conciliator.ClientService
         {
             // Every new collection starts with one entry holding all default values, so a section
             // with no configured entries still yields one target.
-            TargetEntry tempTargetEntry = (TargetEntry)CreateNewElement();
-            Add(tempTargetEntry);
+            Add((TargetEntry)CreateNewElement());
         }
 
         public override ConfigurationElementCollectionType CollectionType

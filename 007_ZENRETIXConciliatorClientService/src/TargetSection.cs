@@ -22,9 +22,7 @@ namespace ZENRETIX.Conciliator.ClientService
         {
             get
             {
-                TargetEntryCollection tec = (TargetEntryCollection)base["TargetEntries"];
-
-                return tec;
+                return (TargetEntryCollection)base["TargetEntries"];
             }
         }
         /// <summary>
