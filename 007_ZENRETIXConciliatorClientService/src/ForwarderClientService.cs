@@ -314,7 +314,7 @@ namespace ZENRETIX.Conciliator.ClientService
             SSLForward sslForward;
       
             int iLic, iValue;
-            WCFClient wCFClient;
+            WCFClient wcfClient;
             Thread tProxyThread;
             try
             {
@@ -353,24 +353,24 @@ namespace ZENRETIX.Conciliator.ClientService
                                 {
                                     if (mWCFClients.ContainsKey(target.HostID))
                                     {
-                                        wCFClient = (WCFClient)mWCFClients[target.HostID];
+                                        wcfClient = (WCFClient)mWCFClients[target.HostID];
                                     }
                                     else
                                     {
-                                        wCFClient = new WCFClient();
-                                        wCFClient.TargetEntry = target;
+                                        wcfClient = new WCFClient();
+                                        wcfClient.TargetEntry = target;
                                         // StartHost runs once per new HostID; the client is then
                                         // stored for reuse by later targets.
-                                        wCFClient.StartHost();
+                                        wcfClient.StartHost();
 
-                                        mWCFClients.Add(target.HostID, wCFClient);
+                                        mWCFClients.Add(target.HostID, wcfClient);
                                     }
 
                                     // A target failing IsAuth gets no relay but still advances the
                                     // counter.
-                                    if (wCFClient.IsAuth(target))
+                                    if (wcfClient.IsAuth(target))
                                     {
-                                        forwarder = new Forward(target, mMacList, wCFClient);
+                                        forwarder = new Forward(target, mMacList, wcfClient);
 
                                         // Added before its thread starts, so OnStop can reach
                                         // every started Forward.

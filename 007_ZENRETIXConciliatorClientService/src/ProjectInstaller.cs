@@ -155,8 +155,8 @@ namespace ZENRETIX.Conciliator.ClientService
 
                 // Cuts at the last backslash to keep the folder, giving C:\Svc; a path with no
                 // backslash makes Substring throw, and the catch below wraps it.
-                int iPathLenght = sAssemblyPath.LastIndexOf("\\");
-                sAssemblyPath = sAssemblyPath.Substring(0, iPathLenght);
+                int iPathLength = sAssemblyPath.LastIndexOf("\\");
+                sAssemblyPath = sAssemblyPath.Substring(0, iPathLength);
 
                 this.Init(sAssemblyPath);
 
