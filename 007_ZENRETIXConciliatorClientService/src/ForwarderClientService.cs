@@ -167,7 +167,7 @@ namespace ZENRETIX.Conciliator.ClientService
                     }
 
                     TargetSection targets = (TargetSection)ConfigurationManager.GetSection("TargetSection");
-                    int iI = targets.TargetEntries.Count;
+                    int targetCount = targets.TargetEntries.Count;
                     // In thread mode OnStop returns only after 3 s plus the 5 s below; in process
                     // mode after 5 s.
                     Thread.Sleep(3000);
@@ -391,7 +391,7 @@ namespace ZENRETIX.Conciliator.ClientService
                                 }
                                 else
                                 {
-                                    Process clientTCP = new Process();
+                                    Process clientProcess = new Process();
                                     // Arguments are positional and split on spaces, so a value
                                     // containing a space shifts every later argument.
                                     string sCommand = target.Description + " ";
@@ -403,14 +403,14 @@ namespace ZENRETIX.Conciliator.ClientService
                                     sCommand = sCommand + target.HostID + " ";
                                     sCommand = sCommand + target.SourceSSLPort;
                                     //Run the Conciliator
-                                    clientTCP.StartInfo.Arguments = sCommand;
-                                    clientTCP.StartInfo.FileName = System.IO.Path.Combine(Thread.GetDomain().BaseDirectory, "ZENRETIX.Conciliator.ClientProcess.exe"); // a "\" would move the worker's base folder up under Mono
-                                    clientTCP.Start();
+                                    clientProcess.StartInfo.Arguments = sCommand;
+                                    clientProcess.StartInfo.FileName = System.IO.Path.Combine(Thread.GetDomain().BaseDirectory, "ZENRETIX.Conciliator.ClientProcess.exe"); // a "\" would move the worker's base folder up under Mono
+                                    clientProcess.Start();
                                     // MaxWorkingSet is set one second after start; if the process
                                     // has already exited this throws, the outer catch ends the
                                     // tick, and mIsStarted stays false.
                                     Thread.Sleep(1000);
-                                    clientTCP.MaxWorkingSet = new IntPtr(1024000);
+                                    clientProcess.MaxWorkingSet = new IntPtr(1024000);
                                 }
                             }
                             iValue++;

@@ -180,7 +180,7 @@ namespace ZENRETIX.Conciliator.ClientService
 				mProxy = null;
 				mTwoSockets = null;
 				mSocketList = new Hashtable();
-				EndpointAddress endpointadress;
+				EndpointAddress endpointAddress;
 				string WCFForwarderHost;
 
 				if (GetWCFForwarderBrokerModus())
@@ -231,7 +231,7 @@ namespace ZENRETIX.Conciliator.ClientService
 
 				if (proxymode == false)
 				{
-					endpointadress = new EndpointAddress(new Uri("net.tcp://" + WCFForwarderHost + "/WCFForwarder"), epi);
+					endpointAddress = new EndpointAddress(new Uri("net.tcp://" + WCFForwarderHost + "/WCFForwarder"), epi);
 					bind = SharedInfos.CreateBiding();
 				}
 				else
@@ -239,11 +239,11 @@ namespace ZENRETIX.Conciliator.ClientService
 					colonIndex = WCFForwarderHost.IndexOf(":");
 					WCFForwarderHost = WCFForwarderHost.Substring(0, colonIndex);
 					WCFForwarderHost += ":80";
-					endpointadress = new EndpointAddress(new Uri("http://" + WCFForwarderHost + "/WCFForwarder"), epi);
+					endpointAddress = new EndpointAddress(new Uri("http://" + WCFForwarderHost + "/WCFForwarder"), epi);
 					bind = SharedInfos.CreateWSBiding();
 				}
 
-				DuplexChannelFactory<IWCFForwarder> myChannelFactory = new DuplexChannelFactory<IWCFForwarder>(new InstanceContext(this), bind, endpointadress);
+				DuplexChannelFactory<IWCFForwarder> myChannelFactory = new DuplexChannelFactory<IWCFForwarder>(new InstanceContext(this), bind, endpointAddress);
 				
 				// Get Cert
 				string certThumb = GetCertThumb();
