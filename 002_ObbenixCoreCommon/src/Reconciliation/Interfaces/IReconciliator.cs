@@ -5,6 +5,6 @@ namespace Obbenix.Core.Common.Reconciliation.Interfaces
         /// <summary>
         /// Returns one TResult per reconciled pairing as an array.
         /// </summary>
-        TResult[] Reconcile(TSource source, TTarget targret);
+        TResult[] Reconcile(TSource source, TTarget target);
     }
 }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Obbenix.Core.Application.Services.Accounting.Synchronization.Entities;
-using Obbenix.Core.Common.DTO.Accounting.Syncronization;
+using Obbenix.Core.Common.DTO.Accounting.Synchronization;
 
 namespace Obbenix.Core.Application.Services.Accounting.Synchronization
 {

@@ -1,4 +1,4 @@
-namespace Obbenix.Core.Common.DTO.Accounting.Syncronization
+namespace Obbenix.Core.Common.DTO.Accounting.Synchronization
 {
     /// <summary>
     /// A problem that a posting analyzer found.
