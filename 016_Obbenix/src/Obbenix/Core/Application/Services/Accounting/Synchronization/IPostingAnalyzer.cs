@@ -7,9 +7,9 @@ namespace Obbenix.Core.Application.Services.Accounting.Synchronization
     /// <summary>
     /// Checks postings for problems, returning the errors found; an empty result means none.
     /// </summary>
-    public interface IPostingAnalizer
+    public interface IPostingAnalyzer
     {
-        IEnumerable<IPostingError> Comapre(ISourcePosting sourcePosting, ITargetPosting targetPosting);
+        IEnumerable<IPostingError> Compare(ISourcePosting sourcePosting, ITargetPosting targetPosting);
 
         IEnumerable<IPostingError> AnalyzeResultPosting(IResultPosting resultPosting);
 
