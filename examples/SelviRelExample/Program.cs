@@ -10,7 +10,7 @@ using SelviRel;
 namespace SelviRelExample
 {
     /// <summary>
-    /// From bank settings to the camt reports of a date range (through ReportRetreiver), then one pain.001 upload.
+    /// From bank settings to the camt reports of a date range (through ReportRetriever), then one pain.001 upload.
     /// </summary>
     public static class Program
     {
@@ -29,7 +29,7 @@ namespace SelviRelExample
             Console.WriteLine("INI: {0}, HIA: {1}, HPB: {2}", manager.SendINIAsync().Result, manager.SendHIAAsync().Result, manager.SendHPBAsync().Result);
 
             var serialized = new CustomSerializer().Serialize(settings);
-            var retriever = new ReportRetreiver(new ConsoleLogger<ReportRetreiver>());
+            var retriever = new ReportRetriever(new ConsoleLogger<ReportRetriever>());
             var reports = retriever.GetReports(serialized, DateTime.Parse(args[1]), DateTime.Parse(args[2]), CancellationToken.None).Result.ToList();
             Console.WriteLine("{0} reports:", reports.Count);
             foreach (var report in reports)

@@ -4,7 +4,7 @@ using OBBENIX_ISO20022;
 
 namespace Obbenix.Core.Application.Services.CamtReports.Reports
 {
-    public interface IReportRetreiver
+    public interface IReportRetriever
     {
         /// <summary>
         /// The settings argument is a serialized bank-server configuration, not a file path.

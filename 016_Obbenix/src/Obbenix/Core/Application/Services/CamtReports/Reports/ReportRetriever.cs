@@ -13,10 +13,10 @@ namespace Obbenix.Core.Application.Services.CamtReports.Reports
     /// Downloads camt.053 and camt.054 bank reports for a date range and parses each XML document
     /// into a document manager.
     /// </summary>
-    public class ReportRetreiver : IReportRetreiver
+    public class ReportRetriever : IReportRetriever
     {
-        private readonly ILogger<ReportRetreiver> _logger;
-        public ReportRetreiver(ILogger<ReportRetreiver> logger)
+        private readonly ILogger<ReportRetriever> _logger;
+        public ReportRetriever(ILogger<ReportRetriever> logger)
         {
             this._logger = logger ?? throw new ArgumentNullException(nameof(logger));
         }

@@ -11,9 +11,9 @@ using Xunit;
 
 namespace SelviRel.Tests
 {
-    public class ReportRetreiverTests
+    public class ReportRetrieverTests
     {
-        private class TestLog : ILogger<ReportRetreiver>
+        private class TestLog : ILogger<ReportRetriever>
         {
             public readonly List<Exception> Exceptions = new List<Exception>();
 
@@ -39,7 +39,7 @@ namespace SelviRel.Tests
                 bank.Put("camt.054", "c.xml", Bank.Doc("urn:example:other", "O-1"), new DateTime(2026, 5, 5));
                 var log = new TestLog();
 
-                var reports = (await new ReportRetreiver(log).GetReports(new CustomSerializer().Serialize(bank.Settings()),
+                var reports = (await new ReportRetriever(log).GetReports(new CustomSerializer().Serialize(bank.Settings()),
                     new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), CancellationToken.None)).ToList();
 
                 Assert.Equal(new[] { "camt_053_001Manager", "camt_053_001Manager", "camt_054_001Manager" }, reports.Select(r => r.GetType().Name));
@@ -52,7 +52,7 @@ namespace SelviRel.Tests
         {
             var log = new TestLog();
 
-            var error = await Assert.ThrowsAsync<NullReferenceException>(() => new ReportRetreiver(log).GetReports(new CustomSerializer().Serialize(new SFTPServerSettings()),
+            var error = await Assert.ThrowsAsync<NullReferenceException>(() => new ReportRetriever(log).GetReports(new CustomSerializer().Serialize(new SFTPServerSettings()),
                 new DateTime(2026, 5, 1), new DateTime(2026, 5, 31), CancellationToken.None));
 
             Assert.Same(error, log.Exceptions.Single());
