@@ -8,11 +8,11 @@ namespace RenvaVex
     /// value stored with fewer keys sits where a sub-dictionary is expected, and the cast then
     /// fails.
     /// </summary>
-    public class CashDictionary<T> where T:class
+    public class CacheDictionary<T> where T:class
     {
         #region Private Fields
 
-        private Dictionary<object,object> _cash = new Dictionary<object, object>();
+        private Dictionary<object,object> _cache = new Dictionary<object, object>();
         private object _sync = new object();
         #endregion
         #region Public Methods
@@ -21,9 +21,9 @@ namespace RenvaVex
         /// Creates missing intermediate levels and overwrites any existing value at the last key.
         /// With no keys, nothing is stored.
         /// </summary>
-        public void CashValue(T value, params object[] keys)
+        public void CacheValue(T value, params object[] keys)
         {
-            var cash = _cash;
+            var cache = _cache;
             lock (_sync)
             {
                 for (int i = 0; i < keys.Length; i++)
@@ -31,33 +31,33 @@ namespace RenvaVex
                     var key = keys[i];
                     if (i == keys.Length - 1)
                     {
-                        if (!cash.ContainsKey(key))
-                            cash.Add(key, value);
+                        if (!cache.ContainsKey(key))
+                            cache.Add(key, value);
                         else
-                            cash[key] = value;
+                            cache[key] = value;
                     }
                     else
                     {
-                        if (!cash.ContainsKey(key))
+                        if (!cache.ContainsKey(key))
                         {
-                            var subCash = new Dictionary<object, object>();
-                            cash.Add(key, subCash);
-                            cash = subCash;
+                            var subCache = new Dictionary<object, object>();
+                            cache.Add(key, subCache);
+                            cache = subCache;
                         }
                         else
-                            cash = (Dictionary<object, object>)cash[key];
+                            cache = (Dictionary<object, object>)cache[key];
                     }
                 }
             }
         }
 
         /// <summary>
-        /// Returns null when any level is missing or when no keys are given. Like CashValue, it
+        /// Returns null when any level is missing or when no keys are given. Like CacheValue, it
         /// walks the levels under the shared lock.
         /// </summary>
         public T GetValue(params object[] keys)
         {
-            var result = _cash;
+            var result = _cache;
             lock (_sync)
             {
                 for (int i = 0; i < keys.Length; i++)

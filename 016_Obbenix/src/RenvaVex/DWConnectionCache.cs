@@ -9,20 +9,20 @@ namespace RenvaVex
     /// and user are lower-cased before every store and lookup, so differently cased spellings share
     /// one entry; the password stays case-sensitive.
     /// </summary>
-    internal static class DWConnectionCash
+    internal static class DWConnectionCache
     {
         #region Private Fields
 
-        private static CashDictionary<CookieCollection> _cookiesCash = new CashDictionary<CookieCollection>();
-        private static CashDictionary<DocuWare.Platform.ServerClient.ServiceConnection> _connectionCash = new CashDictionary<DocuWare.Platform.ServerClient.ServiceConnection>();
+        private static CacheDictionary<CookieCollection> _cookiesCache = new CacheDictionary<CookieCollection>();
+        private static CacheDictionary<DocuWare.Platform.ServerClient.ServiceConnection> _connectionCache = new CacheDictionary<DocuWare.Platform.ServerClient.ServiceConnection>();
         #endregion
         #region Public Methods
 
-        public static void CashCookies(string url, string user, string password, CookieCollection cookies)
+        public static void CacheCookies(string url, string user, string password, CookieCollection cookies)
         {
             url = url.ToLower();
             user = user.ToLower();
-            _cookiesCash.CashValue(cookies, url, user, password);
+            _cookiesCache.CacheValue(cookies, url, user, password);
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace RenvaVex
         {
             url = url.ToLower();
             user = user.ToLower();
-            var result = _cookiesCash.GetValue(url, user, password);
+            var result = _cookiesCache.GetValue(url, user, password);
             if (result != null)
             {
                 foreach (Cookie c in result)
@@ -49,18 +49,18 @@ namespace RenvaVex
         /// The Windows-authentication flag is a fourth key level, so the same credentials cached
         /// with and without it are separate entries.
         /// </summary>
-        public static void CashConnection(string url, string user, string password, bool withWindowsAuthentication, DocuWare.Platform.ServerClient.ServiceConnection connection)
+        public static void CacheConnection(string url, string user, string password, bool withWindowsAuthentication, DocuWare.Platform.ServerClient.ServiceConnection connection)
         {
             url = url.ToLower();
             user = user.ToLower();
-            _connectionCash.CashValue(connection, url, user, password, withWindowsAuthentication);
+            _connectionCache.CacheValue(connection, url, user, password, withWindowsAuthentication);
         }
 
         public static DocuWare.Platform.ServerClient.ServiceConnection GetConnection(string url, string user, string password, bool withWindowsAuthentication)
         {
             url = url.ToLower();
             user = user.ToLower();
-            var connection = _connectionCash.GetValue(url, user, password, withWindowsAuthentication);
+            var connection = _connectionCache.GetValue(url, user, password, withWindowsAuthentication);
             return CheckConnection(connection);
         }
         #endregion
