@@ -643,22 +643,22 @@ namespace JalraRex
 		/// Otherwise the whole street text goes into StrtNm. Direct debit debtor addresses pass
 		/// false and are never split.
 		/// </summary>
-		private static void FillPostalAddress(bool useBldgNb, IPostalAddress postalAssdess, string street, string zip, string city,
+		private static void FillPostalAddress(bool useBldgNb, IPostalAddress postalAddress, string street, string zip, string city,
 			string country)
 		{
-			postalAssdess.Ctry = country;
-			postalAssdess.PstCd = zip;
-			postalAssdess.TwnNm = city;
+			postalAddress.Ctry = country;
+			postalAddress.PstCd = zip;
+			postalAddress.TwnNm = city;
 			string strtNm, bldgNb;
 
 			if (useBldgNb && AddressHelper.GetStreetNameAndNumber(street, out strtNm, out bldgNb))
 			{
-				postalAssdess.StrtNm = strtNm;
-				postalAssdess.BldgNb = bldgNb;
+				postalAddress.StrtNm = strtNm;
+				postalAddress.BldgNb = bldgNb;
 				return;
 			}
 
-			postalAssdess.StrtNm = street;
+			postalAddress.StrtNm = street;
 		}
 
 		/// <summary>

@@ -197,9 +197,9 @@ namespace RenvaVex
         /// item ID replaces any earlier one in the field values, so the same settings object can
         /// later address this item by ID.
         /// </summary>
-        public override bool UploadFile(string localFilePath, string targetFileName, bool withReplace, ISettings genrealSettings, IFileProxySettings fileProxySettings, INetClient netClient)
+        public override bool UploadFile(string localFilePath, string targetFileName, bool withReplace, ISettings generalSettings, IFileProxySettings fileProxySettings, INetClient netClient)
         {
-            var settings = genrealSettings as SharePointLoginSettings;
+            var settings = generalSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
             ClientContext clientContext = CreateContext(settings);
             using (_cacheContext ? null : clientContext)
@@ -233,9 +233,9 @@ namespace RenvaVex
         /// Only the first matching item is downloaded, under its library file name. An existing
         /// local file with that name is overwritten.
         /// </summary>
-        public override bool DownloadFile(string localFolderPath, string targetFileName, ISettings genrealSettings, IFileProxySettings fileProxySettings, INetClient netClient)
+        public override bool DownloadFile(string localFolderPath, string targetFileName, ISettings generalSettings, IFileProxySettings fileProxySettings, INetClient netClient)
         {
-            var settings = genrealSettings as SharePointLoginSettings;
+            var settings = generalSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
             ClientContext clientContext = CreateContext(settings);
             using (_cacheContext ? null : clientContext)
@@ -262,9 +262,9 @@ namespace RenvaVex
             }
         }
 
-        public override bool DeleteFile(string targetFileName, ISettings genrealSettings, IFileProxySettings fileProxySettings, INetClient netClient)
+        public override bool DeleteFile(string targetFileName, ISettings generalSettings, IFileProxySettings fileProxySettings, INetClient netClient)
         {
-            var settings = genrealSettings as SharePointLoginSettings;
+            var settings = generalSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
             ClientContext clientContext = CreateContext(settings);
             using (_cacheContext ? null : clientContext)
@@ -279,11 +279,11 @@ namespace RenvaVex
             }
         }
 
-        public override bool ChangeFile(string targetFileName, ISettings genrealSettings, IFileProxySettings fileProxySettings, string newFileName, IFileProxySettings mewFileProxySettings, INetClient netClient)
+        public override bool ChangeFile(string targetFileName, ISettings generalSettings, IFileProxySettings fileProxySettings, string newFileName, IFileProxySettings newFileProxySettings, INetClient netClient)
         {
-            var settings = genrealSettings as SharePointLoginSettings;
+            var settings = generalSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
-            var newFileSettings = mewFileProxySettings as SharePointFilesProxySettings;
+            var newFileSettings = newFileProxySettings as SharePointFilesProxySettings;
             ClientContext clientContext = CreateContext(settings);
             using (_cacheContext ? null : clientContext)
             {
@@ -315,10 +315,10 @@ namespace RenvaVex
         /// Modified date, and every non-empty field value as text, with dates converted to local
         /// time.
         /// </summary>
-        public override IFileProxySettings[] FindFiles(string targetFileName, ISettings genrealSettings, IFileProxySettings fileProxySettings, INetClient netClient)
+        public override IFileProxySettings[] FindFiles(string targetFileName, ISettings generalSettings, IFileProxySettings fileProxySettings, INetClient netClient)
         {
             List<IFileProxySettings> result = new List<IFileProxySettings>();
-            var settings = genrealSettings as SharePointLoginSettings;
+            var settings = generalSettings as SharePointLoginSettings;
             var fileSettings = fileProxySettings as SharePointFilesProxySettings;
             ClientContext clientContext = CreateContext(settings);
             using (_cacheContext ? null : clientContext)
