@@ -77,7 +77,7 @@ namespace RenvaVex
             {
                 try
                 {
-                    var org = (connection.Organizations).First();
+                    connection.Organizations.First();
                 }
                 catch
                 {
