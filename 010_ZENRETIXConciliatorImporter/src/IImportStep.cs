@@ -1,7 +1,7 @@
 namespace ZENRETIX.Conciliator.Importer
 {
     /// <summary>
-    /// What ImpotHelper reports back to the window that started it (Step3): failure through
+    /// What ImportHelper reports back to the window that started it (Step3): failure through
     /// HasError, the end through ImportFinished.
     /// </summary>
     public interface IImportStep

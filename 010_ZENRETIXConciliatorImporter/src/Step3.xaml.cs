@@ -131,7 +131,7 @@ namespace ZENRETIX.Conciliator.Importer
 
 
 
-                ImpotHelper myImport = new ImpotHelper();
+                ImportHelper myImport = new ImportHelper();
                 // The helper keeps this window so it can set HasError and call ImportFinished when
                 // it is done.
                 myImport.Step3 = this;

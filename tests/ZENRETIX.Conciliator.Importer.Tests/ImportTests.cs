@@ -8,7 +8,7 @@ using ZENRETIX.Conciliator.UtilityLayer;
 namespace ZENRETIX.Conciliator.Importer.Tests
 {
     /// <summary>
-    /// Packages made here with ZipHelp.Zip go through ImpotHelper as Step3 starts it; the install
+    /// Packages made here with ZipHelp.Zip go through ImportHelper as Step3 starts it; the install
     /// folder and the DES key are the test's own (App.config). One class: every import unzips
     /// into the same temp folder, so the tests must not run side by side.
     /// </summary>
@@ -54,7 +54,7 @@ namespace ZENRETIX.Conciliator.Importer.Tests
             if (Directory.Exists(temp)) Directory.Delete(temp, true);
 
             Recorder step = new Recorder();
-            ImpotHelper helper = new ImpotHelper();
+            ImportHelper helper = new ImportHelper();
             helper.Step3 = step;
             helper.ImportFile = package;
             helper.StartImport();

@@ -15,7 +15,7 @@ namespace ZENRETIX.Conciliator.Importer
 	/// <summary>
 	/// Summary description for ImportHelper.
 	/// </summary>
-	public class ImpotHelper
+	public class ImportHelper
 	{
 		// BUFFER SIZE
 		private const int cSIZE = 4096;
@@ -28,7 +28,7 @@ namespace ZENRETIX.Conciliator.Importer
 
 		#endregion
 
-		public ImpotHelper()
+		public ImportHelper()
 		{
 			try
 			{	
