@@ -17,8 +17,7 @@ namespace ZENRETIX.Conciliator.Importer
 	/// </summary>
 	public class ImportHelper
 	{
-		// BUFFER SIZE
-		private const int cSIZE = 4096;
+		private const int BufferSize = 4096;
 
 		#region "Property:Private Fields"
 
@@ -73,7 +72,7 @@ namespace ZENRETIX.Conciliator.Importer
 					unzipDir.Create();
 				}
 
-				ZipHelp.UnZip(ImportFile, tempPath, cSIZE);
+				ZipHelp.UnZip(ImportFile, tempPath, BufferSize);
 				LoadAutoConf(tempPath);
 
 				unzipDir.Delete(true);			
