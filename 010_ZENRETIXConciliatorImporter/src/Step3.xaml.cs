@@ -63,13 +63,13 @@ namespace ZENRETIX.Conciliator.Importer
         {
             try
             {
-                this.image1.MouseUp += new MouseButtonEventHandler(image1_MouseUp);
+                this.imgHeader.MouseUp += new MouseButtonEventHandler(imgHeader_MouseUp);
 
                 // Created here rather than in the constructor so the Windows Forms control is
                 // attached to the host once the window has loaded; btnNext_Click uses mCircle and
                 // depends on this having run.
                 mCircle = new LoadingCircle();
-                windowsFormsHost1.Child = mCircle;
+                circleHost.Child = mCircle;
 
             }
             catch (Exception ex)
@@ -86,7 +86,7 @@ namespace ZENRETIX.Conciliator.Importer
         /// Clicking the header image opens the about dialog modally; the cursor is reset only after
         /// the dialog is closed.
         /// </summary>
-        private void image1_MouseUp(object sender, MouseEventArgs e)
+        private void imgHeader_MouseUp(object sender, MouseEventArgs e)
         {
             try
             {
@@ -185,28 +185,28 @@ namespace ZENRETIX.Conciliator.Importer
 
                 try
                 {
-                    object[] myObj = new object[1];
+                    object[] invokeArgs = new object[1];
                     // HasError is read here after the import ran; it was reset to false in
                     // btnNext_Click before the thread started, so only a failure during this run
                     // makes it true.
                     if (HasError == false)
                     {
-                        myObj[0] = "Import finished succesfully!";
+                        invokeArgs[0] = "Import finished succesfully!";
                         // The one-second TimeSpan bounds how long this thread waits for the UI
                         // thread; if the dispatcher is busy longer, Invoke times out and the
                         // message is never shown.
                         this.txtInfo.Dispatcher.Invoke(
                             new UpdateInfoDelegate(UpdateInfo),
-                            new TimeSpan(0, 0, 1), myObj);
+                            new TimeSpan(0, 0, 1), invokeArgs);
                        
                        
                     }
                     else
                     {
-                        myObj[0] = "An error has occured while the import process!";
+                        invokeArgs[0] = "An error has occured while the import process!";
                         this.txtInfo.Dispatcher.Invoke(
                           new UpdateInfoDelegate(UpdateInfo),
-                          new TimeSpan(0, 0, 1), myObj);
+                          new TimeSpan(0, 0, 1), invokeArgs);
                     }
                 }
                 catch (Exception ex)
@@ -219,13 +219,13 @@ namespace ZENRETIX.Conciliator.Importer
                 }
 
                try{
-                    object[] myObj = new object[1];
-                    myObj[0] = "Close!";
+                    object[] invokeArgs = new object[1];
+                    invokeArgs[0] = "Close!";
                     // Runs on the UI thread through the button's Dispatcher, with the same
                     // one-second wait as the status message.
                     this.btnCancel.Dispatcher.Invoke(
                           new UpdateCancelDelegate(UpdateCancel),
-                          new TimeSpan(0, 0, 1), myObj);
+                          new TimeSpan(0, 0, 1), invokeArgs);
                 }
                 catch (Exception ex)
                 {
