@@ -148,10 +148,10 @@ namespace ZENRETIX.Conciliator.Importer
 				if(node != null)
 				{ 	
 					var localXML = new XmlDocument();
-					var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
-					var relpath = @"\ZENRETIX Software\Conciliator\Conciliator.HostService\";
-					var abspath = pf + relpath + @"ZENRETIX.Conciliator.HostService.exe.config";
-					localXML.Load(abspath);
+					var installRoot = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+					var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.HostService\";
+					var absPath = installRoot + relPath + @"ZENRETIX.Conciliator.HostService.exe.config";
+					localXML.Load(absPath);
 
 						AddAppSettings(localXML, node);
 
@@ -213,7 +213,7 @@ namespace ZENRETIX.Conciliator.Importer
 							}
 						}
 
-						localXML.Save(abspath);							
+						localXML.Save(absPath);							
 
 				}
 			}
@@ -241,9 +241,9 @@ namespace ZENRETIX.Conciliator.Importer
 				if(node != null)
 				{ 	
 					var localXML = new XmlDocument();
-					var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+					var installRoot = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
 					var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.ClientService\";
-					var absPath = pf + relPath + @"ZENRETIX.Conciliator.ClientService.exe.config";
+					var absPath = installRoot + relPath + @"ZENRETIX.Conciliator.ClientService.exe.config";
 					localXML.Load(absPath);
 
 						AddAppSettings(localXML, node);
@@ -323,7 +323,7 @@ namespace ZENRETIX.Conciliator.Importer
 
 						localXML.Save(absPath);
 
-						var clientProcessAbsPath = pf + relPath + @"ZENRETIX.Conciliator.ClientProcess.exe.config";
+						var clientProcessAbsPath = installRoot + relPath + @"ZENRETIX.Conciliator.ClientProcess.exe.config";
 						localXML.Save(clientProcessAbsPath);
 
 				}
@@ -353,9 +353,9 @@ namespace ZENRETIX.Conciliator.Importer
 				if(node != null)
 				{ 	
 					var localXML = new XmlDocument();
-					var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+					var installRoot = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
 					var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.Configurator\";
-					var absPath = pf + relPath + @"ZENRETIX.Conciliator.Configurator.exe.config";
+					var absPath = installRoot + relPath + @"ZENRETIX.Conciliator.Configurator.exe.config";
 					localXML.Load(absPath);
 
 						AddAppSettings(localXML, node);
@@ -446,9 +446,9 @@ namespace ZENRETIX.Conciliator.Importer
                 if (node != null)
                 {
                     var localXML = new XmlDocument();
-                    var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+                    var installRoot = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
                     var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.DMZBrokerService\";
-                    var absPath = pf + relPath + @"ZENRETIX.Conciliator.DMZBrokerService.exe.config";
+                    var absPath = installRoot + relPath + @"ZENRETIX.Conciliator.DMZBrokerService.exe.config";
                     localXML.Load(absPath);
 
                     AddAppSettings(localXML, node);
