@@ -15,10 +15,9 @@ namespace ZENRETIX.Conciliator.Importer
 	/// <summary>
 	/// Summary description for ImportHelper.
 	/// </summary>
-	public class ImpotHelper
+	public class ImportHelper
 	{
-		// BUFFER SIZE
-		private const int cSIZE = 4096;
+		private const int BufferSize = 4096;
 
 		#region "Property:Private Fields"
 
@@ -28,7 +27,7 @@ namespace ZENRETIX.Conciliator.Importer
 
 		#endregion
 
-		public ImpotHelper()
+		public ImportHelper()
 		{
 			try
 			{	
@@ -73,7 +72,7 @@ namespace ZENRETIX.Conciliator.Importer
 					unzipDir.Create();
 				}
 
-				ZipHelp.UnZip(ImportFile, tempPath, cSIZE);
+				ZipHelp.UnZip(ImportFile, tempPath, BufferSize);
 				LoadAutoConf(tempPath);
 
 				unzipDir.Delete(true);			
@@ -149,10 +148,10 @@ namespace ZENRETIX.Conciliator.Importer
 				if(node != null)
 				{ 	
 					var localXML = new XmlDocument();
-					var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
-					var relpath = @"\ZENRETIX Software\Conciliator\Conciliator.HostService\";
-					var abspath = pf + relpath + @"ZENRETIX.Conciliator.HostService.exe.config";
-					localXML.Load(abspath);
+					var installRoot = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+					var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.HostService\";
+					var absPath = installRoot + relPath + @"ZENRETIX.Conciliator.HostService.exe.config";
+					localXML.Load(absPath);
 
 						AddAppSettings(localXML, node);
 
@@ -214,7 +213,7 @@ namespace ZENRETIX.Conciliator.Importer
 							}
 						}
 
-						localXML.Save(abspath);							
+						localXML.Save(absPath);							
 
 				}
 			}
@@ -242,9 +241,9 @@ namespace ZENRETIX.Conciliator.Importer
 				if(node != null)
 				{ 	
 					var localXML = new XmlDocument();
-					var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+					var installRoot = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
 					var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.ClientService\";
-					var absPath = pf + relPath + @"ZENRETIX.Conciliator.ClientService.exe.config";
+					var absPath = installRoot + relPath + @"ZENRETIX.Conciliator.ClientService.exe.config";
 					localXML.Load(absPath);
 
 						AddAppSettings(localXML, node);
@@ -324,7 +323,7 @@ namespace ZENRETIX.Conciliator.Importer
 
 						localXML.Save(absPath);
 
-						var clientProcessAbsPath = pf + relPath + @"ZENRETIX.Conciliator.ClientProcess.exe.config";
+						var clientProcessAbsPath = installRoot + relPath + @"ZENRETIX.Conciliator.ClientProcess.exe.config";
 						localXML.Save(clientProcessAbsPath);
 
 				}
@@ -354,9 +353,9 @@ namespace ZENRETIX.Conciliator.Importer
 				if(node != null)
 				{ 	
 					var localXML = new XmlDocument();
-					var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+					var installRoot = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
 					var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.Configurator\";
-					var absPath = pf + relPath + @"ZENRETIX.Conciliator.Configurator.exe.config";
+					var absPath = installRoot + relPath + @"ZENRETIX.Conciliator.Configurator.exe.config";
 					localXML.Load(absPath);
 
 						AddAppSettings(localXML, node);
@@ -447,9 +446,9 @@ namespace ZENRETIX.Conciliator.Importer
                 if (node != null)
                 {
                     var localXML = new XmlDocument();
-                    var pf = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
+                    var installRoot = GetSetting("InstallRoot", Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles));
                     var relPath = @"\ZENRETIX Software\Conciliator\Conciliator.DMZBrokerService\";
-                    var absPath = pf + relPath + @"ZENRETIX.Conciliator.DMZBrokerService.exe.config";
+                    var absPath = installRoot + relPath + @"ZENRETIX.Conciliator.DMZBrokerService.exe.config";
                     localXML.Load(absPath);
 
                     AddAppSettings(localXML, node);
