@@ -314,11 +314,11 @@ namespace ZENRETIX.Conciliator.Configurator
                     if (clientEntry.ClientID.ToString() != "12345678-1234-1234-1234-123456789012")
                     {
                         string clientID = clientEntry.ClientID.ToString();
-                        string hostName = clientEntry.Name.ToString();
+                        string clientName = clientEntry.Name.ToString();
 
                         if (!mClientList.ContainsKey(clientID))
                         {
-                            TreeViewWithIcons clientItem = AddClient(clientRoot, hostRoot, clientID, hostName, mClientWCFClient);
+                            TreeViewWithIcons clientItem = AddClient(clientRoot, hostRoot, clientID, clientName, mClientWCFClient);
                             mClientList.Add(clientID, clientItem);
                         }
                     }
@@ -462,7 +462,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                     foreach (XmlNode xmlnode in tempList)
                     {
-                        node = xmlnode as XmlNode;
+                        node = xmlnode;
                         description = node.Attributes.GetNamedItem("description").Value;
                         item = new TreeViewWithIcons();
                         item.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
@@ -887,9 +887,9 @@ namespace ZENRETIX.Conciliator.Configurator
         /// Connect Host.
         /// </summary>
         /// <param name="hostRoot">Treeview WPF Host.</param>
-        /// <param name="hostItem1">TreeviewItem host.</param>
+        /// <param name="hostItem">TreeviewItem host.</param>
         /// <param name="hostID">HostID.</param>
-        public void ConnectHost(TreeViewWithIcons hostRoot, TreeViewWithIcons hostItem1, string hostID)
+        public void ConnectHost(TreeViewWithIcons hostRoot, TreeViewWithIcons hostItem, string hostID)
         {
             XmlDocument[] xmlDoclist;
             XmlDocument xmlDoc;
@@ -908,12 +908,12 @@ namespace ZENRETIX.Conciliator.Configurator
                 MainGrid.Cursor = Cursors.Wait;
 
                 checkOk = false;
-                wasConnected = hostItem1.IsConnected;
+                wasConnected = hostItem.IsConnected;
 
                 // A host that is not yet connected gets a new channel and must pass the DMZ
                 // authorisation check first. An already connected host reuses its channel and
                 // skips the check, but still logs on.
-                if (!hostItem1.IsConnected)
+                if (!hostItem.IsConnected)
                 {
                     wcfClient = new WCFClient();
                     wcfClient.HostID = hostID;
@@ -922,7 +922,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 }
                 else
                 {
-                    wcfClient = hostItem1.WCFClient;
+                    wcfClient = hostItem.WCFClient;
                     checkOk = true;
                 }
 
@@ -946,8 +946,8 @@ namespace ZENRETIX.Conciliator.Configurator
                     {
                         // The channel and connected flag are stored only after a non-empty config
                         // arrives.
-                        hostItem1.WCFClient = wcfClient;
-                        hostItem1.IsConnected = true;
+                        hostItem.WCFClient = wcfClient;
+                        hostItem.IsConnected = true;
 
                         xmlDoc = new XmlDocument();
                         xmlDoc.PreserveWhitespace = true;
@@ -956,11 +956,11 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         xmlDoclist = new XmlDocument[] { xmlDoc };
 
-                        hostItem1.Items.Clear();
-                        hostItem1.Tag = xmlDoclist;
+                        hostItem.Items.Clear();
+                        hostItem.Tag = xmlDoclist;
                         // The context menu is rebuilt because the add-target entries are only
                         // included for connected hosts.
-                        hostItem1.ContextMenu = this.CreateHostContextMenu(hostItem1);
+                        hostItem.ContextMenu = this.CreateHostContextMenu(hostItem);
 
                         tempList = xmlDoc.SelectNodes("configuration/appSettings/add[@key = 'HostPlace']");
                         string hostPlace = tempList.Item(0).Attributes.GetNamedItem("value").Value;
@@ -970,7 +970,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         foreach (XmlNode xmlnode in tempList)
                         {
-                            node = xmlnode as XmlNode;
+                            node = xmlnode;
                             description = node.Attributes.GetNamedItem("description").Value;
                             item = new TreeViewWithIcons();
                             item.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
@@ -983,7 +983,7 @@ namespace ZENRETIX.Conciliator.Configurator
                             item.MouseLeftButtonUp += this.mMouseUpEvent;
                             item.MouseRightButtonDown += this.mMouseUpEvent;
                             item.ContextMenu = this.CreateHostTargetContextMenu();
-                            hostItem1.Items.Add(item);
+                            hostItem.Items.Add(item);
                         }
                         #endregion
 
@@ -993,10 +993,10 @@ namespace ZENRETIX.Conciliator.Configurator
                         if (!wasConnected)
                             BarConnectedHost.Content = (Convert.ToInt32(BarConnectedHost.Content) + 1).ToString();
 
-                        if (hostItem1.HeaderText != hostPlace)
+                        if (hostItem.HeaderText != hostPlace)
                         {
                             this.UpdateHostSection(hostID, hostPlace);
-                            hostItem1.HeaderText = hostPlace;
+                            hostItem.HeaderText = hostPlace;
                         }
                     }
                     else
@@ -1004,7 +1004,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         MainGrid.Cursor = Cursors.Arrow;
                         string message = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                         message = string.Format(message, Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, "The host is currently not connectable!");
-                        hostItem1.IsConnected = false;
+                        hostItem.IsConnected = false;
                         throw (new Exception(message));
                     }
                 }
@@ -1019,7 +1019,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 // Any failure marks the host as disconnected. The rethrown exception does not
                 // carry the inner exception, so only the message survives.
-                hostItem1.IsConnected = false;
+                hostItem.IsConnected = false;
                 MainGrid.Cursor = Cursors.Arrow;
                 string message = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 message = string.Format(message, Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, e.Message);
@@ -1228,7 +1228,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     int iCorr = 0;
                     if (DetailPanel.Children.Count != 0)
                     {
-                        iCorr += DetailPanel.Children.Count * (Convert.ToInt32(iCorr) + 2);
+                        iCorr += DetailPanel.Children.Count * (iCorr + 2);
                     }
 
                     if (DetailPanel.Children.Count != 0)
@@ -1293,7 +1293,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     int iCorr = 0;
                     if (DetailPanel.Children.Count != 0)
                     {
-                        iCorr += DetailPanel.Children.Count * (Convert.ToInt32(iCorr) + 2);
+                        iCorr += DetailPanel.Children.Count * (iCorr + 2);
                     }
 
                     if (DetailPanel.Children.Count != 0)
@@ -1327,26 +1327,26 @@ namespace ZENRETIX.Conciliator.Configurator
                 if (selectedItem.Tag != null)
                 {
                     XmlDocument[] xmldoclist = (XmlDocument[])selectedItem.Tag;
-                    XmlDocument xmlClientDoc = xmldoclist[0];
+                    XmlDocument xmlHostDoc = xmldoclist[0];
 
                     // configuration/appsettings initialize
-                    XmlNode currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ServiceInterval']");
+                    XmlNode currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='ServiceInterval']");
                     int serviceInterval = Int32.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
                     string wcfForwarderBrokerHost = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
                     bool wcfForwarderBrokerModus = Boolean.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostID']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostID']");
                     Guid hostID = new Guid(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostPlace']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostPlace']");
                     string hostPlace = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
                     int keepAliveInterval = Int32.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
                     string certDMZThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
                     string certThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='SSLCertThumb']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='SSLCertThumb']");
                     string certSSLThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
 
                     HostConfig detailPanelItem = null;
@@ -1358,7 +1358,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     int iCorr = 0;
                     if (DetailPanel.Children.Count != 0)
                     {
-                        iCorr += DetailPanel.Children.Count * (Convert.ToInt32(iCorr) + 2);
+                        iCorr += DetailPanel.Children.Count * (iCorr + 2);
                     }
 
                     if (DetailPanel.Children.Count != 0)
@@ -1414,7 +1414,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 int iCorr = 0;
                 if (DetailPanel.Children.Count != 0)
                 {
-                    iCorr += DetailPanel.Children.Count * (Convert.ToInt32(iCorr) + 2);
+                    iCorr += DetailPanel.Children.Count * (iCorr + 2);
                 }
 
                 if (DetailPanel.Children.Count != 0)
@@ -1684,9 +1684,9 @@ namespace ZENRETIX.Conciliator.Configurator
                             certThumb = hostEntry.CertThumb.ToString();
                         }
                     }
-                    XmlDocument xmlDoc2 = (XmlDocument)xmlAppDoc.Clone();
-                    SecurityHelper.CertEncryptXML(xmlDoc2, certThumb);
-                    xmlDoc = xmlDoc2.OuterXml;
+                    XmlDocument encryptedDoc = (XmlDocument)xmlAppDoc.Clone();
+                    SecurityHelper.CertEncryptXML(encryptedDoc, certThumb);
+                    xmlDoc = encryptedDoc.OuterXml;
                     wcfClient.WCFForwarder.SaveConfig(xmlDoc, ConfigType.Application);
 
 
@@ -1751,7 +1751,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     currentXmlNode = xmlAppDoc.SelectSingleNode("//configuration/appSettings/add[@key='SSLCertThumb']");
                     currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.CertSSLThumb;
 
-                    parentItem = (TreeViewWithIcons)selectedItem;
+                    parentItem = selectedItem;
                     wcfClient = parentItem.WCFClient;
                     xmlDoc = xmlAppDoc.OuterXml;
 
@@ -1788,9 +1788,9 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         // The clone keeps the in-memory host document readable after the encrypted
                         // copy is sent.
-                        XmlDocument xmlDoc2 = (XmlDocument)xmlAppDoc.Clone();
-                        SecurityHelper.CertEncryptXML(xmlDoc2, certThumb);
-                        wcfClient.WCFForwarder.SaveConfig(xmlDoc2.OuterXml, ConfigType.Application);
+                        XmlDocument encryptedDoc = (XmlDocument)xmlAppDoc.Clone();
+                        SecurityHelper.CertEncryptXML(encryptedDoc, certThumb);
+                        wcfClient.WCFForwarder.SaveConfig(encryptedDoc.OuterXml, ConfigType.Application);
 
                         message = "Send new xml configuration to Host: " + parentItem.HeaderText;
                         message = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, message);
@@ -1940,7 +1940,7 @@ namespace ZENRETIX.Conciliator.Configurator
         /// </summary>
         private bool IsClientRunning()
         {
-            bool clientStopped = true;
+            bool clientRunning = true;
 
             try
             {
@@ -1952,7 +1952,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                     if (service.Status != ServiceControllerStatus.Running)
                     {
-                        clientStopped = false;
+                        clientRunning = false;
                     }
                 }
             }
@@ -1963,7 +1963,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 throw (new Exception(message, e));
             }
 
-            return clientStopped;
+            return clientRunning;
         }
 
         private bool GetNamedInstance()
@@ -2642,7 +2642,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                                 foreach (TreeViewWithIcons item in mClientCurrentItem.Items)
                                 {
-                                    TreeViewWithIcons cTargetItem = (TreeViewWithIcons)item;
+                                    TreeViewWithIcons cTargetItem = item;
 
                                     XmlNode cTargetNode = (XmlNode)cTargetItem.Tag;
                                     string cTargetIP = cTargetNode.Attributes.GetNamedItem("targetIP").Value;
@@ -2704,7 +2704,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                                     foreach (TreeViewWithIcons item in mClientCurrentItem.Items)
                                     {
-                                        TreeViewWithIcons cTargetItem = (TreeViewWithIcons)item;
+                                        TreeViewWithIcons cTargetItem = item;
 
                                         XmlNode cTargetNode = (XmlNode)cTargetItem.Tag;
                                         string cTargetIP = cTargetNode.Attributes.GetNamedItem("targetIP").Value;
@@ -3323,7 +3323,7 @@ namespace ZENRETIX.Conciliator.Configurator
             bool useDMZWizard;
             frmMain frmMainForm;
             string certificateThumb;
-            string clientID2;
+            string configuratorID;
 
             Exception ec;
 
@@ -3359,13 +3359,13 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         certificateThumb = NewCertificate;
                         this.AddClientSection(clientID, certificateThumb);
-                        clientID2 = ConfigurationManager.AppSettings["ClientID"].ToString();
+                        configuratorID = ConfigurationManager.AppSettings["ClientID"].ToString();
 
                         if (AddDMZ)
                         {
                             // The local configurator's own ClientID is passed as the authorising
                             // config ID and as its name.
-                            frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(clientID2, clientID2, clientID, certificateThumb);
+                            frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(configuratorID, configuratorID, clientID, certificateThumb);
                             frmMainForm.UIDMZLogic.AddNewClientNode(clientID, clientID, certificateThumb);
                         }
 
@@ -3389,7 +3389,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         if (AddDMZ)
                         {
-                            frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(clientID2, childItem.HeaderText, clientID, certificateThumb);
+                            frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(configuratorID, childItem.HeaderText, clientID, certificateThumb);
                             frmMainForm.UIDMZLogic.AddNewClientNode(childItem.HeaderText, clientID, certificateThumb);
                         }
                     }
@@ -3574,7 +3574,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     foreach (XmlNode xmlnode in nodeList)
                     {
-                        portNode = xmlnode as XmlNode;
+                        portNode = xmlnode;
 
                         portAttr = (XmlAttribute)portNode.Attributes.GetNamedItem("sourcePort");
 
@@ -3621,7 +3621,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     foreach (XmlNode xmlnode in nodeList)
                     {
-                        portNode = xmlnode as XmlNode;
+                        portNode = xmlnode;
                         portAttr = (XmlAttribute)portNode.Attributes.GetNamedItem("sourceSSLPort");
 
                         if (portAttr != null)
@@ -3667,7 +3667,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     foreach (XmlNode xmlnode in nodeList)
                     {
-                        portNode = xmlnode as XmlNode;
+                        portNode = xmlnode;
                         portAttr = (XmlAttribute)portNode.Attributes.GetNamedItem("targetPort");
 
                         if (portAttr != null)
@@ -3838,13 +3838,13 @@ namespace ZENRETIX.Conciliator.Configurator
                     XmlDocument[] doclist = (XmlDocument[])tempItem.Tag;
                     XmlDocument tempDoc = doclist[0];
                     XmlNode nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostPlace']");
-                    string clientPlace = nodeTemp.Attributes.GetNamedItem("value").Value;
+                    string hostPlace = nodeTemp.Attributes.GetNamedItem("value").Value;
                     nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostID']");
-                    string sourceClientID = nodeTemp.Attributes.GetNamedItem("value").Value;
+                    string sourceHostID = nodeTemp.Attributes.GetNamedItem("value").Value;
                     nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
                     string certificateThumb = nodeTemp.Attributes.GetNamedItem("value").Value;
 
-                    frmMainForm.UIDMZLogic.AddNewConfigHostAuthorisationNode(targetConfigId, clientPlace, sourceClientID, certificateThumb);
+                    frmMainForm.UIDMZLogic.AddNewConfigHostAuthorisationNode(targetConfigId, hostPlace, sourceHostID, certificateThumb);
                 }
             }
             catch (Exception e)
