@@ -326,9 +326,9 @@ namespace ZENRETIX.Conciliator.Configurator
                     this.mLicence = this.mPropertiesHolder.Licence;
                     this.mIsActive = this.mPropertiesHolder.IsActive;
                     this.mIsAlowTargets = this.mPropertiesHolder.IsAlowTargets;
-                    // SaveAuthtItem gets this control and the tree node. The fields must be copied
+                    // SaveAuthItem gets this control and the tree node. The fields must be copied
                     // back before the call, because the control carries the values.
-                    this.UIDMZLogic.SaveAuthtItem(this, this.SelectedItem);
+                    this.UIDMZLogic.SaveAuthItem(this, this.SelectedItem);
 
                     MessageBox.Show("Changes are applied to DMZ!");
                 }

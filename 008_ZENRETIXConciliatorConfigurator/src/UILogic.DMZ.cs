@@ -204,7 +204,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     SecurityHelper.CertDecryptXML(mXMLAuthDoc);
 
                     TreeViewWithIcons treeClientRoot = new TreeViewWithIcons();
-                    treeClientRoot.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
+                    treeClientRoot.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
                     treeClientRoot.HeaderText = "Authorisation (Clients)";
                     treeClientRoot.TextBlock.FontSize = 13;
                     treeClientRoot.Selected += mSelectedEvent;
@@ -215,7 +215,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     this.ClientMainTreeView.Items.Add(treeClientRoot);
 
                     TreeViewWithIcons treeConfigRoot = new TreeViewWithIcons();
-                    treeConfigRoot.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
+                    treeConfigRoot.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
                     treeConfigRoot.HeaderText = "Authorisation (Configurators)";
                     treeConfigRoot.TextBlock.FontSize = 13;
                     treeConfigRoot.Selected += mSelectedEvent;
@@ -228,7 +228,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     this.ClientMainTreeView.Items.Add(treeConfigRoot);
 
                     TreeViewWithIcons treeUpdaterRoot = new TreeViewWithIcons();
-                    treeUpdaterRoot.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\updater.png");
+                    treeUpdaterRoot.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\updater.png");
                     treeUpdaterRoot.HeaderText = "Authorisation (Updaters)";
                     treeUpdaterRoot.TextBlock.FontSize = 13;
                     treeUpdaterRoot.Selected += mSelectedEvent;
@@ -239,7 +239,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     this.ClientMainTreeView.Items.Add(treeUpdaterRoot);
 
                     TreeViewWithIcons treeHostRoot = new TreeViewWithIcons();
-                    treeHostRoot.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
+                    treeHostRoot.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
                     treeHostRoot.HeaderText = "Authorisation (Hosts)";
                     treeHostRoot.TextBlock.FontSize = 13;
                     treeHostRoot.Selected += mSelectedEvent;
@@ -332,22 +332,22 @@ namespace ZENRETIX.Conciliator.Configurator
                     if (treeRoot == ((TreeViewWithIcons)this.ClientMainTreeView.Items[0]))
                     {
                         type = ItemType.Client;
-                        authTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
+                        authTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
                     }
                     else if (treeRoot == ((TreeViewWithIcons)this.mClientMainTreeView.Items[1]))
                     {
                         type = ItemType.Configurator;
-                        authTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
+                        authTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
                     }
                     else if (treeRoot == ((TreeViewWithIcons)this.mClientMainTreeView.Items[2]))
                     {
                         type = ItemType.Updater;
-                        authTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\updater.png");
+                        authTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\updater.png");
                     }
                     else if (treeRoot == ((TreeViewWithIcons)this.mClientMainTreeView.Items[3]))
                     {
                         type = ItemType.Host;
-                        authTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
+                        authTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
                     }
 
                     authTree.HeaderText = clientName;
@@ -506,7 +506,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     //create the parent treeviewitem
                     TreeViewWithIcons parentItem = new TreeViewWithIcons();
-                    parentItem.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
+                    parentItem.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
                     parentItem.HeaderText = "Authorisation (Hosts)";
                     parentItem.TextBlock.FontSize = 13;
                     parentItem.Selected += mSelectedEventAuth;
@@ -527,12 +527,12 @@ namespace ZENRETIX.Conciliator.Configurator
                     string hostName = hostNode.Attributes.GetNamedItem("name").Value;
                     // For hosts the tooltip holds the certificate thumbprint, not the id. The
                     // session lookup in LoadDMZHostSessions matches on this thumbprint.
-                    string hostID = hostNode.Attributes.GetNamedItem("thumb").Value;
+                    string hostThumb = hostNode.Attributes.GetNamedItem("thumb").Value;
 
                     TreeViewWithIcons treeHostItem = new TreeViewWithIcons();
-                    treeHostItem.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
+                    treeHostItem.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
                     treeHostItem.HeaderText = hostName;
-                    treeHostItem.ToolTip = hostID;
+                    treeHostItem.ToolTip = hostThumb;
                     treeHostItem.TextBlock.FontSize = 13;
                     treeHostItem.Tag = hostNode;
                     treeHostItem.IsHost = true;
@@ -592,7 +592,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     string targetPort = targetNode.Attributes.GetNamedItem("targetPort").Value;
 
                     TreeViewWithIcons treeTargetItem = new TreeViewWithIcons();
-                    treeTargetItem.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
+                    treeTargetItem.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
                     treeTargetItem.HeaderText = targetIP + ":" + targetPort;
                     treeTargetItem.ToolTip = targetIP + ":" + targetPort;
                     treeTargetItem.TextBlock.FontSize = 13;
@@ -637,7 +637,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     //create the parent treeviewitem
                     TreeViewWithIcons parentItem = new TreeViewWithIcons();
-                    parentItem.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
+                    parentItem.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
                     parentItem.HeaderText = "Authorisation (Clients)";
                     parentItem.TextBlock.FontSize = 13;
                     parentItem.Selected += mSelectedEventAuth;
@@ -660,7 +660,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     string clientCert = clientNode.Attributes.GetNamedItem("thumb").Value;
 
                     TreeViewWithIcons treeClientItem = new TreeViewWithIcons();
-                    treeClientItem.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
+                    treeClientItem.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
                     treeClientItem.HeaderText = clientName;
                     treeClientItem.ToolTip = clientCert;
                     treeClientItem.TextBlock.FontSize = 13;
@@ -712,7 +712,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     //create the parent treeviewitem
                     parentItem = new TreeViewWithIcons();
-                    parentItem.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\dmz.png");
+                    parentItem.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\dmz.png");
                     parentItem.HeaderText = "Authorisation (DMZ)";
                     parentItem.TextBlock.FontSize = 13;
                     parentItem.Selected += mSelectedEventAuth;
@@ -746,7 +746,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         string dmzCert = dmzNode.Attributes.GetNamedItem("thumb").Value;
 
                         authTree = new TreeViewWithIcons();
-                        authTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\dmz.png");
+                        authTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\dmz.png");
                         authTree.HeaderText = dmzName;
                         authTree.ToolTip = dmzCert;
                         authTree.TextBlock.FontSize = 13;
@@ -776,7 +776,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     //create the parent treeviewitem
                     parentItem = new TreeViewWithIcons();
-                    parentItem.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\dmz.png");
+                    parentItem.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\dmz.png");
                     parentItem.HeaderText = "Authorisation (DMZ)";
                     parentItem.TextBlock.FontSize = 13;
                     parentItem.Selected += mSelectedEventAuth;
@@ -805,7 +805,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     string dmzCert = dmzNode.Attributes.GetNamedItem("thumb").Value;
 
                     authTree = new TreeViewWithIcons();
-                    authTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\dmz.png");
+                    authTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\dmz.png");
                     authTree.HeaderText = dmzName;
                     authTree.ToolTip = dmzCert;
                     authTree.TextBlock.FontSize = 13;
@@ -841,7 +841,7 @@ namespace ZENRETIX.Conciliator.Configurator
         /// overloads without a licence. Nodes without TargetEntries use the overloads without the
         /// allow flag. The Guid made by NewGuid() is never passed when the id is missing.
         /// </summary>
-        public void LoadAuthtItem(TreeViewWithIcons selectedItem)
+        public void LoadAuthItem(TreeViewWithIcons selectedItem)
         {
             try
             {
@@ -860,20 +860,20 @@ namespace ZENRETIX.Conciliator.Configurator
                     {
                         id = new Guid(temp.Value);
                     }
-                    XmlNode temp1 = clientNode.SelectSingleNode("TargetEntries");
+                    XmlNode targetEntriesNode = clientNode.SelectSingleNode("TargetEntries");
 
                     bool alowTargets = false;
-                    if (temp1 != null)
+                    if (targetEntriesNode != null)
                     {
                         // defaultAllow and active must parse as "true"/"false" in any case, or
                         // bool.Parse throws.
-                        alowTargets = bool.Parse(temp1.Attributes.GetNamedItem("defaultAllow").Value);
+                        alowTargets = bool.Parse(targetEntriesNode.Attributes.GetNamedItem("defaultAllow").Value);
                     }
                     bool isActive = bool.Parse(clientNode.Attributes.GetNamedItem("active").Value);
 
                     if (temp != null)
                     {
-                        if (temp1 != null)
+                        if (targetEntriesNode != null)
                         {
                             authItem = new DMZAuthItem(this, selectedItem, name, cert, id, isActive, alowTargets);
                         }
@@ -885,7 +885,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     }
                     else
                     {
-                        if (temp1 != null)
+                        if (targetEntriesNode != null)
                         {
                             authItem = new DMZAuthItem(this, selectedItem, name, cert, isActive, alowTargets);
                         }
@@ -901,7 +901,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     // for example, 3 children would give 6.
                     if (this.DetailPanel.Children.Count != 0)
                     {
-                        positionY = positionY + (Convert.ToInt32(positionY) + 2) * this.DetailPanel.Children.Count;
+                        positionY = positionY + (positionY + 2) * this.DetailPanel.Children.Count;
                     }
 
                     if (this.DetailPanel.Children.Count != 0)
@@ -965,7 +965,7 @@ namespace ZENRETIX.Conciliator.Configurator
                             }
 
                             TreeViewWithIcons sessTree = new TreeViewWithIcons();
-                            sessTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\signal.png");
+                            sessTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\signal.png");
                             if (sessionItem != null)
                             {
                                 // Under Clients the label shows the target; elsewhere it shows the
@@ -1058,7 +1058,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         }
 
                         TreeViewWithIcons sessTree = new TreeViewWithIcons();
-                        sessTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\signal.png");
+                        sessTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\signal.png");
 
                         if (sessionItem != null)
                         {
@@ -1146,7 +1146,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         }
 
                         TreeViewWithIcons sessTree = new TreeViewWithIcons();
-                        sessTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\signal.png");
+                        sessTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\signal.png");
 
                         if (sessionItem != null)
                         {
@@ -1218,7 +1218,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         }
 
                         TreeViewWithIcons sessTree = new TreeViewWithIcons();
-                        sessTree.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\socket.png");
+                        sessTree.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\socket.png");
 
                         if (sessionItem != null)
                         {
@@ -1264,7 +1264,7 @@ namespace ZENRETIX.Conciliator.Configurator
         /// </summary>
         /// <param name="authItem">authorisation value object from the ui</param>
         /// <param name="selectedItem">selected treeviewitem</param>
-        public void SaveAuthtItem(
+        public void SaveAuthItem(
             DMZAuthItem authItem,
             TreeViewWithIcons selectedItem)
         {
@@ -1301,15 +1301,15 @@ namespace ZENRETIX.Conciliator.Configurator
 
                     // A switch of defaultAllow from true to false also marks sessions for killing.
                     // Entries without a TargetEntries child skip this check completely.
-                    XmlNode temp1 = clientNode.SelectSingleNode("TargetEntries");
-                    if (temp1 != null)
+                    XmlNode targetEntriesNode = clientNode.SelectSingleNode("TargetEntries");
+                    if (targetEntriesNode != null)
                     {
-                        if (temp1.Attributes.GetNamedItem("defaultAllow").Value.ToLower() != authItem.IsAlowTargets.ToString().ToLower()
+                        if (targetEntriesNode.Attributes.GetNamedItem("defaultAllow").Value.ToLower() != authItem.IsAlowTargets.ToString().ToLower()
                             && authItem.IsAlowTargets.ToString().ToLower() == "false")
                         {
                             killSession = true;
                         }
-                        temp1.Attributes.GetNamedItem("defaultAllow").Value = authItem.IsAlowTargets.ToString().ToLower();
+                        targetEntriesNode.Attributes.GetNamedItem("defaultAllow").Value = authItem.IsAlowTargets.ToString().ToLower();
                     }
 
                     if (authItem.ItemName != "")
@@ -1353,8 +1353,8 @@ namespace ZENRETIX.Conciliator.Configurator
                             // Client entries: sessions are only offered for kicking when the
                             // selected item's parent sits directly in the client tree view,
                             // meaning it is a root category item. Otherwise no prompt is shown.
-                            TreeViewWithIcons hostitem = (TreeViewWithIcons)selectedItem.Parent;
-                            if (hostitem.Parent == this.ClientMainTreeView)
+                            TreeViewWithIcons parentItem = (TreeViewWithIcons)selectedItem.Parent;
+                            if (parentItem.Parent == this.ClientMainTreeView)
                             {
                                 ArrayList trees = CheckOpenSessionForClientItem(selectedItem);
                                 if (trees.Count != 0)
@@ -1398,7 +1398,7 @@ namespace ZENRETIX.Conciliator.Configurator
             // Collects the session tree items under ClientCurrentItem whose TargetID equals the id
             // of the host entry. Returns an empty list when the current item is null or is not a
             // parent. A session loaded without data (Tag null) is not counted.
-            ArrayList deadlocks = new ArrayList();
+            ArrayList openSessions = new ArrayList();
             try
             {
                 if (ClientCurrentItem != null && ClientCurrentItem.IsParent)
@@ -1414,7 +1414,7 @@ namespace ZENRETIX.Conciliator.Configurator
                             SessionItem sessionItem = (SessionItem)treeItem.Tag;
                             if (sessionItem != null && sessionItem.TargetID == authLicense)
                             {
-                                deadlocks.Add(treeItem);
+                                openSessions.Add(treeItem);
                             }
                         }
                     }
@@ -1431,7 +1431,7 @@ namespace ZENRETIX.Conciliator.Configurator
             }
 
 
-            return deadlocks;
+            return openSessions;
         }
 
         /// <summary>
@@ -1444,7 +1444,7 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             // The host id is read from the target item's parent in the tree, so authTargetItem
             // must sit directly under a host item whose Tag has an id attribute.
-            ArrayList deadlocks = new ArrayList();
+            ArrayList openSessions = new ArrayList();
             try
             {
                 if (ClientCurrentItem != null && ClientCurrentItem.IsParent)
@@ -1468,7 +1468,7 @@ namespace ZENRETIX.Conciliator.Configurator
                                 sessionItem.TargetIP == authTargetIP &&
                                  sessionItem.TargetPort == authTargetPort)
                             {
-                                deadlocks.Add(treeItem);
+                                openSessions.Add(treeItem);
                             }
                         }
                     }
@@ -1483,7 +1483,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     ex.Message);
                 throw new Exception(message, ex);
             }
-            return deadlocks;
+            return openSessions;
         }
 
         /// <summary>
@@ -1495,7 +1495,7 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             // Returns every session child of a non-host client item, with no filter. For a host
             // item it returns an empty list.
-            ArrayList deadlocks = new ArrayList();
+            ArrayList openSessions = new ArrayList();
             try
             {
                 if (clientItem.IsHost == false)
@@ -1505,7 +1505,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         if (treeItem.IsSession == true)
                         {
                             SessionItem sessionItem = (SessionItem)treeItem.Tag;
-                            deadlocks.Add(treeItem);
+                            openSessions.Add(treeItem);
                         }
                     }
                 }
@@ -1521,7 +1521,7 @@ namespace ZENRETIX.Conciliator.Configurator
             }
 
 
-            return deadlocks;
+            return openSessions;
         }
 
         /// <summary>
@@ -1552,7 +1552,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                     if (this.DetailPanel.Children.Count != 0)
                     {
-                        positionY = positionY + (Convert.ToInt32(positionY) + 2) * this.DetailPanel.Children.Count;
+                        positionY = positionY + (positionY + 2) * this.DetailPanel.Children.Count;
                     }
 
                     if (this.DetailPanel.Children.Count != 0)
@@ -1601,7 +1601,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         if (this.DetailPanel.Children.Count != 0)
                         {
-                            positionY = positionY + (Convert.ToInt32(positionY) + 2) * this.DetailPanel.Children.Count;
+                            positionY = positionY + (positionY + 2) * this.DetailPanel.Children.Count;
                         }
 
                         if (this.DetailPanel.Children.Count != 0)
@@ -1649,7 +1649,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         if (this.DetailPanel.Children.Count != 0)
                         {
-                            positionY = positionY + (Convert.ToInt32(positionY) + 2) * this.DetailPanel.Children.Count;
+                            positionY = positionY + (positionY + 2) * this.DetailPanel.Children.Count;
                         }
 
                         if (this.DetailPanel.Children.Count != 0)
@@ -1790,9 +1790,9 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 //get client target information
-                TreeViewWithIcons hostItem = (TreeViewWithIcons)clientTargetItem.Parent;
-                string clientName = hostItem.HeaderText;
-                string clientID = hostItem.ToolTip.ToString();
+                TreeViewWithIcons clientItem = (TreeViewWithIcons)clientTargetItem.Parent;
+                string clientName = clientItem.HeaderText;
+                string clientID = clientItem.ToolTip.ToString();
 
                 // Refreshed so that entries added to the config file since startup are seen.
                 System.Configuration.ConfigurationManager.RefreshSection("ClientSection");
@@ -1805,9 +1805,9 @@ namespace ZENRETIX.Conciliator.Configurator
                     // Entries with this fixed id are skipped in the search.
                     if (item.ClientID.ToString() != "12345678-1234-1234-1234-123456789012")
                     {
-                        string max = item.ClientID.ToString();
+                        string entryID = item.ClientID.ToString();
                         clientThumb = item.CertThumb.ToString();
-                        if (clientID.ToLower() == max.ToLower())
+                        if (clientID.ToLower() == entryID.ToLower())
                         {
                             break;
                         }
@@ -1832,12 +1832,12 @@ namespace ZENRETIX.Conciliator.Configurator
                     HostEntry item = (HostEntry)hostEnum.Current;
                     if (item.HostID.ToString() != "12345678-1234-1234-1234-123456789012")
                     {
-                        string max = item.HostID.ToString();
+                        string entryID = item.HostID.ToString();
                         // hostName is not cleared on a mismatch, so without a match it holds the
                         // name of the last entry checked, while hostThumb is "".
                         hostName = item.Name.ToString();
                         hostThumb = item.CertThumb.ToString();
-                        if (hostID.ToLower() == max.ToLower())
+                        if (hostID.ToLower() == entryID.ToLower())
                         {
                             break;
                         }
@@ -2684,7 +2684,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     menuItem = new MenuItem();
                     menuItem.Name = "mnuRemoveTarget";
                     mItemImg = new Image();
-                    mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\remove.png");
+                    mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\remove.png");
                     menuItem.Icon = mItemImg;
                     menuItem.Header = "Remove Item";
                     menuItem.Click += AuthItemContextMenu_Click;
@@ -2696,7 +2696,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         menuItem = new MenuItem();
                         menuItem.Name = "mnuAddTarget";
                         mItemImg = new Image();
-                        mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
+                        mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
                         menuItem.Icon = mItemImg;
                         menuItem.Header = "Add Target";
                         menuItem.Click += AuthItemContextMenu_Click;
@@ -2735,7 +2735,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     menuItem = new MenuItem();
                     menuItem.Name = "mnuRemoveTarget";
                     mItemImg = new Image();
-                    mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\remove.png");
+                    mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\remove.png");
                     menuItem.Icon = mItemImg;
                     menuItem.Header = "Remove Item";
                     menuItem.Click += ClientItemContextMenu_Click;
@@ -2746,7 +2746,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 menuItem = new MenuItem();
                 menuItem.Name = "mnuReload";
                 mItemImg = new Image();
-                mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\refresh.png");
+                mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\refresh.png");
                 menuItem.Icon = mItemImg;
                 menuItem.Header = "Reload";
                 menuItem.Click += ClientItemContextMenu_Click;
@@ -2761,7 +2761,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     menuItem = new MenuItem();
                     menuItem.Name = "mnuAddHost";
                     mItemImg = new Image();
-                    mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
+                    mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
                     menuItem.Icon = mItemImg;
                     menuItem.Header = "Add Host";
                     menuItem.Click += ClientItemContextMenu_Click;
@@ -2775,7 +2775,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     menuItem = new MenuItem();
                     menuItem.Name = "mnuAddConfigHost";
                     mItemImg = new Image();
-                    mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
+                    mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
                     menuItem.Icon = mItemImg;
                     menuItem.Header = "Add Host";
                     menuItem.Click += ClientItemContextMenu_Click;
@@ -2785,7 +2785,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     menuItem = new MenuItem();
                     menuItem.Name = "mnuAddConfigClient";
                     mItemImg = new Image();
-                    mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
+                    mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
                     menuItem.Icon = mItemImg;
                     menuItem.Header = "Add Client";
                     menuItem.Click += ClientItemContextMenu_Click;
@@ -2815,7 +2815,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 MenuItem menuItem = new MenuItem();
                 menuItem.Name = "mnuAddConfig";
                 Image mItemImg = new Image();
-                mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
+                mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
                 menuItem.Icon = mItemImg;
                 menuItem.Header = "Add Configurator";
                 menuItem.Click += AuthItemContextMenu_Click;
@@ -2846,7 +2846,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 MenuItem menuItem = new MenuItem();
                 menuItem.Name = "mnuReload";
                 Image mItemImg = new Image();
-                mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\refresh.png");
+                mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\refresh.png");
                 menuItem.Icon = mItemImg;
                 menuItem.Header = "Reload";
                 menuItem.Click += SessionItemContextMenu_Click;
@@ -2860,7 +2860,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     menuItem = new MenuItem();
                     menuItem.Name = "mnuCleanUp";
                     mItemImg = new Image();
-                    mItemImg.Source = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\cleanup.png");
+                    mItemImg.Source = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\cleanup.png");
                     menuItem.Icon = mItemImg;
                     menuItem.Header = "Kick&Clean";
                     menuItem.Click += SessionItemContextMenu_Click;
@@ -2984,7 +2984,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     {
                         this.LoadDMZUpdaterSessions(this.ClientCurrentItem);
                     }
-                    this.LoadAuthtItem(this.ClientCurrentItem);
+                    this.LoadAuthItem(this.ClientCurrentItem);
                 }
             }
             catch (Exception ex)
@@ -3132,7 +3132,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 string targetPort = targetEntryNode.Attributes.GetNamedItem("targetPort").Value;
 
                 TreeViewWithIcons treeTargetItem = new TreeViewWithIcons();
-                treeTargetItem.Icon = (ImageSource)CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
+                treeTargetItem.Icon = CreateImage(System.Threading.Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
                 treeTargetItem.HeaderText = targetIP + ":" + targetPort;
                 treeTargetItem.ToolTip = targetIP + ":" + targetPort;
                 treeTargetItem.TextBlock.FontSize = 13;
@@ -3222,8 +3222,8 @@ namespace ZENRETIX.Conciliator.Configurator
                         {
                             if (this.ClientCurrentItem.IsParent)
                             {
-                                string SessionID = ClientCurrentItem.ToolTip.ToString();
-                                byte[] serialized = this.mDMZWCFClient.WCFForwarder.GetSessionItemForSession(SessionID);
+                                string sessionID = ClientCurrentItem.ToolTip.ToString();
+                                byte[] serialized = this.mDMZWCFClient.WCFForwarder.GetSessionItemForSession(sessionID);
                                 if (serialized != null)
                                 {
                                     sessChange = SharedInfos.Deserialize(serialized);
@@ -3251,8 +3251,8 @@ namespace ZENRETIX.Conciliator.Configurator
                         else
                         {
                             //updater
-                            string SessionID = ClientCurrentItem.ToolTip.ToString();
-                            byte[] serialized = this.mDMZWCFClient.WCFForwarder.GetSessionItemForUpdaterSession(SessionID);
+                            string sessionID = ClientCurrentItem.ToolTip.ToString();
+                            byte[] serialized = this.mDMZWCFClient.WCFForwarder.GetSessionItemForUpdaterSession(sessionID);
                             if (serialized != null)
                             {
                                 sessChange = SharedInfos.Deserialize(serialized);

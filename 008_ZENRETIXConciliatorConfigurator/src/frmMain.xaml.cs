@@ -577,7 +577,7 @@ namespace ZENRETIX.Conciliator.Configurator
                             this.UIDMZLogic.LoadDMZHostSessions(item);
                         }
                         // Load the ClientSession Item
-                        this.UIDMZLogic.LoadAuthtItem(item);
+                        this.UIDMZLogic.LoadAuthItem(item);
                     }
                     // Session entries that are also parents load their sockets and then fall
                     // through to the block below.
@@ -664,7 +664,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                     if (item.IsParent)
                     {
-                        this.UIDMZLogic.LoadAuthtItem(item);
+                        this.UIDMZLogic.LoadAuthItem(item);
                     }
                     if (!item.IsParent && item.IsHost)
                     {
