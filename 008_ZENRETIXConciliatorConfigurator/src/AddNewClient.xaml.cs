@@ -31,7 +31,7 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 InitializeComponent();
-                grid1.Background = SharedConfigInfos.ClientBrush;
+                rootGrid.Background = SharedConfigInfos.ClientBrush;
                 FiledsVisibility(hasDMZRights);
                 mUILogic = uiLogic;
             }

@@ -35,7 +35,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 InitializeComponent();
 
-                grid1.Background = SharedConfigInfos.HostBrush;
+                rootGrid.Background = SharedConfigInfos.HostBrush;
 
                 //Hide the DMZ Checkbox if needed
                 FiledsVisibility(hasDMZRights);

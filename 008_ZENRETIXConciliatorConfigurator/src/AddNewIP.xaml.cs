@@ -37,7 +37,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 InitializeComponent();
 
-                grid1.Background = SharedConfigInfos.ClientAccess;
+                rootGrid.Background = SharedConfigInfos.ClientAccess;
 
                 mUILogic = uiLogic;
 

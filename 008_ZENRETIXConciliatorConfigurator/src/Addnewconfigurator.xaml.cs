@@ -15,7 +15,7 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 InitializeComponent();
-                grid1.Background = SharedConfigInfos.DMZClientBrush;
+                rootGrid.Background = SharedConfigInfos.DMZClientBrush;
                 mUILogic = uiLogic;
             }
             catch (Exception ex)

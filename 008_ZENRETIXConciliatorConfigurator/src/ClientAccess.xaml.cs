@@ -31,7 +31,7 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 InitializeComponent();
-                grid1.Background = SharedConfigInfos.ClientAccess;
+                rootGrid.Background = SharedConfigInfos.ClientAccess;
 
                 mUILogic = uiLogic;
                 mWCFClient = wcfClient;

@@ -65,7 +65,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
 				InitializeComponent();
 
-				grid1.Background = SharedConfigInfos.DetailBrush;
+				rootGrid.Background = SharedConfigInfos.DetailBrush;
 
 				this.mUILogic              = uiLogic;
 				this.mSelectedItem         = selectedItem;

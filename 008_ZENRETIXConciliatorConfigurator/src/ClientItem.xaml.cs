@@ -179,7 +179,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 // during setup.
                 mInit = true;
                 InitializeComponent();
-                grid1.Background = SharedConfigInfos.DetailBrush;
+                rootGrid.Background = SharedConfigInfos.DetailBrush;
 
                 mUILogic = uiLogic;
                 mSelectedItem = selectedItem;
@@ -211,7 +211,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 mInit = true;
                 InitializeComponent();
-                grid1.Background = SharedConfigInfos.DetailBrush;
+                rootGrid.Background = SharedConfigInfos.DetailBrush;
 
                 mUILogic = uiLogic;
                 mSelectedItem = selectedItem;

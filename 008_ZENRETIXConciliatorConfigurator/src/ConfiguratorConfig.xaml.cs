@@ -133,7 +133,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mInit = true;
 
                 this.InitializeComponent();
-                this.grid1.Background = SharedConfigInfos.DetailBrush;
+                this.rootGrid.Background = SharedConfigInfos.DetailBrush;
                 this.mUILogic = uiLogic;
                 this.mWCFForwarderBrokerHost = wcfForwarderBrokerHost;
                 this.mWCFForwarderBrokerModus = wcfForwarderBrokerModus;

@@ -130,7 +130,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mInit = true;
 
                 this.InitializeComponent();
-                this.grid1.Background = SharedConfigInfos.DMZDetailBrush;
+                this.rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
                 this.mUIDMZLogic = uiDMZLogic;
                 this.mSelectedItem = selectedItem;
                 this.mName = name;
@@ -163,7 +163,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mInit = true;
 
                 this.InitializeComponent();
-                this.grid1.Background = SharedConfigInfos.DMZDetailBrush;
+                this.rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
                 this.mUIDMZLogic = uiDMZLogic;
                 this.mSelectedItem = selectedItem;
                 this.mName = name;
@@ -195,7 +195,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mInit = true;
 
                 this.InitializeComponent();
-                this.grid1.Background = SharedConfigInfos.DMZDetailBrush;
+                this.rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
                 this.mUIDMZLogic = uiDMZLogic;
                 this.mSelectedItem = selectedItem;
                 this.mName = name;
@@ -227,7 +227,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mInit = true;
 
                 this.InitializeComponent();
-                this.grid1.Background = SharedConfigInfos.DMZDetailBrush;
+                this.rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
                 this.mUIDMZLogic = uiDMZLogic;
                 this.mSelectedItem = selectedItem;
                 this.mName = name;

@@ -64,7 +64,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 mInit = true;
                 InitializeComponent();
-                grid1.Background = SharedConfigInfos.DMZDetailBrush;
+                rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
 
                 mUIDMZLogic = uiDMZLogic;
                 mSelectedItem = selectedItem;

@@ -25,7 +25,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 InitializeComponent();
 
-                grid1.Background = SharedConfigInfos.ClientBrush;
+                rootGrid.Background = SharedConfigInfos.ClientBrush;
 
                 mUILogic = uiLogic;
                 this.UILogic.DMZWizard = DMZWizardOption.Unkonwn;

@@ -40,7 +40,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 mInit = true;
                 InitializeComponent();
-                grid1.Background = SharedConfigInfos.DetailBrush;
+                rootGrid.Background = SharedConfigInfos.DetailBrush;
 
                 mUILogic = uiLogic;
                 mSelectedItem = selectedItem;

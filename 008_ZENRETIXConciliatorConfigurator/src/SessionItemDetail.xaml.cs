@@ -49,7 +49,7 @@ namespace ZENRETIX.Conciliator.Configurator
 			try
 			{
 				this.InitializeComponent();
-				this.grid1.Background = SharedConfigInfos.DMZDetailBrush;
+				this.rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
 				
 				this.mUIDMZLogic = uiDMZLogic;
 				this.mSelectedItem = selectedItem;

@@ -93,14 +93,14 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 e.Handled = true;
-                this.HosttMainTree.Background = SharedConfigInfos.HostBrush;
+                this.HostMainTree.Background = SharedConfigInfos.HostBrush;
                 this.ClientMainTree.Background = SharedConfigInfos.ClientBrush;
                 this.DetailPanel.Background = SharedConfigInfos.DetailBrush;
-                this.grid2.Background = SharedConfigInfos.DetailBrush;
+                this.hostsClientsGrid.Background = SharedConfigInfos.DetailBrush;
                 this.DMZClientMainTree.Background = SharedConfigInfos.DMZClientBrush;
                 this.DMZAuthMainTree.Background = SharedConfigInfos.DMZAuthBrush;
                 this.DMZDetailPanel.Background = SharedConfigInfos.DMZDetailBrush;
-                this.grid3.Background = SharedConfigInfos.DMZDetailBrush;
+                this.dmzGrid.Background = SharedConfigInfos.DMZDetailBrush;
 
                 // The DMZ tab starts hidden. Only UIDMZLogic receives the tab below, so the
                 // visibility check after its AddTreeItems depends on this order.
@@ -118,10 +118,10 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mMouseUpEv = new MouseButtonEventHandler(TreeViewItem_MouseUp);
 
                 // Attach the needed Objects our UI Logic
-                this.UILogic.MainGrid = this.grid1;
+                this.UILogic.MainGrid = this.mainGrid;
                 // Every property is assigned before AddTreeItems is called further down. The grid
                 // and status bar item are shared with UIDMZLogic.
-                this.UILogic.HostMainTreeView = this.HosttMainTree;
+                this.UILogic.HostMainTreeView = this.HostMainTree;
                 this.UILogic.ClientMainTreeView = this.ClientMainTree;
                 this.UILogic.DetailPanel = this.DetailPanel;
                 this.UILogic.BarConnectedHost = this.barConnectedHost;
@@ -136,7 +136,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mDMZMouseUpAuthEv = new MouseButtonEventHandler(DMZAuthTreeViewItem_MouseUp);
 
                 // Attach All needed Objects for our UIDMZ Logic
-                this.UIDMZLogic.MainGrid = this.grid1;
+                this.UIDMZLogic.MainGrid = this.mainGrid;
                 // Keep new assignments ahead of AddTreeItems, as with UILogic.
                 this.UIDMZLogic.ClientMainTreeView = this.DMZClientMainTree;
                 this.UIDMZLogic.AuthorisationMainTreeView = this.DMZAuthMainTree;
@@ -270,7 +270,7 @@ namespace ZENRETIX.Conciliator.Configurator
                                 {
                                     // The host tree's first item is passed along. A null ToolTip
                                     // throws here and is reported as "not connectable".
-                                    this.UILogic.ConnectHost((TreeViewWithIcons)this.HosttMainTree.Items[0], item, item.ToolTip.ToString());
+                                    this.UILogic.ConnectHost((TreeViewWithIcons)this.HostMainTree.Items[0], item, item.ToolTip.ToString());
                                 }
                                 catch (System.Exception Ex)
                                 {
@@ -303,7 +303,7 @@ namespace ZENRETIX.Conciliator.Configurator
                                     // A client connect also receives the host tree's first item. A
                                     // null ToolTip throws here and is reported as "not
                                     // connectable".
-                                    this.UILogic.ConnectClient((TreeViewWithIcons)this.ClientMainTree.Items[0], item, (TreeViewWithIcons)this.HosttMainTree.Items[0], item.ToolTip.ToString());
+                                    this.UILogic.ConnectClient((TreeViewWithIcons)this.ClientMainTree.Items[0], item, (TreeViewWithIcons)this.HostMainTree.Items[0], item.ToolTip.ToString());
                                 }
                                 catch (System.Exception Ex)
                                 {
@@ -332,7 +332,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     // This runs after the branches above, so a first node that is also a parent
                     // both connects and loads the configurator settings. An empty tree makes
                     // Items[0] throw, and the outer catch only logs it.
-                    if (this.ClientMainTree.Items[0] == item || this.HosttMainTree.Items[0] == item)
+                    if (this.ClientMainTree.Items[0] == item || this.HostMainTree.Items[0] == item)
                     {
                         this.UILogic.LoadConfiguratorConfig();                    
                     }
