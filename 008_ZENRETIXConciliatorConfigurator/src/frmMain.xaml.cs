@@ -379,9 +379,9 @@ namespace ZENRETIX.Conciliator.Configurator
                     // Help Menu
                     case "mnuAbout":
                         // Modal: the main window is blocked until the about box closes.
-                        frmAbout _frmAbout;
-                        _frmAbout = new frmAbout();
-                        _frmAbout.ShowDialog();
+                        frmAbout aboutBox;
+                        aboutBox = new frmAbout();
+                        aboutBox.ShowDialog();
                         break;
                     case "mnuUserGuide":
                         // BaseDirectory is the application folder, so the guide must be deployed
@@ -397,8 +397,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         // logged.
                         myProcess.StartInfo.WorkingDirectory = info.Directory.FullName;
                         myProcess.StartInfo.Arguments = info.Name;
-                        string exe = @"AcroRd32.exe";
-                        myProcess.StartInfo.FileName = exe;
+                        myProcess.StartInfo.FileName = @"AcroRd32.exe";
                         myProcess.StartInfo.UseShellExecute = true;
                         myProcess.Start();
                         break;
@@ -480,11 +479,11 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 e.Handled = true;
 
-                RoutedEventArgs _e = new RoutedEventArgs();
-                _e.RoutedEvent = e.RoutedEvent;
+                RoutedEventArgs selectArgs = new RoutedEventArgs();
+                selectArgs.RoutedEvent = e.RoutedEvent;
                 // This runs before IsSelected is set. Any selection event raised by that
                 // assignment finds mCurrentItem already equal to this item and returns early.
-                TreeViewItem_Selected(sender, _e);
+                TreeViewItem_Selected(sender, selectArgs);
 
                 // Set the Focus on the selected Item
                 ((TreeViewWithIcons)sender).Focus();
@@ -693,11 +692,11 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 e.Handled = true;
 
-                RoutedEventArgs _e = new RoutedEventArgs();
-                _e.RoutedEvent = e.RoutedEvent;
+                RoutedEventArgs selectArgs = new RoutedEventArgs();
+                selectArgs.RoutedEvent = e.RoutedEvent;
                 // This runs before IsSelected is set, so a selection event that follows returns
                 // early on the equality check.
-                DMZTreeViewItem_Selected(sender, _e);
+                DMZTreeViewItem_Selected(sender, selectArgs);
 
                 // Set the Focus on the selected Item
                 ((TreeViewWithIcons)sender).Focus();
@@ -723,9 +722,9 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 e.Handled = true;
 
-                RoutedEventArgs _e = new RoutedEventArgs();
-                _e.RoutedEvent = e.RoutedEvent;
-                DMZAuthTreeViewItem_Selected(sender, _e);
+                RoutedEventArgs selectArgs = new RoutedEventArgs();
+                selectArgs.RoutedEvent = e.RoutedEvent;
+                DMZAuthTreeViewItem_Selected(sender, selectArgs);
 
                 // Set the Focus on the selected Item
                 ((TreeViewWithIcons)sender).Focus();
