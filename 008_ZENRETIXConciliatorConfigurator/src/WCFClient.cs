@@ -112,10 +112,10 @@ namespace ZENRETIX.Conciliator.Configurator
                     //only if forwarder was connected
                     if (mConnected)
                     {
-                        string lastError = ((System.ServiceModel.IDuplexContextChannel)sender).SessionId;
+                        string faultedSessionID = ((System.ServiceModel.IDuplexContextChannel)sender).SessionId;
                         InitProxy();
-                        string Info = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, System.Reflection.MethodBase.GetCurrentMethod().Name, "Conntection to DMZ restarted");
-                        Logging.WriteInfo(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, Info);
+                        string info = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, System.Reflection.MethodBase.GetCurrentMethod().Name, "Conntection to DMZ restarted");
+                        Logging.WriteInfo(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, info);
                     }
                 }
             }
@@ -240,11 +240,11 @@ namespace ZENRETIX.Conciliator.Configurator
 
         private string GetCertThumb()
         {
-            string mCertThumb = "";
+            string certThumb = "";
 
             try
             {
-                mCertThumb = System.Configuration.ConfigurationManager.AppSettings["CertThumb"].ToString();
+                certThumb = System.Configuration.ConfigurationManager.AppSettings["CertThumb"].ToString();
 
             }
             catch (Exception ex)
@@ -253,16 +253,16 @@ namespace ZENRETIX.Conciliator.Configurator
                 throw new Exception(theException, ex);
             }
 
-            return mCertThumb;
+            return certThumb;
         }
 
         private string GetCertDMZThumb()
         {
-            string mCertThumb = "";
+            string certThumb = "";
 
             try
             {
-                mCertThumb = System.Configuration.ConfigurationManager.AppSettings["CertDMZThumb"].ToString();
+                certThumb = System.Configuration.ConfigurationManager.AppSettings["CertDMZThumb"].ToString();
 
             }
             catch (Exception ex)
@@ -271,7 +271,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 throw new Exception(theException, ex);
             }
 
-            return mCertThumb;
+            return certThumb;
         }
 
         /// <summary>
@@ -311,16 +311,16 @@ namespace ZENRETIX.Conciliator.Configurator
                         if (!online)
                         {
                             InitProxy();
-                            string Info = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, System.Reflection.MethodBase.GetCurrentMethod().Name, "Conntection to DMZ restarted");
-                            Logging.WriteInfo(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, Info);
+                            string info = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, System.Reflection.MethodBase.GetCurrentMethod().Name, "Conntection to DMZ restarted");
+                            Logging.WriteInfo(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, info);
                         }
                     }
                     catch
                     {
                         //trying again with new channel
                         InitProxy();
-                        string Info = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, System.Reflection.MethodBase.GetCurrentMethod().Name, "Conntection to DMZ restarted");
-                        Logging.WriteInfo(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, Info);
+                        string info = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name, System.Reflection.MethodBase.GetCurrentMethod().Name, "Conntection to DMZ restarted");
+                        Logging.WriteInfo(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, info);
                     }
 
                 }
@@ -348,9 +348,7 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                string mostHost = System.Configuration.ConfigurationManager.AppSettings["WCFForwarderHost"].ToString();
-
-                return mostHost;
+                return System.Configuration.ConfigurationManager.AppSettings["WCFForwarderHost"].ToString();
             }
             catch (Exception ex)
             {
@@ -363,9 +361,7 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                string hostID = System.Configuration.ConfigurationManager.AppSettings["WCFForwarderID"].ToString();
-
-                return hostID;
+                return System.Configuration.ConfigurationManager.AppSettings["WCFForwarderID"].ToString();
             }
             catch (Exception ex)
             {
@@ -378,9 +374,7 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                string host = System.Configuration.ConfigurationManager.AppSettings["WCFForwarderBrokerHost"].ToString();
-
-                return host;
+                return System.Configuration.ConfigurationManager.AppSettings["WCFForwarderBrokerHost"].ToString();
             }
             catch (Exception ex)
             {
@@ -425,19 +419,16 @@ namespace ZENRETIX.Conciliator.Configurator
         /// </summary>
         private string GetClient()
         {
-            string mClient;
-            string mClientPlace;
-            string mClientID;
-            
-            string retVal;
+            string uniqueID;
+            string clientPlace;
+            string clientID;
 
             try
             {
-                mClient = Guid.NewGuid().ToString();
-                mClientID = System.Configuration.ConfigurationManager.AppSettings["ClientID"].ToString();
-                mClientPlace = System.Configuration.ConfigurationManager.AppSettings["ClientPlace"].ToString();
-                retVal = mClient + ";" + mClientPlace + ";" + mClientID;
-                return retVal;
+                uniqueID = Guid.NewGuid().ToString();
+                clientID = System.Configuration.ConfigurationManager.AppSettings["ClientID"].ToString();
+                clientPlace = System.Configuration.ConfigurationManager.AppSettings["ClientPlace"].ToString();
+                return uniqueID + ";" + clientPlace + ";" + clientID;
             }
             catch (Exception ex)
             {
