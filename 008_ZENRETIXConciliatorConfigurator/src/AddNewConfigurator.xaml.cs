@@ -20,8 +20,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string _message = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string exMessage = string.Format(_message,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string exMessage = string.Format(format,
                             Assembly.GetExecutingAssembly().ManifestModule.Name,
                             MethodBase.GetCurrentMethod().DeclaringType.Name,
                             MethodBase.GetCurrentMethod().Name,
@@ -35,43 +35,43 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                Guid _clientID;
-                string _certificate;
-                bool _error = false;
+                Guid clientID;
+                string certificate;
+                bool error = false;
 
-                _clientID = new Guid();
-                _certificate = "";
+                clientID = new Guid();
+                certificate = "";
 
                 try
                 {
                     // The Guid constructor throws on text it cannot parse, including empty text;
                     // the catch turns that into a red label instead of an exception.
-                    _clientID = new Guid(this.txtClientID.Text);
+                    clientID = new Guid(this.txtClientID.Text);
                 }
                 catch
                 {
-                    this.lblClientID.Foreground = (Brush)Brushes.Red;
-                    _error = true;
+                    this.lblClientID.Foreground = Brushes.Red;
+                    error = true;
                 }
 
                 // Only the length is checked, so any 40 characters pass, including spaces or
                 // non-hex ones.
                 if (this.txtCertificate.Text.Length == 40)
                 {
-                    _certificate = this.txtCertificate.Text;
+                    certificate = this.txtCertificate.Text;
                 }
                 else
                 {
-                    this.lblCertificate.Foreground = (Brush)Brushes.Red;
-                    _error = true;
+                    this.lblCertificate.Foreground = Brushes.Red;
+                    error = true;
                 }
 
                 // Both fields are checked before either is stored, so UILogic gets values and the
                 // window closes only when both are valid.
-                if (_error == false)
+                if (error == false)
                 {
-                    this.UILogic.NewClient = _clientID;
-                    this.UILogic.NewCertificate = _certificate;
+                    this.UILogic.NewClient = clientID;
+                    this.UILogic.NewCertificate = certificate;
                     this.Close();
                 }
                 else
@@ -83,8 +83,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string _message = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string exMessage = string.Format(_message,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string exMessage = string.Format(format,
                 Assembly.GetExecutingAssembly().ManifestModule.Name,
                     MethodBase.GetCurrentMethod().DeclaringType.Name,
                     MethodBase.GetCurrentMethod().Name,
