@@ -32,7 +32,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 InitializeComponent();
                 rootGrid.Background = SharedConfigInfos.ClientBrush;
-                FiledsVisibility(hasDMZRights);
+                FieldsVisibility(hasDMZRights);
                 mUILogic = uiLogic;
             }
             catch (Exception err)
@@ -44,7 +44,7 @@ namespace ZENRETIX.Conciliator.Configurator
             }
         }
 
-        private void FiledsVisibility(bool visible)
+        private void FieldsVisibility(bool visible)
         {
             try
             {

@@ -38,7 +38,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 rootGrid.Background = SharedConfigInfos.HostBrush;
 
                 //Hide the DMZ Checkbox if needed
-                FiledsVisibility(hasDMZRights);
+                FieldsVisibility(hasDMZRights);
 
                 // Assigned last, so if building the window throws, the field stays unset and the
                 // wrapped exception reaches the caller.
@@ -55,7 +55,7 @@ namespace ZENRETIX.Conciliator.Configurator
         /// Hidden rather than Collapsed keeps the layout space, so the fixed margins of the other
         /// controls stay valid.
         /// </summary>
-        private void FiledsVisibility(bool visible)
+        private void FieldsVisibility(bool visible)
         {
             try
             {
@@ -110,10 +110,10 @@ namespace ZENRETIX.Conciliator.Configurator
                     error = true;
                 }
 
-                string certhumb = "";
+                string certThumb = "";
                 // Only the length is checked: exactly 40 characters of any kind passes, and
                 // surrounding spaces count toward the 40.
-                if (txtCertificate.Text.Length == 40) certhumb = txtCertificate.Text;
+                if (txtCertificate.Text.Length == 40) certThumb = txtCertificate.Text;
                 else
                 {
                     lblCertificate.Foreground = Brushes.Red;
@@ -127,7 +127,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     mUILogic.AddDMZ = bool.Parse(chkAddDMZ.IsChecked.ToString());
 
                     mUILogic.NewHost = guid;
-                    mUILogic.NewCertificate = certhumb;
+                    mUILogic.NewCertificate = certThumb;
                     // Closing is the only signal of success; on an error the red labels stay red
                     // even after the user corrects the input.
                     this.Close();
