@@ -28,16 +28,16 @@ namespace ZENRETIX.Conciliator.Configurator
         UILogic mUILogic;
 
         /// <summary>
-        /// inputClass is shown and edited in place by the property grid; the caller reads the
+        /// entry is shown and edited in place by the property grid; the caller reads the
         /// entered values from that same object after the dialog closes.
         /// </summary>
-        public AddNewIP(UILogic uiLogic, object inputClass)
+        public AddNewIP(UILogic uiLogic, object entry)
         {
             try
             {
                 InitializeComponent();
 
-                rootGrid.Background = SharedConfigInfos.ClientAccess;
+                rootGrid.Background = SharedConfigInfos.ClientAccessBrush;
 
                 mUILogic = uiLogic;
 
@@ -47,7 +47,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 pgrNewIP.IsSearchVisible = false;
                 pgrNewIP.IsRemoveVisible = false;
 
-                pgrNewIP.SelectedObject = inputClass;
+                pgrNewIP.SelectedObject = entry;
             }
             catch(Exception ex)
             {

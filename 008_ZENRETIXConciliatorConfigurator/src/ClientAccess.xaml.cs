@@ -31,7 +31,7 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 InitializeComponent();
-                rootGrid.Background = SharedConfigInfos.ClientAccess;
+                rootGrid.Background = SharedConfigInfos.ClientAccessBrush;
 
                 mUILogic = uiLogic;
                 mWCFClient = wcfClient;

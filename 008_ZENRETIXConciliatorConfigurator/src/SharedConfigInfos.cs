@@ -16,7 +16,7 @@ namespace ZENRETIX.Conciliator.Configurator
         private static Brush mDMZClientBrush;
         private static Brush mDMZAuthBrush;
         private static Brush mDMZDetailBrush;
-        private static Brush mClientAccess;
+        private static Brush mClientAccessBrush;
 
         public static Brush HostBrush
         {
@@ -151,11 +151,11 @@ namespace ZENRETIX.Conciliator.Configurator
             }
         }
 
-        public static Brush ClientAccess
+        public static Brush ClientAccessBrush
         {
             get
             {
-                if (mClientAccess == null)
+                if (mClientAccessBrush == null)
                 {
                     // Same gradient as DetailBrush, but built as its own brush.
                     System.Drawing.Color wfColor1 = ColorTranslator.FromHtml("#ff000000");
@@ -163,14 +163,14 @@ namespace ZENRETIX.Conciliator.Configurator
                     System.Windows.Media.Color mColor1 = System.Windows.Media.Color.FromRgb(wfColor1.R, wfColor1.G, wfColor1.B);
                     System.Windows.Media.Color mColor2 = System.Windows.Media.Color.FromRgb(wfColor2.R, wfColor2.G, wfColor2.B);
 
-                    mClientAccess = new LinearGradientBrush(mColor1, mColor2, 90);
+                    mClientAccessBrush = new LinearGradientBrush(mColor1, mColor2, 90);
                 }
 
-                return mClientAccess;
+                return mClientAccessBrush;
             }
             set
             {
-                mClientAccess = value;
+                mClientAccessBrush = value;
             }
         }
     }
