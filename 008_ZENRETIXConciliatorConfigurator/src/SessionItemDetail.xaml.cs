@@ -13,7 +13,7 @@ namespace ZENRETIX.Conciliator.Configurator
 		/// </summary>
 		private UIDMZLogic mUIDMZLogic;
 		private TreeViewWithIcons mSelectedItem;
-		private ZENRETIX.Conciliator.Shared.ISessionItem mSesionItem;
+		private ZENRETIX.Conciliator.Shared.ISessionItem mSessionItem;
 		private System.DateTime mStartTime;
 		private System.Windows.Forms.Timer mTimer;
 		private PropertiesHolder mPropertiesHolder;
@@ -34,10 +34,10 @@ namespace ZENRETIX.Conciliator.Configurator
 			set { mUIDMZLogic = value; }
 		}
 
-		public Shared.ISessionItem SesionItem
+		public Shared.ISessionItem SessionItem
 		{
-			get { return mSesionItem; }
-			set { mSesionItem = value; }
+			get { return mSessionItem; }
+			set { mSessionItem = value; }
 		}
 
 		#endregion
@@ -53,7 +53,7 @@ namespace ZENRETIX.Conciliator.Configurator
 				
 				this.mUIDMZLogic = uiDMZLogic;
 				this.mSelectedItem = selectedItem;
-				this.mSesionItem = sessionItem;
+				this.mSessionItem = sessionItem;
 				
 				this.FillFields();
 
@@ -104,11 +104,11 @@ namespace ZENRETIX.Conciliator.Configurator
 				// fields, while an empty TargetIP with a TargetID present hides only IP and port.
 				// A null TargetID or TargetIP is not equal to "", so it falls through to the full
 				// holder.
-				if(mSesionItem.TargetID == "")
+				if(mSessionItem.TargetID == "")
 				{
 					mPropertiesHolder = new PropertiesHolderNoTarget();
 				}
-				else if(mSesionItem.TargetIP == "")
+				else if(mSessionItem.TargetIP == "")
 				{
 					mPropertiesHolder = new PropertiesHolderNoTargetIP();	
 				}
@@ -120,22 +120,22 @@ namespace ZENRETIX.Conciliator.Configurator
 				// mPropertiesHolder is typed as PropertiesHolder, so these assignments always
 				// reach the base class members, even for the derived holders. The same-named
 				// derived members are never written here.
-				mPropertiesHolder.SocketGuid = mSesionItem.SocketGuid;
-				mPropertiesHolder.SessionID = mSesionItem.SessionID;
-				mPropertiesHolder.ClientUser = mSesionItem.ClientUser;
-				mPropertiesHolder.ClientIP = mSesionItem.ClientIP;
-				mPropertiesHolder.ClientMachine = mSesionItem.ClientMachine;
-				mPropertiesHolder.ClientID = mSesionItem.ClientID;
-				mPropertiesHolder.ClientName = mSesionItem.ClientName;
-				mPropertiesHolder.ClientThumb = mSesionItem.ClientThumb;
-				mPropertiesHolder.RoleName = mSesionItem.RoleName;
-				mPropertiesHolder.TargetID = mSesionItem.TargetID;
-				mPropertiesHolder.TargetName = mSesionItem.TargetName;
-				mPropertiesHolder.TargetIP = mSesionItem.TargetIP;
-				mPropertiesHolder.TargetPort = mSesionItem.TargetPort;
-				mPropertiesHolder.ConnectionStart = mSesionItem.ConnectionStart;
-				mPropertiesHolder.SendBytes = mSesionItem.SendBytes;
-				mPropertiesHolder.ReceiveBytes = mSesionItem.ReceiveBytes;
+				mPropertiesHolder.SocketGuid = mSessionItem.SocketGuid;
+				mPropertiesHolder.SessionID = mSessionItem.SessionID;
+				mPropertiesHolder.ClientUser = mSessionItem.ClientUser;
+				mPropertiesHolder.ClientIP = mSessionItem.ClientIP;
+				mPropertiesHolder.ClientMachine = mSessionItem.ClientMachine;
+				mPropertiesHolder.ClientID = mSessionItem.ClientID;
+				mPropertiesHolder.ClientName = mSessionItem.ClientName;
+				mPropertiesHolder.ClientThumb = mSessionItem.ClientThumb;
+				mPropertiesHolder.RoleName = mSessionItem.RoleName;
+				mPropertiesHolder.TargetID = mSessionItem.TargetID;
+				mPropertiesHolder.TargetName = mSessionItem.TargetName;
+				mPropertiesHolder.TargetIP = mSessionItem.TargetIP;
+				mPropertiesHolder.TargetPort = mSessionItem.TargetPort;
+				mPropertiesHolder.ConnectionStart = mSessionItem.ConnectionStart;
+				mPropertiesHolder.SendBytes = mSessionItem.SendBytes;
+				mPropertiesHolder.ReceiveBytes = mSessionItem.ReceiveBytes;
 
 				pgrProperties.IsEditable = false;
 				pgrProperties.IsRemoveVisible = false;
@@ -187,7 +187,7 @@ namespace ZENRETIX.Conciliator.Configurator
 		}
 		#endregion
 
-		#region PropertiseHolder class
+		#region PropertiesHolder class
 		/// <summary>
 		/// This is the grid-facing copy of a session. Browsable(false) keeps identifiers and the
 		/// start time out of the grid, and each Description supplies a row label.
