@@ -153,8 +153,8 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 // Construction failures are wrapped with the assembly, class and method names and
                 // rethrown, so the caller decides whether to show the panel.
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -189,8 +189,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -203,9 +203,9 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                bool Error_No_Key = false;
+                bool inputError = false;
 
-                if (!Error_No_Key)
+                if (!inputError)
                 {
                     this.mWCFForwarderBrokerHost = this.mPropertiesHolder.WCFForwarderBrokerHost;
                     this.mWCFForwarderBrokerModus = this.mPropertiesHolder.WCFForwarderBrokerModus;
@@ -229,8 +229,8 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 // Errors are logged, not rethrown, so a failed save leaves the panel open. No
                 // confirmation is shown in that case.
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, Message);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, message);
             }
         }
 
@@ -249,8 +249,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, Message);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, message);
             }
         }
 

@@ -147,8 +147,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -179,8 +179,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -211,8 +211,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -242,8 +242,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -306,8 +306,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -315,9 +315,9 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                bool Error_No_Key = false;
+                bool inputError = false;
 
-                if (!Error_No_Key)
+                if (!inputError)
                 {
                     // The reads go through the base type, so they return the base fields the grid
                     // edited. Hidden fields return what the constructor supplied.
@@ -339,10 +339,10 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
                 // A failed save is logged, not thrown, so no confirmation appears and the panel
                 // stays open.
-                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, Message);
+                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, message);
             }
         }
 
@@ -357,8 +357,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, Message);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, message);
             }
         }
 

@@ -167,8 +167,8 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 // Produces e.g. "Error in Assembly: <module file> --> Class: frmMain --> Method:
                 // Window_Loaded: <exception message>". No message box is shown.
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                 System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
@@ -274,10 +274,10 @@ namespace ZENRETIX.Conciliator.Configurator
                                 }
                                 catch (System.Exception Ex)
                                 {
-                                    string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                                    string ErrorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                                    string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                                    string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                                     System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
-                                    Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, ErrorInfo);
+                                    Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
 
                                     MessageBox.Show("The host is currently not connectable!");
                                 }
@@ -307,8 +307,8 @@ namespace ZENRETIX.Conciliator.Configurator
                                 }
                                 catch (System.Exception Ex)
                                 {
-                                    string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                                    string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                                    string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                                    string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                                     System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                                     Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
 
@@ -341,8 +341,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (System.Exception Ex)
             {
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                 System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
@@ -406,8 +406,8 @@ namespace ZENRETIX.Conciliator.Configurator
             catch (Exception Ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                 System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
@@ -462,8 +462,8 @@ namespace ZENRETIX.Conciliator.Configurator
             catch (System.Exception Ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                 System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
@@ -493,8 +493,8 @@ namespace ZENRETIX.Conciliator.Configurator
             catch (System.Exception Ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                 System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
@@ -609,8 +609,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (System.Exception Ex)
             {
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                 System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
@@ -675,8 +675,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (System.Exception Ex)
             {
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                 System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
@@ -706,8 +706,8 @@ namespace ZENRETIX.Conciliator.Configurator
             catch (System.Exception Ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                 System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
@@ -734,8 +734,8 @@ namespace ZENRETIX.Conciliator.Configurator
             catch (System.Exception Ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                 System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
