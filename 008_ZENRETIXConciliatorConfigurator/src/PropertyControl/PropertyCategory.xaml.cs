@@ -86,7 +86,7 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
 
         public void SetCatName(string category)
         {
-            this.expander1.Header = category;
+            this.categoryExpander.Header = category;
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
             {
                 // The header text serves as the category key, so it must match the name given to
                 // SetCatName.
-                RemoveEvent(this, new RemoveEventArgs(this.expander1.Header.ToString()));
+                RemoveEvent(this, new RemoveEventArgs(this.categoryExpander.Header.ToString()));
             }
         }
 

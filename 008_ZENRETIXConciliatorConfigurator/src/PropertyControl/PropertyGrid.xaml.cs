@@ -258,7 +258,7 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
 
         private void searchTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            string searchC = searchTextBox.Text.ToLower();
+            string searchText = searchTextBox.Text.ToLower();
             foreach (PropertyCategory cat in categoryPanel.Children)
             {
                 bool atLeastOneVisible = false;
@@ -267,7 +267,7 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
                     Visibility propVis = Visibility.Visible;
                     if (!mSearchContent)
                     {
-                        if (property.PropertyName.ToLower().Contains(searchC) || searchC.Equals(string.Empty))
+                        if (property.PropertyName.ToLower().Contains(searchText) || searchText.Equals(string.Empty))
                         {
                             propVis = Visibility.Visible;
                             atLeastOneVisible = true;
@@ -279,7 +279,7 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
                     }
                     else
                     {
-                        if (Convert.ToString(property.PropertyValue).ToLower().Contains(searchC) || searchC.Equals(string.Empty))
+                        if (Convert.ToString(property.PropertyValue).ToLower().Contains(searchText) || searchText.Equals(string.Empty))
                         {
                             propVis = Visibility.Visible;
                             atLeastOneVisible = true;
@@ -291,7 +291,7 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
                     }
                     property.Visibility = propVis;
                 }
-                cat.expander1.IsExpanded = atLeastOneVisible;
+                cat.categoryExpander.IsExpanded = atLeastOneVisible;
             }
         }
     }
