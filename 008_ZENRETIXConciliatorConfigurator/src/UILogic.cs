@@ -2409,8 +2409,8 @@ namespace ZENRETIX.Conciliator.Configurator
         public TreeViewWithIcons CreateHostTargetEntry(XmlDocument xmlDoc, string description, string targetIP, string targetPort, bool targetSSL, bool isActive)
         {
             XmlNode firstNode;
-            XmlNode secondNode;
-            XmlAttribute secondAttr;
+            XmlNode entryNode;
+            XmlAttribute entryAttr;
 
             TreeViewWithIcons targetItem = null;
 
@@ -2430,42 +2430,42 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     firstNode = xmlDoc.SelectSingleNode("configuration/TargetSection/TargetEntries");
 
-                    secondNode = xmlDoc.CreateElement("TargetEntry");
+                    entryNode = xmlDoc.CreateElement("TargetEntry");
 
-                    secondAttr = xmlDoc.CreateAttribute("description");
-                    secondAttr.Value = description;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("description");
+                    entryAttr.Value = description;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("targetIP");
-                    secondAttr.Value = targetIP;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("targetIP");
+                    entryAttr.Value = targetIP;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("targetPort");
-                    secondAttr.Value = targetPort;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("targetPort");
+                    entryAttr.Value = targetPort;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("targetSSL");
-                    secondAttr.Value = targetSSL.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("targetSSL");
+                    entryAttr.Value = targetSSL.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("sourceSSLPort");
-                    secondAttr.Value = "0";
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("sourceSSLPort");
+                    entryAttr.Value = "0";
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("targetCompress");
-                    secondAttr.Value = "false";
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("targetCompress");
+                    entryAttr.Value = "false";
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("bufferSize");
-                    secondAttr.Value = "65536";
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("bufferSize");
+                    entryAttr.Value = "65536";
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("active");
-                    secondAttr.Value = isActive.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("active");
+                    entryAttr.Value = isActive.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
 
-                    firstNode.AppendChild(secondNode);
+                    firstNode.AppendChild(entryNode);
 
                     targetItem = new TreeViewWithIcons();
                     targetItem.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
@@ -2475,7 +2475,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     targetItem.MouseLeftButtonUp += mMouseUpEvent;
                     targetItem.MouseRightButtonDown += mMouseUpEvent;
                     targetItem.ContextMenu = this.CreateHostTargetContextMenu();
-                    targetItem.Tag = secondNode;
+                    targetItem.Tag = entryNode;
                     targetItem.IsHost = true;
                     targetItem.IsParent = false;
                 }
@@ -2763,15 +2763,15 @@ namespace ZENRETIX.Conciliator.Configurator
         /// <returns>HostID as string.</returns>
         private string GetHostID(XmlDocument xmlHostDoc)
         {
-            XmlNode tempNode;
+            XmlNode hostIDNode;
             string hostId = "";
 
             try
             {
-                tempNode = xmlHostDoc.SelectSingleNode("configuration/appSettings/add[@key = 'HostID']");
-                if (tempNode != null)
+                hostIDNode = xmlHostDoc.SelectSingleNode("configuration/appSettings/add[@key = 'HostID']");
+                if (hostIDNode != null)
                 {
-                    hostId = tempNode.Attributes.GetNamedItem("value").Value;
+                    hostId = hostIDNode.Attributes.GetNamedItem("value").Value;
                 }
             }
             catch (Exception e)
@@ -2887,8 +2887,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
             XmlDocument xmlAppDoc;
             XmlNodeList tempList;
-            XmlNode firstNode, secondNode;
-            XmlAttribute secondAttr;
+            XmlNode firstNode, entryNode;
+            XmlAttribute entryAttr;
             string message;
 
             try
@@ -2931,47 +2931,47 @@ namespace ZENRETIX.Conciliator.Configurator
                     tempList = xmlAppDoc.SelectNodes("configuration/TargetSection/TargetEntries");
                     firstNode = tempList.Item(0);
 
-                    secondNode = xmlAppDoc.CreateElement("TargetEntry");
+                    entryNode = xmlAppDoc.CreateElement("TargetEntry");
 
-                    secondAttr = xmlAppDoc.CreateAttribute("description");
-                    secondAttr.Value = description;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("description");
+                    entryAttr.Value = description;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("sourceIP");
-                    secondAttr.Value = sourceIP;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("sourceIP");
+                    entryAttr.Value = sourceIP;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("sourcePort");
-                    secondAttr.Value = sourcePort;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("sourcePort");
+                    entryAttr.Value = sourcePort;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("targetIP");
-                    secondAttr.Value = targetIP;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("targetIP");
+                    entryAttr.Value = targetIP;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("targetPort");
-                    secondAttr.Value = targetPort;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("targetPort");
+                    entryAttr.Value = targetPort;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("targetSSL");
-                    secondAttr.Value = targetSSL.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("targetSSL");
+                    entryAttr.Value = targetSSL.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("targetCompress");
-                    secondAttr.Value = targetCompress.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("targetCompress");
+                    entryAttr.Value = targetCompress.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("hostID");
-                    secondAttr.Value = hostId;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("hostID");
+                    entryAttr.Value = hostId;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("bufferSize");
-                    secondAttr.Value = bufferSize;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("bufferSize");
+                    entryAttr.Value = bufferSize;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("active");
-                    secondAttr.Value = isActive.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("active");
+                    entryAttr.Value = isActive.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
                     if (targetSSL)
                     {
@@ -2991,18 +2991,18 @@ namespace ZENRETIX.Conciliator.Configurator
                             sslPort = (Convert.ToInt32(sslPort) + 1).ToString();
                         }
 
-                        secondAttr = xmlAppDoc.CreateAttribute("sourceSSLPort");
-                        secondAttr.Value = sslPort.ToString();
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("sourceSSLPort");
+                        entryAttr.Value = sslPort.ToString();
+                        entryNode.Attributes.Append(entryAttr);
                     }
                     else
                     {
-                        secondAttr = xmlAppDoc.CreateAttribute("sourceSSLPort");
-                        secondAttr.Value = "0";
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("sourceSSLPort");
+                        entryAttr.Value = "0";
+                        entryNode.Attributes.Append(entryAttr);
                     }
 
-                    firstNode.AppendChild(secondNode);
+                    firstNode.AppendChild(entryNode);
 
                     targetItem = new TreeViewWithIcons();
                     targetItem.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
@@ -3012,7 +3012,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     targetItem.MouseLeftButtonUp += this.mMouseUpEvent;
                     targetItem.MouseRightButtonDown += this.mMouseUpEvent;
                     targetItem.ContextMenu = this.CreateClientTargetContextMenu();
-                    targetItem.Tag = secondNode;
+                    targetItem.Tag = entryNode;
                     targetItem.IsHost = false;
                     targetItem.IsParent = false;
                 }
@@ -3154,9 +3154,9 @@ namespace ZENRETIX.Conciliator.Configurator
         private void AddHostSection(string hostID, string hostThumb)
         {
             XmlDocument xmlAppDoc;
-            XmlNode firstNode;
-            XmlNode secondNode;
-            XmlAttribute secondAttr;
+            XmlNode entriesNode;
+            XmlNode entryNode;
+            XmlAttribute entryAttr;
 
             try
             {
@@ -3170,38 +3170,38 @@ namespace ZENRETIX.Conciliator.Configurator
                     xmlAppDoc.Load(xmlappconfig);
 
                     // if node is find then do not add to List
-                    secondNode = xmlAppDoc.SelectSingleNode("//configuration/HostSection/HostEntries/HostEntry[@hostID='" + hostID + "']");
+                    entryNode = xmlAppDoc.SelectSingleNode("//configuration/HostSection/HostEntries/HostEntry[@hostID='" + hostID + "']");
 
-                    if (secondNode == null)
+                    if (entryNode == null)
                     {
-                        firstNode = xmlAppDoc.SelectSingleNode("//configuration/HostSection/HostEntries");
+                        entriesNode = xmlAppDoc.SelectSingleNode("//configuration/HostSection/HostEntries");
 
-                        secondNode = xmlAppDoc.CreateElement("HostEntry");
+                        entryNode = xmlAppDoc.CreateElement("HostEntry");
 
-                        secondAttr = xmlAppDoc.CreateAttribute("hostID");
-                        secondAttr.Value = hostID;
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("hostID");
+                        entryAttr.Value = hostID;
+                        entryNode.Attributes.Append(entryAttr);
 
-                        secondAttr = xmlAppDoc.CreateAttribute("certThumb");
-                        secondAttr.Value = hostThumb;
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("certThumb");
+                        entryAttr.Value = hostThumb;
+                        entryNode.Attributes.Append(entryAttr);
 
-                        secondAttr = xmlAppDoc.CreateAttribute("name");
-                        secondAttr.Value = "";
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("name");
+                        entryAttr.Value = "";
+                        entryNode.Attributes.Append(entryAttr);
 
-                        firstNode.AppendChild(secondNode);
+                        entriesNode.AppendChild(entryNode);
                     }
                     else
                     {
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("hostID");
-                        secondAttr.Value = hostID;
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("hostID");
+                        entryAttr.Value = hostID;
 
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("certThumb");
-                        secondAttr.Value = hostThumb;
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("certThumb");
+                        entryAttr.Value = hostThumb;
 
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("name");
-                        secondAttr.Value = "";
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("name");
+                        entryAttr.Value = "";
                     }
 
 
@@ -3413,9 +3413,9 @@ namespace ZENRETIX.Conciliator.Configurator
         public void AddClientSection(string clientID, string clientThumb)
         {
             XmlDocument xmlAppDoc;
-            XmlNode firstNode;
-            XmlNode secondNode;
-            XmlAttribute secondAttr;
+            XmlNode entriesNode;
+            XmlNode entryNode;
+            XmlAttribute entryAttr;
 
             try
             {
@@ -3427,38 +3427,38 @@ namespace ZENRETIX.Conciliator.Configurator
                     xmlAppDoc.Load(xmlappconfig);
 
                     // if node is find then do not add to List
-                    secondNode = xmlAppDoc.SelectSingleNode("//configuration/ClientSection/ClientEntries/ClientEntry[@clientID='" + clientID + "']");
+                    entryNode = xmlAppDoc.SelectSingleNode("//configuration/ClientSection/ClientEntries/ClientEntry[@clientID='" + clientID + "']");
 
-                    if (secondNode == null)
+                    if (entryNode == null)
                     {
-                        firstNode = xmlAppDoc.SelectSingleNode("//configuration/ClientSection/ClientEntries");
+                        entriesNode = xmlAppDoc.SelectSingleNode("//configuration/ClientSection/ClientEntries");
 
-                        secondNode = xmlAppDoc.CreateElement("ClientEntry");
+                        entryNode = xmlAppDoc.CreateElement("ClientEntry");
 
-                        secondAttr = xmlAppDoc.CreateAttribute("clientID");
-                        secondAttr.Value = clientID;
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("clientID");
+                        entryAttr.Value = clientID;
+                        entryNode.Attributes.Append(entryAttr);
 
-                        secondAttr = xmlAppDoc.CreateAttribute("certThumb");
-                        secondAttr.Value = clientThumb;
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("certThumb");
+                        entryAttr.Value = clientThumb;
+                        entryNode.Attributes.Append(entryAttr);
 
-                        secondAttr = xmlAppDoc.CreateAttribute("name");
-                        secondAttr.Value = "";
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("name");
+                        entryAttr.Value = "";
+                        entryNode.Attributes.Append(entryAttr);
 
-                        firstNode.AppendChild(secondNode);
+                        entriesNode.AppendChild(entryNode);
                     }
                     else
                     {
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("clientID");
-                        secondAttr.Value = clientID;
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("clientID");
+                        entryAttr.Value = clientID;
 
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("certThumb");
-                        secondAttr.Value = clientThumb;
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("certThumb");
+                        entryAttr.Value = clientThumb;
 
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("name");
-                        secondAttr.Value = "";
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("name");
+                        entryAttr.Value = "";
                     }
 
 
@@ -3824,25 +3824,25 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                TreeViewWithIcons tempItem = this.HostCurrentItem;
+                TreeViewWithIcons hostItem = this.HostCurrentItem;
                 this.ShowConfigSelection();
 
                 // Configurator is set by the selection dialog. If it is null, the dialog was
                 // closed without a choice, and nothing is added.
-                if (this.Configurator != null && tempItem != null)
+                if (this.Configurator != null && hostItem != null)
                 {
                     XmlAttribute configIdAttr = (XmlAttribute)this.Configurator.Attributes.GetNamedItem("id");
                     string targetConfigId = configIdAttr.Value;
 
                     frmMain frmMainForm = (frmMain)((Grid)this.MainGrid.Parent).Parent;
-                    XmlDocument[] doclist = (XmlDocument[])tempItem.Tag;
-                    XmlDocument tempDoc = doclist[0];
-                    XmlNode nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostPlace']");
-                    string hostPlace = nodeTemp.Attributes.GetNamedItem("value").Value;
-                    nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostID']");
-                    string sourceHostID = nodeTemp.Attributes.GetNamedItem("value").Value;
-                    nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
-                    string certificateThumb = nodeTemp.Attributes.GetNamedItem("value").Value;
+                    XmlDocument[] doclist = (XmlDocument[])hostItem.Tag;
+                    XmlDocument hostDoc = doclist[0];
+                    XmlNode settingNode = hostDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostPlace']");
+                    string hostPlace = settingNode.Attributes.GetNamedItem("value").Value;
+                    settingNode = hostDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostID']");
+                    string sourceHostID = settingNode.Attributes.GetNamedItem("value").Value;
+                    settingNode = hostDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                    string certificateThumb = settingNode.Attributes.GetNamedItem("value").Value;
 
                     frmMainForm.UIDMZLogic.AddNewConfigHostAuthorisationNode(targetConfigId, hostPlace, sourceHostID, certificateThumb);
                 }
@@ -3859,10 +3859,10 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                TreeViewWithIcons tempItem = this.ClientCurrentItem;
+                TreeViewWithIcons clientItem = this.ClientCurrentItem;
                 frmMain frmMainForm = (frmMain)((Grid)this.MainGrid.Parent).Parent;
 
-                ClientAccess caForm = new ClientAccess(this, tempItem, this.mClientWCFClient);
+                ClientAccess caForm = new ClientAccess(this, clientItem, this.mClientWCFClient);
                 caForm.ShowDialog();
             }
             catch (Exception e)
@@ -3880,23 +3880,23 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                TreeViewWithIcons tempItem = this.ClientCurrentItem;
+                TreeViewWithIcons clientItem = this.ClientCurrentItem;
                 this.ShowConfigSelection();
 
-                if (this.Configurator != null && tempItem != null)
+                if (this.Configurator != null && clientItem != null)
                 {
                     XmlAttribute configIdAttr = (XmlAttribute)this.Configurator.Attributes.GetNamedItem("id");
                     string targetConfigId = configIdAttr.Value;
 
                     frmMain frmMainForm = (frmMain)((Grid)this.MainGrid.Parent).Parent;
-                    XmlDocument[] doclist = (XmlDocument[])tempItem.Tag;
-                    XmlDocument tempDoc = doclist[0];
-                    XmlNode nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
-                    string clientPlace = nodeTemp.Attributes.GetNamedItem("value").Value;
-                    nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
-                    string sourceClientID = nodeTemp.Attributes.GetNamedItem("value").Value;
-                    nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
-                    string certificateThumb = nodeTemp.Attributes.GetNamedItem("value").Value;
+                    XmlDocument[] doclist = (XmlDocument[])clientItem.Tag;
+                    XmlDocument clientDoc = doclist[0];
+                    XmlNode settingNode = clientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
+                    string clientPlace = settingNode.Attributes.GetNamedItem("value").Value;
+                    settingNode = clientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
+                    string sourceClientID = settingNode.Attributes.GetNamedItem("value").Value;
+                    settingNode = clientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                    string certificateThumb = settingNode.Attributes.GetNamedItem("value").Value;
 
                     frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(targetConfigId, clientPlace, sourceClientID, certificateThumb);
                 }
@@ -3925,9 +3925,9 @@ namespace ZENRETIX.Conciliator.Configurator
                 // child's Tag must be its XmlNode.
                 treeRootItem = (TreeViewWithIcons)frmMainForm.UIDMZLogic.ClientMainTreeView.Items[1];
 
-                foreach (TreeViewWithIcons tempClient in treeRootItem.Items)
+                foreach (TreeViewWithIcons configuratorItem in treeRootItem.Items)
                 {
-                    scForm.AddClient((XmlNode)tempClient.Tag);
+                    scForm.AddClient((XmlNode)configuratorItem.Tag);
                 }
 
                 scForm.ShowDialog();
