@@ -1585,18 +1585,18 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 if (selectedItem.Tag != null)
                 {
-                    SessionItemDetail authItem;
-                    ISessionItem sessChange = null;
+                    SessionItemDetail detailItem;
+                    ISessionItem sessionItem = null;
 
-                    sessChange = (ISessionItem)selectedItem.Tag;
+                    sessionItem = (ISessionItem)selectedItem.Tag;
 
                     // Checked again after the cast because a Tag that holds some non-session
                     // object would otherwise be passed on. A null Tag leaves the panel as it was.
-                    if (sessChange != null)
+                    if (sessionItem != null)
                     {
                         this.DetailPanel.Children.Clear();
 
-                        authItem = new SessionItemDetail(this, selectedItem, sessChange);
+                        detailItem = new SessionItemDetail(this, selectedItem, sessionItem);
                         int positionY = 0;
 
                         if (this.DetailPanel.Children.Count != 0)
@@ -1606,11 +1606,11 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         if (this.DetailPanel.Children.Count != 0)
                         {
-                            authItem.Margin = new System.Windows.Thickness(0, (positionY), 0, 0);
+                            detailItem.Margin = new System.Windows.Thickness(0, (positionY), 0, 0);
                         }
-                        this.DetailPanel.Children.Add(authItem);
-                        this.DetailPanel.Height = authItem.Height;
-                        this.DetailPanel.Width = authItem.Width;
+                        this.DetailPanel.Children.Add(detailItem);
+                        this.DetailPanel.Height = detailItem.Height;
+                        this.DetailPanel.Width = detailItem.Width;
                     }
                 }
             }
@@ -1635,16 +1635,16 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 if (selectedItem.Tag != null)
                 {
-                    SessionItemDetail authItem;
-                    ISessionItem sessChange = null;
+                    SessionItemDetail detailItem;
+                    ISessionItem sessionItem = null;
 
-                    sessChange = (ISessionItem)selectedItem.Tag;
+                    sessionItem = (ISessionItem)selectedItem.Tag;
 
-                    if (sessChange != null)
+                    if (sessionItem != null)
                     {
                         // Unlike LoadDMZSessionItem, the panel is not cleared first, so the
                         // updater detail is added beside whatever is shown.
-                        authItem = new SessionItemDetail(this, selectedItem, sessChange);
+                        detailItem = new SessionItemDetail(this, selectedItem, sessionItem);
                         int positionY = 0;
 
                         if (this.DetailPanel.Children.Count != 0)
@@ -1654,11 +1654,11 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         if (this.DetailPanel.Children.Count != 0)
                         {
-                            authItem.Margin = new System.Windows.Thickness(0, (positionY), 0, 0);
+                            detailItem.Margin = new System.Windows.Thickness(0, (positionY), 0, 0);
                         }
-                        this.DetailPanel.Children.Add(authItem);
-                        this.DetailPanel.Height = authItem.Height;
-                        this.DetailPanel.Width = authItem.Width;
+                        this.DetailPanel.Children.Add(detailItem);
+                        this.DetailPanel.Height = detailItem.Height;
+                        this.DetailPanel.Width = detailItem.Width;
                     }
                 }
             }
@@ -3007,11 +3007,11 @@ namespace ZENRETIX.Conciliator.Configurator
                 // first means an empty Guid afterwards shows that the dialog was cancelled.
                 frmMainItem.UILogic.NewCertificate = "";
                 frmMainItem.UILogic.NewClient = new Guid();
-                AddNewClient adnc = new AddNewClient(frmMainItem.UILogic, true);
-                adnc.chkAddDMZ.Visibility = Visibility.Hidden;
-                adnc.lblAddDMZ.Visibility = Visibility.Hidden;
-                adnc.txtClientID.Text = "";
-                adnc.ShowDialog();
+                AddNewClient addClientForm = new AddNewClient(frmMainItem.UILogic, true);
+                addClientForm.chkAddDMZ.Visibility = Visibility.Hidden;
+                addClientForm.lblAddDMZ.Visibility = Visibility.Hidden;
+                addClientForm.txtClientID.Text = "";
+                addClientForm.ShowDialog();
                 Guid temp = frmMainItem.UILogic.NewClient;
                 if (temp.ToString() != new Guid().ToString())
                 { 
@@ -3049,11 +3049,11 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 frmMainItem.UILogic.NewCertificate = "";
                 frmMainItem.UILogic.NewHost = new Guid();
-                AddNewHost adnh = new AddNewHost(frmMainItem.UILogic, true);
-                adnh.chkAddDMZ.Visibility = Visibility.Hidden;
-                adnh.lblAddDMZ.Visibility = Visibility.Hidden;
-                adnh.txtHostID.Text = "";
-                adnh.ShowDialog();
+                AddNewHost addHostForm = new AddNewHost(frmMainItem.UILogic, true);
+                addHostForm.chkAddDMZ.Visibility = Visibility.Hidden;
+                addHostForm.lblAddDMZ.Visibility = Visibility.Hidden;
+                addHostForm.txtHostID.Text = "";
+                addHostForm.ShowDialog();
 
                 Guid temp = frmMainItem.UILogic.NewHost;
                 if (temp.ToString() != new Guid().ToString())
@@ -3089,11 +3089,11 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 frmMainItem.UILogic.NewCertificate = "";
                 frmMainItem.UILogic.NewHost = new Guid();
-                AddNewHost adnh = new AddNewHost(frmMainItem.UILogic, true);
-                adnh.chkAddDMZ.Visibility = Visibility.Hidden;
-                adnh.lblAddDMZ.Visibility = Visibility.Hidden;
-                adnh.txtHostID.Text = "";
-                adnh.ShowDialog();
+                AddNewHost addHostForm = new AddNewHost(frmMainItem.UILogic, true);
+                addHostForm.chkAddDMZ.Visibility = Visibility.Hidden;
+                addHostForm.lblAddDMZ.Visibility = Visibility.Hidden;
+                addHostForm.txtHostID.Text = "";
+                addHostForm.ShowDialog();
 
                 Guid temp = frmMainItem.UILogic.NewHost;
                 if (temp.ToString() != new Guid().ToString())
@@ -3200,9 +3200,9 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                ISessionItem sessChange;
+                ISessionItem sessionItem;
                 bool logon = this.LogonDMZ();
-                sessChange = null;
+                sessionItem = null;
                 if (logon)
                 {
                     if (this.ClientCurrentItem.IsParent && this.ClientCurrentItem.IsSession)
@@ -3226,9 +3226,9 @@ namespace ZENRETIX.Conciliator.Configurator
                                 byte[] serialized = this.mDMZWCFClient.WCFForwarder.GetSessionItemForSession(sessionID);
                                 if (serialized != null)
                                 {
-                                    sessChange = SharedInfos.Deserialize(serialized);
+                                    sessionItem = SharedInfos.Deserialize(serialized);
                                     // Assign new Session Item object to tree item node
-                                    ClientCurrentItem.Tag = sessChange;
+                                    ClientCurrentItem.Tag = sessionItem;
                                 }
                                 this.LoadDMZSessionItem(this.ClientCurrentItem);
                             }
@@ -3241,9 +3241,9 @@ namespace ZENRETIX.Conciliator.Configurator
                                 byte[] serialized = this.mDMZWCFClient.WCFForwarder.GetSessionItemForGuid(socket);
                                 if (serialized != null)
                                 {
-                                    sessChange = SharedInfos.Deserialize(serialized);
+                                    sessionItem = SharedInfos.Deserialize(serialized);
                                     // Assign new Session Item object to tree item node
-                                    ClientCurrentItem.Tag = sessChange;
+                                    ClientCurrentItem.Tag = sessionItem;
                                 }
                                 this.LoadDMZSessionItem(this.ClientCurrentItem);
                             }
@@ -3255,9 +3255,9 @@ namespace ZENRETIX.Conciliator.Configurator
                             byte[] serialized = this.mDMZWCFClient.WCFForwarder.GetSessionItemForUpdaterSession(sessionID);
                             if (serialized != null)
                             {
-                                sessChange = SharedInfos.Deserialize(serialized);
+                                sessionItem = SharedInfos.Deserialize(serialized);
                                 // Assign new Session Item object to tree item node
-                                ClientCurrentItem.Tag = sessChange;
+                                ClientCurrentItem.Tag = sessionItem;
                             }
                             this.LoadDMZUpdaterSessionItem(this.ClientCurrentItem);
                         }
@@ -3492,15 +3492,15 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 frmMain frmMainItem = (frmMain)((Grid)this.MainGrid.Parent).Parent;
-                SelectConfigurator sc = new SelectConfigurator(frmMainItem.UILogic, this);
+                SelectConfigurator selectForm = new SelectConfigurator(frmMainItem.UILogic, this);
                 TreeViewWithIcons configTree =  (TreeViewWithIcons)(frmMainItem.UIDMZLogic.ClientMainTreeView.Items[1]);
                 
                 foreach (TreeViewWithIcons treeItem in configTree.Items)
                 {
-                    sc.AddClient((XmlNode)treeItem.Tag);
+                    selectForm.AddClient((XmlNode)treeItem.Tag);
                 }
                 
-                sc.ShowDialog();
+                selectForm.ShowDialog();
 
                 if (frmMainItem.UILogic.Configurator != null)
                 {
@@ -3558,9 +3558,9 @@ namespace ZENRETIX.Conciliator.Configurator
                 frmMainItem.UILogic.NewClient = new Guid();
                 frmMainItem.UILogic.NewCertificate = string.Empty;
 
-                AddNewConfigurator adnc = new AddNewConfigurator(frmMainItem.UILogic);
+                AddNewConfigurator addConfiguratorForm = new AddNewConfigurator(frmMainItem.UILogic);
                 
-                adnc.ShowDialog();
+                addConfiguratorForm.ShowDialog();
 
                 Guid temp = frmMainItem.UILogic.NewClient;
                 if (temp != new Guid() && frmMainItem.UILogic.NewCertificate != string.Empty)
