@@ -30,9 +30,7 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             get
             {
-                ClientEntryCollection entryCollection =
-                (ClientEntryCollection)base["ClientEntries"];
-                return entryCollection;
+                return (ClientEntryCollection)base["ClientEntries"];
             }
         }
 

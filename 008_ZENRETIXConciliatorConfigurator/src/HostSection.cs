@@ -33,10 +33,7 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             get
             {
-                HostEntryCollection hostEntries
-                    = (HostEntryCollection)base["HostEntries"];
-
-                return hostEntries;
+                return (HostEntryCollection)base["HostEntries"];
             }
         }
 
