@@ -14,7 +14,7 @@ namespace ZENRETIX.Conciliator.Configurator
     }
     public enum DMZWizardOption
     {
-        Unkonwn,
+        Unknown,
         OnlyClient,
         DMZAndClient,
     }

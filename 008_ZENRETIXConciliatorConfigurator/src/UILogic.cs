@@ -215,7 +215,7 @@ namespace ZENRETIX.Conciliator.Configurator
         Hashtable mClientList = null;
 
         WCFClient mClientWCFClient = null;
-        DMZWizardOption mDMZWizard = DMZWizardOption.Unkonwn;
+        DMZWizardOption mDMZWizard = DMZWizardOption.Unknown;
 
         /// <summary>
         /// Constructor output = none.
@@ -2610,8 +2610,8 @@ namespace ZENRETIX.Conciliator.Configurator
                         }
 
                         // If the wizard was shown but no option was chosen (the value is still
-                        // Unkonwn), the whole add is abandoned without touching either config.
-                        if (dmzWizardOpened && this.DMZWizard == DMZWizardOption.Unkonwn)
+                        // Unknown), the whole add is abandoned without touching either config.
+                        if (dmzWizardOpened && this.DMZWizard == DMZWizardOption.Unknown)
                         {
                             return;
                         }
