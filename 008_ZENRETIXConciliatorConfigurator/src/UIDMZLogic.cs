@@ -395,8 +395,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
             try
             {
-                string strHostName = System.Net.Dns.GetHostName();
-                System.Net.IPHostEntry ipHostEntry = System.Net.Dns.GetHostEntry(strHostName);
+                string hostName = System.Net.Dns.GetHostName();
+                System.Net.IPHostEntry ipHostEntry = System.Net.Dns.GetHostEntry(hostName);
 
                 foreach (System.Net.IPAddress ip in ipHostEntry.AddressList)
                 {

@@ -1033,12 +1033,12 @@ namespace ZENRETIX.Conciliator.Configurator
         /// <returns>string target path</returns>
         private string getLocalIP()
         {
-            string ipadress = "";
+            string localIP = "";
 
             try
             {
-                string strHostName = System.Net.Dns.GetHostName();
-                IPHostEntry ipEntry = Dns.GetHostEntry(strHostName);
+                string hostName = System.Net.Dns.GetHostName();
+                IPHostEntry ipEntry = Dns.GetHostEntry(hostName);
                 {
                     foreach (IPAddress ipaddress in ipEntry.AddressList)
                     {
@@ -1048,7 +1048,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         // Substring throw.
                         if (ipaddress.ToString() != "127.0.0.1" && ipaddress.ToString().Substring(0, 3) != "169")
                         {
-                            ipadress = ipaddress.ToString();
+                            localIP = ipaddress.ToString();
                         }
                     }
                 }
@@ -1060,7 +1060,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 throw (new Exception(message, e));
             }
 
-            return ipadress;
+            return localIP;
         }
 
         /// <summary>
@@ -1388,22 +1388,22 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 string configpathconfigfile = UILogic.GetAppPath() + "ZENRETIX.Conciliator.Configurator.exe.config";
 
-                XmlDocument XmlClientDoc = new XmlDocument();
-                XmlClientDoc.Load(configpathconfigfile);
+                XmlDocument configuratorDoc = new XmlDocument();
+                configuratorDoc.Load(configpathconfigfile);
 
-                XmlNode currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
+                XmlNode currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
                 string wcfForwarderBrokerHost = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
                 bool wcfForwarderBrokerModus = Boolean.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
                 string clientPlace = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
                 string clientID = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
                 int keepAliveInterval = Int32.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
                 string certDMZThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
                 string certThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
 
                 ConfiguratorConfig detailPanelItem = null;
@@ -1826,26 +1826,25 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 string configpathconfigfile = UILogic.GetAppPath() + "ZENRETIX.Conciliator.Configurator.exe.config";
 
-                XmlDocument XmlClientDoc = new XmlDocument();
-                XmlClientDoc.Load(configpathconfigfile);
+                XmlDocument configuratorDoc = new XmlDocument();
+                configuratorDoc.Load(configpathconfigfile);
 
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.WCFForwarderBrokerHost;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.WCFForwarderBrokerModus.ToString();
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.ClientPlace;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.KeepAliveInterval.ToString();
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.ClientID.ToString();
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.CertDMZThumb;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.CertThumb;
-                string xmlDoc = XmlClientDoc.OuterXml;
 
-                XmlClientDoc.Save(configpathconfigfile);
+                configuratorDoc.Save(configpathconfigfile);
 
                 message = "New xml configuration was saved";
                 message = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, message);
