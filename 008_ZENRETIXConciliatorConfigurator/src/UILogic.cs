@@ -725,43 +725,43 @@ namespace ZENRETIX.Conciliator.Configurator
                     cm.Items.Add(menuItem);
                 }
 
-                MenuItem open = new MenuItem();
-                open.Name = "mnuUnregHost";
-                Image img2 = new Image();
+                MenuItem hostMenuItem = new MenuItem();
+                hostMenuItem.Name = "mnuUnregHost";
+                Image hostMenuImage = new Image();
 
-                img2.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\unreghost.png");
+                hostMenuImage.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\unreghost.png");
 
-                open.Icon = img2;
-                open.Header = "Unregister host";
-                open.Click += new RoutedEventHandler(this.HostContextMenu_Click);
-                cm.Items.Add(open);
+                hostMenuItem.Icon = hostMenuImage;
+                hostMenuItem.Header = "Unregister host";
+                hostMenuItem.Click += new RoutedEventHandler(this.HostContextMenu_Click);
+                cm.Items.Add(hostMenuItem);
 
-                open = new MenuItem();
-                open.Name = "mnuReload";
-                img2 = new Image();
+                hostMenuItem = new MenuItem();
+                hostMenuItem.Name = "mnuReload";
+                hostMenuImage = new Image();
 
-                img2.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\refresh.png");
+                hostMenuImage.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\refresh.png");
 
-                open.Icon = img2;
-                open.Header = "Reload";
-                open.Click += new RoutedEventHandler(this.HostContextMenu_Click);
+                hostMenuItem.Icon = hostMenuImage;
+                hostMenuItem.Header = "Reload";
+                hostMenuItem.Click += new RoutedEventHandler(this.HostContextMenu_Click);
 
-                cm.Items.Add(open);
+                cm.Items.Add(hostMenuItem);
 
 
                 if (IsDMZ())
                 {
-                    open = new MenuItem();
-                    open.Name = "mnuAddHostToConfig";
-                    img2 = new Image();
+                    hostMenuItem = new MenuItem();
+                    hostMenuItem.Name = "mnuAddHostToConfig";
+                    hostMenuImage = new Image();
 
-                    img2.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
+                    hostMenuImage.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
 
-                    open.Icon = img2;
-                    open.Header = "Add to configurator";
-                    open.Click += new RoutedEventHandler(this.HostContextMenu_Click);
+                    hostMenuItem.Icon = hostMenuImage;
+                    hostMenuItem.Header = "Add to configurator";
+                    hostMenuItem.Click += new RoutedEventHandler(this.HostContextMenu_Click);
 
-                    cm.Items.Add(open);
+                    cm.Items.Add(hostMenuItem);
                 }
             }
             catch (Exception e)
