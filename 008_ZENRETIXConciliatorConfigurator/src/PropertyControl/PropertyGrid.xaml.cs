@@ -141,12 +141,12 @@ namespace ZENRETIX.Conciliator.Configurator.PropertyControl
                 if (!mIsSearchVisible)
                 {
                     searchTextBox.Visibility = Visibility.Hidden;
-                    lblsearchTextBox.Visibility = Visibility.Hidden;
+                    lblSearchTextBox.Visibility = Visibility.Hidden;
                 }
                 else
                 {
                     searchTextBox.Visibility = Visibility.Visible;
-                    lblsearchTextBox.Visibility = Visibility.Visible;
+                    lblSearchTextBox.Visibility = Visibility.Visible;
                 }
             }
         }
