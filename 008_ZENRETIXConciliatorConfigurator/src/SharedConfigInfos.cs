@@ -24,12 +24,12 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 if (mHostBrush == null)
                 {
-                    System.Windows.Media.Color mColor1 = System.Windows.Media.Color.FromRgb(200, 255, 120);
-                    System.Windows.Media.Color mColor2 = System.Windows.Media.Color.FromRgb(215, 255, 190);
+                    System.Windows.Media.Color topColor = System.Windows.Media.Color.FromRgb(200, 255, 120);
+                    System.Windows.Media.Color bottomColor = System.Windows.Media.Color.FromRgb(215, 255, 190);
 
                     // With an angle of 90 the gradient runs from top to bottom, here from the
                     // first colour at the top to the second at the bottom.
-                    mHostBrush = new LinearGradientBrush(mColor1, mColor2, 90);
+                    mHostBrush = new LinearGradientBrush(topColor, bottomColor, 90);
                 }
 
                 return mHostBrush;
@@ -46,10 +46,10 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 if (mClientBrush == null)
                 {
-                    System.Windows.Media.Color mColor1 = System.Windows.Media.Color.FromRgb(255, 250, 150);
-                    System.Windows.Media.Color mColor2 = System.Windows.Media.Color.FromRgb(255, 250, 200);
+                    System.Windows.Media.Color topColor = System.Windows.Media.Color.FromRgb(255, 250, 150);
+                    System.Windows.Media.Color bottomColor = System.Windows.Media.Color.FromRgb(255, 250, 200);
 
-                    mClientBrush = new LinearGradientBrush(mColor1, mColor2, 90);
+                    mClientBrush = new LinearGradientBrush(topColor, bottomColor, 90);
                 }
 
                 return mClientBrush;
@@ -70,10 +70,10 @@ namespace ZENRETIX.Conciliator.Configurator
                     // copied, so alpha is dropped and the resulting WPF colour is always opaque.
                     System.Drawing.Color wfColor1 = ColorTranslator.FromHtml("#ff000000");
                     System.Drawing.Color wfColor2 = ColorTranslator.FromHtml("#ff666666");
-                    System.Windows.Media.Color mColor1 = System.Windows.Media.Color.FromRgb(wfColor1.R, wfColor1.G, wfColor1.B);
-                    System.Windows.Media.Color mColor2 = System.Windows.Media.Color.FromRgb(wfColor2.R, wfColor2.G, wfColor2.B);
+                    System.Windows.Media.Color topColor = System.Windows.Media.Color.FromRgb(wfColor1.R, wfColor1.G, wfColor1.B);
+                    System.Windows.Media.Color bottomColor = System.Windows.Media.Color.FromRgb(wfColor2.R, wfColor2.G, wfColor2.B);
 
-                    mDetailBrush = new LinearGradientBrush(mColor1, mColor2, 90);
+                    mDetailBrush = new LinearGradientBrush(topColor, bottomColor, 90);
                 }
 
                 return mDetailBrush;
@@ -92,10 +92,10 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     // These colours match HostBrush, but the brush is a separate instance, so
                     // changing one does not change the other.
-                    System.Windows.Media.Color mColor1 = System.Windows.Media.Color.FromRgb(200, 255, 120);
-                    System.Windows.Media.Color mColor2 = System.Windows.Media.Color.FromRgb(215, 255, 190);
+                    System.Windows.Media.Color topColor = System.Windows.Media.Color.FromRgb(200, 255, 120);
+                    System.Windows.Media.Color bottomColor = System.Windows.Media.Color.FromRgb(215, 255, 190);
 
-                    mDMZClientBrush = new LinearGradientBrush(mColor1, mColor2, 90);
+                    mDMZClientBrush = new LinearGradientBrush(topColor, bottomColor, 90);
                 }
 
                 return mDMZClientBrush;
@@ -114,10 +114,10 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     // These colours match ClientBrush, but the brush is a separate, independent
                     // instance.
-                    System.Windows.Media.Color mColor1 = System.Windows.Media.Color.FromRgb(255, 250, 150);
-                    System.Windows.Media.Color mColor2 = System.Windows.Media.Color.FromRgb(255, 250, 200);
+                    System.Windows.Media.Color topColor = System.Windows.Media.Color.FromRgb(255, 250, 150);
+                    System.Windows.Media.Color bottomColor = System.Windows.Media.Color.FromRgb(255, 250, 200);
 
-                    mDMZAuthBrush = new LinearGradientBrush(mColor1, mColor2, 90);
+                    mDMZAuthBrush = new LinearGradientBrush(topColor, bottomColor, 90);
                 }
 
                 return mDMZAuthBrush;
@@ -137,10 +137,10 @@ namespace ZENRETIX.Conciliator.Configurator
                     // Same gradient as DetailBrush, but built as its own brush.
                     System.Drawing.Color wfColor1 = ColorTranslator.FromHtml("#ff000000");
                     System.Drawing.Color wfColor2 = ColorTranslator.FromHtml("#ff666666");
-                    System.Windows.Media.Color mColor1 = System.Windows.Media.Color.FromRgb(wfColor1.R, wfColor1.G, wfColor1.B);
-                    System.Windows.Media.Color mColor2 = System.Windows.Media.Color.FromRgb(wfColor2.R, wfColor2.G, wfColor2.B);
+                    System.Windows.Media.Color topColor = System.Windows.Media.Color.FromRgb(wfColor1.R, wfColor1.G, wfColor1.B);
+                    System.Windows.Media.Color bottomColor = System.Windows.Media.Color.FromRgb(wfColor2.R, wfColor2.G, wfColor2.B);
 
-                    mDMZDetailBrush = new LinearGradientBrush(mColor1, mColor2, 90);
+                    mDMZDetailBrush = new LinearGradientBrush(topColor, bottomColor, 90);
                 }
 
                 return mDMZDetailBrush;
@@ -160,10 +160,10 @@ namespace ZENRETIX.Conciliator.Configurator
                     // Same gradient as DetailBrush, but built as its own brush.
                     System.Drawing.Color wfColor1 = ColorTranslator.FromHtml("#ff000000");
                     System.Drawing.Color wfColor2 = ColorTranslator.FromHtml("#ff666666");
-                    System.Windows.Media.Color mColor1 = System.Windows.Media.Color.FromRgb(wfColor1.R, wfColor1.G, wfColor1.B);
-                    System.Windows.Media.Color mColor2 = System.Windows.Media.Color.FromRgb(wfColor2.R, wfColor2.G, wfColor2.B);
+                    System.Windows.Media.Color topColor = System.Windows.Media.Color.FromRgb(wfColor1.R, wfColor1.G, wfColor1.B);
+                    System.Windows.Media.Color bottomColor = System.Windows.Media.Color.FromRgb(wfColor2.R, wfColor2.G, wfColor2.B);
 
-                    mClientAccessBrush = new LinearGradientBrush(mColor1, mColor2, 90);
+                    mClientAccessBrush = new LinearGradientBrush(topColor, bottomColor, 90);
                 }
 
                 return mClientAccessBrush;

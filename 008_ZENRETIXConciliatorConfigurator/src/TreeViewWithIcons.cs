@@ -26,9 +26,9 @@ namespace ZENRETIX.Conciliator.Configurator
         public TreeViewWithIcons()
             : base()
         {
-            StackPanel myHeader = new StackPanel();
-            myHeader.Orientation = Orientation.Horizontal;
-            Header = myHeader;
+            StackPanel headerPanel = new StackPanel();
+            headerPanel.Orientation = Orientation.Horizontal;
+            Header = headerPanel;
 
             mIcon = new Image();
             mIcon.VerticalAlignment = VerticalAlignment.Center;
@@ -36,11 +36,11 @@ namespace ZENRETIX.Conciliator.Configurator
             // The icon source is still null at this point; the image stays empty until Icon is
             // set.
             mIcon.Source = mIconSource;
-            myHeader.Children.Add(mIcon);
+            headerPanel.Children.Add(mIcon);
 
             mTextBlock = new TextBlock();
             mTextBlock.VerticalAlignment = VerticalAlignment.Center;
-            myHeader.Children.Add(mTextBlock);
+            headerPanel.Children.Add(mTextBlock);
         }
 
         public ImageSource Icon
