@@ -341,10 +341,10 @@ namespace ZENRETIX.Conciliator.Configurator
         /// <param name="clientRoot">Treeview WPF Client.</param>
         /// <param name="hostRoot">Treeview WPF Host.</param>
         /// <param name="targetClientID">ClientID.</param>
-        /// <param name="targetName">Description.</param>
+        /// <param name="clientName">Description.</param>
         /// <param name="wcfClient">WCFClient connection.</param>
         /// <returns>TreeviewItem.</returns>
-        private TreeViewWithIcons AddClient(TreeViewWithIcons clientRoot, TreeViewWithIcons hostRoot, string targetClientID, string targetName, WCFClient wcfClient)
+        private TreeViewWithIcons AddClient(TreeViewWithIcons clientRoot, TreeViewWithIcons hostRoot, string targetClientID, string clientName, WCFClient wcfClient)
         {
             TreeViewWithIcons clientItem = null;
 
@@ -354,8 +354,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 clientItem = new TreeViewWithIcons();
                 clientItem.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
-                clientItem.HeaderText = targetName;
-                if (targetName == "")
+                clientItem.HeaderText = clientName;
+                if (clientName == "")
                 {
                     clientItem.HeaderText = targetClientID;
                 }
@@ -842,9 +842,9 @@ namespace ZENRETIX.Conciliator.Configurator
         /// </summary>
         /// <param name="hostRoot">Treeview WPF Host.</param>
         /// <param name="hostID">HostID.</param>
-        /// <param name="targetName">Description.</param>
+        /// <param name="hostName">Description.</param>
         /// <returns>TreeviewItem.</returns>
-        private TreeViewWithIcons AddHost(TreeViewWithIcons hostRoot, string hostID, string targetName)
+        private TreeViewWithIcons AddHost(TreeViewWithIcons hostRoot, string hostID, string hostName)
         {
             TreeViewWithIcons hostItem = null;
 
@@ -854,8 +854,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 hostItem = new TreeViewWithIcons();
                 hostItem.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
-                hostItem.HeaderText = targetName;
-                if (targetName == "")
+                hostItem.HeaderText = hostName;
+                if (hostName == "")
                 {
                     hostItem.HeaderText = hostID;
                 }
