@@ -163,13 +163,13 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.UILogic.AddTreeItems();
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 // Produces e.g. "Error in Assembly: <module file> --> Class: frmMain --> Method:
                 // Window_Loaded: <exception message>". No message box is shown.
                 string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
 
@@ -272,11 +272,11 @@ namespace ZENRETIX.Conciliator.Configurator
                                     // throws here and is reported as "not connectable".
                                     this.UILogic.ConnectHost((TreeViewWithIcons)this.HostMainTree.Items[0], item, item.ToolTip.ToString());
                                 }
-                                catch (System.Exception Ex)
+                                catch (System.Exception ex)
                                 {
                                     string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                                     string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                                    System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                                    System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                                     Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
 
                                     MessageBox.Show("The host is currently not connectable!");
@@ -305,11 +305,11 @@ namespace ZENRETIX.Conciliator.Configurator
                                     // connectable".
                                     this.UILogic.ConnectClient((TreeViewWithIcons)this.ClientMainTree.Items[0], item, (TreeViewWithIcons)this.HostMainTree.Items[0], item.ToolTip.ToString());
                                 }
-                                catch (System.Exception Ex)
+                                catch (System.Exception ex)
                                 {
                                     string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                                     string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                                    System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                                    System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                                     Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
 
                                     MessageBox.Show("The client is currently not connectable!");
@@ -339,11 +339,11 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 }
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -403,12 +403,12 @@ namespace ZENRETIX.Conciliator.Configurator
                         break;
                 }
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
                 string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -459,12 +459,12 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 }
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
                 string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -490,12 +490,12 @@ namespace ZENRETIX.Conciliator.Configurator
                 ((TreeViewWithIcons)sender).IsSelected = true;
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
                 string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -607,11 +607,11 @@ namespace ZENRETIX.Conciliator.Configurator
                 }
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -673,11 +673,11 @@ namespace ZENRETIX.Conciliator.Configurator
                 }
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -703,12 +703,12 @@ namespace ZENRETIX.Conciliator.Configurator
                 ((TreeViewWithIcons)sender).IsSelected = true;
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
                 string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -731,12 +731,12 @@ namespace ZENRETIX.Conciliator.Configurator
                 ((TreeViewWithIcons)sender).IsSelected = true;
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
                 string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
