@@ -31,8 +31,8 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 InitializeComponent();
-                grid1.Background = SharedConfigInfos.ClientBrush;
-                FiledsVisibility(hasDMZRights);
+                rootGrid.Background = SharedConfigInfos.ClientBrush;
+                FieldsVisibility(hasDMZRights);
                 mUILogic = uiLogic;
             }
             catch (Exception err)
@@ -44,7 +44,7 @@ namespace ZENRETIX.Conciliator.Configurator
             }
         }
 
-        private void FiledsVisibility(bool visible)
+        private void FieldsVisibility(bool visible)
         {
             try
             {

@@ -130,7 +130,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mInit = true;
 
                 this.InitializeComponent();
-                this.grid1.Background = SharedConfigInfos.DMZDetailBrush;
+                this.rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
                 this.mUIDMZLogic = uiDMZLogic;
                 this.mSelectedItem = selectedItem;
                 this.mName = name;
@@ -147,8 +147,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -163,7 +163,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mInit = true;
 
                 this.InitializeComponent();
-                this.grid1.Background = SharedConfigInfos.DMZDetailBrush;
+                this.rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
                 this.mUIDMZLogic = uiDMZLogic;
                 this.mSelectedItem = selectedItem;
                 this.mName = name;
@@ -179,8 +179,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -195,7 +195,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mInit = true;
 
                 this.InitializeComponent();
-                this.grid1.Background = SharedConfigInfos.DMZDetailBrush;
+                this.rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
                 this.mUIDMZLogic = uiDMZLogic;
                 this.mSelectedItem = selectedItem;
                 this.mName = name;
@@ -211,8 +211,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -227,7 +227,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mInit = true;
 
                 this.InitializeComponent();
-                this.grid1.Background = SharedConfigInfos.DMZDetailBrush;
+                this.rootGrid.Background = SharedConfigInfos.DMZDetailBrush;
                 this.mUIDMZLogic = uiDMZLogic;
                 this.mSelectedItem = selectedItem;
                 this.mName = name;
@@ -242,8 +242,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -306,8 +306,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                throw new Exception(Message, ex);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                throw new Exception(message, ex);
             }
         }
 
@@ -315,9 +315,9 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                bool Error_No_Key = false;
+                bool inputError = false;
 
-                if (!Error_No_Key)
+                if (!inputError)
                 {
                     // The reads go through the base type, so they return the base fields the grid
                     // edited. Hidden fields return what the constructor supplied.
@@ -326,9 +326,9 @@ namespace ZENRETIX.Conciliator.Configurator
                     this.mLicence = this.mPropertiesHolder.Licence;
                     this.mIsActive = this.mPropertiesHolder.IsActive;
                     this.mIsAlowTargets = this.mPropertiesHolder.IsAlowTargets;
-                    // SaveAuthtItem gets this control and the tree node. The fields must be copied
+                    // SaveAuthItem gets this control and the tree node. The fields must be copied
                     // back before the call, because the control carries the values.
-                    this.UIDMZLogic.SaveAuthtItem(this, this.SelectedItem);
+                    this.UIDMZLogic.SaveAuthItem(this, this.SelectedItem);
 
                     MessageBox.Show("Changes are applied to DMZ!");
                 }
@@ -339,10 +339,10 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
                 // A failed save is logged, not thrown, so no confirmation appears and the panel
                 // stays open.
-                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, Message);
+                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, message);
             }
         }
 
@@ -357,8 +357,8 @@ namespace ZENRETIX.Conciliator.Configurator
             }
             catch (Exception ex)
             {
-                string Message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
-                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, Message);
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodInfo.GetCurrentMethod().DeclaringType.Name, MethodInfo.GetCurrentMethod().Name, ex.Message);
+                Logging.WriteError(Assembly.GetExecutingAssembly().ManifestModule.Name, message);
             }
         }
 

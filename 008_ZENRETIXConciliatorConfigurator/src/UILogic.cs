@@ -215,7 +215,7 @@ namespace ZENRETIX.Conciliator.Configurator
         Hashtable mClientList = null;
 
         WCFClient mClientWCFClient = null;
-        DMZWizardOption mDMZWizard = DMZWizardOption.Unkonwn;
+        DMZWizardOption mDMZWizard = DMZWizardOption.Unknown;
 
         /// <summary>
         /// Constructor output = none.
@@ -314,11 +314,11 @@ namespace ZENRETIX.Conciliator.Configurator
                     if (clientEntry.ClientID.ToString() != "12345678-1234-1234-1234-123456789012")
                     {
                         string clientID = clientEntry.ClientID.ToString();
-                        string hostName = clientEntry.Name.ToString();
+                        string clientName = clientEntry.Name.ToString();
 
                         if (!mClientList.ContainsKey(clientID))
                         {
-                            TreeViewWithIcons clientItem = AddClient(clientRoot, hostRoot, clientID, hostName, mClientWCFClient);
+                            TreeViewWithIcons clientItem = AddClient(clientRoot, hostRoot, clientID, clientName, mClientWCFClient);
                             mClientList.Add(clientID, clientItem);
                         }
                     }
@@ -341,10 +341,10 @@ namespace ZENRETIX.Conciliator.Configurator
         /// <param name="clientRoot">Treeview WPF Client.</param>
         /// <param name="hostRoot">Treeview WPF Host.</param>
         /// <param name="targetClientID">ClientID.</param>
-        /// <param name="targetName">Description.</param>
+        /// <param name="clientName">Description.</param>
         /// <param name="wcfClient">WCFClient connection.</param>
         /// <returns>TreeviewItem.</returns>
-        private TreeViewWithIcons AddClient(TreeViewWithIcons clientRoot, TreeViewWithIcons hostRoot, string targetClientID, string targetName, WCFClient wcfClient)
+        private TreeViewWithIcons AddClient(TreeViewWithIcons clientRoot, TreeViewWithIcons hostRoot, string targetClientID, string clientName, WCFClient wcfClient)
         {
             TreeViewWithIcons clientItem = null;
 
@@ -354,8 +354,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 clientItem = new TreeViewWithIcons();
                 clientItem.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\client.png");
-                clientItem.HeaderText = targetName;
-                if (targetName == "")
+                clientItem.HeaderText = clientName;
+                if (clientName == "")
                 {
                     clientItem.HeaderText = targetClientID;
                 }
@@ -462,7 +462,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                     foreach (XmlNode xmlnode in tempList)
                     {
-                        node = xmlnode as XmlNode;
+                        node = xmlnode;
                         description = node.Attributes.GetNamedItem("description").Value;
                         item = new TreeViewWithIcons();
                         item.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
@@ -725,43 +725,43 @@ namespace ZENRETIX.Conciliator.Configurator
                     cm.Items.Add(menuItem);
                 }
 
-                MenuItem open = new MenuItem();
-                open.Name = "mnuUnregHost";
-                Image img2 = new Image();
+                MenuItem hostMenuItem = new MenuItem();
+                hostMenuItem.Name = "mnuUnregHost";
+                Image hostMenuImage = new Image();
 
-                img2.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\unreghost.png");
+                hostMenuImage.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\unreghost.png");
 
-                open.Icon = img2;
-                open.Header = "Unregister host";
-                open.Click += new RoutedEventHandler(this.HostContextMenu_Click);
-                cm.Items.Add(open);
+                hostMenuItem.Icon = hostMenuImage;
+                hostMenuItem.Header = "Unregister host";
+                hostMenuItem.Click += new RoutedEventHandler(this.HostContextMenu_Click);
+                cm.Items.Add(hostMenuItem);
 
-                open = new MenuItem();
-                open.Name = "mnuReload";
-                img2 = new Image();
+                hostMenuItem = new MenuItem();
+                hostMenuItem.Name = "mnuReload";
+                hostMenuImage = new Image();
 
-                img2.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\refresh.png");
+                hostMenuImage.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\refresh.png");
 
-                open.Icon = img2;
-                open.Header = "Reload";
-                open.Click += new RoutedEventHandler(this.HostContextMenu_Click);
+                hostMenuItem.Icon = hostMenuImage;
+                hostMenuItem.Header = "Reload";
+                hostMenuItem.Click += new RoutedEventHandler(this.HostContextMenu_Click);
 
-                cm.Items.Add(open);
+                cm.Items.Add(hostMenuItem);
 
 
                 if (IsDMZ())
                 {
-                    open = new MenuItem();
-                    open.Name = "mnuAddHostToConfig";
-                    img2 = new Image();
+                    hostMenuItem = new MenuItem();
+                    hostMenuItem.Name = "mnuAddHostToConfig";
+                    hostMenuImage = new Image();
 
-                    img2.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
+                    hostMenuImage.Source = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\configurator.png");
 
-                    open.Icon = img2;
-                    open.Header = "Add to configurator";
-                    open.Click += new RoutedEventHandler(this.HostContextMenu_Click);
+                    hostMenuItem.Icon = hostMenuImage;
+                    hostMenuItem.Header = "Add to configurator";
+                    hostMenuItem.Click += new RoutedEventHandler(this.HostContextMenu_Click);
 
-                    cm.Items.Add(open);
+                    cm.Items.Add(hostMenuItem);
                 }
             }
             catch (Exception e)
@@ -842,9 +842,9 @@ namespace ZENRETIX.Conciliator.Configurator
         /// </summary>
         /// <param name="hostRoot">Treeview WPF Host.</param>
         /// <param name="hostID">HostID.</param>
-        /// <param name="targetName">Description.</param>
+        /// <param name="hostName">Description.</param>
         /// <returns>TreeviewItem.</returns>
-        private TreeViewWithIcons AddHost(TreeViewWithIcons hostRoot, string hostID, string targetName)
+        private TreeViewWithIcons AddHost(TreeViewWithIcons hostRoot, string hostID, string hostName)
         {
             TreeViewWithIcons hostItem = null;
 
@@ -854,8 +854,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 hostItem = new TreeViewWithIcons();
                 hostItem.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\host.png");
-                hostItem.HeaderText = targetName;
-                if (targetName == "")
+                hostItem.HeaderText = hostName;
+                if (hostName == "")
                 {
                     hostItem.HeaderText = hostID;
                 }
@@ -887,9 +887,9 @@ namespace ZENRETIX.Conciliator.Configurator
         /// Connect Host.
         /// </summary>
         /// <param name="hostRoot">Treeview WPF Host.</param>
-        /// <param name="hostItem1">TreeviewItem host.</param>
+        /// <param name="hostItem">TreeviewItem host.</param>
         /// <param name="hostID">HostID.</param>
-        public void ConnectHost(TreeViewWithIcons hostRoot, TreeViewWithIcons hostItem1, string hostID)
+        public void ConnectHost(TreeViewWithIcons hostRoot, TreeViewWithIcons hostItem, string hostID)
         {
             XmlDocument[] xmlDoclist;
             XmlDocument xmlDoc;
@@ -908,12 +908,12 @@ namespace ZENRETIX.Conciliator.Configurator
                 MainGrid.Cursor = Cursors.Wait;
 
                 checkOk = false;
-                wasConnected = hostItem1.IsConnected;
+                wasConnected = hostItem.IsConnected;
 
                 // A host that is not yet connected gets a new channel and must pass the DMZ
                 // authorisation check first. An already connected host reuses its channel and
                 // skips the check, but still logs on.
-                if (!hostItem1.IsConnected)
+                if (!hostItem.IsConnected)
                 {
                     wcfClient = new WCFClient();
                     wcfClient.HostID = hostID;
@@ -922,7 +922,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 }
                 else
                 {
-                    wcfClient = hostItem1.WCFClient;
+                    wcfClient = hostItem.WCFClient;
                     checkOk = true;
                 }
 
@@ -946,8 +946,8 @@ namespace ZENRETIX.Conciliator.Configurator
                     {
                         // The channel and connected flag are stored only after a non-empty config
                         // arrives.
-                        hostItem1.WCFClient = wcfClient;
-                        hostItem1.IsConnected = true;
+                        hostItem.WCFClient = wcfClient;
+                        hostItem.IsConnected = true;
 
                         xmlDoc = new XmlDocument();
                         xmlDoc.PreserveWhitespace = true;
@@ -956,11 +956,11 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         xmlDoclist = new XmlDocument[] { xmlDoc };
 
-                        hostItem1.Items.Clear();
-                        hostItem1.Tag = xmlDoclist;
+                        hostItem.Items.Clear();
+                        hostItem.Tag = xmlDoclist;
                         // The context menu is rebuilt because the add-target entries are only
                         // included for connected hosts.
-                        hostItem1.ContextMenu = this.CreateHostContextMenu(hostItem1);
+                        hostItem.ContextMenu = this.CreateHostContextMenu(hostItem);
 
                         tempList = xmlDoc.SelectNodes("configuration/appSettings/add[@key = 'HostPlace']");
                         string hostPlace = tempList.Item(0).Attributes.GetNamedItem("value").Value;
@@ -970,7 +970,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         foreach (XmlNode xmlnode in tempList)
                         {
-                            node = xmlnode as XmlNode;
+                            node = xmlnode;
                             description = node.Attributes.GetNamedItem("description").Value;
                             item = new TreeViewWithIcons();
                             item.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
@@ -983,7 +983,7 @@ namespace ZENRETIX.Conciliator.Configurator
                             item.MouseLeftButtonUp += this.mMouseUpEvent;
                             item.MouseRightButtonDown += this.mMouseUpEvent;
                             item.ContextMenu = this.CreateHostTargetContextMenu();
-                            hostItem1.Items.Add(item);
+                            hostItem.Items.Add(item);
                         }
                         #endregion
 
@@ -993,10 +993,10 @@ namespace ZENRETIX.Conciliator.Configurator
                         if (!wasConnected)
                             BarConnectedHost.Content = (Convert.ToInt32(BarConnectedHost.Content) + 1).ToString();
 
-                        if (hostItem1.HeaderText != hostPlace)
+                        if (hostItem.HeaderText != hostPlace)
                         {
                             this.UpdateHostSection(hostID, hostPlace);
-                            hostItem1.HeaderText = hostPlace;
+                            hostItem.HeaderText = hostPlace;
                         }
                     }
                     else
@@ -1004,7 +1004,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         MainGrid.Cursor = Cursors.Arrow;
                         string message = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                         message = string.Format(message, Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, "The host is currently not connectable!");
-                        hostItem1.IsConnected = false;
+                        hostItem.IsConnected = false;
                         throw (new Exception(message));
                     }
                 }
@@ -1019,7 +1019,7 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 // Any failure marks the host as disconnected. The rethrown exception does not
                 // carry the inner exception, so only the message survives.
-                hostItem1.IsConnected = false;
+                hostItem.IsConnected = false;
                 MainGrid.Cursor = Cursors.Arrow;
                 string message = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
                 message = string.Format(message, Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, e.Message);
@@ -1033,12 +1033,12 @@ namespace ZENRETIX.Conciliator.Configurator
         /// <returns>string target path</returns>
         private string getLocalIP()
         {
-            string ipadress = "";
+            string localIP = "";
 
             try
             {
-                string strHostName = System.Net.Dns.GetHostName();
-                IPHostEntry ipEntry = Dns.GetHostEntry(strHostName);
+                string hostName = System.Net.Dns.GetHostName();
+                IPHostEntry ipEntry = Dns.GetHostEntry(hostName);
                 {
                     foreach (IPAddress ipaddress in ipEntry.AddressList)
                     {
@@ -1048,7 +1048,7 @@ namespace ZENRETIX.Conciliator.Configurator
                         // Substring throw.
                         if (ipaddress.ToString() != "127.0.0.1" && ipaddress.ToString().Substring(0, 3) != "169")
                         {
-                            ipadress = ipaddress.ToString();
+                            localIP = ipaddress.ToString();
                         }
                     }
                 }
@@ -1060,7 +1060,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 throw (new Exception(message, e));
             }
 
-            return ipadress;
+            return localIP;
         }
 
         /// <summary>
@@ -1228,7 +1228,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     int iCorr = 0;
                     if (DetailPanel.Children.Count != 0)
                     {
-                        iCorr += DetailPanel.Children.Count * (Convert.ToInt32(iCorr) + 2);
+                        iCorr += DetailPanel.Children.Count * (iCorr + 2);
                     }
 
                     if (DetailPanel.Children.Count != 0)
@@ -1293,7 +1293,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     int iCorr = 0;
                     if (DetailPanel.Children.Count != 0)
                     {
-                        iCorr += DetailPanel.Children.Count * (Convert.ToInt32(iCorr) + 2);
+                        iCorr += DetailPanel.Children.Count * (iCorr + 2);
                     }
 
                     if (DetailPanel.Children.Count != 0)
@@ -1327,26 +1327,26 @@ namespace ZENRETIX.Conciliator.Configurator
                 if (selectedItem.Tag != null)
                 {
                     XmlDocument[] xmldoclist = (XmlDocument[])selectedItem.Tag;
-                    XmlDocument xmlClientDoc = xmldoclist[0];
+                    XmlDocument xmlHostDoc = xmldoclist[0];
 
                     // configuration/appsettings initialize
-                    XmlNode currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ServiceInterval']");
+                    XmlNode currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='ServiceInterval']");
                     int serviceInterval = Int32.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
                     string wcfForwarderBrokerHost = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
                     bool wcfForwarderBrokerModus = Boolean.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostID']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostID']");
                     Guid hostID = new Guid(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostPlace']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostPlace']");
                     string hostPlace = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
                     int keepAliveInterval = Int32.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
                     string certDMZThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
                     string certThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                    currentXmlNode = xmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='SSLCertThumb']");
+                    currentXmlNode = xmlHostDoc.SelectSingleNode("//configuration/appSettings/add[@key='SSLCertThumb']");
                     string certSSLThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
 
                     HostConfig detailPanelItem = null;
@@ -1358,7 +1358,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     int iCorr = 0;
                     if (DetailPanel.Children.Count != 0)
                     {
-                        iCorr += DetailPanel.Children.Count * (Convert.ToInt32(iCorr) + 2);
+                        iCorr += DetailPanel.Children.Count * (iCorr + 2);
                     }
 
                     if (DetailPanel.Children.Count != 0)
@@ -1388,22 +1388,22 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 string configpathconfigfile = UILogic.GetAppPath() + "ZENRETIX.Conciliator.Configurator.exe.config";
 
-                XmlDocument XmlClientDoc = new XmlDocument();
-                XmlClientDoc.Load(configpathconfigfile);
+                XmlDocument configuratorDoc = new XmlDocument();
+                configuratorDoc.Load(configpathconfigfile);
 
-                XmlNode currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
+                XmlNode currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
                 string wcfForwarderBrokerHost = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
                 bool wcfForwarderBrokerModus = Boolean.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
                 string clientPlace = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
                 string clientID = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
                 int keepAliveInterval = Int32.Parse(currentXmlNode.Attributes.GetNamedItem("value").Value);
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
                 string certDMZThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
                 string certThumb = currentXmlNode.Attributes.GetNamedItem("value").Value;
 
                 ConfiguratorConfig detailPanelItem = null;
@@ -1414,7 +1414,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 int iCorr = 0;
                 if (DetailPanel.Children.Count != 0)
                 {
-                    iCorr += DetailPanel.Children.Count * (Convert.ToInt32(iCorr) + 2);
+                    iCorr += DetailPanel.Children.Count * (iCorr + 2);
                 }
 
                 if (DetailPanel.Children.Count != 0)
@@ -1684,9 +1684,9 @@ namespace ZENRETIX.Conciliator.Configurator
                             certThumb = hostEntry.CertThumb.ToString();
                         }
                     }
-                    XmlDocument xmlDoc2 = (XmlDocument)xmlAppDoc.Clone();
-                    SecurityHelper.CertEncryptXML(xmlDoc2, certThumb);
-                    xmlDoc = xmlDoc2.OuterXml;
+                    XmlDocument encryptedDoc = (XmlDocument)xmlAppDoc.Clone();
+                    SecurityHelper.CertEncryptXML(encryptedDoc, certThumb);
+                    xmlDoc = encryptedDoc.OuterXml;
                     wcfClient.WCFForwarder.SaveConfig(xmlDoc, ConfigType.Application);
 
 
@@ -1751,7 +1751,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     currentXmlNode = xmlAppDoc.SelectSingleNode("//configuration/appSettings/add[@key='SSLCertThumb']");
                     currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.CertSSLThumb;
 
-                    parentItem = (TreeViewWithIcons)selectedItem;
+                    parentItem = selectedItem;
                     wcfClient = parentItem.WCFClient;
                     xmlDoc = xmlAppDoc.OuterXml;
 
@@ -1788,9 +1788,9 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         // The clone keeps the in-memory host document readable after the encrypted
                         // copy is sent.
-                        XmlDocument xmlDoc2 = (XmlDocument)xmlAppDoc.Clone();
-                        SecurityHelper.CertEncryptXML(xmlDoc2, certThumb);
-                        wcfClient.WCFForwarder.SaveConfig(xmlDoc2.OuterXml, ConfigType.Application);
+                        XmlDocument encryptedDoc = (XmlDocument)xmlAppDoc.Clone();
+                        SecurityHelper.CertEncryptXML(encryptedDoc, certThumb);
+                        wcfClient.WCFForwarder.SaveConfig(encryptedDoc.OuterXml, ConfigType.Application);
 
                         message = "Send new xml configuration to Host: " + parentItem.HeaderText;
                         message = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, message);
@@ -1826,26 +1826,25 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 string configpathconfigfile = UILogic.GetAppPath() + "ZENRETIX.Conciliator.Configurator.exe.config";
 
-                XmlDocument XmlClientDoc = new XmlDocument();
-                XmlClientDoc.Load(configpathconfigfile);
+                XmlDocument configuratorDoc = new XmlDocument();
+                configuratorDoc.Load(configpathconfigfile);
 
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerHost']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.WCFForwarderBrokerHost;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='WCFForwarderBrokerModus']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.WCFForwarderBrokerModus.ToString();
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.ClientPlace;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='KeepAliveInterval']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.KeepAliveInterval.ToString();
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.ClientID.ToString();
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertDMZThumb']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.CertDMZThumb;
-                currentXmlNode = XmlClientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                currentXmlNode = configuratorDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
                 currentXmlNode.Attributes.GetNamedItem("value").Value = detailItem.CertThumb;
-                string xmlDoc = XmlClientDoc.OuterXml;
 
-                XmlClientDoc.Save(configpathconfigfile);
+                configuratorDoc.Save(configpathconfigfile);
 
                 message = "New xml configuration was saved";
                 message = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}", Assembly.GetExecutingAssembly().ManifestModule.Name, MethodBase.GetCurrentMethod().DeclaringType.Name, MethodBase.GetCurrentMethod().Name, message);
@@ -1940,7 +1939,7 @@ namespace ZENRETIX.Conciliator.Configurator
         /// </summary>
         private bool IsClientRunning()
         {
-            bool clientStopped = true;
+            bool clientRunning = true;
 
             try
             {
@@ -1952,7 +1951,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                     if (service.Status != ServiceControllerStatus.Running)
                     {
-                        clientStopped = false;
+                        clientRunning = false;
                     }
                 }
             }
@@ -1963,7 +1962,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 throw (new Exception(message, e));
             }
 
-            return clientStopped;
+            return clientRunning;
         }
 
         private bool GetNamedInstance()
@@ -2409,8 +2408,8 @@ namespace ZENRETIX.Conciliator.Configurator
         public TreeViewWithIcons CreateHostTargetEntry(XmlDocument xmlDoc, string description, string targetIP, string targetPort, bool targetSSL, bool isActive)
         {
             XmlNode firstNode;
-            XmlNode secondNode;
-            XmlAttribute secondAttr;
+            XmlNode entryNode;
+            XmlAttribute entryAttr;
 
             TreeViewWithIcons targetItem = null;
 
@@ -2430,42 +2429,42 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     firstNode = xmlDoc.SelectSingleNode("configuration/TargetSection/TargetEntries");
 
-                    secondNode = xmlDoc.CreateElement("TargetEntry");
+                    entryNode = xmlDoc.CreateElement("TargetEntry");
 
-                    secondAttr = xmlDoc.CreateAttribute("description");
-                    secondAttr.Value = description;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("description");
+                    entryAttr.Value = description;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("targetIP");
-                    secondAttr.Value = targetIP;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("targetIP");
+                    entryAttr.Value = targetIP;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("targetPort");
-                    secondAttr.Value = targetPort;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("targetPort");
+                    entryAttr.Value = targetPort;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("targetSSL");
-                    secondAttr.Value = targetSSL.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("targetSSL");
+                    entryAttr.Value = targetSSL.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("sourceSSLPort");
-                    secondAttr.Value = "0";
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("sourceSSLPort");
+                    entryAttr.Value = "0";
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("targetCompress");
-                    secondAttr.Value = "false";
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("targetCompress");
+                    entryAttr.Value = "false";
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("bufferSize");
-                    secondAttr.Value = "65536";
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("bufferSize");
+                    entryAttr.Value = "65536";
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlDoc.CreateAttribute("active");
-                    secondAttr.Value = isActive.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlDoc.CreateAttribute("active");
+                    entryAttr.Value = isActive.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
 
-                    firstNode.AppendChild(secondNode);
+                    firstNode.AppendChild(entryNode);
 
                     targetItem = new TreeViewWithIcons();
                     targetItem.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
@@ -2475,7 +2474,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     targetItem.MouseLeftButtonUp += mMouseUpEvent;
                     targetItem.MouseRightButtonDown += mMouseUpEvent;
                     targetItem.ContextMenu = this.CreateHostTargetContextMenu();
-                    targetItem.Tag = secondNode;
+                    targetItem.Tag = entryNode;
                     targetItem.IsHost = true;
                     targetItem.IsParent = false;
                 }
@@ -2610,8 +2609,8 @@ namespace ZENRETIX.Conciliator.Configurator
                         }
 
                         // If the wizard was shown but no option was chosen (the value is still
-                        // Unkonwn), the whole add is abandoned without touching either config.
-                        if (dmzWizardOpened && this.DMZWizard == DMZWizardOption.Unkonwn)
+                        // Unknown), the whole add is abandoned without touching either config.
+                        if (dmzWizardOpened && this.DMZWizard == DMZWizardOption.Unknown)
                         {
                             return;
                         }
@@ -2642,7 +2641,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                                 foreach (TreeViewWithIcons item in mClientCurrentItem.Items)
                                 {
-                                    TreeViewWithIcons cTargetItem = (TreeViewWithIcons)item;
+                                    TreeViewWithIcons cTargetItem = item;
 
                                     XmlNode cTargetNode = (XmlNode)cTargetItem.Tag;
                                     string cTargetIP = cTargetNode.Attributes.GetNamedItem("targetIP").Value;
@@ -2704,7 +2703,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                                     foreach (TreeViewWithIcons item in mClientCurrentItem.Items)
                                     {
-                                        TreeViewWithIcons cTargetItem = (TreeViewWithIcons)item;
+                                        TreeViewWithIcons cTargetItem = item;
 
                                         XmlNode cTargetNode = (XmlNode)cTargetItem.Tag;
                                         string cTargetIP = cTargetNode.Attributes.GetNamedItem("targetIP").Value;
@@ -2763,15 +2762,15 @@ namespace ZENRETIX.Conciliator.Configurator
         /// <returns>HostID as string.</returns>
         private string GetHostID(XmlDocument xmlHostDoc)
         {
-            XmlNode tempNode;
+            XmlNode hostIDNode;
             string hostId = "";
 
             try
             {
-                tempNode = xmlHostDoc.SelectSingleNode("configuration/appSettings/add[@key = 'HostID']");
-                if (tempNode != null)
+                hostIDNode = xmlHostDoc.SelectSingleNode("configuration/appSettings/add[@key = 'HostID']");
+                if (hostIDNode != null)
                 {
-                    hostId = tempNode.Attributes.GetNamedItem("value").Value;
+                    hostId = hostIDNode.Attributes.GetNamedItem("value").Value;
                 }
             }
             catch (Exception e)
@@ -2887,8 +2886,8 @@ namespace ZENRETIX.Conciliator.Configurator
 
             XmlDocument xmlAppDoc;
             XmlNodeList tempList;
-            XmlNode firstNode, secondNode;
-            XmlAttribute secondAttr;
+            XmlNode firstNode, entryNode;
+            XmlAttribute entryAttr;
             string message;
 
             try
@@ -2931,47 +2930,47 @@ namespace ZENRETIX.Conciliator.Configurator
                     tempList = xmlAppDoc.SelectNodes("configuration/TargetSection/TargetEntries");
                     firstNode = tempList.Item(0);
 
-                    secondNode = xmlAppDoc.CreateElement("TargetEntry");
+                    entryNode = xmlAppDoc.CreateElement("TargetEntry");
 
-                    secondAttr = xmlAppDoc.CreateAttribute("description");
-                    secondAttr.Value = description;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("description");
+                    entryAttr.Value = description;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("sourceIP");
-                    secondAttr.Value = sourceIP;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("sourceIP");
+                    entryAttr.Value = sourceIP;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("sourcePort");
-                    secondAttr.Value = sourcePort;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("sourcePort");
+                    entryAttr.Value = sourcePort;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("targetIP");
-                    secondAttr.Value = targetIP;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("targetIP");
+                    entryAttr.Value = targetIP;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("targetPort");
-                    secondAttr.Value = targetPort;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("targetPort");
+                    entryAttr.Value = targetPort;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("targetSSL");
-                    secondAttr.Value = targetSSL.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("targetSSL");
+                    entryAttr.Value = targetSSL.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("targetCompress");
-                    secondAttr.Value = targetCompress.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("targetCompress");
+                    entryAttr.Value = targetCompress.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("hostID");
-                    secondAttr.Value = hostId;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("hostID");
+                    entryAttr.Value = hostId;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("bufferSize");
-                    secondAttr.Value = bufferSize;
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("bufferSize");
+                    entryAttr.Value = bufferSize;
+                    entryNode.Attributes.Append(entryAttr);
 
-                    secondAttr = xmlAppDoc.CreateAttribute("active");
-                    secondAttr.Value = isActive.ToString();
-                    secondNode.Attributes.Append(secondAttr);
+                    entryAttr = xmlAppDoc.CreateAttribute("active");
+                    entryAttr.Value = isActive.ToString();
+                    entryNode.Attributes.Append(entryAttr);
 
                     if (targetSSL)
                     {
@@ -2991,18 +2990,18 @@ namespace ZENRETIX.Conciliator.Configurator
                             sslPort = (Convert.ToInt32(sslPort) + 1).ToString();
                         }
 
-                        secondAttr = xmlAppDoc.CreateAttribute("sourceSSLPort");
-                        secondAttr.Value = sslPort.ToString();
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("sourceSSLPort");
+                        entryAttr.Value = sslPort.ToString();
+                        entryNode.Attributes.Append(entryAttr);
                     }
                     else
                     {
-                        secondAttr = xmlAppDoc.CreateAttribute("sourceSSLPort");
-                        secondAttr.Value = "0";
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("sourceSSLPort");
+                        entryAttr.Value = "0";
+                        entryNode.Attributes.Append(entryAttr);
                     }
 
-                    firstNode.AppendChild(secondNode);
+                    firstNode.AppendChild(entryNode);
 
                     targetItem = new TreeViewWithIcons();
                     targetItem.Icon = CreateImage(Thread.GetDomain().BaseDirectory + "\\Images\\targetitem.png");
@@ -3012,7 +3011,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     targetItem.MouseLeftButtonUp += this.mMouseUpEvent;
                     targetItem.MouseRightButtonDown += this.mMouseUpEvent;
                     targetItem.ContextMenu = this.CreateClientTargetContextMenu();
-                    targetItem.Tag = secondNode;
+                    targetItem.Tag = entryNode;
                     targetItem.IsHost = false;
                     targetItem.IsParent = false;
                 }
@@ -3154,9 +3153,9 @@ namespace ZENRETIX.Conciliator.Configurator
         private void AddHostSection(string hostID, string hostThumb)
         {
             XmlDocument xmlAppDoc;
-            XmlNode firstNode;
-            XmlNode secondNode;
-            XmlAttribute secondAttr;
+            XmlNode entriesNode;
+            XmlNode entryNode;
+            XmlAttribute entryAttr;
 
             try
             {
@@ -3170,38 +3169,38 @@ namespace ZENRETIX.Conciliator.Configurator
                     xmlAppDoc.Load(xmlappconfig);
 
                     // if node is find then do not add to List
-                    secondNode = xmlAppDoc.SelectSingleNode("//configuration/HostSection/HostEntries/HostEntry[@hostID='" + hostID + "']");
+                    entryNode = xmlAppDoc.SelectSingleNode("//configuration/HostSection/HostEntries/HostEntry[@hostID='" + hostID + "']");
 
-                    if (secondNode == null)
+                    if (entryNode == null)
                     {
-                        firstNode = xmlAppDoc.SelectSingleNode("//configuration/HostSection/HostEntries");
+                        entriesNode = xmlAppDoc.SelectSingleNode("//configuration/HostSection/HostEntries");
 
-                        secondNode = xmlAppDoc.CreateElement("HostEntry");
+                        entryNode = xmlAppDoc.CreateElement("HostEntry");
 
-                        secondAttr = xmlAppDoc.CreateAttribute("hostID");
-                        secondAttr.Value = hostID;
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("hostID");
+                        entryAttr.Value = hostID;
+                        entryNode.Attributes.Append(entryAttr);
 
-                        secondAttr = xmlAppDoc.CreateAttribute("certThumb");
-                        secondAttr.Value = hostThumb;
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("certThumb");
+                        entryAttr.Value = hostThumb;
+                        entryNode.Attributes.Append(entryAttr);
 
-                        secondAttr = xmlAppDoc.CreateAttribute("name");
-                        secondAttr.Value = "";
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("name");
+                        entryAttr.Value = "";
+                        entryNode.Attributes.Append(entryAttr);
 
-                        firstNode.AppendChild(secondNode);
+                        entriesNode.AppendChild(entryNode);
                     }
                     else
                     {
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("hostID");
-                        secondAttr.Value = hostID;
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("hostID");
+                        entryAttr.Value = hostID;
 
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("certThumb");
-                        secondAttr.Value = hostThumb;
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("certThumb");
+                        entryAttr.Value = hostThumb;
 
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("name");
-                        secondAttr.Value = "";
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("name");
+                        entryAttr.Value = "";
                     }
 
 
@@ -3323,7 +3322,7 @@ namespace ZENRETIX.Conciliator.Configurator
             bool useDMZWizard;
             frmMain frmMainForm;
             string certificateThumb;
-            string clientID2;
+            string configuratorID;
 
             Exception ec;
 
@@ -3359,13 +3358,13 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         certificateThumb = NewCertificate;
                         this.AddClientSection(clientID, certificateThumb);
-                        clientID2 = ConfigurationManager.AppSettings["ClientID"].ToString();
+                        configuratorID = ConfigurationManager.AppSettings["ClientID"].ToString();
 
                         if (AddDMZ)
                         {
                             // The local configurator's own ClientID is passed as the authorising
                             // config ID and as its name.
-                            frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(clientID2, clientID2, clientID, certificateThumb);
+                            frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(configuratorID, configuratorID, clientID, certificateThumb);
                             frmMainForm.UIDMZLogic.AddNewClientNode(clientID, clientID, certificateThumb);
                         }
 
@@ -3389,7 +3388,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                         if (AddDMZ)
                         {
-                            frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(clientID2, childItem.HeaderText, clientID, certificateThumb);
+                            frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(configuratorID, childItem.HeaderText, clientID, certificateThumb);
                             frmMainForm.UIDMZLogic.AddNewClientNode(childItem.HeaderText, clientID, certificateThumb);
                         }
                     }
@@ -3413,9 +3412,9 @@ namespace ZENRETIX.Conciliator.Configurator
         public void AddClientSection(string clientID, string clientThumb)
         {
             XmlDocument xmlAppDoc;
-            XmlNode firstNode;
-            XmlNode secondNode;
-            XmlAttribute secondAttr;
+            XmlNode entriesNode;
+            XmlNode entryNode;
+            XmlAttribute entryAttr;
 
             try
             {
@@ -3427,38 +3426,38 @@ namespace ZENRETIX.Conciliator.Configurator
                     xmlAppDoc.Load(xmlappconfig);
 
                     // if node is find then do not add to List
-                    secondNode = xmlAppDoc.SelectSingleNode("//configuration/ClientSection/ClientEntries/ClientEntry[@clientID='" + clientID + "']");
+                    entryNode = xmlAppDoc.SelectSingleNode("//configuration/ClientSection/ClientEntries/ClientEntry[@clientID='" + clientID + "']");
 
-                    if (secondNode == null)
+                    if (entryNode == null)
                     {
-                        firstNode = xmlAppDoc.SelectSingleNode("//configuration/ClientSection/ClientEntries");
+                        entriesNode = xmlAppDoc.SelectSingleNode("//configuration/ClientSection/ClientEntries");
 
-                        secondNode = xmlAppDoc.CreateElement("ClientEntry");
+                        entryNode = xmlAppDoc.CreateElement("ClientEntry");
 
-                        secondAttr = xmlAppDoc.CreateAttribute("clientID");
-                        secondAttr.Value = clientID;
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("clientID");
+                        entryAttr.Value = clientID;
+                        entryNode.Attributes.Append(entryAttr);
 
-                        secondAttr = xmlAppDoc.CreateAttribute("certThumb");
-                        secondAttr.Value = clientThumb;
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("certThumb");
+                        entryAttr.Value = clientThumb;
+                        entryNode.Attributes.Append(entryAttr);
 
-                        secondAttr = xmlAppDoc.CreateAttribute("name");
-                        secondAttr.Value = "";
-                        secondNode.Attributes.Append(secondAttr);
+                        entryAttr = xmlAppDoc.CreateAttribute("name");
+                        entryAttr.Value = "";
+                        entryNode.Attributes.Append(entryAttr);
 
-                        firstNode.AppendChild(secondNode);
+                        entriesNode.AppendChild(entryNode);
                     }
                     else
                     {
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("clientID");
-                        secondAttr.Value = clientID;
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("clientID");
+                        entryAttr.Value = clientID;
 
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("certThumb");
-                        secondAttr.Value = clientThumb;
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("certThumb");
+                        entryAttr.Value = clientThumb;
 
-                        secondAttr = (XmlAttribute)secondNode.Attributes.GetNamedItem("name");
-                        secondAttr.Value = "";
+                        entryAttr = (XmlAttribute)entryNode.Attributes.GetNamedItem("name");
+                        entryAttr.Value = "";
                     }
 
 
@@ -3574,7 +3573,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     foreach (XmlNode xmlnode in nodeList)
                     {
-                        portNode = xmlnode as XmlNode;
+                        portNode = xmlnode;
 
                         portAttr = (XmlAttribute)portNode.Attributes.GetNamedItem("sourcePort");
 
@@ -3621,7 +3620,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     foreach (XmlNode xmlnode in nodeList)
                     {
-                        portNode = xmlnode as XmlNode;
+                        portNode = xmlnode;
                         portAttr = (XmlAttribute)portNode.Attributes.GetNamedItem("sourceSSLPort");
 
                         if (portAttr != null)
@@ -3667,7 +3666,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 {
                     foreach (XmlNode xmlnode in nodeList)
                     {
-                        portNode = xmlnode as XmlNode;
+                        portNode = xmlnode;
                         portAttr = (XmlAttribute)portNode.Attributes.GetNamedItem("targetPort");
 
                         if (portAttr != null)
@@ -3824,27 +3823,27 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                TreeViewWithIcons tempItem = this.HostCurrentItem;
+                TreeViewWithIcons hostItem = this.HostCurrentItem;
                 this.ShowConfigSelection();
 
                 // Configurator is set by the selection dialog. If it is null, the dialog was
                 // closed without a choice, and nothing is added.
-                if (this.Configurator != null && tempItem != null)
+                if (this.Configurator != null && hostItem != null)
                 {
                     XmlAttribute configIdAttr = (XmlAttribute)this.Configurator.Attributes.GetNamedItem("id");
                     string targetConfigId = configIdAttr.Value;
 
                     frmMain frmMainForm = (frmMain)((Grid)this.MainGrid.Parent).Parent;
-                    XmlDocument[] doclist = (XmlDocument[])tempItem.Tag;
-                    XmlDocument tempDoc = doclist[0];
-                    XmlNode nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostPlace']");
-                    string clientPlace = nodeTemp.Attributes.GetNamedItem("value").Value;
-                    nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostID']");
-                    string sourceClientID = nodeTemp.Attributes.GetNamedItem("value").Value;
-                    nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
-                    string certificateThumb = nodeTemp.Attributes.GetNamedItem("value").Value;
+                    XmlDocument[] doclist = (XmlDocument[])hostItem.Tag;
+                    XmlDocument hostDoc = doclist[0];
+                    XmlNode settingNode = hostDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostPlace']");
+                    string hostPlace = settingNode.Attributes.GetNamedItem("value").Value;
+                    settingNode = hostDoc.SelectSingleNode("//configuration/appSettings/add[@key='HostID']");
+                    string sourceHostID = settingNode.Attributes.GetNamedItem("value").Value;
+                    settingNode = hostDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                    string certificateThumb = settingNode.Attributes.GetNamedItem("value").Value;
 
-                    frmMainForm.UIDMZLogic.AddNewConfigHostAuthorisationNode(targetConfigId, clientPlace, sourceClientID, certificateThumb);
+                    frmMainForm.UIDMZLogic.AddNewConfigHostAuthorisationNode(targetConfigId, hostPlace, sourceHostID, certificateThumb);
                 }
             }
             catch (Exception e)
@@ -3859,10 +3858,10 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                TreeViewWithIcons tempItem = this.ClientCurrentItem;
+                TreeViewWithIcons clientItem = this.ClientCurrentItem;
                 frmMain frmMainForm = (frmMain)((Grid)this.MainGrid.Parent).Parent;
 
-                ClientAccess caForm = new ClientAccess(this, tempItem, this.mClientWCFClient);
+                ClientAccess caForm = new ClientAccess(this, clientItem, this.mClientWCFClient);
                 caForm.ShowDialog();
             }
             catch (Exception e)
@@ -3880,23 +3879,23 @@ namespace ZENRETIX.Conciliator.Configurator
         {
             try
             {
-                TreeViewWithIcons tempItem = this.ClientCurrentItem;
+                TreeViewWithIcons clientItem = this.ClientCurrentItem;
                 this.ShowConfigSelection();
 
-                if (this.Configurator != null && tempItem != null)
+                if (this.Configurator != null && clientItem != null)
                 {
                     XmlAttribute configIdAttr = (XmlAttribute)this.Configurator.Attributes.GetNamedItem("id");
                     string targetConfigId = configIdAttr.Value;
 
                     frmMain frmMainForm = (frmMain)((Grid)this.MainGrid.Parent).Parent;
-                    XmlDocument[] doclist = (XmlDocument[])tempItem.Tag;
-                    XmlDocument tempDoc = doclist[0];
-                    XmlNode nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
-                    string clientPlace = nodeTemp.Attributes.GetNamedItem("value").Value;
-                    nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
-                    string sourceClientID = nodeTemp.Attributes.GetNamedItem("value").Value;
-                    nodeTemp = tempDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
-                    string certificateThumb = nodeTemp.Attributes.GetNamedItem("value").Value;
+                    XmlDocument[] doclist = (XmlDocument[])clientItem.Tag;
+                    XmlDocument clientDoc = doclist[0];
+                    XmlNode settingNode = clientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientPlace']");
+                    string clientPlace = settingNode.Attributes.GetNamedItem("value").Value;
+                    settingNode = clientDoc.SelectSingleNode("//configuration/appSettings/add[@key='ClientID']");
+                    string sourceClientID = settingNode.Attributes.GetNamedItem("value").Value;
+                    settingNode = clientDoc.SelectSingleNode("//configuration/appSettings/add[@key='CertThumb']");
+                    string certificateThumb = settingNode.Attributes.GetNamedItem("value").Value;
 
                     frmMainForm.UIDMZLogic.AddNewConfigClientAuthorisationNode(targetConfigId, clientPlace, sourceClientID, certificateThumb);
                 }
@@ -3925,9 +3924,9 @@ namespace ZENRETIX.Conciliator.Configurator
                 // child's Tag must be its XmlNode.
                 treeRootItem = (TreeViewWithIcons)frmMainForm.UIDMZLogic.ClientMainTreeView.Items[1];
 
-                foreach (TreeViewWithIcons tempClient in treeRootItem.Items)
+                foreach (TreeViewWithIcons configuratorItem in treeRootItem.Items)
                 {
-                    scForm.AddClient((XmlNode)tempClient.Tag);
+                    scForm.AddClient((XmlNode)configuratorItem.Tag);
                 }
 
                 scForm.ShowDialog();

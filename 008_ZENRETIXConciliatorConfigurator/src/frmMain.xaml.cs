@@ -93,14 +93,14 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 e.Handled = true;
-                this.HosttMainTree.Background = SharedConfigInfos.HostBrush;
+                this.HostMainTree.Background = SharedConfigInfos.HostBrush;
                 this.ClientMainTree.Background = SharedConfigInfos.ClientBrush;
                 this.DetailPanel.Background = SharedConfigInfos.DetailBrush;
-                this.grid2.Background = SharedConfigInfos.DetailBrush;
+                this.hostsClientsGrid.Background = SharedConfigInfos.DetailBrush;
                 this.DMZClientMainTree.Background = SharedConfigInfos.DMZClientBrush;
                 this.DMZAuthMainTree.Background = SharedConfigInfos.DMZAuthBrush;
                 this.DMZDetailPanel.Background = SharedConfigInfos.DMZDetailBrush;
-                this.grid3.Background = SharedConfigInfos.DMZDetailBrush;
+                this.dmzGrid.Background = SharedConfigInfos.DMZDetailBrush;
 
                 // The DMZ tab starts hidden. Only UIDMZLogic receives the tab below, so the
                 // visibility check after its AddTreeItems depends on this order.
@@ -118,10 +118,10 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mMouseUpEv = new MouseButtonEventHandler(TreeViewItem_MouseUp);
 
                 // Attach the needed Objects our UI Logic
-                this.UILogic.MainGrid = this.grid1;
+                this.UILogic.MainGrid = this.mainGrid;
                 // Every property is assigned before AddTreeItems is called further down. The grid
                 // and status bar item are shared with UIDMZLogic.
-                this.UILogic.HostMainTreeView = this.HosttMainTree;
+                this.UILogic.HostMainTreeView = this.HostMainTree;
                 this.UILogic.ClientMainTreeView = this.ClientMainTree;
                 this.UILogic.DetailPanel = this.DetailPanel;
                 this.UILogic.BarConnectedHost = this.barConnectedHost;
@@ -136,7 +136,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.mDMZMouseUpAuthEv = new MouseButtonEventHandler(DMZAuthTreeViewItem_MouseUp);
 
                 // Attach All needed Objects for our UIDMZ Logic
-                this.UIDMZLogic.MainGrid = this.grid1;
+                this.UIDMZLogic.MainGrid = this.mainGrid;
                 // Keep new assignments ahead of AddTreeItems, as with UILogic.
                 this.UIDMZLogic.ClientMainTreeView = this.DMZClientMainTree;
                 this.UIDMZLogic.AuthorisationMainTreeView = this.DMZAuthMainTree;
@@ -163,13 +163,13 @@ namespace ZENRETIX.Conciliator.Configurator
                 this.UILogic.AddTreeItems();
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 // Produces e.g. "Error in Assembly: <module file> --> Class: frmMain --> Method:
                 // Window_Loaded: <exception message>". No message box is shown.
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
 
@@ -270,14 +270,14 @@ namespace ZENRETIX.Conciliator.Configurator
                                 {
                                     // The host tree's first item is passed along. A null ToolTip
                                     // throws here and is reported as "not connectable".
-                                    this.UILogic.ConnectHost((TreeViewWithIcons)this.HosttMainTree.Items[0], item, item.ToolTip.ToString());
+                                    this.UILogic.ConnectHost((TreeViewWithIcons)this.HostMainTree.Items[0], item, item.ToolTip.ToString());
                                 }
-                                catch (System.Exception Ex)
+                                catch (System.Exception ex)
                                 {
-                                    string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                                    string ErrorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                                    System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
-                                    Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, ErrorInfo);
+                                    string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                                    string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                                    System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
+                                    Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
 
                                     MessageBox.Show("The host is currently not connectable!");
                                 }
@@ -303,13 +303,13 @@ namespace ZENRETIX.Conciliator.Configurator
                                     // A client connect also receives the host tree's first item. A
                                     // null ToolTip throws here and is reported as "not
                                     // connectable".
-                                    this.UILogic.ConnectClient((TreeViewWithIcons)this.ClientMainTree.Items[0], item, (TreeViewWithIcons)this.HosttMainTree.Items[0], item.ToolTip.ToString());
+                                    this.UILogic.ConnectClient((TreeViewWithIcons)this.ClientMainTree.Items[0], item, (TreeViewWithIcons)this.HostMainTree.Items[0], item.ToolTip.ToString());
                                 }
-                                catch (System.Exception Ex)
+                                catch (System.Exception ex)
                                 {
-                                    string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                                    string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                                    System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                                    string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                                    string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                                    System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                                     Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
 
                                     MessageBox.Show("The client is currently not connectable!");
@@ -332,18 +332,18 @@ namespace ZENRETIX.Conciliator.Configurator
                     // This runs after the branches above, so a first node that is also a parent
                     // both connects and loads the configurator settings. An empty tree makes
                     // Items[0] throw, and the outer catch only logs it.
-                    if (this.ClientMainTree.Items[0] == item || this.HosttMainTree.Items[0] == item)
+                    if (this.ClientMainTree.Items[0] == item || this.HostMainTree.Items[0] == item)
                     {
                         this.UILogic.LoadConfiguratorConfig();                    
                     }
 
                 }
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -379,9 +379,9 @@ namespace ZENRETIX.Conciliator.Configurator
                     // Help Menu
                     case "mnuAbout":
                         // Modal: the main window is blocked until the about box closes.
-                        frmAbout _frmAbout;
-                        _frmAbout = new frmAbout();
-                        _frmAbout.ShowDialog();
+                        frmAbout aboutBox;
+                        aboutBox = new frmAbout();
+                        aboutBox.ShowDialog();
                         break;
                     case "mnuUserGuide":
                         // BaseDirectory is the application folder, so the guide must be deployed
@@ -397,19 +397,18 @@ namespace ZENRETIX.Conciliator.Configurator
                         // logged.
                         myProcess.StartInfo.WorkingDirectory = info.Directory.FullName;
                         myProcess.StartInfo.Arguments = info.Name;
-                        string exe = @"AcroRd32.exe";
-                        myProcess.StartInfo.FileName = exe;
+                        myProcess.StartInfo.FileName = @"AcroRd32.exe";
                         myProcess.StartInfo.UseShellExecute = true;
                         myProcess.Start();
                         break;
                 }
             }
-            catch (Exception Ex)
+            catch (Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -460,12 +459,12 @@ namespace ZENRETIX.Conciliator.Configurator
 
                 }
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -480,23 +479,23 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 e.Handled = true;
 
-                RoutedEventArgs _e = new RoutedEventArgs();
-                _e.RoutedEvent = e.RoutedEvent;
+                RoutedEventArgs selectArgs = new RoutedEventArgs();
+                selectArgs.RoutedEvent = e.RoutedEvent;
                 // This runs before IsSelected is set. Any selection event raised by that
                 // assignment finds mCurrentItem already equal to this item and returns early.
-                TreeViewItem_Selected(sender, _e);
+                TreeViewItem_Selected(sender, selectArgs);
 
                 // Set the Focus on the selected Item
                 ((TreeViewWithIcons)sender).Focus();
                 ((TreeViewWithIcons)sender).IsSelected = true;
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -577,7 +576,7 @@ namespace ZENRETIX.Conciliator.Configurator
                             this.UIDMZLogic.LoadDMZHostSessions(item);
                         }
                         // Load the ClientSession Item
-                        this.UIDMZLogic.LoadAuthtItem(item);
+                        this.UIDMZLogic.LoadAuthItem(item);
                     }
                     // Session entries that are also parents load their sockets and then fall
                     // through to the block below.
@@ -608,11 +607,11 @@ namespace ZENRETIX.Conciliator.Configurator
                 }
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -664,7 +663,7 @@ namespace ZENRETIX.Conciliator.Configurator
 
                     if (item.IsParent)
                     {
-                        this.UIDMZLogic.LoadAuthtItem(item);
+                        this.UIDMZLogic.LoadAuthItem(item);
                     }
                     if (!item.IsParent && item.IsHost)
                     {
@@ -674,11 +673,11 @@ namespace ZENRETIX.Conciliator.Configurator
                 }
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -693,23 +692,23 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 e.Handled = true;
 
-                RoutedEventArgs _e = new RoutedEventArgs();
-                _e.RoutedEvent = e.RoutedEvent;
+                RoutedEventArgs selectArgs = new RoutedEventArgs();
+                selectArgs.RoutedEvent = e.RoutedEvent;
                 // This runs before IsSelected is set, so a selection event that follows returns
                 // early on the equality check.
-                DMZTreeViewItem_Selected(sender, _e);
+                DMZTreeViewItem_Selected(sender, selectArgs);
 
                 // Set the Focus on the selected Item
                 ((TreeViewWithIcons)sender).Focus();
                 ((TreeViewWithIcons)sender).IsSelected = true;
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
@@ -723,21 +722,21 @@ namespace ZENRETIX.Conciliator.Configurator
             {
                 e.Handled = true;
 
-                RoutedEventArgs _e = new RoutedEventArgs();
-                _e.RoutedEvent = e.RoutedEvent;
-                DMZAuthTreeViewItem_Selected(sender, _e);
+                RoutedEventArgs selectArgs = new RoutedEventArgs();
+                selectArgs.RoutedEvent = e.RoutedEvent;
+                DMZAuthTreeViewItem_Selected(sender, selectArgs);
 
                 // Set the Focus on the selected Item
                 ((TreeViewWithIcons)sender).Focus();
                 ((TreeViewWithIcons)sender).IsSelected = true;
 
             }
-            catch (System.Exception Ex)
+            catch (System.Exception ex)
             {
                 this.Cursor = System.Windows.Input.Cursors.Arrow;
-                string Prompt = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
-                string errorInfo = String.Format(Prompt, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
-                System.Reflection.MethodBase.GetCurrentMethod().Name, Ex.Message);
+                string format = "Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}";
+                string errorInfo = String.Format(format, System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
+                System.Reflection.MethodBase.GetCurrentMethod().Name, ex.Message);
                 Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, errorInfo);
             }
         }
