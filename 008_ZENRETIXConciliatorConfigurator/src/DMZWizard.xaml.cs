@@ -16,7 +16,7 @@ namespace ZENRETIX.Conciliator.Configurator
         }
 
         /// <summary>
-        /// The wizard starts by resetting UILogic.DMZWizard to Unknown, so a window closed without
+        /// The wizard starts by resetting UILogic.DMZWizard to Unkonwn, so a window closed without
         /// Apply leaves that value for the caller to see.
         /// </summary>
         public DMZWizard(UILogic uiLogic)
@@ -28,7 +28,7 @@ namespace ZENRETIX.Conciliator.Configurator
                 rootGrid.Background = SharedConfigInfos.ClientBrush;
 
                 mUILogic = uiLogic;
-                this.UILogic.DMZWizard = DMZWizardOption.Unknown;
+                this.UILogic.DMZWizard = DMZWizardOption.Unkonwn;
             }
             catch (Exception ex)
             {
@@ -50,7 +50,7 @@ namespace ZENRETIX.Conciliator.Configurator
             try
             {
                 // Each radio button is tested separately; if neither is checked, the option stays
-                // Unknown.
+                // Unkonwn.
                 if (optOnlyClient.IsChecked == true)
                     this.UILogic.DMZWizard = DMZWizardOption.OnlyClient;
 

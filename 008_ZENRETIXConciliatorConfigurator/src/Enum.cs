@@ -14,7 +14,7 @@ namespace ZENRETIX.Conciliator.Configurator
     }
     public enum DMZWizardOption
     {
-        Unknown,
+        Unkonwn,
         OnlyClient,
         DMZAndClient,
     }

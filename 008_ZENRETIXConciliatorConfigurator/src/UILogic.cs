@@ -215,7 +215,7 @@ namespace ZENRETIX.Conciliator.Configurator
         Hashtable mClientList = null;
 
         WCFClient mClientWCFClient = null;
-        DMZWizardOption mDMZWizard = DMZWizardOption.Unknown;
+        DMZWizardOption mDMZWizard = DMZWizardOption.Unkonwn;
 
         /// <summary>
         /// Constructor output = none.
@@ -2609,8 +2609,8 @@ namespace ZENRETIX.Conciliator.Configurator
                         }
 
                         // If the wizard was shown but no option was chosen (the value is still
-                        // Unknown), the whole add is abandoned without touching either config.
-                        if (dmzWizardOpened && this.DMZWizard == DMZWizardOption.Unknown)
+                        // Unkonwn), the whole add is abandoned without touching either config.
+                        if (dmzWizardOpened && this.DMZWizard == DMZWizardOption.Unkonwn)
                         {
                             return;
                         }
