@@ -11,8 +11,7 @@ namespace ZENRETIX.Conciliator.HostService
 		public TargetEntryCollection()
 		{
 			// Every new collection starts with one entry that has all the default values.
-			TargetEntry te = (TargetEntry)CreateNewElement();
-			  Add(te);
+			Add((TargetEntry)CreateNewElement());
 			
 		}
 		public override ConfigurationElementCollectionType CollectionType

@@ -22,8 +22,7 @@ namespace ZENRETIX.Conciliator.HostService
 		{
 		  get
 		  {
-			TargetEntryCollection targetEntryCollection = (TargetEntryCollection)this["TargetEntries"];
-			return targetEntryCollection;
+			return (TargetEntryCollection)this["TargetEntries"];
 		  }
 		}
 		 

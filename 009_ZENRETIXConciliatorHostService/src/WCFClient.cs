@@ -426,8 +426,7 @@ namespace ZENRETIX.Conciliator.HostService
     {
       try
       {
-        string lHost = System.Configuration.ConfigurationManager.AppSettings["WCFForwarderBrokerHost"].ToString();
-        return lHost;
+        return System.Configuration.ConfigurationManager.AppSettings["WCFForwarderBrokerHost"].ToString();
       }//try
       catch (Exception e)
       {
@@ -511,16 +510,14 @@ namespace ZENRETIX.Conciliator.HostService
     {
       try
       {
-        string lService = "";
-        string lGroup = "";
+        string lHostID = "";
+        string lHostPlace = "";
 
-        lService = System.Configuration.ConfigurationManager.AppSettings["HostID"].ToString();
-        lGroup = System.Configuration.ConfigurationManager.AppSettings["HostPlace"].ToString();
+        lHostID = System.Configuration.ConfigurationManager.AppSettings["HostID"].ToString();
+        lHostPlace = System.Configuration.ConfigurationManager.AppSettings["HostPlace"].ToString();
        
         // Joins HostID and HostPlace with a semicolon, e.g. "H1" and "Lab" give "H1;Lab".
-        string lClient = lService + ";" + lGroup;
-
-        return lClient;
+        return lHostID + ";" + lHostPlace;
       }//try
       catch (Exception e)
       {

@@ -208,8 +208,7 @@ namespace ZENRETIX.Conciliator.HostService
         {
             try
             {
-                string result = System.Configuration.ConfigurationManager.AppSettings["WCFForwarderHost"].ToString();
-                return result;
+                return System.Configuration.ConfigurationManager.AppSettings["WCFForwarderHost"].ToString();
             }
             catch (Exception ex)
             {
