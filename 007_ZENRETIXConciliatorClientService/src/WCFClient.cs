@@ -232,7 +232,7 @@ namespace ZENRETIX.Conciliator.ClientService
 				if (proxymode == false)
 				{
 					endpointadress = new EndpointAddress(new Uri("net.tcp://" + WCFForwarderHost + "/WCFForwarder"), epi);
-					bind = SharedInfos.CreateBiding();
+					bind = SharedInfos.CreateBinding();
 				}
 				else
 				{
@@ -240,7 +240,7 @@ namespace ZENRETIX.Conciliator.ClientService
 					WCFForwarderHost = WCFForwarderHost.Substring(0, p);
 					WCFForwarderHost += ":80";
 					endpointadress = new EndpointAddress(new Uri("http://" + WCFForwarderHost + "/WCFForwarder"), epi);
-					bind = SharedInfos.CreateWSBiding();
+					bind = SharedInfos.CreateWSBinding();
 				}
 
 				DuplexChannelFactory<IWCFForwarder> myChannelFactory = new DuplexChannelFactory<IWCFForwarder>(new InstanceContext(this), bind, endpointadress);

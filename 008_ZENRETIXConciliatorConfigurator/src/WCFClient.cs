@@ -168,7 +168,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     // Default path: net.tcp to the configured host and port at the WCFForwarder
                     // address.
                     address = new EndpointAddress(new Uri("net.tcp://" + host + "/WCFForwarder"), identity);
-                    binding = SharedInfos.CreateBiding();
+                    binding = SharedInfos.CreateBinding();
                 }
                 else
                 {
@@ -179,7 +179,7 @@ namespace ZENRETIX.Conciliator.Configurator
                     host = host.Substring(0, idx);
                     host += ":80";
                     address = new EndpointAddress(new Uri("http://" + host + "/WCFForwarder"), identity);
-                    binding = SharedInfos.CreateWSBiding();
+                    binding = SharedInfos.CreateWSBinding();
                 }
 
                 DuplexChannelFactory<IWCFForwarder> factory = new DuplexChannelFactory<IWCFForwarder>(new System.ServiceModel.InstanceContext(this), binding, address);

@@ -144,7 +144,7 @@ namespace ZENRETIX.Conciliator.HostService
         if (!GetProxyMode()) 
         {
           endpointAddress = new EndpointAddress(new Uri("net.tcp://" + Host + "/WCFForwarderBroker"), endpointIdentity);
-          lBinding = SharedInfos.CreateBiding();
+          lBinding = SharedInfos.CreateBinding();
         }
         else
         { 
@@ -155,7 +155,7 @@ namespace ZENRETIX.Conciliator.HostService
           Host = Host.Substring(0, lPos);
           Host = Host + ":80";
           endpointAddress = new EndpointAddress(new Uri("http://" + Host + "/WCFForwarderBroker"), endpointIdentity);
-          lBinding = SharedInfos.CreateWSBiding();
+          lBinding = SharedInfos.CreateWSBinding();
         }
       
         //Sessionchannel anlegen

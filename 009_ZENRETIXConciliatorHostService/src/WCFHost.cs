@@ -100,7 +100,7 @@ namespace ZENRETIX.Conciliator.HostService
                 // context mode.
                 mTCPHost = new ServiceHost(wcfForwarder);
                 contractType = typeof(IWCFForwarder);
-                var tcpBinding = SharedInfos.CreateBiding();
+                var tcpBinding = SharedInfos.CreateBinding();
                 var throttlingBehavior = new ServiceThrottlingBehavior();
                 // All throttling limits are lifted so many concurrent relayed sessions are not
                 // queued.

@@ -22,7 +22,7 @@ namespace ZENRETIX.Conciliator.Shared
         /// bufferSize (2,048,000) and whole update files, so sizes and quotas are at their maximum. Timeouts
         /// are finite (Mono fails on TimeSpan.MaxValue); a session lives a day without a call, closing waits 5 s.
         /// </summary>
-        public static Binding CreateBiding()
+        public static Binding CreateBinding()
         {
             NetTcpBinding binding = new NetTcpBinding(IsSecured ? SecurityMode.Message : SecurityMode.None);
             if (IsSecured)
@@ -36,9 +36,9 @@ namespace ZENRETIX.Conciliator.Shared
 
         /// <summary>
         /// The HTTP form for networks that pass only a proxy: duplex over two HTTP connections, with message
-        /// security as CreateBiding. Mono does not implement this binding; it serves Windows only.
+        /// security as CreateBinding. Mono does not implement this binding; it serves Windows only.
         /// </summary>
-        public static Binding CreateWSBiding()
+        public static Binding CreateWSBinding()
         {
             WSDualHttpBinding binding = new WSDualHttpBinding(IsSecured ? WSDualHttpSecurityMode.Message : WSDualHttpSecurityMode.None);
             if (IsSecured)

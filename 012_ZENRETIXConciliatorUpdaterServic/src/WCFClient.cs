@@ -191,7 +191,7 @@ namespace ZENRETIX.Conciliator.UpdaterService
                 if (!GetProxyMode())
                 {
                     endpoint = new EndpointAddress(new Uri("net.tcp://" + host + "/WCFHostUpdater"), identity);
-                    bind = SharedInfos.CreateBiding();
+                    bind = SharedInfos.CreateBinding();
                 }
                 else
                 {
@@ -201,7 +201,7 @@ namespace ZENRETIX.Conciliator.UpdaterService
                     host = host.Substring(0, index);
                     host = host + ":80";
                     endpoint = new EndpointAddress(new Uri("http://" + host + "/WCFHostUpdater"), identity);
-                    bind = SharedInfos.CreateWSBiding();
+                    bind = SharedInfos.CreateWSBinding();
                 }
                 
                 ChannelFactory<IWCFUpdater> channelFactory = new ChannelFactory<IWCFUpdater>(bind, endpoint);

@@ -80,9 +80,9 @@ namespace ZENRETIX.Conciliator.DMZBroker
             throttling.MaxConcurrentSessions = 1000;
             mServiceHost.Description.Behaviors.Add(throttling);
             mServiceHost.Description.Behaviors.Find<ServiceDebugBehavior>().IncludeExceptionDetailInFaults = true;
-            mServiceHost.AddServiceEndpoint(typeof(IWCFForwarder), SharedInfos.CreateBiding(), "net.tcp://" + forwarderHost + "/WCFForwarder");
-            mServiceHost.AddServiceEndpoint(typeof(IHostBroker), SharedInfos.CreateBiding(), "net.tcp://" + brokerHost + "/WCFForwarderBroker");
-            mServiceHost.AddServiceEndpoint(typeof(IWCFUpdater), SharedInfos.CreateBiding(), "net.tcp://" + updaterHost + "/WCFHostUpdater");
+            mServiceHost.AddServiceEndpoint(typeof(IWCFForwarder), SharedInfos.CreateBinding(), "net.tcp://" + forwarderHost + "/WCFForwarder");
+            mServiceHost.AddServiceEndpoint(typeof(IHostBroker), SharedInfos.CreateBinding(), "net.tcp://" + brokerHost + "/WCFForwarderBroker");
+            mServiceHost.AddServiceEndpoint(typeof(IWCFUpdater), SharedInfos.CreateBinding(), "net.tcp://" + updaterHost + "/WCFHostUpdater");
             mServiceHost.Open();
         }
 

@@ -116,7 +116,7 @@ namespace ZENRETIX.Conciliator.Broker.Tests
         {
             await Task.Run(() =>
             {
-                IWCFUpdater proxy = new System.ServiceModel.ChannelFactory<IWCFUpdater>(SharedInfos.CreateBiding(), "net.tcp://127.0.0.1:44512/WCFHostUpdater").CreateChannel();
+                IWCFUpdater proxy = new System.ServiceModel.ChannelFactory<IWCFUpdater>(SharedInfos.CreateBinding(), "net.tcp://127.0.0.1:44512/WCFHostUpdater").CreateChannel();
                 ((System.ServiceModel.ICommunicationObject)proxy).Close();
                 StringWriter log = new StringWriter();
                 TextWriter console = Console.Out;

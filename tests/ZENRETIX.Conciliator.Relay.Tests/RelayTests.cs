@@ -275,7 +275,7 @@ namespace ZENRETIX.Conciliator.Relay.Tests
         public void AFailedStartSessionIsLogged()
         {
             DuplexChannelFactory<IWCFForwarder> factory = new DuplexChannelFactory<IWCFForwarder>(new InstanceContext(new Configurator()),
-                SharedInfos.CreateBiding(), new EndpointAddress("net.tcp://127.0.0.1:42110/WCFForwarder"));
+                SharedInfos.CreateBinding(), new EndpointAddress("net.tcp://127.0.0.1:42110/WCFForwarder"));
             IWCFForwarder proxy = factory.CreateChannel();
             ((ICommunicationObject)proxy).Abort();
             StringWriter log = new StringWriter();
@@ -410,7 +410,7 @@ namespace ZENRETIX.Conciliator.Relay.Tests
             client.TargetEntry = Entry(42118, false, 1);
             client.StartHost();
             DuplexChannelFactory<IWCFForwarder> factory = new DuplexChannelFactory<IWCFForwarder>(new InstanceContext(new Configurator()),
-                SharedInfos.CreateBiding(), new EndpointAddress("net.tcp://127.0.0.1:42110/WCFForwarder"));
+                SharedInfos.CreateBinding(), new EndpointAddress("net.tcp://127.0.0.1:42110/WCFForwarder"));
             IWCFForwarder configurator = factory.CreateChannel();
             try
             {

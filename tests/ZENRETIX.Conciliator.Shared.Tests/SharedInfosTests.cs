@@ -36,9 +36,9 @@ namespace ZENRETIX.Conciliator.Shared.Tests
         {
             string address = "net.tcp://127.0.0.1:41310/WCFHostUpdater";
             var host = new ServiceHost(new Updater());
-            host.AddServiceEndpoint(typeof(IWCFUpdater), SharedInfos.CreateBiding(), address);
+            host.AddServiceEndpoint(typeof(IWCFUpdater), SharedInfos.CreateBinding(), address);
             host.Open();
-            var factory = new ChannelFactory<IWCFUpdater>(SharedInfos.CreateBiding(), address);
+            var factory = new ChannelFactory<IWCFUpdater>(SharedInfos.CreateBinding(), address);
             try
             {
                 IWCFUpdater proxy = factory.CreateChannel();
