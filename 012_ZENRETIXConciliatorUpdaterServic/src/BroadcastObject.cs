@@ -40,21 +40,21 @@ namespace ZENRETIX.Conciliator.UpdaterService
             }
             catch (TimeoutException te)
             {
-                string TimeOutm = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
                                                         System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name,
                                                         System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                                                         System.Reflection.MethodBase.GetCurrentMethod().Name,
                                                         te.Message);
-                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, TimeOutm);
+                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, message);
             }
             catch (Exception ex)
             {
-                string m = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
+                string message = string.Format("Error in Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
                                                         System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name,
                                                         System.Reflection.MethodBase.GetCurrentMethod().DeclaringType.Name,
                                                         System.Reflection.MethodBase.GetCurrentMethod().Name,
                                                         ex.Message);    
-                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, m);
+                ZENRETIX.Conciliator.UtilityLayer.Logging.WriteError(System.Reflection.Assembly.GetExecutingAssembly().ManifestModule.Name, message);
             }
             
         }

@@ -472,19 +472,19 @@ namespace ZENRETIX.Conciliator.UpdaterService
         {
             AssemblyName oAssemblyName;
             FileInfo oFile;
-            DateTime oCreationDate;
+            DateTime oLastWriteTime;
             string sAppPath = String.Empty;
-            string sAssKey = String.Empty;
+            string sFilePath = String.Empty;
 
             string sVersion = "";
             try
             {
                 //Get full Path
                 sAppPath = GetAppFolder(updateType);
-                sAssKey = sAppPath + sAssemblyName;
+                sFilePath = sAppPath + sAssemblyName;
 
                 //Get info of File
-                oFile = new FileInfo(sAssKey);
+                oFile = new FileInfo(sFilePath);
 
                 // Check if the file exists
                 if (oFile.Exists)
@@ -494,18 +494,18 @@ namespace ZENRETIX.Conciliator.UpdaterService
                     {
                         case cEXTENSION_LIBRARY:
                             //Library Files
-                            oAssemblyName = AssemblyName.GetAssemblyName(sAssKey);
+                            oAssemblyName = AssemblyName.GetAssemblyName(sFilePath);
                             sVersion = oAssemblyName.Version.ToString();
                             break;
                         case cEXTENSION_EXECUTABLE:
                             //Executable file
-                            oAssemblyName = AssemblyName.GetAssemblyName(sAssKey);
+                            oAssemblyName = AssemblyName.GetAssemblyName(sFilePath);
                             sVersion = oAssemblyName.Version.ToString();
                             break;
                         default:
                             // Other files (assume with time stamp versioning)
-                            oCreationDate = oFile.LastWriteTime;
-                            sVersion = String.Format(cFORMAT_DATE_TIME_STRING, oCreationDate);
+                            oLastWriteTime = oFile.LastWriteTime;
+                            sVersion = String.Format(cFORMAT_DATE_TIME_STRING, oLastWriteTime);
                             break;
                     }
                 }
@@ -576,10 +576,10 @@ namespace ZENRETIX.Conciliator.UpdaterService
             {
                 //Get the File Name
                 string sAppFolder = GetAppFolder(updateType);
-                string sAssKey = sAppFolder + sAssemblyName;
+                string sFilePath = sAppFolder + sAssemblyName;
 
                 //Create the File
-                oFs = File.Open(sAssKey, FileMode.Create);
+                oFs = File.Open(sFilePath, FileMode.Create);
                 oWriter = new BinaryWriter(oFs);
                 oWriter.Write(oByte);
 

@@ -147,12 +147,12 @@ namespace ZENRETIX.Conciliator.UpdaterService
                         // Read before InitProxy replaces mProxy. The value itself is never used.
                         string sessid = ((IContextChannel)sender).SessionId;
                         InitProxy();
-                        string h = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
+                        string info = string.Format("Info from Assembly: {0} --> Class: {1} --> Method: {2}: {3}",
                                                                     Assembly.GetExecutingAssembly().ManifestModule.Name,
                                                                     MethodInfo.GetCurrentMethod().DeclaringType.Name,
                                                                     MethodInfo.GetCurrentMethod().Name,
                                                                     "Conntection to DMZ restarted");
-                        Logging.WriteInfo(Assembly.GetExecutingAssembly().ManifestModule.Name, h);
+                        Logging.WriteInfo(Assembly.GetExecutingAssembly().ManifestModule.Name, info);
                     } 
                 }
             }
@@ -333,8 +333,7 @@ namespace ZENRETIX.Conciliator.UpdaterService
         {
             try
             {
-                string host = ConfigurationManager.AppSettings["WCFHost"].ToString();
-                return host;
+                return ConfigurationManager.AppSettings["WCFHost"].ToString();
 
             }
             catch (Exception ex)
@@ -381,9 +380,7 @@ namespace ZENRETIX.Conciliator.UpdaterService
                 string ClientID = ConfigurationManager.AppSettings["ClientID"].ToString();
                 string ClientPlace = ConfigurationManager.AppSettings["ClientPlace"].ToString();
                 
-                string client = ClientPlace + ";" + ClientID;
-
-                return client;
+                return ClientPlace + ";" + ClientID;
             }
             catch (Exception ex)
             {
