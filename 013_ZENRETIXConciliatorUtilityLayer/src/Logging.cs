@@ -8,7 +8,7 @@ namespace ZENRETIX.Conciliator.UtilityLayer
     {
         public static void WriteError(string source, string message)
         {
-            EventLog evento;
+            EventLog eventLog;
             // The message goes to the console before the event log is tried, so a platform
             // without an event log (Mono) still gets it.
             Console.WriteLine(message);
@@ -25,8 +25,8 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                     }
                 }
 
-                evento = new EventLog("ZENRETIX.Conciliator", ".", source);
-                evento.WriteEntry(message, EventLogEntryType.Error);
+                eventLog = new EventLog(logName, ".", source);
+                eventLog.WriteEntry(message, EventLogEntryType.Error);
             }
             catch (Exception ex)
             {
@@ -37,7 +37,7 @@ namespace ZENRETIX.Conciliator.UtilityLayer
 
         public static void WriteInfo(string source, string message)
         {
-            EventLog evento;
+            EventLog eventLog;
             // The message goes to the console before the event log is tried, so a platform
             // without an event log (Mono) still gets it.
             Console.WriteLine(message);
@@ -54,8 +54,8 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                     }
                 }
 
-                evento = new EventLog("ZENRETIX.Conciliator", ".", source);
-                evento.WriteEntry(message, EventLogEntryType.Information);
+                eventLog = new EventLog(logName, ".", source);
+                eventLog.WriteEntry(message, EventLogEntryType.Information);
             }
             catch (Exception ex)
             {

@@ -28,8 +28,7 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 mStream.Position = 0;
                 mStream.Read(results, 0, results.Length);
                 cStream.Close();
-                string entregable = Convert.ToBase64String(results);
-                return entregable;
+                return Convert.ToBase64String(results);
             }
             catch (Exception ex)
             {
@@ -47,14 +46,13 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 byte[] rgbIV = Encoding.ASCII.GetBytes(key);
                 var mStream = new MemoryStream(bytes.Length);
                 var desObj = new DESCryptoServiceProvider();
-                ICryptoTransform desEncrypt = desObj.CreateDecryptor(rgbKey, rgbIV);
-                var cStream = new CryptoStream(mStream, desEncrypt, CryptoStreamMode.Read);
+                ICryptoTransform desDecrypt = desObj.CreateDecryptor(rgbKey, rgbIV);
+                var cStream = new CryptoStream(mStream, desDecrypt, CryptoStreamMode.Read);
                 mStream.Write(bytes, 0, bytes.Length);
                 mStream.Position = 0;
 
                 var sReader = new StreamReader(cStream);
-                string entregable = sReader.ReadToEnd();
-                return entregable;
+                return sReader.ReadToEnd();
             }
             catch (Exception ex)
             {
@@ -63,7 +61,7 @@ namespace ZENRETIX.Conciliator.UtilityLayer
             }
         }
 
-        public static X509Certificate2 GetCert(string thumbrint)
+        public static X509Certificate2 GetCert(string thumbprint)
         {
             X509Certificate2 cert = null;
 
@@ -76,7 +74,7 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 // Mono's chain check fails for the certificates its stores hold (self-signed:
                 // untrusted; CA-signed: revocation unknown), so there only the validity period is checked.
                 bool isMono = Type.GetType("Mono.Runtime") != null;
-                X509Certificate2Collection selectCollection = certs.Find(X509FindType.FindByThumbprint, thumbrint, !isMono);
+                X509Certificate2Collection selectCollection = certs.Find(X509FindType.FindByThumbprint, thumbprint, !isMono);
                 if (isMono)
                     selectCollection = selectCollection.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
 
@@ -193,10 +191,10 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 X509Certificate2 cer = GetCert(thumb);
 
                 var xmlEncrypt = new EncryptedXml();
-                XmlElement bank = xmlDoc.DocumentElement;
+                XmlElement root = xmlDoc.DocumentElement;
 
-                EncryptedData ed = xmlEncrypt.Encrypt(bank, cer);
-                EncryptedXml.ReplaceElement(bank, ed, false);
+                EncryptedData ed = xmlEncrypt.Encrypt(root, cer);
+                EncryptedXml.ReplaceElement(root, ed, false);
             }
             catch (Exception ex)
             {

@@ -15,22 +15,22 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 ZipOutputStream stream;
                 ZipEntry entry;
                 byte[] buffer;
-                int num;
+                int read;
                 output = new FileStream(DstFile, FileMode.Create, FileAccess.Write);
                 stream = new ZipOutputStream(output);
                 stream.Password = "Conciliator";
                 buffer = new byte[BufferSize];
-                foreach (string str2 in SrcFiles)
+                foreach (string srcFile in SrcFiles)
                 {
-                    input = new FileStream(str2, FileMode.Open, FileAccess.Read);
-                    entry = new ZipEntry(Path.GetFileName(str2));
+                    input = new FileStream(srcFile, FileMode.Open, FileAccess.Read);
+                    entry = new ZipEntry(Path.GetFileName(srcFile));
                     stream.PutNextEntry(entry);
                     do
                     {
-                        num = input.Read(buffer, 0, buffer.Length);
-                        stream.Write(buffer, 0, num);
+                        read = input.Read(buffer, 0, buffer.Length);
+                        stream.Write(buffer, 0, read);
                     }
-                    while (num > 0);
+                    while (read > 0);
                     input.Close();
                 }
                 stream.Close();
@@ -56,13 +56,13 @@ namespace ZENRETIX.Conciliator.UtilityLayer
                 {
                     output = new FileStream(GetEntryPath(DstPath, entry.Name), FileMode.Create, FileAccess.Write);
                     var buffer = new byte[BufferSize];
-                    int num;
+                    int read;
                     do
                     {
-                        num = zin.Read(buffer, 0, buffer.Length);
-                        output.Write(buffer, 0, num);
+                        read = zin.Read(buffer, 0, buffer.Length);
+                        output.Write(buffer, 0, read);
                     }
-                    while (num > 0);
+                    while (read > 0);
                     entry = zin.GetNextEntry();
                     output.Close();
                 }
