@@ -232,7 +232,7 @@ namespace ZENRETIX.Conciliator.ClientService
 				if (proxymode == false)
 				{
 					endpointAddress = new EndpointAddress(new Uri("net.tcp://" + WCFForwarderHost + "/WCFForwarder"), epi);
-					bind = SharedInfos.CreateBiding();
+					bind = SharedInfos.CreateBinding();
 				}
 				else
 				{
@@ -240,7 +240,7 @@ namespace ZENRETIX.Conciliator.ClientService
 					WCFForwarderHost = WCFForwarderHost.Substring(0, colonIndex);
 					WCFForwarderHost += ":80";
 					endpointAddress = new EndpointAddress(new Uri("http://" + WCFForwarderHost + "/WCFForwarder"), epi);
-					bind = SharedInfos.CreateWSBiding();
+					bind = SharedInfos.CreateWSBinding();
 				}
 
 				DuplexChannelFactory<IWCFForwarder> myChannelFactory = new DuplexChannelFactory<IWCFForwarder>(new InstanceContext(this), bind, endpointAddress);
