@@ -310,7 +310,7 @@ namespace ZENRETIX.Conciliator.Relay.Tests
         private static Process StartClientService(string startMode, string targetEntry, string dir)
         {
             string testBin = AppDomain.CurrentDomain.BaseDirectory;
-            string clientBin = Path.GetFullPath(Path.Combine(testBin, "../../../../../007_ZENRETIXConciliatorClientService/bin",
+            string clientBin = Path.GetFullPath(Path.Combine(testBin, "../../../../../ZENRETIX.Conciliator.ClientService/bin",
                 new DirectoryInfo(testBin).Parent.Name, "net48"));
             Directory.CreateDirectory(dir);
             foreach (string file in Directory.GetFiles(clientBin))
