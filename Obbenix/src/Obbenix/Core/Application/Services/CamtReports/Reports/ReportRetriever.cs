@@ -82,7 +82,7 @@ namespace Obbenix.Core.Application.Services.CamtReports.Reports
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, "ReportRetreiver.GetReports");
+                _logger.LogError(ex, "ReportRetriever.GetReports");
                 throw;
             }
             finally
